@@ -1,0 +1,14 @@
+namespace ObroLor.Core.Data;
+
+/// <summary>Raised when a content file is missing, malformed, or not in the expected shape.</summary>
+public sealed class DataLoadException : Exception
+{
+    /// <summary>The content file the problem is in.</summary>
+    public string File { get; }
+
+    /// <summary>The field the problem is with; empty for a whole-file problem.</summary>
+    public string Field { get; }
+
+    /// <summary>What is wrong with it.</summary>
+    public string Problem { get; }
+}
