@@ -37,16 +37,3 @@ public readonly record struct LootableId(LootableKind Kind, ulong Key) : ICompar
     /// </summary>
     public override string ToString() => $"{Kind} {Key}";
 }
-
-/// <summary>
-/// A kind of thing that can contain loot.
-///
-/// The byte written here is the kind's position, and it is part of the numbers derived from it:
-/// changing an existing value changes what every loot table in the previous generator version
-/// rolls. Add at the end, under a new generator version.
-/// </summary>
-public enum LootableKind : byte
-{
-    /// <summary>A dig spot in a field.</summary>
-    Dig = 1,
-}

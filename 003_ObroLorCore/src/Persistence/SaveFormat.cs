@@ -1,6 +1,6 @@
 /*
  * Holds the constants shared by the binary world codec: schema version, leading magic bytes,
- * header length and the per-string byte cap.
+ * header length, the per-string byte cap and the section frame's sizes.
  */
 namespace ObroLor.Core.Persistence;
 
@@ -22,4 +22,10 @@ internal static class SaveFormat
     /// 1 &lt;&lt; 16 is 65,536 bytes.
     /// </summary>
     public const int MaxStringBytes = 1 << 16;
+
+    /// <summary>Bytes of the CRC-32 that closes each section frame.</summary>
+    public const int SectionCrcLength = 4;
+
+    /// <summary>A section frame's bytes around its data: id (2), length (4) and CRC (4).</summary>
+    public const int SectionFrameOverhead = 2 + 4 + SectionCrcLength;
 }

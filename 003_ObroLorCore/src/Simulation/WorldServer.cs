@@ -1198,7 +1198,7 @@ public sealed class WorldServer
             _world.Corpses.Remove(corpse.Character);
             // The corpse's loot record goes with it, keyed by the same character id value used to
             // address the corpse as a container.
-            _world.LootStates.RemoveLootable(new LootableId(LootableKind.WolfCorpse, corpse.Character.Value));
+            _world.LootStates.RemoveLootable(new LootableId(LootableKind.Corpse, corpse.Character.Value));
             _world.Events.CorpsesRemoved.Add(corpse.Character);
         }
 

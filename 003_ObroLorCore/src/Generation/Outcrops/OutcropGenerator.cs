@@ -16,9 +16,6 @@ using ObroLor.Core.Generation.Dens;
 
 namespace ObroLor.Core.Generation.Outcrops;
 
-/// <summary>The ground under an outcrop, judged from its slope and hilltop scores.</summary>
-public enum OutcropGround { Steep, Hilltop, Bare, Relaxed }
-
 /// <summary>
 /// One boulder of an outcrop cluster, in world metres.
 /// </summary>

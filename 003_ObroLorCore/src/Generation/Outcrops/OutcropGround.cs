@@ -8,5 +8,6 @@ public enum OutcropGround
 {
     Steep,
     Hilltop,
+    Bare,
     Relaxed,
 }

@@ -17,24 +17,6 @@ using System.Collections.Generic;
 namespace ObroLor.Core.Generation.Water;
 
 /// <summary>
-/// How the found water's route away from home ended.
-/// </summary>
-public enum HomeStreamEnd
-{
-    /// <summary>Reached the sea.</summary>
-    Sea,
-
-    /// <summary>Reached a lake that is holding water.</summary>
-    Lake,
-
-    /// <summary>Bent into water that is already a river - a stream joining it.</summary>
-    River,
-
-    /// <summary>The follow had to stop after its long limit.</summary>
-    CutOff,
-}
-
-/// <summary>
 /// The found water's own short course away from the home anchor, followed downstream on the
 /// same lattice network as the rivers.
 /// </summary>
