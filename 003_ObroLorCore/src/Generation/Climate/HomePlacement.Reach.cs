@@ -1,6 +1,8 @@
 /*
- * The reach half of the home checker: every reach biome must stand within its distance of the home
- * tile, on ground the walk reaches.
+ * The reach half of the home checker. It mirrors HasNorth over the rules' Reach entries: each
+ * reach biome must be dominant somewhere along one of the north lines within its distance, sampled
+ * every ReachStep. A reach biome may be ground the walk never enters (a range's flank), so the
+ * sample only needs the walk to stand within one walk step of it (ReachesFoot).
  */
 namespace ObroLor.Core.Generation.Climate;
 
@@ -8,10 +10,31 @@ public sealed partial record HomePlacement
 {
     private sealed partial class Checker
     {
-        /// <summary>True when every reach biome occurs within its distance, on a square the walk reaches.</summary>
+        /// <summary>True when every reach biome occurs along some north line within its distance, at the walk's foot.</summary>
         private bool HasReach(double originX, double centreX, double centreZ, CoarseWalk walk)
         {
-            throw new NotImplementedException();
+            Span<double> weights = stackalloc double[_biomes.Count];
+
+            foreach (NorthBiome entry in _rules.Reach)
+            {
+                // An unknown name resolves to -1, which no sample matches, so the entry fails.
+                int biome = _biomes.IndexOf(entry.Biome);
+                bool found = false;
+                foreach (double offset in _rules.NorthLines)
+                {
+                    for (double depth = _rules.ReachStep; depth <= entry.Within + 1e-9 && !found; depth += _rules.ReachStep)
+                    {
+                        found = ReachesFoot(walk, centreX + offset, centreZ - depth) && DominantAt(originX, centreX + offset, centreZ - depth, weights) == biome;
+                    }
+                }
+
+                if (!found)
+                {
+                    return false;
+                }
+            }
+
+            return true;
         }
     }
 }
