@@ -43,23 +43,23 @@ public sealed record AmbienceBed(
         ArgumentNullException.ThrowIfNull(data);
 
         SoundSource source = data.GetEnum<SoundSource>("source");
-        // Only these sources read a frequency. Every other source gets 0.
-        bool tonal = source is SoundSource.Fire or SoundSource.Rapids or SoundSource.Wind or SoundSource.Insects;
+        // Only the four waveforms read a frequency, as in a sound's layers. Every other source gets 0.
+        bool tonal = source is SoundSource.Sine or SoundSource.Triangle or SoundSource.Square or SoundSource.Saw;
 
-        // Noise colour is read only for Noise and Pink sources, and density only for Dust. A
+        // Noise colour is read only for Noise and Dust sources, and density only for Dust. A
         // missing filter gives null and missing modulations give an empty list. Missing biomes
         // give Everywhere, which contributes 1. A missing feature gives None, which FeatureLevel
         // turns into 1.
         return new(
             data.GetString("id"),
             source,
-            source is SoundSource.Noise or SoundSource.Pink ? data.GetEnum<NoiseColour>("noise") : NoiseColour.White,
+            source is SoundSource.Noise or SoundSource.Dust ? data.GetEnum<NoiseColour>("noise") : NoiseColour.White,
             tonal ? data.GetDouble("frequency", 10, 10_000) : 0,
             source is SoundSource.Dust ? data.GetDouble("density", 0.1, 20_000) : 0,
             data.Has("filter") ? data.GetObject("filter", SoundFilter.Read) : null,
             data.Has("modulations") ? data.GetObjectArray("modulations", SoundModulation.Read) : [],
             data.GetDouble("level", 0, 2),
-            data.GetObject("times", static times => TimeOfDayValues.Read(times)),
+            data.GetObject("times", static times => TimeOfDayValues.Read(times, 0.0, 2.0)),
             data.GetObject("places", PlaceValues.Read),
             data.Has("biomes") ? data.GetObject("biomes", BiomeValues.Read) : BiomeValues.Everywhere,
             data.Has("feature") ? data.GetEnum<AmbienceFeature>("feature") : AmbienceFeature.None);

@@ -100,7 +100,7 @@ public static class AmbienceListener
         foreach (var (coord, data) in RegionsNear(regionAt, x, z, reach))
         {
             var reaches = data.Water.Reaches;
-            for (var i = 0; i < reaches.Length; i++)
+            for (var i = 0; i < reaches.Count; i++)
             {
                 var (ax, az, bx, bz) = (coord.MinWorldX + reaches[i].AX, coord.MinWorldZ + reaches[i].AZ,
                     coord.MinWorldX + reaches[i].BX, coord.MinWorldZ + reaches[i].BZ);
@@ -158,13 +158,13 @@ public static class AmbienceListener
                     // MinimumDepth above it.
                     var water = waterLevels[index] - heights[index] > MinimumDepth;
                     // The tests run in order, so a point is taken as lake bed first, then as
-                    // sea-level water over river bed or floodplain, and only if dry as possible
+                    // sea-level water over river bed or sea bed, and only if dry as possible
                     // cliff.
                     if (water && surface == SurfaceType.LakeBed && d < best)
                     {
                         (best, lakeX, lakeZ) = (d, wx, wz);
                     }
-                    else if (water && (surface == SurfaceType.RiverBed || surface == SurfaceType.Floodplain) && waterLevels[index] <= 0.01f && d < seaBest)
+                    else if (water && (surface == SurfaceType.RiverBed || surface == SurfaceType.SeaBed) && waterLevels[index] <= 0.01f && d < seaBest)
                     {
                         (seaBest, seaX, seaZ) = (d, wx, wz);
                     }

@@ -94,13 +94,13 @@ public sealed record AudioCueDefinition(
     /// </remarks>
     public SoundCue? Footstep(bool creature, SurfaceType surface, MovementState movement, HearingDefinition hearing)
     {
-        // The radius is looked up before the None test, so RadiusOf is called for every gait, None
+        // The radius is looked up before the Idle test, so RadiusOf is called for every gait, Idle
         // included.
         ArgumentNullException.ThrowIfNull(hearing);
         double radius = hearing.RadiusOf(movement);
 
-        // Any gait whose radius is zero or less also returns no cue, not just None.
-        if (movement == MovementState.None || radius <= 0.0)
+        // Any gait whose radius is zero or less also returns no cue, not just Idle.
+        if (movement == MovementState.Idle || radius <= 0.0)
         {
             return null;
         }

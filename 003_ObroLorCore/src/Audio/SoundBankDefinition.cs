@@ -52,12 +52,12 @@ public sealed record SoundBankDefinition(
     {
         ArgumentNullException.ThrowIfNull(data);
 
-        int sampleRate = data.GetInt("sample_rate", minimum: 11_025, maximum: 48_000);
-        int intensitySteps = data.GetInt("intensity_steps", minimum: 1, maximum: 9);
+        int sampleRate = data.GetInt("sample_rate", min: 11_025, max: 48_000);
+        int intensitySteps = data.GetInt("intensity_steps", min: 1, max: 9);
         IReadOnlyList<SoundDefinition> listed = data.GetObjectArray(
             "sounds",
             SoundDefinition.Read,
-            minimumCount: 1);
+            minCount: 1);
 
         // Ordinal comparison means ids that differ only in letter case count as different sounds.
         var sounds = new Dictionary<string, SoundDefinition>(StringComparer.Ordinal);

@@ -87,7 +87,7 @@ public sealed record SoundLayer(
         // Only the four waveforms carry a pitch, so only they read "frequency" and
         // "frequency_end"; every other source gets a frequency fixed at 0 and no end frequency,
         // even if the data gives one.
-        var noted = source is SoundSource.Sine or SoundSource.Triangle or SoundSource.Square or SoundSource.Sawtooth;
+        var noted = source is SoundSource.Sine or SoundSource.Triangle or SoundSource.Square or SoundSource.Saw;
         // Arguments follow the record's order. Missing optional keys become start 0, hold 0, curve
         // 1, jitter 0, no filter and an empty modulation list. For example, a Dust layer reads a
         // noise colour and a density of 0.1 to 20000 grains a second, and its frequency is fixed
@@ -161,7 +161,7 @@ public sealed record SoundDefinition(
             data.GetDouble("gain", 0, 4),
             data.GetDouble("range", 1, 400),
             data.Has("pitch_jitter") ? data.GetDouble("pitch_jitter", 0, 0.3) : 0,
-            data.GetObjectArray("layers", SoundLayer.Read, minimum: 1));
+            data.GetObjectArray("layers", SoundLayer.Read, minCount: 1));
         // Every layer must start before the sound ends.
         for (var i = 0; i < definition.Layers.Count; i++)
         {

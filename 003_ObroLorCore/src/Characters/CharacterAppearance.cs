@@ -4,7 +4,7 @@
  */
 namespace ObroLor.Core.Characters;
 
-public readonly record struct CharacterAppearance(
+public record struct CharacterAppearance(
     int PresetIndex,
     float Height,
     float Build,

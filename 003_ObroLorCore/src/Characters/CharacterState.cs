@@ -8,7 +8,7 @@ namespace ObroLor.Core.Characters;
 
 /// <summary>Every dynamic fact about one character that later systems need to see, plus what
 /// makes its body what it is.</summary>
-public readonly record struct CharacterState(
+public record struct CharacterState(
     /// <summary>Stable identity. Assigned when the character spawns; saved games and networked
     /// commands both name characters by it.</summary>
     CharacterId Id,

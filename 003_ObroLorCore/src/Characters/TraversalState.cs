@@ -1,9 +1,9 @@
 /*
  * Holds an immutable snapshot of one crossing or footpath leg and turns it into a position over
  * time. Progress divides elapsed ticks by total ticks, clamped to 0..1, and At takes such a
- * fraction and places the character along a ramp or vault path. That path is built in the start's
+ * fraction and places the character along a climb or vault path. That path is built in the start's
  * region, with the end measured from that region. Footpath legs and the None value always report
- * End, so callers only get an in-between position for ramps and vaults.
+ * End, so callers only get an in-between position for climbs and vaults.
  */
 using ObroLor.Core.Generation.Settlements;
 using ObroLor.Core.World;
@@ -55,7 +55,7 @@ public readonly record struct TraversalState : global::System.IEquatable<Travers
 	/// <inheritdoc cref="TraversalState"/> Where it ends.
 	public WorldPosition End { get; init; }
 
-	/// <inheritdoc cref="TraversalState"/> How high it goes above the higher of its ends: a ramp's crest, a
+	/// <inheritdoc cref="TraversalState"/> How high it goes above the higher of its ends: a climb's crest, a
 	/// vault's apex.
 	public float Peak { get; init; }
 
@@ -73,7 +73,7 @@ public readonly record struct TraversalState : global::System.IEquatable<Travers
 	public bool IsActive => Kind != TraversalKind.None;
 
 	/// <summary>Whether it is a crossing in the physical sense, rather than a footpath leg.</summary>
-	public bool IsCrossing => Kind is TraversalKind.Ramp or TraversalKind.Vault;
+	public bool IsCrossing => Kind is TraversalKind.Climb or TraversalKind.Vault;
 
 	/// <summary>
 	/// How far through it is, from 0 at the start to 1 at the end. A crossing with no time to make is
@@ -82,7 +82,7 @@ public readonly record struct TraversalState : global::System.IEquatable<Travers
 	public double Progress => Ticks > 0 ? Math.Clamp(ElapsedTicks / (double)Ticks, 0, 1) : 1;
 
 	/// <summary>
-	/// Where on a crossing this is at fraction <paramref name="t"/> of the way through. A ramp covers a
+	/// Where on a crossing this is at fraction <paramref name="t"/> of the way through. A climb covers a
 	/// quarter of the ground while climbing to its crest over the first 60% of the time, then the rest
 	/// while coming down to the end; a vault follows a single arc, highest in the middle. Anything that is
 	/// not a crossing is already at its end.
@@ -94,7 +94,7 @@ public readonly record struct TraversalState : global::System.IEquatable<Travers
 		t = Math.Clamp(t, 0, 1);
 
 		// Footpaths and None have no shaped path, so they snap straight to End.
-		if (Kind is not (TraversalKind.Ramp or TraversalKind.Vault))
+		if (Kind is not (TraversalKind.Climb or TraversalKind.Vault))
 		{
 			return End;
 		}
@@ -133,7 +133,7 @@ public readonly record struct TraversalState : global::System.IEquatable<Travers
 		}
 
 		// Ground position moves from Start's local point towards End's offset by the across
-		// fraction: at t = 0.3 on a ramp that is 0.125 of the way.
+		// fraction: at t = 0.3 on a climb that is 0.125 of the way.
 		return WorldPosition.FromOffset(Start.Region, x + ((dx - x) * across), height, z + ((dz - z) * across));
 	}
 

@@ -16,7 +16,7 @@ public readonly record struct Blow(
     string Part = "");
 
 /// <summary>One body part's hurt as sim data: a cut and a bruise, and whether the cut has been bandaged since.</summary>
-public readonly record struct PartCondition(float Cut, float Bruise, bool Bandaged)
+public record struct PartCondition(float Cut, float Bruise, bool Bandaged)
 {
     /// <summary>Still losing blood: there is a cut and it is not bandaged.</summary>
     public bool IsBleeding => Cut > 0f && !Bandaged;

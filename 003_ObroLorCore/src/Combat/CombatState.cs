@@ -7,7 +7,7 @@ namespace ObroLor.Core.Combat;
 /// Per-body combat timers. All counts are simulation ticks; zero means the
 /// state is inactive.
 /// </summary>
-public readonly record struct CombatState(
+public record struct CombatState(
     int ChargeTicks,
     int GuardTicks,
     int GuardBrokenTicks,

@@ -48,7 +48,7 @@ public static class InjuryRules
         // Health lost scales with the part's worth: force 10 on a part with HealthFactor 1.5 costs
         // 15 if sharp, or 7.5 if blunt with BluntHealthShare 0.5.
         var share = force * plan.Parts[part].HealthFactor;
-        if (type == DamageType.Sharp)
+        if (type == DamageType.Cut)
         {
             // A new cut is capped at 1 and undoes any dressing, so the part bleeds again.
             spot.Cut = Clamp01(spot.Cut + force * rules.CutPerDamage);

@@ -633,7 +633,7 @@ internal static class WolfController
         // Any hit on the wolf counts here, including one from another wolf, unlike AttackerOf.
         foreach (Blow blow in world.Events.Blows)
         {
-            if (blow.Target == wolf && blow.Outcome == BlowOutcome.Hit)
+            if (blow.Target == wolf && blow.Outcome == BlowOutcome.Landed)
             {
                 return true;
             }

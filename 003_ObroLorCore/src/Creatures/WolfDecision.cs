@@ -9,7 +9,7 @@ namespace ObroLor.Core.Creatures;
 /// howled, and whether it was staggered. Carried between consecutive ticks, it is the tick
 /// function's only state besides the world.
 /// </summary>
-internal readonly record struct WolfDecision(
+internal record struct WolfDecision(
     WolfState Wolf,
     MoveIntent Intent,
     bool Bite,

@@ -7,7 +7,7 @@ namespace ObroLor.Core.Creatures;
 /// suspicious it is, what it is after and where, how long it has been in the
 /// current state, and how long the thing it is after has been out of sense.
 /// </summary>
-public readonly record struct WolfState(
+public record struct WolfState(
     CharacterId Character,
     WolfMind Mind,
     float Suspicion,

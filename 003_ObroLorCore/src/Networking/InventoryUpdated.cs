@@ -14,7 +14,7 @@ namespace ObroLor.Core.Networking;
 /// </summary>
 public sealed record InventoryUpdated(
     CharacterId Character,
-    ImmutableArray<ItemStack?> Slots,
+    ImmutableArray<ItemStack> Slots,
     int HotbarSlots,
     int SelectedSlot,
     double Weight,

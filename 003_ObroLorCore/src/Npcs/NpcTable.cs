@@ -21,8 +21,8 @@ internal readonly record struct NpcDecision(
     NpcState Npc,
     MoveIntent Intent,
     bool Indoors,
-    PlanPoint? Relocate,
-    PlanarVector Facing);
+    PlanPoint? Relocate = null,
+    PlanarVector Facing = default);
 
 /// <summary>
 /// All npcs, keyed AND iterated by id (Pillar 1): the schedule order is a pure function of the

@@ -125,15 +125,14 @@ internal sealed class TraderController : INpcController
 	private static MoveIntent Stand() => WalkToward(PlanarVector.Zero);
 
 	/// <summary>
-	/// Every intent is a plain walk with no sprint, aim or attack and a sequence number of 0.
+	/// Every intent is a plain walk with no aim or guard and a sequence number of 0.
 	/// </summary>
 	private static MoveIntent WalkToward(PlanarVector direction) => new(
-		ClientSimulationSequence: 0,
+		Sequence: 0,
 		Direction: direction,
 		Gait.Walk,
-		Sprint: false,
-		AimDirection: PlanarVector.Zero,
-		Attack: false);
+		Aim: false,
+		Facing: PlanarVector.Zero);
 
 	private static PlanarVector Toward(PlanPoint from, PlanPoint to)
 		=> new PlanarVector((float)(to.X - from.X), (float)(to.Z - from.Z)).NormalisedOrZero(1e-06);

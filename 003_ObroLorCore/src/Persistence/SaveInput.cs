@@ -103,7 +103,7 @@ internal sealed class SaveInput
         // past the end.
         if (_sectionsLeft <= 0)
         {
-            throw new SaveLoadException(LoadRefusal.SchemaMismatch, $"The world file ends before its {expected} section.");
+            throw new SaveLoadException(LoadRefusal.Corrupt, $"The world file ends before its {expected} section.");
         }
 
         // No bounds check is needed here, because VerifySections proved that every declared frame
@@ -112,7 +112,7 @@ internal sealed class SaveInput
         int length = BinaryPrimitives.ReadInt32LittleEndian(_data.AsSpan(_position + 2));
         if (found != expected)
         {
-            throw new SaveLoadException(LoadRefusal.SchemaMismatch, $"The world file has section {(ushort)found} where {expected} belongs.");
+            throw new SaveLoadException(LoadRefusal.Corrupt, $"The world file has section {(ushort)found} where {expected} belongs.");
         }
 
         // Steps over the id and length and leaves the trailing CRC, the last four bytes of the
@@ -188,7 +188,7 @@ internal sealed class SaveInput
         // never get this far, because Take stops them.
         if (_position != _sectionEnd)
         {
-            throw new SaveLoadException(LoadRefusal.SchemaMismatch, $"A section holds {_sectionEnd - _position} bytes more than its tables.");
+            throw new SaveLoadException(LoadRefusal.Corrupt, $"A section holds {_sectionEnd - _position} bytes more than its tables.");
         }
         _position += SaveFormat.SectionCrcLength;
         _trace?.WriteEndObject();
@@ -238,7 +238,7 @@ internal sealed class SaveInput
         // count of 21 is refused here instead of somewhere deep inside the loop.
         if (count < 0 || count > _sectionEnd - _position)
         {
-            throw new SaveLoadException(LoadRefusal.SchemaMismatch, $"The list {name} claims {count} entries.");
+            throw new SaveLoadException(LoadRefusal.Corrupt, $"The list {name} claims {count} entries.");
         }
         _trace?.WriteStartArray(name);
         return count;
@@ -261,7 +261,7 @@ internal sealed class SaveInput
         var value = (T)System.Enum.ToObject(typeof(T), raw);
         if (!System.Enum.IsDefined(value))
         {
-            throw new SaveLoadException(LoadRefusal.SchemaMismatch, $"{name} holds {raw}, which is not a {typeof(T).Name}.");
+            throw new SaveLoadException(LoadRefusal.Corrupt, $"{name} holds {raw}, which is not a {typeof(T).Name}.");
         }
         _trace?.WriteString(name, value.ToString());
         return value;
@@ -274,7 +274,7 @@ internal sealed class SaveInput
         // read as true.
         if (raw > 1)
         {
-            throw new SaveLoadException(LoadRefusal.SchemaMismatch, $"{name} holds {raw}, which is not a boolean.");
+            throw new SaveLoadException(LoadRefusal.Corrupt, $"{name} holds {raw}, which is not a boolean.");
         }
         _trace?.WriteBoolean(name, raw != 0);
         return raw != 0;
@@ -366,7 +366,7 @@ internal sealed class SaveInput
         }
         if (length < 0 || length > 65536)
         {
-            throw new SaveLoadException(LoadRefusal.SchemaMismatch, $"{name} claims a string of {length} bytes.");
+            throw new SaveLoadException(LoadRefusal.Corrupt, $"{name} claims a string of {length} bytes.");
         }
         // The length counts UTF-8 bytes. Encoding.UTF8 replaces invalid sequences with U+FFFD
         // rather than throwing.

@@ -204,7 +204,7 @@ internal static class SaveRestore
             if (!world.NpcPlans.ContainsKey(npc.Id))
             {
                 throw new SaveLoadException(
-                    LoadRefusal.InconsistentVillage,
+                    LoadRefusal.Inconsistent,
                     $"The save has an NPC ({npc.Id}) the regenerated village does not have.");
             }
 
@@ -216,7 +216,7 @@ internal static class SaveRestore
             if (!world.Npcs.TryGet(planned.Id, out NpcState _))
             {
                 throw new SaveLoadException(
-                    LoadRefusal.InconsistentVillage,
+                    LoadRefusal.Inconsistent,
                     $"The regenerated village has an NPC ({planned.Id}) the save does not.");
             }
         }
@@ -237,7 +237,7 @@ internal static class SaveRestore
             if (!world.NpcPlans.ContainsKey(saved.Trader))
             {
                 throw new SaveLoadException(
-                    LoadRefusal.InconsistentVillage,
+                    LoadRefusal.Inconsistent,
                     $"The save has a trader ({saved.Trader}) the regenerated village does not have.");
             }
 
@@ -402,7 +402,7 @@ internal static class SaveRestore
             }
 
             throw new SaveLoadException(
-                LoadRefusal.UnknownCharacter,
+                LoadRefusal.UnknownCharacterKind,
                 $"The save names a character kind (\"{kind}\") this build does not have.");
         }
 
@@ -479,12 +479,12 @@ internal static class SaveRestore
         {
             CharacterDefinition kind = Kind(owner.Definition);
             // Only the number of parts is compared with the plan. A plan of 6 parts against 5
-            // saved parts is refused as BodyMismatch, while a saved part's contents are not
+            // saved parts is refused as BodyPlanMismatch, while a saved part's contents are not
             // checked here.
             if (definitions.BodyPlanOf(kind).Parts.Count != body.Parts.Length)
             {
                 throw new SaveLoadException(
-                    LoadRefusal.BodyMismatch,
+                    LoadRefusal.BodyPlanMismatch,
                     $"{owner.Id} has {body.Parts.Length} body parts saved, but the {kind.DefinitionId} body plan has {definitions.BodyPlanOf(kind).Parts.Count}.");
             }
         }
@@ -498,7 +498,7 @@ internal static class SaveRestore
                 if (definitions.Crafting.Find(entry.Id) is null)
                 {
                     throw new SaveLoadException(
-                        LoadRefusal.UnknownRecipe,
+                        LoadRefusal.UnknownKnowledge,
                         $"The save names a technique (\"{entry.Id}\") this build does not have.");
                 }
 

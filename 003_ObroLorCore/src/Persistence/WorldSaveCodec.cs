@@ -312,13 +312,13 @@ internal static class WorldSaveCodec
     public static WorldSaveData Decode(byte[] data, Utf8JsonWriter? trace = null)
     {
         var input = SaveInput.Open(data, trace);
-        // A schema above 1 is reported as NewerBuild. Any other value but 1, such as 0, is
-        // reported as UnsupportedSchema, so callers can tell the two refusals apart.
+        // A schema above 1 is reported as NewerSchema. Any other value but 1, such as 0, is
+        // reported as OlderSchema, so callers can tell the two refusals apart.
         if (input.SchemaVersion > 1)
-            throw new SaveLoadException(LoadRefusal.NewerBuild,
+            throw new SaveLoadException(LoadRefusal.NewerSchema,
                 $"The save was written by a newer build (save schema {input.SchemaVersion}; this build reads 1).");
         if (input.SchemaVersion != 1)
-            throw new SaveLoadException(LoadRefusal.UnsupportedSchema,
+            throw new SaveLoadException(LoadRefusal.OlderSchema,
                 $"The save uses save schema {input.SchemaVersion}, which this build cannot read (it reads 1).");
 
         return DecodeVersion1(input, trace);
@@ -1062,7 +1062,7 @@ internal static class WorldSaveCodec
             input.BeginObject();
             var character = new CharacterId(input.UInt64("character"));
             if (previous is { } before && character.CompareTo(before) <= 0)
-                throw new SaveLoadException(LoadRefusal.OutOfOrder, $"The explored map of {character} is out of order.");
+                throw new SaveLoadException(LoadRefusal.Corrupt, $"The explored map of {character} is out of order.");
             previous = character;
 
             var regions = ImmutableArray.CreateBuilder<RegionCells>();
@@ -1079,9 +1079,9 @@ internal static class WorldSaveCodec
                 x += input.VarInt64("dx");
                 var region = new RegionCoord(x, z);
                 // Regions within one map must rise strictly by RegionCoord.CompareTo. A duplicate
-                // region or a step back throws OutOfOrder.
+                // region or a step back throws Corrupt.
                 if (regions.Count > 0 && region.CompareTo(regions[^1].Region) <= 0)
-                    throw new SaveLoadException(LoadRefusal.OutOfOrder, $"The explored region {region} of {character} is out of order.");
+                    throw new SaveLoadException(LoadRefusal.Corrupt, $"The explored region {region} of {character} is out of order.");
                 regions.Add(new RegionCells(region, ReadExploredCells(input)));
                 input.EndObject();
             }

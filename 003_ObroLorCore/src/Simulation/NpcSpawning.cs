@@ -61,7 +61,7 @@ internal static class NpcSpawning
 
             // Whoever spawns in working hours starts at the end of her route, already at work.
             world.Npcs.Add(new NpcState(plan.Id, character,
-                working ? NpcActivity.Working : NpcActivity.AtHome,
+                working ? NpcActivity.AtWork : NpcActivity.AtHome,
                 working ? plan.Route.Count - 1 : 0));
 
             // Only some people are traders: the role must name a trader the content knows.

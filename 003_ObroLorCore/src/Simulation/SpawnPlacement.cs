@@ -2,7 +2,6 @@
  * Picks a spawn point by testing the planned spawn and twelve offsets around it, 1.5 metres apart.
  * It returns the first candidate clear of blocking terrain and of existing characters.
  */
-using ObroLor.Core.Generation.Terrain;
 using ObroLor.Core.Simulation.Movement;
 using ObroLor.Core.World;
 

@@ -228,7 +228,7 @@ internal static class StreamingService
         double x = place.X, z = place.Z;
         // The wolf's creature state is reset to resting at its den place, and only its Walks value
         // is carried over.
-        world.Creatures.Set(new WolfState(wolf.Character, WolfMind.Civilian, 0, default, x, z, 0, 0, wolf.Walks, WolfPhase.Rest, 0));
+        world.Creatures.Set(new WolfState(wolf.Character, WolfMind.Unaware, 0, default, x, z, 0, 0, wolf.Walks, WolfPhase.Rest, 0));
         // The body is placed at terrain height at the den place, with its motion, control, action
         // and combat all cleared.
         CharacterState cut = body with { Position = WorldPosition.FromWorldMetres(x, world.Terrain.HeightAt(x, z), z), Velocity = PlanarVector.Zero, Movement = MovementState.Idle, Control = CharacterControl.None, Action = ActionState.None, Combat = default };

@@ -60,14 +60,14 @@ internal static class WolfSpawning
                 PlanarVector.Zero,
                 new PlanarVector((float)Math.Cos(bearing), (float)Math.Sin(bearing)),
                 (float)kind.Stamina.Max, false, 0f,
-                MovementState.Walking, CharacterControl.None, default(Actions.ActionState), false, false,
+                MovementState.Walk, CharacterControl.None, default(Actions.ActionState), false, false,
                 kind.DefinitionId, default(Combat.CombatState), default(TraversalState)));
 
             // The body starts unhurt, built from the kind's body plan and health.
             world.Bodies.Set(id, Combat.InjuryRules.Unhurt(world.Definitions.BodyPlanOf(kind), kind.Health));
 
-            // The wolf's mind starts Waiting and records its spawn point x, z.
-            world.Creatures.Set(new WolfState(id, WolfMind.Waiting, 0f, null, x, z, 0, 0, 0, WolfPhase.None, 0));
+            // The wolf's mind starts Unaware and records its spawn point x, z.
+            world.Creatures.Set(new WolfState(id, WolfMind.Unaware, 0f, null, x, z, 0, 0, 0, WolfPhase.None, 0));
         }
     }
 

@@ -379,7 +379,7 @@ public sealed class WorldServer
             // says it is for another build or another generation has nothing to
             // tell us about this one.
             if (manifest.SchemaVersion > SaveSchemaVersion)
-                throw new SaveLoadException(LoadRefusal.NewerThanThisBuild,
+                throw new SaveLoadException(LoadRefusal.NewerSchema,
                     $"The save was written by a newer build (save schema {manifest.SchemaVersion}; this build reads {SaveSchemaVersion}).");
             // Only an exact generation version match passes, so a save from an older generation is
             // refused as well as one from a newer generation.
@@ -449,7 +449,7 @@ public sealed class WorldServer
 
             // A load under different data still succeeds. The difference travels back to the
             // caller in the result, together with both timings.
-            return new LoadResult(server, refusal: null, refusalMessage: string.Empty,
+            return new LoadResult(server, Refusal: null, Message: string.Empty,
                 manifest, differentData, generationMilliseconds, restoreMilliseconds);
         }
         catch (SaveLoadException refusal)
@@ -975,8 +975,8 @@ public sealed class WorldServer
         switch (command)
         {
             case DebugCommand.KillSelf:
-                // Recorded with starvation as the cause and with no killer.
-                DeathSystem.Kill(_world, character, DeathCause.Starvation, killer: null);
+                // Recorded with the debug cause and with no killer.
+                DeathSystem.Kill(_world, character, DeathCause.Debug, killer: null);
                 break;
 
             case DebugCommand.Heal:
@@ -1030,12 +1030,12 @@ public sealed class WorldServer
         if (link.Player.IsNone)
             return;
 
-        // Non-finite coordinates are answered as Unreachable at the region's origin. This check
+        // Non-finite coordinates are answered as NotAPlace at the region's origin. This check
         // comes before the debug gate, so it applies even when debug commands are off.
         if (!double.IsFinite(request.X) || !double.IsFinite(request.Z))
         {
             link.Connection.Send(new DebugTeleportResult(
-                TeleportRefusal.Unreachable,
+                TeleportRefusal.NotAPlace,
                 WorldPosition.Create(request.Region, 0f, 0f, 0f)));
             return;
         }
@@ -1048,7 +1048,7 @@ public sealed class WorldServer
             _log?.Warning("Debug teleport refused; debug commands are off",
                 new LogField("player", link.Player.Value));
             link.Connection.Send(new DebugTeleportResult(
-                TeleportRefusal.NotAllowed, target));
+                TeleportRefusal.DebugCommandsOff, target));
             return;
         }
 
@@ -1355,7 +1355,7 @@ public sealed class WorldServer
             if (!_world.Characters.TryGet(character, out var state) || state.Owner.IsNone) continue;
 
             SendTo(state.Owner, new MapRevealed(character,
-                [.. _world.ExploredMaps.Of(character).Sorted()], Full: true));
+                [.. _world.ExploredMaps.Of(character).Sorted()], Complete: true));
         }
 
         // Only the regions explored since the full map was sent.
@@ -1370,7 +1370,7 @@ public sealed class WorldServer
             // The event list is sorted in place, by region, so the reveal arrives in a stable
             // order.
             list.Sort((a, b) => a.Region.CompareTo(b.Region));
-            SendTo(state.Owner, new MapRevealed(character, [.. list], Full: false));
+            SendTo(state.Owner, new MapRevealed(character, [.. list], Complete: false));
         }
 
         // A survivor's wounds are private, like everything else a survivor carries —

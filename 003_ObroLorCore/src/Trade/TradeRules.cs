@@ -108,8 +108,8 @@ public static class TradeRules
             var held = item == trader.Currency ? state.Coins : state.CountOf(item);
             if (held < count)
                 return TradeOutcome.Refused(item == trader.Currency
-                    ? TradeRefusal.TraderLacksCoin
-                    : TradeRefusal.TraderLacksItems);
+                    ? TradeRefusal.TraderLacksCoins
+                    : TradeRefusal.TraderLacksGoods);
         }
         // Equal totals are enough: goods worth 80 plus 20 coins pay 100 and meet a cost of 100.
         if (paid < cost)

@@ -92,7 +92,7 @@ public sealed record CharacterDefinition(
             data.GetString("body_plan"),
             // The ceiling is far enough above the biggest character that only real damage exceeds it
             data.GetDouble("health", 0.1, 10000.0),
-            data.GetObject("unarmed", unarmed => WeaponDefinition.Read(unarmed)),
+            data.GetObject("unarmed", unarmed => WeaponDefinition.Read(unarmed, null)),
             // Old definitions keep the flat sprint pace, cannot swim, and have no obstacles to manage differently
             SprintCurve: data.Has("sprint_curve") ? data.GetObject("sprint_curve", SprintCurveDefinition.Read) : SprintCurveDefinition.Flat,
             Swim: data.Has("swim") ? data.GetObject("swim", SwimDefinition.Read) : null,

@@ -53,7 +53,7 @@ public sealed record BodyPlanDefinition(
     {
         var result = new BodyPlanDefinition(
             data.GetString("id"),
-            data.GetObjectArray("parts", BodyPartDefinition.Read, min: 1));
+            data.GetObjectArray("parts", BodyPartDefinition.Read, minCount: 1));
         // Part ids are compared ordinally and case-sensitively, and the error names the index of
         // the later duplicate.
         var ids = new HashSet<string>(StringComparer.Ordinal);
@@ -87,7 +87,7 @@ public sealed class BodyPlanDefinitions
     public static BodyPlanDefinitions Read(DataObject root)
     {
         ArgumentNullException.ThrowIfNull(root);
-        var plans = root.GetObjectArray("plans", BodyPlanDefinition.Read, min: 1);
+        var plans = root.GetObjectArray("plans", BodyPlanDefinition.Read, minCount: 1);
         // Plan ids get the same ordinal duplicate check, and the error points at the later entry.
         var byId = new Dictionary<string, BodyPlanDefinition>(StringComparer.Ordinal);
         for (var i = 0; i < plans.Count; i++)

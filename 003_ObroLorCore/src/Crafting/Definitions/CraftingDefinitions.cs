@@ -36,7 +36,7 @@ public sealed record CraftingDefinitions(PracticeThresholds Practice, IReadOnlyL
 
         var definitions = new CraftingDefinitions(
             data.GetObject("practice", PracticeThresholds.Read),
-            data.GetObjectArray("techniques", TechniqueDefinition.Read, min: 1));
+            data.GetObjectArray("techniques", TechniqueDefinition.Read, minCount: 1));
 
         // Each pair is checked once, and the error names the later technique's index.
         for (var later = 0; later < definitions.Techniques.Count; later++)

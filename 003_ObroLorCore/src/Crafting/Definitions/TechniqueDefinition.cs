@@ -28,7 +28,7 @@ public sealed record TechniqueDefinition(
     {
         ArgumentNullException.ThrowIfNull(data);
         // Each element is read by TechniqueInput.Read, and the call asks for at least one input.
-        var inputs = data.GetObjectArray("inputs", TechniqueInput.Read, minimum: 1);
+        var inputs = data.GetObjectArray("inputs", TechniqueInput.Read, minCount: 1);
         // Each input is compared with every input before it, so [plank, nail, plank] fails at
         // index 2 with the path inputs[2].item. This check matters because CountOf stops at the
         // first match and would never see a second count for the same item.

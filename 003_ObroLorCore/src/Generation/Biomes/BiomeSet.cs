@@ -102,7 +102,7 @@ public sealed class BiomeSet {
         BiomeTableDefinition table = GenerationDefinitions.ReadFile(source, BiomeTableDefinition.FilePath, BiomeTableDefinition.Read);
         IReadOnlyList<LowPlantDefinition> lowPlantKinds = GenerationDefinitions.ReadFile(
             source, "vegetation/low_plants.json",
-            root => root.GetObjectArray("plants", LowPlantDefinition.Read, minimumElementCount: 1));
+            root => root.GetObjectArray("plants", LowPlantDefinition.Read, minCount: 1));
         Dictionary<string, LowPlantDefinition> plantById = new Dictionary<string, LowPlantDefinition>(StringComparer.Ordinal);
         // A duplicate is reported at its own array index; for example, a second "fern" at position
         // 3 fails at plants[3].id.

@@ -46,9 +46,9 @@ public sealed record BiomeTableDefinition(
             BorderWobbleDistance: data.GetDouble("border_wobble_distance", 0.0, 10000.0),
             TreeSlots: data.GetObject("tree_slots", TreeSlotRules.Read),
             LowPlantSlotSize: data.GetInt("low_plant_slot_size", 1, 64),
-            Biomes: data.GetObjectArray("biomes", BiomeEntry.Read, minimumElementCount: 1),
+            Biomes: data.GetObjectArray("biomes", BiomeEntry.Read, minCount: 1),
             Sea: data.GetObject("sea", SeaRule.Read),
-            Rows: data.GetObjectArray("table", ClimateRow.Read, minimumElementCount: 1),
+            Rows: data.GetObjectArray("table", ClimateRow.Read, minCount: 1),
             Wetness: data.GetObject("wetness", WetnessRules.Read),
             Altitude: data.GetObject("altitude", AltitudeRules.Read),
             Pools: data.GetObject("pools", PoolRules.Read));

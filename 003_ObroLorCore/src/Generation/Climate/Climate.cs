@@ -59,7 +59,7 @@ public sealed record HomeRelaxation(double SeaClearance, bool Variety)
 /// <param name="ElevationSlope">How steeply Elevation changes over the ground.</param>
 /// <param name="TemperatureSlope">How steeply Temperature changes over the ground.</param>
 /// <param name="MoistureSlope">How steeply Moisture changes over the ground.</param>
-public readonly record struct ClimateSample(
+public record struct ClimateSample(
 	double Continentalness, double Elevation, double Temperature, double Moisture,
 	double ContinentalnessSlope, double ElevationSlope, double TemperatureSlope, double MoistureSlope);
 

@@ -3,7 +3,6 @@
  * that together exceed 1, so the two can be treated as parts of one whole.
  */
 using ObroLor.Core.Data;
-using ObroLor.Core.Extensions;
 
 namespace ObroLor.Core.Generation.Definitions;
 

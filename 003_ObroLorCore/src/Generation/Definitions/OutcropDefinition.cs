@@ -6,7 +6,6 @@
  * optional and falls back to Block.
  */
 using ObroLor.Core.Data;
-using ObroLor.Core.Extensions;
 using ObroLor.Core.Generation.Settlements;
 
 namespace ObroLor.Core.Generation.Definitions;

@@ -58,7 +58,7 @@ public sealed record SettlementDefinition(
             data.GetString("id"),
             data.GetInt("house_count_min", 1, 60),
             data.GetInt("house_count_max", 1, 60),
-            data.GetObjectArray("house_sizes", HouseSize.Read, minimum: 1),
+            data.GetObjectArray("house_sizes", HouseSize.Read, minCount: 1),
             data.GetDouble("square_radius", 2.0, 50.0),
             data.GetDouble("lane_half_width", 0.5, 10.0),
             data.GetDouble("setback", 0.0, 20.0),
@@ -78,8 +78,8 @@ public sealed record SettlementDefinition(
             data.GetObject("paths", VillagePathRules.Read),
             data.GetObject("style", HouseStyleRules.Read),
             data.GetObject("props", PropRules.Read),
-            data.GetStringArray("npc_roles", minimum: 0),
-            data.GetObjectArray("relaxation", SettlementRelaxationStep.Read, minimum: 0));
+            data.GetStringArray("npc_roles", minCount: 0),
+            data.GetObjectArray("relaxation", SettlementRelaxationStep.Read, minCount: 0));
 
         // Equal minimum and maximum pass and leave exactly one possible house count.
         if (settlement.HouseCountMax < settlement.HouseCountMin)

@@ -9,11 +9,9 @@
  */
 using ObroLor.Core.Determinism;
 using ObroLor.Core.Generation.Definitions;
-using ObroLor.Core.Generation.Paths;
 using ObroLor.Core.Generation.Planning;
 using ObroLor.Core.Generation.Regions;
 using ObroLor.Core.Generation.Settlements;
-using ObroLor.Core.Generation.Terrain;
 
 namespace ObroLor.Core.Generation.Dens;
 

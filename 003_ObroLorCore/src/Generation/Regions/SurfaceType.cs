@@ -19,4 +19,10 @@ public enum SurfaceType : byte
     SeaIce,
     Mud,
     PoolBed,
+    /// <summary>Natural open ground, before vegetation makes it meadow or forest floor.</summary>
+    Ground,
+    /// <summary>Natural ground broken by rock.</summary>
+    Rough,
+    /// <summary>Ground blending into a hand-shaped surface (a pad, road or bank).</summary>
+    GroundTransition,
 }

@@ -88,7 +88,7 @@ public static class RuinGenerator
                 if (Draw(seed, DrawFloor, cx, cz) >= rules.FloorChance) { continue; }
 
                 pieces.Add(new BuildingPiece(
-                    new ComponentId(id, cx, cz, ComponentSlot.Floor, CellSide.MinX, Axis: 0), rules.Floor));
+                    new ComponentId(id, cx, cz, ComponentSlot.Floor, CellSide.MinX, Level: 0), rules.Floor));
             }
         }
 
@@ -118,7 +118,7 @@ public static class RuinGenerator
                     ? rules.BrokenWall : rules.Wall;
 
                 pieces.Add(new BuildingPiece(
-                    new ComponentId(id, cellX, cellZ, ComponentSlot.Wall, side, Axis: 0), part));
+                    new ComponentId(id, cellX, cellZ, ComponentSlot.Wall, side, Level: 0), part));
             }
         }
 
@@ -151,7 +151,7 @@ public static class RuinGenerator
                 _ => StructureShape.Box(cellMinX + (cell * 0.5), maxZ - half, 1, 0, cell * 0.5, half),
             };
 
-            obstacles.Add(new StructureObstacle(shape, id, piece.Id));
+            obstacles.Add(new StructureObstacle(shape, id, piece.Id, 0));
         }
 
         // The chest, set against the wall across from the entrance and facing the mouth, with each part
@@ -163,7 +163,7 @@ public static class RuinGenerator
         foreach (FootprintDefinition footprint in parts.GetObject(rules.Chest).Footprint)
         {
             obstacles.Add(new StructureObstacle(
-                footprint.Place(chest.Position.X, chest.Position.Z, chest.FacingX, chest.FacingZ, 0), chestId));
+                footprint.Place(chest.Position.X, chest.Position.Z, chest.FacingX, chest.FacingZ, 0), chestId, null, chest.Part));
         }
 
         return new RuinLayout(id, originX, originZ, rules.CellsX, rules.CellsZ, baseHeight, entrance,

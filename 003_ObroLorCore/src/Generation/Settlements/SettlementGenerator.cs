@@ -12,7 +12,6 @@
 using ObroLor.Core.Characters;
 using ObroLor.Core.Generation.Definitions;
 using ObroLor.Core.Generation.Planning;
-using ObroLor.Core.Generation.Structures;
 using ObroLor.Core.Determinism;
 using ObroLor.Core.World;
 

@@ -47,8 +47,8 @@ public sealed class ItemDefinitions
     {
         ArgumentNullException.ThrowIfNull(root);
 
-        // minimumCount: 1 makes an empty items array a load error rather than an empty catalogue.
-        var all = root.GetObjectArray("items", ItemDefinition.Read, minimumCount: 1);
+        // minCount: 1 makes an empty items array a load error rather than an empty catalogue.
+        var all = root.GetObjectArray("items", ItemDefinition.Read, minCount: 1);
 
         var byId = new Dictionary<ItemDefinitionId, ItemDefinition>();
         for (var i = 0; i < all.Count; i++)

@@ -137,7 +137,7 @@ public static class EdgeQueries
         var hitX = x + endX * nearest;
         var hitZ = z + endZ * nearest;
 
-        var top = closest.Top;
+        double top = closest.Top;
         // The search always walks up the face: a ray running downhill is turned round, so the top
         // is sought on the uphill side of the hit.
         var towardX = (along2D > 0 ? directionX : -directionX) / magnitude;

@@ -80,7 +80,7 @@ public sealed class StreamedTerrain : IMovementTerrain
         ArgumentNullException.ThrowIfNull(slice);
         // Every generated region of the slice is added before any query, so the store holds the
         // whole slice as one neighbourhood.
-        var regions = new RegionStore(slice.Generator, persistence: -1);
+        var regions = new RegionStore(slice.Generator, workers: -1);
         foreach (var generated in slice.GeneratedRegions)
         {
             regions.Add(generated);
@@ -120,7 +120,7 @@ public sealed class StreamedTerrain : IMovementTerrain
 
     public double WaterLevel(double x, double z) => WaterLevel(default, x, z);
 
-    public (double X, double Z) Current(double x, double z) => Current(default, x, z);
+    public (double FlowX, double FlowZ) Current(double x, double z) => Current(default, x, z);
 
     public int QueryEdges(double x, double z, double range, Span<EdgeSegment> results)
         => QueryEdges(default, x, z, range, results);
@@ -386,7 +386,7 @@ public sealed class StreamedTerrain : IMovementTerrain
 
         public double WaterLevel(double x, double z) => terrain.WaterLevel(origin, x, z);
 
-        public (double X, double Z) Current(double x, double z) => terrain.Current(origin, x, z);
+        public (double FlowX, double FlowZ) Current(double x, double z) => terrain.Current(origin, x, z);
 
         public int QueryEdges(double x, double z, double range, Span<EdgeSegment> results)
             => terrain.QueryEdges(origin, x, z, range, results);

@@ -348,7 +348,7 @@ internal sealed class CombatSystem : ISimulationSystem
     {
         // The roll depends only on the seed, tick, attacker and target. Two strikes by the same
         // attacker on the same target in one tick therefore land on the same part.
-        uint roll = SeededHash.Hash(
+        ulong roll = SeededHash.Hash(
             world.Seed,
             world.Clock.Tick,
             (long)hit.Actor.Value,

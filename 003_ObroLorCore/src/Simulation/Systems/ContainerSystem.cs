@@ -288,7 +288,7 @@ internal sealed class ContainerSystem : ISimulationSystem
                 // The refusal snapshot carries the unchanged contents and leaves the container
                 // open.
                 world.Events.PlayerMessages.Add((player, new ContainerContents(
-                    take.Container, available, true, ContainerRefusal.Full)));
+                    take.Container, available, true, ContainerRefusal.NoRoom)));
             }
 
             return;

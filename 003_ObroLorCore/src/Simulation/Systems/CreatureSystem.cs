@@ -80,7 +80,7 @@ namespace ObroLor.Core.Simulation.Systems
                 {
                     if (moot.Character == speaker.Character) continue;
                     if (!world.Creatures.TryGet(moot.Character, out var mootState)) continue;
-                    if (mootState.Mind is WolfMind.Attack or WolfMind.Lost or WolfMind.GiveUp
+                    if (mootState.Mind is WolfMind.Attack or WolfMind.LoseTarget or WolfMind.Return
                         or WolfMind.Flee) continue;
 
                     world.Creatures.Set(mootState with

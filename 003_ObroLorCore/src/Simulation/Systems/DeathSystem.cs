@@ -38,7 +38,7 @@ namespace ObroLor.Core.Simulation.Systems
                 CharacterId? killer = null;
                 foreach (var blow in world.Events.Blows)
                 {
-                    if (blow.Target == character.Id && blow.Outcome == HitOutcome.Hit)
+                    if (blow.Target == character.Id && blow.Outcome == BlowOutcome.Landed)
                         killer = blow.Attacker;
                 }
 

@@ -337,7 +337,7 @@ internal sealed class MovementSystem : ISimulationSystem
         var sine = System.Math.Sin(amount);
         return new PlanarVector(
             (float)((current.X * cosine) - (current.Z * sine)),
-            (float)((current.X * sine) + (current.Z * cosine))).NormalisedOrZero();
+            (float)((current.X * sine) + (current.Z * cosine))).NormalisedOrZero(0d);
     }
 
     private static PlanarVector NextFacing(

@@ -251,12 +251,12 @@ internal sealed class TradeSystem : ISimulationSystem
                 out _,
                 out _,
                 out _);
-            // Trader-side refusals close a window as TraderGone; reach failures, or a player with
+            // Trader-side refusals close a window as TraderAway; reach failures, or a player with
             // no controlled character, close it as OutOfReach.
             var reason = refusal switch
             {
                 TradeRefusal.None => (TradeCloseReason?)null,
-                TradeRefusal.NotATrader or TradeRefusal.TraderAway or TradeRefusal.TraderDead => TradeCloseReason.TraderGone,
+                TradeRefusal.NotATrader or TradeRefusal.TraderAway or TradeRefusal.TraderDead => TradeCloseReason.TraderAway,
                 _ => TradeCloseReason.OutOfReach,
             };
             if (reason is { } closed)
