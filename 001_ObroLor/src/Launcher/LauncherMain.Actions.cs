@@ -103,6 +103,55 @@ public partial class LauncherMain
     private async Task<RepairResult> RepairAsync() =>
         await Updater(Credential()).RepairAsync(new Reporter(SetProgress), _quit.Token);
 
+    /// <summary>
+    /// What the Play chevron's menu (and the Settings page's Open button) chose: verify and repair
+    /// the installed files, or open the install folder.
+    /// </summary>
+    private async Task PlayMenuAsync(PlayMenuItem item)
+    {
+        // The same rule that enables the menu's items; a choice it no longer allows does nothing.
+        if (!CanPlayMenu(item)) return;
+        if (item == PlayMenuItem.OpenGameFolder)
+        {
+            OS.ShellOpen(_install.Root);
+            return;
+        }
+
+        _status.VerifyStarted();
+        Present();
+        try
+        {
+            var result = await RepairAsync();
+            Log(result is null
+                ? "Verify: no complete build is installed."
+                : $"Verified {result.Version}: {result.Checked} files checked, {result.Repaired} repaired " +
+                  $"({result.BytesDownloaded} bytes downloaded)");
+            _status.VerifyFinished();
+        }
+        catch (Exception exception) when (exception is AccessUnavailableException or
+                                                 ManifestRejectedException or
+                                                 IntegrityException or
+                                                 IOException or
+                                                 HttpRequestException or
+                                                 UnauthorizedAccessException)
+        {
+            LogError($"Verify failed: {exception}");
+            _status.VerifyFailed(exception.Message);
+        }
+        finally
+        {
+            lock (_progressLock) _progress = null;
+        }
+        Present();
+    }
+
+    /// <summary>
+    /// Whether a Play-menu item can be chosen now: PlayMenu's rule, given whether a current build
+    /// is installed and whether the install folder exists.
+    /// </summary>
+    private bool CanPlayMenu(PlayMenuItem item) =>
+        PlayMenu.IsEnabled(item, _status, _install.Current is not null, Directory.Exists(_install.Root));
+
     private async Task CheckAsync(bool installIfNewer, string? code = null)
     {
         if (_status.Busy) return;
@@ -130,11 +179,11 @@ public partial class LauncherMain
                 return;
             }
         }
-        catch (AccessDeniedException exception) when (exception.Reason == AccessDeniedReason.RoleRequired)
+        catch (AccessDeniedException exception) when (exception.Reason == AccessDeniedReason.NoRole)
         {
             _status.RoleNeeded(exception.DiscordName);
         }
-        catch (AccessDeniedException exception) when (exception.Reason == AccessDeniedReason.SessionInvalid)
+        catch (AccessDeniedException exception) when (exception.Reason == AccessDeniedReason.Session)
         {
             _sessions.Clear();
             _status.SignInNeeded(exception.Message);

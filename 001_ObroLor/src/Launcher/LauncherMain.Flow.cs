@@ -119,7 +119,7 @@ public partial class LauncherMain
             Present();
             // Velopack reports a percent, shown as Done out of a Total of 100; for example, 40
             // percent draws as 40 of 100 under "Downloading".
-            await manager.DownloadUpdatesAsync(update, percent => SetProgress(new(UpdateStage.Files, percent, 100)),
+            await manager.DownloadUpdatesAsync(update, percent => SetProgress(new(UpdateStage.Downloading, percent, 100)),
                 _quit.Token);
 
             // Every package in it has been checked against the signed index
@@ -179,7 +179,7 @@ public partial class LauncherMain
             // If this launcher itself was started under a development override,
             // carry that same override across the bridge.
             var overrideArguments =
-                LauncherBridge.DevelopmentArgumentsFor(Environment.GetEnvironmentVariable("GRAPHITE_LAUNCHER_DEV_ARGS"), feed);
+                LauncherBridge.DevelopmentArgumentsFor(System.Environment.GetEnvironmentVariable("GRAPHITE_LAUNCHER_DEV_ARGS"), feed);
             if (overrideArguments is not null)
                 started.Environment["GRAPHITE_LAUNCHER_DEV_ARGS"] = overrideArguments;
             // The process handle is kept for LauncherBridge.StartedAfter. If the new launcher
@@ -223,7 +223,7 @@ public partial class LauncherMain
         // the pack id, and is also passed to the installer.
         var install = _config.BridgeInstallTo
                       ?? LauncherBridge.WindowsInstallFolder(
-                          Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), list.PackId);
+                          System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), list.PackId);
         var program = LauncherBridge.InstalledProgram(install, installer.Program);
         // Already installed: the download and installer are skipped, and this program is started
         // directly.
@@ -262,7 +262,7 @@ public partial class LauncherMain
     /// next to the AppImage this launcher runs from.</summary>
     private async Task<string> InstallForBridgeOnLinuxAsync(Uri feed, LauncherInstaller installer)
     {
-        var appImage = Environment.GetEnvironmentVariable("APPIMAGE");
+        var appImage = System.Environment.GetEnvironmentVariable("APPIMAGE");
         // Without a chosen folder, the folder of $APPIMAGE is used. If the variable is unset or
         // has no folder part, the result is empty and the bridge fails.
         var folder = _config.BridgeInstallTo
@@ -295,7 +295,7 @@ public partial class LauncherMain
         // threads. For example, chunks of 8192 and 4096 bytes show as 12288 of installer.Size.
         long done = 0;
         var report = new Bytes(added =>
-            SetProgress(new(UpdateStage.Files, Interlocked.Add(ref done, added), installer.Size)));
+            SetProgress(new(UpdateStage.Downloading, Interlocked.Add(ref done, added), installer.Size)));
         var file = await LauncherBridge.DownloadInstallerAsync(
             Http, feed, installer, Path.Combine(LauncherData, "bridge"), report, _quit.Token);
         Log($"Bridge: downloaded {installer.File}; it matches the signed installer list.");
@@ -323,7 +323,7 @@ public partial class LauncherMain
             }
             else
             {
-                var appImage = Environment.GetEnvironmentVariable("APPIMAGE");
+                var appImage = System.Environment.GetEnvironmentVariable("APPIMAGE");
                 // Skips the delete when the new AppImage was written to this one's own path, which
                 // happens when the file names match.
                 if (appImage is not null && appImage.Length > 0
@@ -343,7 +343,7 @@ public partial class LauncherMain
     private async Task SelfUpdateFailedAsync(string reason, Uri feed)
     {
         _status.SelfUpdateFailed(reason, LauncherSelfUpdate.DownloadPage(feed));
-        Log("Status: " + _status.Line().Text);
+        Log("Status: " + _status.Line(InstalledText()).Text);
         Present();
         if (_config.CaptureFolder is { } capture)
         {

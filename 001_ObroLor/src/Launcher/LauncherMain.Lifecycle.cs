@@ -29,7 +29,7 @@ public partial class LauncherMain
         UpdateProgress? progress;
         lock (_progressLock) progress = _progress;
         if (progress is { } current)
-            _window!.SetProgress(current.Stage == UpdateStage.Files ? "Downloading" : "Installing", current.Done, current.Total);
+            _window!.SetProgress(current.Stage == UpdateStage.Downloading ? "Downloading" : "Installing", current.Done, current.Total);
 
         // Kept while windowed only: a restore belongs to the monitor it
         // happened on.

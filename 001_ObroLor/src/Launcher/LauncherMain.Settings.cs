@@ -50,4 +50,22 @@ public partial class LauncherMain
         if (placed.FullScreen) window.Mode = Window.ModeEnum.Fullscreen;
         else if (placed.Maximised) window.Mode = Window.ModeEnum.Maximized;
     }
+
+    /// <summary>
+    /// Saves the preferences with the window's placement: the last windowed bounds, and whether it
+    /// is full screen or maximised now.
+    /// </summary>
+    private void SavePreferences()
+    {
+        var window = GetWindow();
+        // _windowed is null only before the first frame of a start with nothing saved.
+        var bounds = _windowed ?? new Rect2I(window.Position, window.Size);
+        _preferences = _preferences with
+        {
+            Window = new WindowPlacement(bounds.Position.X, bounds.Position.Y, bounds.Size.X, bounds.Size.Y,
+                window.Mode is Window.ModeEnum.Fullscreen or Window.ModeEnum.ExclusiveFullscreen,
+                window.Mode == Window.ModeEnum.Maximized),
+        };
+        _preferences.Save(LauncherData);
+    }
 }

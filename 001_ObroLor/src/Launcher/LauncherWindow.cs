@@ -29,7 +29,7 @@ public partial class LauncherWindow : CanvasLayer
     public event Action<string>? CodeSubmitted;
 
     /// <summary>
-    /// Raised by the Discord sign-in button on the NeedsSignIn panel.
+    /// Raised by the Discord sign-in button on the SignIn panel.
     /// </summary>
     public event Action? SignInRequested;
 
@@ -42,7 +42,7 @@ public partial class LauncherWindow : CanvasLayer
     public event Action<bool>? UseCodeRequested;
 
     /// <summary>
-    /// Raised by Sign out on the Account page and on the NoAccess panel.
+    /// Raised by Sign out on the Account page and on the NoRole panel.
     /// </summary>
     public event Action? SignOutRequested;
 
@@ -66,7 +66,7 @@ public partial class LauncherWindow : CanvasLayer
     public event Action? QuitRequested;
 
     /// <summary>
-    /// Raised by the Discord button in the column and by the one on the NoAccess panel.
+    /// Raised by the Discord button in the column and by the one on the NoRole panel.
     /// </summary>
     public event Action? DiscordRequested;
 
@@ -459,7 +459,7 @@ public partial class LauncherWindow : CanvasLayer
         var mode = DisplayServer.WindowGetMode();
         // Both full-screen modes switch to windowed; any other mode, such as maximized, goes to
         // full screen.
-        DisplayServer.WindowSetMode(mode is DisplayServer.WindowMode.Fullscreen or DisplayServer.WindowMode.ExclusiveFullscreen ? DisplayServer.WindowMode.Windowed : DisplayServer.WindowMode.Fullscreen, DisplayServer.MainWindowId);
+        DisplayServer.WindowSetMode(mode is DisplayServer.WindowMode.Fullscreen or DisplayServer.WindowMode.ExclusiveFullscreen ? DisplayServer.WindowMode.Windowed : DisplayServer.WindowMode.Fullscreen, (int)DisplayServer.MainWindowId);
     }
 
     private void Rebuild()
@@ -762,7 +762,7 @@ public partial class LauncherWindow : CanvasLayer
         // by.
         foreach (var (mode, id, text) in new[]
         {
-            (GameWindowMode.AsGameSetting, "AsGameSetting", "As the game's setting"),
+            (GameWindowMode.GameSetting, "AsGameSetting", "As the game's setting"),
             (GameWindowMode.FullScreen, "StartFullScreen", "Full screen"),
             (GameWindowMode.Windowed, "StartWindowed", "Windowed"),
         })
@@ -793,7 +793,7 @@ public partial class LauncherWindow : CanvasLayer
         var open = new Button { Name = "OpenFolder", Text = "Open", SizeFlagsVertical = Control.SizeFlags.ShrinkCenter };
         // Raises the same event as choosing the install folder item from the Play menu, so the
         // host handles both alike.
-        open.Pressed += () => PlayMenuChosen?.Invoke(PlayMenuItem.OpenInstallFolder);
+        open.Pressed += () => PlayMenuChosen?.Invoke(PlayMenuItem.OpenGameFolder);
         folderRow.AddChild(open);
 
         page.AddChild(new Control { CustomMinimumSize = new Vector2(0, UiTheme.Grid(4)) });
@@ -909,11 +909,11 @@ public partial class LauncherWindow : CanvasLayer
     /// <summary>Which of the accessibility announcements the Home section narrates.</summary>
     private string HomeScreen() => _builtScreen switch
     {
-        LauncherScreen.Start => "checking",
-        LauncherScreen.NeedsSignIn => "sign-in",
+        LauncherScreen.Checking => "checking",
+        LauncherScreen.SignIn => "sign-in",
         LauncherScreen.SigningIn => "signing-in",
-        LauncherScreen.NoAccess => "no-role",
-        LauncherScreen.NeedsCode => "code",
+        LauncherScreen.NoRole => "no-role",
+        LauncherScreen.CodeEntry => "code",
         LauncherScreen.Updating => "update",
         LauncherScreen.Verifying => "verify",
         LauncherScreen.Ready => "ready",
@@ -986,11 +986,11 @@ public partial class LauncherWindow : CanvasLayer
         // ends with End, which announces the panel if Home is visible.
         switch (status.Screen)
         {
-            case LauncherScreen.Start:
+            case LauncherScreen.Checking:
                 Begin("checking");
                 Status("Checking for a new build...");
                 break;
-            case LauncherScreen.NeedsSignIn:
+            case LauncherScreen.SignIn:
                 Begin("sign-in");
                 BuildSignIn(status.Problem);
                 break;
@@ -1004,7 +1004,7 @@ public partial class LauncherWindow : CanvasLayer
                 // Focus goes straight to Cancel so Enter or Space can stop waiting.
                 HeroButton(_heroColumn, "Cancel", "Cancel", () => SignInCancelled?.Invoke()).GrabFocus();
                 break;
-            case LauncherScreen.NoAccess:
+            case LauncherScreen.NoRole:
                 Begin("no-role");
                 Status("No Tester role yet");
                 Note("Ask", "Signed in as " + status.SignedInAs + ". Ask for the Tester role in the ObroLor Discord, then choose Check again.");
@@ -1014,7 +1014,7 @@ public partial class LauncherWindow : CanvasLayer
                 HeroButton(_heroColumn, "CheckAgain", "Check again", () => RetryRequested?.Invoke()).GrabFocus();
                 HeroButton(_heroColumn, "SignOutHere", "Sign out", () => SignOutRequested?.Invoke());
                 break;
-            case LauncherScreen.NeedsCode:
+            case LauncherScreen.CodeEntry:
                 Begin("code");
                 BuildCodeEntry(status.Problem);
                 break;
