@@ -101,6 +101,9 @@ internal static class WorldPlanGenerator
         /// <summary>Per node: distance to the road's line.</summary>
         private double[] _roadDistance = [];
 
+        /// <summary>Relief, mean height and mean forest density of every node, by radius, each worked out once.</summary>
+        private readonly Dictionary<(int Kind, double Radius), double[]> _fields = [];
+
         public Planner(GenerationContext context, NaturalTerrain terrain, CoarseGrid grid)
         {
             _seed = context.Seed;
@@ -175,18 +178,25 @@ internal static class WorldPlanGenerator
                 }
             }
 
-            // The stream leaves across an edge at least half the slice away from its source.
+            // The stream crosses the slice and leaves by the edge opposite the one its source is near.
             var from = _grid.Point(source);
+            var last = _grid.NodesPerSide - 1;
+            var near = Math.Min(Math.Min(from.X, _size - from.X), Math.Min(from.Z, _size - from.Z));
+            Func<int, bool> opposite =
+                near == from.X ? n => _grid.I(n) == last
+                : near == _size - from.X ? n => _grid.I(n) == 0
+                : near == from.Z ? n => _grid.J(n) == last
+                : n => _grid.J(n) == 0;
             var valleyRadius = 2.0 * _grid.Spacing;
             var route = GridPathfinder.FindPath(
                 _grid,
                 source,
-                n => _grid.IsBoundary(n) && _grid.Point(n).DistanceTo(from) >= _size * 0.5,
+                opposite,
                 (a, b, length) =>
                 {
                     var rise = Math.Max(0.0, _grid.Height[b] - _grid.Height[a]);
                     // Ground standing above its surroundings costs more, so the line keeps to valleys.
-                    var above = (_grid.Height[b] - _grid.MeanHeight(b, valleyRadius)) / _grid.Spacing;
+                    var above = (_grid.Height[b] - MeanHeight(b, valleyRadius)) / _grid.Spacing;
                     var valley = Math.Max(0.1, 1.0 + rules.ValleyPreference * above);
                     var edge = _grid.DistanceToBounds(b);
                     var bound = edge < rules.BoundBand ? 1.0 + rules.BoundCost * (1.0 - edge / rules.BoundBand) : 1.0;
@@ -257,9 +267,9 @@ internal static class WorldPlanGenerator
             double Shortfall(int n, RelaxationStep step)
             {
                 var gap = _streamDistance[n] - half - r.Radius;
-                var above = _grid.MeanHeight(n, r.Radius) - (_streamBed[n] + depth);
+                var above = MeanHeight(n, r.Radius) - (_streamBed[n] + depth);
                 return BoundsWeight * Math.Max(0.0, r.Radius + r.BlendWidth + r.EdgeMargin * step.DistanceScale - _grid.DistanceToBounds(n))
-                    + Math.Max(0.0, _grid.Relief(n, r.Radius) - r.MaxRelief * step.ReliefScale)
+                    + Math.Max(0.0, Relief(n, r.Radius) - r.MaxRelief * step.ReliefScale)
                     + Math.Max(0.0, r.StreamClearance * step.DistanceScale - gap)
                     + Math.Max(0.0, gap - r.StreamReach / Math.Max(step.DistanceScale, 1e-6))
                     + Math.Max(0.0, r.PadAboveWaterMin / step.ReliefScale - above)
@@ -270,14 +280,14 @@ internal static class WorldPlanGenerator
             // and the seeded jitter chooses between them.
             double Score(int n)
             {
-                var relief = _grid.Relief(n, r.Radius);
+                var relief = Relief(n, r.Radius);
                 var flatness = r.FlatnessTolerance > 0.0 ? Math.Floor(relief / r.FlatnessTolerance) : relief;
                 return flatness + Jitter(n, SiteKind.Village);
             }
 
             var node = Select("village", Shortfall, Score);
             var water = _streamBed[node] + depth;
-            var pad = GenMath.Clamp(_grid.MeanHeight(node, r.Radius), water + r.PadAboveWaterMin, water + r.PadAboveWaterMax);
+            var pad = GenMath.Clamp(MeanHeight(node, r.Radius), water + r.PadAboveWaterMin, water + r.PadAboveWaterMax);
             return new PlannedSite(SiteKind.Village, _grid.Point(node), r.Radius, pad, r.BlendWidth);
         }
 
@@ -401,7 +411,7 @@ internal static class WorldPlanGenerator
             {
                 var at = _grid.Point(n);
                 return BoundsWeight * Math.Max(0.0, r.Radius + r.BlendWidth + r.EdgeMargin * step.DistanceScale - _grid.DistanceToBounds(n))
-                    + Math.Max(0.0, _grid.Relief(n, r.Radius) - r.MaxRelief * step.ReliefScale)
+                    + Math.Max(0.0, Relief(n, r.Radius) - r.MaxRelief * step.ReliefScale)
                     + Math.Max(0.0, r.MinVillageDistance * step.DistanceScale - (at.DistanceTo(village.Centre) - village.Radius - r.Radius))
                     + Math.Max(0.0, r.RoadClearance * step.DistanceScale - (_roadDistance[n] - r.Radius))
                     + Math.Max(0.0, r.StreamClearance * step.DistanceScale - (_streamDistance[n] - r.Radius))
@@ -410,7 +420,7 @@ internal static class WorldPlanGenerator
 
             // Deeper forest is preferred, the jitter deciding between near equals.
             var node = Select("ruin", Shortfall, n => 1.0 - _grid.Density[n] + 0.25 * Jitter(n, SiteKind.Ruin));
-            return new PlannedSite(SiteKind.Ruin, _grid.Point(node), r.Radius, _grid.MeanHeight(node, r.Radius), r.BlendWidth);
+            return new PlannedSite(SiteKind.Ruin, _grid.Point(node), r.Radius, MeanHeight(node, r.Radius), r.BlendWidth);
         }
 
         private PlannedSite Territory(PlannedSite village, PlannedSite ruin, PlanPoint spawn)
@@ -470,7 +480,7 @@ internal static class WorldPlanGenerator
                 }
 
                 return BoundsWeight * Math.Max(0.0, outer + r.EdgeMargin * step.DistanceScale - _grid.DistanceToBounds(n))
-                    + Math.Max(0.0, _grid.Relief(n, outer) - r.MaxRelief * step.ReliefScale)
+                    + Math.Max(0.0, Relief(n, outer) - r.MaxRelief * step.ReliefScale)
                     + Math.Max(0.0, r.StreamClearance * step.DistanceScale - (_streamDistance[n] - _slice.Stream.HalfWidth - outer))
                     + Math.Max(0.0, r.RoadClearance * step.DistanceScale - (_roadDistance[n] - _slice.Road.HalfWidth - outer))
                     + Math.Max(0.0, r.PadClearance * step.DistanceScale - pads)
@@ -479,7 +489,7 @@ internal static class WorldPlanGenerator
             }
 
             // Low ground is preferred: the node's height against the mean around it.
-            var node = Select("pond", Shortfall, n => (_grid.Height[n] - _grid.MeanHeight(n, r.LowSpotRadius)) / Math.Max(1.0, r.MaxRelief) + 0.25 * Jitter(n, SiteKind.Pond));
+            var node = Select("pond", Shortfall, n => (_grid.Height[n] - MeanHeight(n, r.LowSpotRadius)) / Math.Max(1.0, r.MaxRelief) + 0.25 * Jitter(n, SiteKind.Pond));
             return new PlannedSite(SiteKind.Pond, _grid.Point(node), r.MaxShoreRadius, null, r.BankWidth);
         }
 
@@ -500,7 +510,29 @@ internal static class WorldPlanGenerator
 
         private double Jitter(int node, SiteKind kind) => SiteSelector.Jitter(_seed, _grid, node, (long)HashChannels.SiteTieBreak + (long)kind);
 
-        private double MeanDensity(int node, double radius)
+        private double Relief(int node, double radius) => Field(0, radius, n => _grid.Relief(n, radius))[node];
+
+        private double MeanHeight(int node, double radius) => Field(1, radius, n => _grid.MeanHeight(n, radius))[node];
+
+        private double MeanDensity(int node, double radius) => Field(2, radius, n => DensityOver(n, radius))[node];
+
+        private double[] Field(int kind, double radius, Func<int, double> measure)
+        {
+            if (!_fields.TryGetValue((kind, radius), out var values))
+            {
+                values = new double[_grid.Count];
+                for (var n = 0; n < values.Length; n++)
+                {
+                    values[n] = measure(n);
+                }
+
+                _fields.Add((kind, radius), values);
+            }
+
+            return values;
+        }
+
+        private double DensityOver(int node, double radius)
         {
             var centre = _grid.Point(node);
             var reach = (int)Math.Floor(radius / _grid.Spacing);
