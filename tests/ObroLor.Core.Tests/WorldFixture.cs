@@ -1,0 +1,72 @@
+using ObroLor.Core.Characters;
+using ObroLor.Core.Data;
+using ObroLor.Core.Generation.Definitions;
+using ObroLor.Core.Networking;
+using ObroLor.Core.Players;
+using ObroLor.Core.Simulation;
+using ObroLor.Core.Simulation.Definitions;
+
+namespace ObroLor.Core.Tests;
+
+/// <summary>
+/// One world started from the project's data (seed 42, debug commands on), shared by a test
+/// class through <c>IClassFixture&lt;WorldFixture&gt;</c>. The data is read once per test run.
+/// </summary>
+public class WorldFixture
+{
+    static readonly Lazy<(GenerationDefinitions Generation, SimulationDefinitions Simulation, string Digest)> Data = new(() =>
+    {
+        var source = new DigestingDataSource(new DirectoryDataSource(Path.Combine(AppContext.BaseDirectory, "data")));
+        var generation = GenerationDefinitions.Load(source);
+        return (generation, SimulationDefinitions.Load(source, generation), source.Digest);
+    });
+
+    public GenerationDefinitions Generation => Data.Value.Generation;
+    public SimulationDefinitions Simulation => Data.Value.Simulation;
+    public string Digest => Data.Value.Digest;
+    public WorldServer Server { get; }
+
+    public WorldFixture() : this(42, allowDebugCommands: true) { }
+
+    protected WorldFixture(ulong seed, bool allowDebugCommands) =>
+        Server = WorldServer.Start(seed, Generation, Simulation, allowDebugCommands: allowDebugCommands);
+
+    /// <summary>
+    /// Accepts a new link, joins it under <paramref name="name"/> and runs one tick. What came back
+    /// is in <see cref="Client.Received"/>; <see cref="Client.Character"/> is its own survivor.
+    /// </summary>
+    public Client Join(string name, ProfileId profile = default, bool host = false)
+    {
+        var client = new Client(InProcessConnection.Create());
+        Server.Accept(client.Link.Server, host);
+        client.Link.Client.Send(new JoinRequest(name, profile));
+        Server.RunTick();
+        client.Drain();
+        return client;
+    }
+
+    /// <summary>One joined link and everything it has received so far.</summary>
+    public sealed class Client(InProcessConnection link)
+    {
+        public InProcessConnection Link { get; } = link;
+        public List<ServerMessage> Received { get; } = [];
+        public PlayerId Player => Received.OfType<Welcome>().Last().Player;
+        public CharacterId Character => Received.OfType<CharacterAppeared>().Last(a => a.Owner == Player).Character;
+
+        public void Send(ClientMessage message) => Link.Client.Send(message);
+
+        /// <summary>Moves what has arrived into <see cref="Received"/> and returns just that.</summary>
+        public List<ServerMessage> Drain()
+        {
+            var fresh = new List<ServerMessage>();
+            while (Link.Client.TryReceive(out var message)) fresh.Add(message);
+            Received.AddRange(fresh);
+            return fresh;
+        }
+
+        /// <summary>This survivor in the latest snapshot that holds it.</summary>
+        public CharacterSnapshot Self => Received.OfType<WorldSnapshot>()
+            .Last(s => s.Characters.Any(c => c.Character == Character))
+            .Characters.First(c => c.Character == Character);
+    }
+}
