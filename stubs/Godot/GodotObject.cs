@@ -130,7 +130,7 @@ internal static class MessageQueue
             Action call;
             lock (Calls)
                 if (!Calls.TryDequeue(out call)) return;
-            call();
+            SceneTree.Guarded(call);
         }
     }
 }

@@ -63,7 +63,7 @@ public partial class SceneTree : GodotObject
         Resume(SignalName.ProcessFrame, []);
         MessageQueue.Flush();
         foreach (var node in Root.Walk().ToList())
-            if (node.IsInsideTree && !node.Freed) node._Process(delta);
+            if (node.IsInsideTree && !node.Freed) Guarded(() => node._Process(delta));
         MessageQueue.Flush();
         FlushDeletes();
 
@@ -72,7 +72,7 @@ public partial class SceneTree : GodotObject
             timer.TimeLeft -= delta;
             if (timer.TimeLeft > 0) continue;
             _timers.Remove(timer);
-            timer.Fire();
+            Guarded(timer.Fire);
         }
     }
 
@@ -80,7 +80,7 @@ public partial class SceneTree : GodotObject
     internal void Draw()
     {
         foreach (var node in Root.Walk().ToList())
-            if (node is CanvasItem item) item.DrawIfQueued();
+            if (node is CanvasItem item) Guarded(item.DrawIfQueued);
         RenderingServer.Singleton.Resume(RenderingServer.SignalName.FramePostDraw, []);
     }
 
@@ -90,6 +90,22 @@ public partial class SceneTree : GodotObject
         FlushDeletes();
         foreach (var child in Root.Children.ToList()) Root.RemoveChild(child);
         MessageQueue.Flush();
+    }
+
+    /// <summary>
+    /// Runs a callback into game code the way the engine does: an exception is printed as an error
+    /// and the frame goes on.
+    /// </summary>
+    internal static void Guarded(Action callback)
+    {
+        try
+        {
+            callback();
+        }
+        catch (Exception exception)
+        {
+            GD.PrintErr($"ERROR: {exception}");
+        }
     }
 
     private void FlushDeletes()

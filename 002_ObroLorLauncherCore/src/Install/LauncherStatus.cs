@@ -169,7 +169,7 @@ public sealed class LauncherStatus
     }
 
     /// <summary>The game falls away and there is a button: nothing has been checked, so nothing may play.</summary>
-    public void SignInNeeded(string problem)
+    public void SignInNeeded(string? problem = null)
     {
         Busy = false;
         Problem = problem;
@@ -207,7 +207,7 @@ public sealed class LauncherStatus
         Screen = LauncherScreen.NoRole;
     }
 
-    public void CodeNeeded(string problem)
+    public void CodeNeeded(string? problem = null)
     {
         Busy = false;
         Problem = problem;

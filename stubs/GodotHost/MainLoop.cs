@@ -1,0 +1,109 @@
+/*
+ * A stand-in for the Godot engine's own program (the part that is not the API): its main loop.
+ * It makes the scene tree with the launcher's main node under the root window, passes the command
+ * line on, and runs frames at 60 a second until the tree quits: each frame processes the tree
+ * (signals, _Process, deferred calls, freeing, timers), stands in for drawing, then runs the await
+ * continuations posted to the main thread, as Godot's synchronization context does.
+ *
+ * The desktop's part also arrives here: Ctrl+C or SIGTERM is the window's close button (the close
+ * request goes to every node, then the tree quits), and a line on standard input of "focus" or
+ * "close" is the window gaining focus or being closed.
+ */
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using Godot;
+
+namespace GodotHost;
+
+/// <summary>Runs a scene the way the engine runs its main scene.</summary>
+public static class MainLoop
+{
+    private const double FrameSeconds = 1.0 / 60;
+
+    /// <summary>Runs the scene whose root node <paramref name="main"/> makes, with these arguments; returns the exit code.</summary>
+    public static int Run(Func<Node> main, string[] arguments)
+    {
+        MainThreadContext context = new();
+        SynchronizationContext.SetSynchronizationContext(context);
+        OS.SetCmdlineArgs(arguments);
+        SceneTree tree = new();
+
+        using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Close);
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Close);
+        Thread desktop = new(() =>
+        {
+            while (Console.In.ReadLine() is { } line)
+            {
+                if (line.Trim() == "focus") context.Post(_ => tree.Root.Propagate(Node.NotificationApplicationFocusIn), null);
+                else if (line.Trim() == "close") context.Post(_ => CloseRequested(tree), null);
+            }
+        }) { IsBackground = true, Name = "desktop events" };
+        desktop.Start();
+
+        SceneTree.Guarded(() => tree.Root.AddChild(main()));
+        var clock = Stopwatch.StartNew();
+        var last = clock.Elapsed.TotalSeconds;
+        while (!tree.QuitRequested)
+        {
+            var now = clock.Elapsed.TotalSeconds;
+            tree.Process(now - last);
+            last = now;
+            tree.Draw();
+            context.RunPending();
+            var rest = FrameSeconds - (clock.Elapsed.TotalSeconds - now);
+            if (rest > 0 && !tree.QuitRequested) Thread.Sleep(TimeSpan.FromSeconds(rest));
+        }
+
+        tree.Finish();
+        context.RunPending();
+        return tree.ExitCode;
+
+        void Close(PosixSignalContext signal)
+        {
+            signal.Cancel = true;
+            context.Post(_ => CloseRequested(tree), null);
+        }
+    }
+
+    /// <summary>The window's close button: every node hears the request, then the tree quits.</summary>
+    private static void CloseRequested(SceneTree tree)
+    {
+        tree.Root.Propagate(Node.NotificationWMCloseRequest);
+        tree.Quit();
+    }
+
+    /// <summary>Queues work for the main thread, which runs it once a frame.</summary>
+    private sealed class MainThreadContext : SynchronizationContext
+    {
+        private readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = [];
+        private readonly int _thread = Environment.CurrentManagedThreadId;
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+        public override void Send(SendOrPostCallback d, object? state)
+        {
+            if (Environment.CurrentManagedThreadId == _thread)
+            {
+                d(state);
+                return;
+            }
+
+            using ManualResetEventSlim done = new();
+            Post(_ =>
+            {
+                try { d(state); }
+                finally { done.Set(); }
+            }, null);
+            done.Wait();
+        }
+
+        public override SynchronizationContext CreateCopy() => this;
+
+        /// <summary>Runs everything queued, including what the work queues while it runs.</summary>
+        public void RunPending()
+        {
+            while (_queue.TryTake(out var work)) SceneTree.Guarded(() => work.Callback(work.State));
+        }
+    }
+}
