@@ -1,0 +1,112 @@
+using ObroLor.Core.Characters;
+using ObroLor.Core.Data;
+using ObroLor.Core.Generation.Definitions;
+using ObroLor.Core.Networking;
+using ObroLor.Core.Persistence;
+using ObroLor.Core.Players;
+using ObroLor.Core.Simulation;
+using ObroLor.Core.Simulation.Definitions;
+
+namespace ObroLor.Core.Tests;
+
+/// <summary>One world started, played a little by a profiled player who then leaves, and saved.</summary>
+public sealed class SavedWorld
+{
+    public static readonly ProfileId Profile = new(7, 11);
+    public readonly GenerationDefinitions Generation;
+    public readonly SimulationDefinitions Simulation;
+    public readonly string Digest;
+    public readonly WorldServer Server;
+    public readonly WorldSave Save;
+    public readonly CharacterId Survivor;
+    public readonly ulong DigestOneTickOn;
+
+    public SavedWorld()
+    {
+        var source = new DigestingDataSource(new DirectoryDataSource(Path.Combine(AppContext.BaseDirectory, "data")));
+        Generation = GenerationDefinitions.Load(source);
+        Simulation = SimulationDefinitions.Load(source, Generation);
+        Digest = source.Digest;
+        Server = WorldServer.Start(42, Generation, Simulation, allowDebugCommands: true);
+        var link = Join("Ann", Profile);
+        var guest = Join("Bo", default);
+        var victim = Join("Cy", new ProfileId(7, 12));
+        Server.RunTick();
+        link.Client.Send(new DebugGiveItemRequest("flint", 3, 4));
+        guest.Client.Send(new DebugGiveItemRequest("branch", 2, 2));
+        victim.Client.Send(new DebugCommandRequest(DebugCommand.KillSelf));
+        link.Client.Send(new MoveIntent(1, new PlanarVector(1, 0), Gait.Run, false, new PlanarVector(1, 0)));
+        for (int i = 0; i < 60; i++) Server.RunTick();
+        Survivor = Joined(link);
+        link.Client.Send(new LeaveRequest());
+        guest.Client.Send(new LeaveRequest());
+        victim.Client.Send(new LeaveRequest());
+        Server.RunTick();
+        Save = Server.CaptureSave(new SaveStamp("test", Digest, DateTimeOffset.UtcNow));
+        Server.RunTick();
+        DigestOneTickOn = Server.ComputeStateDigest();
+    }
+
+    InProcessConnection Join(string name, ProfileId profile)
+    {
+        var link = InProcessConnection.Create();
+        Server.Accept(link.Server, host: true);
+        link.Client.Send(new JoinRequest(name, profile));
+        return link;
+    }
+
+    /// <summary>The character the Welcome'd player was shown as its own.</summary>
+    public static CharacterId Joined(InProcessConnection link)
+    {
+        PlayerId? player = null;
+        CharacterId? mine = null;
+        while (link.Client.TryReceive(out var message))
+        {
+            if (message is Welcome welcome) player = welcome.Player;
+            if (message is CharacterAppeared appeared && appeared.Owner == player) mine = appeared.Character;
+        }
+        return Assert.NotNull(mine);
+    }
+}
+
+public sealed class PersistenceTests(SavedWorld world) : IClassFixture<SavedWorld>
+{
+    static string Folder() => Path.Combine(Path.GetTempPath(), "obrolor-persist-" + Guid.NewGuid().ToString("N"), "world");
+
+    [Fact]
+    public void SaveWritesAVerifiedSlotThatKeepsThePrevious()
+    {
+        Assert.Equal(world.Server.DescribeSaveTables(), world.Save.Counts);
+        Assert.Equal((1, 1, 1), (world.Save.Counts.AwayCharacters, world.Save.Counts.GroundItems, world.Save.Counts.Corpses));
+        var slot = new SaveSlot(Folder());
+        Assert.True(slot.Write(world.Save).Succeeded);
+        var second = slot.Write(world.Save);
+        Assert.True(second.Succeeded, second.Message);
+        Assert.Equal(world.Save.Counts, second.Counts);
+        Assert.True(File.Exists(Path.Combine(slot.PreviousDirectory, SaveSlot.WorldFile)));
+    }
+
+    [Fact]
+    public void LoadFallsBackToThePreviousSaveAndRestoresTheWorld()
+    {
+        var slot = new SaveSlot(Folder());
+        slot.Write(world.Save);
+        slot.Write(world.Save);
+        File.WriteAllBytes(Path.Combine(slot.Directory, SaveSlot.WorldFile), [1, 2, 3]);
+        Assert.True(slot.TryRead(out var read, out _, out var message), message);
+
+        var result = WorldServer.Load(read!, world.Generation, world.Simulation, world.Digest);
+        Assert.True(result.Loaded, result.Message);
+        Assert.False(result.DataDigestChanged);
+        Assert.Equal(world.Save.Manifest.Tick, result.Server!.Clock.Tick);
+        // A save keeps no difference between live and dormant characters; the first tick sorts them again.
+        result.Server.RunTick();
+        Assert.Equal(world.DigestOneTickOn, result.Server.ComputeStateDigest());
+
+        var link = InProcessConnection.Create();
+        result.Server.Accept(link.Server);
+        link.Client.Send(new JoinRequest("Ann", SavedWorld.Profile));
+        result.Server.RunTick();
+        Assert.Equal(world.Survivor, SavedWorld.Joined(link));
+    }
+}
