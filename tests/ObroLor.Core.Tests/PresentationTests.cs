@@ -4,11 +4,15 @@ using ObroLor.Core.Audio;
 using ObroLor.Core.Characters;
 using ObroLor.Core.Combat;
 using ObroLor.Core.Data;
+using ObroLor.Core.Generation;
 using ObroLor.Core.Generation.Definitions;
+using ObroLor.Core.Generation.Naming;
+using ObroLor.Core.Generation.Planning;
 using ObroLor.Core.Generation.Regions;
 using ObroLor.Core.Generation.Settlements;
 using ObroLor.Core.Items;
 using ObroLor.Core.Simulation.Definitions;
+using ObroLor.Core.World;
 
 namespace ObroLor.Core.Tests;
 
@@ -19,6 +23,8 @@ public sealed class PresentationTests
     private static readonly IDataSource Source = new DirectoryDataSource(DataRoot);
     private static readonly Lazy<SimulationDefinitions> Simulation =
         new(() => SimulationDefinitions.Load(Source, GenerationDefinitions.Load(Source)));
+    private static readonly Lazy<WorldGenerator> World =
+        new(() => new WorldGenerator(new GenerationContext(7, GenerationDefinitions.Load(Source))));
 
     [Fact]
     public void AudioCuesNameBankSoundsForEveryUse()
@@ -95,6 +101,52 @@ public sealed class PresentationTests
         Assert.Equal(birds.PerMinute.Dawn * birds.Places.Forest / 60, birds.PerSecondAt(dawn, forest), 9);
         Assert.Equal(birds.PerMinute.Day * birds.Places.Open / 60, birds.PerSecondAt(noon, AmbiencePlace.Open), 9);
         Assert.Equal((1.0, 0.0), (ambience.VillageWeight(ambience.VillageNear), ambience.VillageWeight(ambience.VillageFar)));
+    }
+
+    [Fact]
+    public void AmbienceJudgesTheRiverTheLakeTheForestAndTheVillage()
+    {
+        WorldGenerator world = World.Value;
+        AmbienceDefinition ambience = AudioDefinitions.Load(Source).Ambience;
+        var regions = new Dictionary<RegionCoord, RegionData>();
+        RegionData At(RegionCoord coord) => regions.TryGetValue(coord, out var data) ? data : regions[coord] = world.Generate(coord).Data;
+        AmbiencePlace Judge(double x, double z, double forest = 0, double village = 0) =>
+            AmbienceListener.Judge(world.Biomes, At, ambience.Features, x, z, forest, village);
+
+        var creek = world.Plan.Stream.Points[world.Plan.Stream.Points.Count / 2];
+        AmbiencePlace byCreek = Judge(creek.X, creek.Z);
+        Assert.InRange(byCreek.River, ambience.Features.QuietestRiver, 1);
+        Assert.Equal((0.0, 0.0), (byCreek.Lake, byCreek.Sea));
+
+        // In the village, away from water, under the forest biome: the place values the caller gives and the land's.
+        PlanPoint square = world.Plan.GetSite(SiteKind.Village).Centre;
+        double village = ambience.VillageWeight(0);
+        AmbiencePlace inVillage = Judge(square.X, square.Z, forest: 0.25, village);
+        Assert.Equal((0.25, village, 0.0, 0.0), (inVillage.Forest, inVillage.Village, inVillage.River, inVillage.Lake));
+        Assert.Equal(1.0, inVillage.Biomes.Sum(biome => biome.Weight), 6);
+        Assert.Contains(inVillage.Biomes, biome => biome.Id == "forest");
+
+        // The first lake bed on a coarse walk out from the origin is heard as a lake.
+        (double X, double Z) lake = (from x in Enumerable.Range(0, 9) from z in Enumerable.Range(0, 9)
+            select (X: x * 1000.0, Z: z * 1000.0)).First(p => world.SurfaceAt(p.X, p.Z) == SurfaceType.LakeBed);
+        AmbiencePlace byLake = Judge(lake.X, lake.Z);
+        Assert.True(byLake.Lake > 0.5 && byLake.River == 0, $"{byLake}");
+        Assert.True(ambience.Beds[0].LevelAt(TimeOfDay.At(Simulation.Value.Clock.Light, 12), byLake) > 0);
+    }
+
+    [Fact]
+    public void PlacesOfAGeneratedWorldKeepTheirNames()
+    {
+        PlaceNames names = PlaceNames.Load(Source);
+        WorldPlan plan = World.Value.Plan;
+        PlanPoint[] places = [plan.GetSite(SiteKind.Village).Centre, plan.GetSite(SiteKind.Ruin).Centre, plan.Spawn, World.Value.Pond.Centre];
+        ulong seed = World.Value.Context.Seed;
+
+        string[] named = places.Select(p => names.NameAt(seed, p.X, p.Z)).ToArray();
+        // A name holds across its whole metre, and for another load of the lists.
+        Assert.Equal(named, places.Select(p => PlaceNames.Load(Source).NameAt(seed, Math.Floor(p.X) + 0.5, Math.Floor(p.Z) + 0.99)).ToArray());
+        Assert.All(named, name => Assert.Contains(names.Firsts, first => name.StartsWith(first, StringComparison.Ordinal)));
+        Assert.NotEqual(named, places.Select(p => names.NameAt(seed + 1, p.X, p.Z)).ToArray());
     }
 
     [Fact]
