@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using ObroLor.Core.Characters;
 using ObroLor.Core.Data;
 using ObroLor.Core.Generation.Definitions;
@@ -33,6 +34,8 @@ public sealed class SavedWorld
         var victim = Join("Cy", new ProfileId(7, 12));
         Server.RunTick();
         link.Client.Send(new DebugGiveItemRequest("flint", 3, 4));
+        link.Client.Send(new DebugGiveItemRequest("branch", 1, 2));
+        link.Client.Send(new CombineIntent([0, 1]));
         guest.Client.Send(new DebugGiveItemRequest("branch", 2, 2));
         victim.Client.Send(new DebugCommandRequest(DebugCommand.KillSelf));
         link.Client.Send(new MoveIntent(1, new PlanarVector(1, 0), Gait.Run, false, new PlanarVector(1, 0)));
@@ -109,4 +112,78 @@ public sealed class PersistenceTests(SavedWorld world) : IClassFixture<SavedWorl
         result.Server.RunTick();
         Assert.Equal(world.Survivor, SavedWorld.Joined(link));
     }
+
+    [Fact]
+    public void RefusesSavesItCannotRead()
+    {
+        var save = world.Save;
+        var cases = new (WorldSave Save, LoadRefusal Refusal)[]
+        {
+            (new WorldSave(save.Manifest with { SchemaVersion = 2 }, save.World.ToArray(), save.Counts, 0), LoadRefusal.NewerSchema),
+            (Patched(save, bytes => bytes[8] = 0), LoadRefusal.OlderSchema),
+            (Patched(save, bytes => bytes[30] = 2), LoadRefusal.Corrupt),
+            (Patched(save, bytes => bytes[36] ^= 1, reseal: false), LoadRefusal.ChecksumMismatch),
+            (new WorldSave(save.Manifest with { WorldBytes = save.World.Length + 1 }, save.World.ToArray(), save.Counts, 0), LoadRefusal.ChecksumMismatch),
+            (new WorldSave(save.Manifest with { WorldCrc = save.Manifest.WorldCrc ^ 1 }, save.World.ToArray(), save.Counts, 0), LoadRefusal.ChecksumMismatch),
+        };
+        foreach (var (damaged, refusal) in cases)
+        {
+            var result = WorldServer.Load(damaged, world.Generation, world.Simulation, world.Digest);
+            Assert.Equal(refusal, result.Refusal);
+            Assert.False(result.Loaded);
+        }
+    }
+
+    [Fact]
+    public void RefusesContentThatNoLongerMatches()
+    {
+        var source = new DirectoryDataSource(Path.Combine(AppContext.BaseDirectory, "data"));
+        var fourParts = SimulationDefinitions.Load(new EditedSource(source, "combat/body_plans.json",
+            text => text.Replace("\"parts\": [", "\"parts\": [ { \"id\": \"head\", \"display_name\": \"Head\", \"role\": \"vital\", \"hit_weight\": 1, \"health_factor\": 0.5 },")), world.Generation);
+        var cases = new (WorldSave Save, SimulationDefinitions Simulation, LoadRefusal Refusal)[]
+        {
+            (Renamed(world.Save, "wolf", "wolx"), world.Simulation, LoadRefusal.UnknownCharacterKind),
+            (Renamed(world.Save, "flint_hatchet", "flint_hatchex"), world.Simulation, LoadRefusal.UnknownKnowledge),
+            (world.Save, fourParts, LoadRefusal.BodyPlanMismatch),
+        };
+        foreach (var (save, simulation, refusal) in cases)
+            Assert.Equal(refusal, WorldServer.Load(save, world.Generation, simulation, world.Digest).Refusal);
+    }
+
+    static WorldSave Renamed(WorldSave save, string name, string sameLength) => Patched(save, bytes =>
+        System.Text.Encoding.UTF8.GetBytes(sameLength).CopyTo(bytes, bytes.AsSpan().IndexOf(System.Text.Encoding.UTF8.GetBytes(name))));
+
+    /// <summary>The save with its world bytes changed, then its header, section and manifest checksums made to match again.</summary>
+    static WorldSave Patched(WorldSave save, Action<byte[]> change, bool reseal = true)
+    {
+        var bytes = save.World.ToArray();
+        change(bytes);
+        BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(26), Crc(bytes.AsSpan(0, 26)));
+        for (int at = 30, length; reseal && at < bytes.Length; at += 10 + length)
+        {
+            length = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(at + 2));
+            BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(at + 6 + length), Crc(bytes.AsSpan(at + 6, length)));
+        }
+        return new WorldSave(save.Manifest with { WorldBytes = bytes.Length, WorldCrc = Crc(bytes) }, bytes, save.Counts, 0);
+    }
+
+    static uint Crc(ReadOnlySpan<byte> data)
+    {
+        uint crc = uint.MaxValue;
+        foreach (byte b in data)
+        {
+            crc ^= b;
+            for (int bit = 0; bit < 8; bit++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+        }
+        return ~crc;
+    }
+}
+
+/// <summary>Serves the data with one file changed, as a later build's content would be.</summary>
+sealed class EditedSource(IDataSource inner, string path, Func<string, string> edit) : IDataSource
+{
+    public string Describe(string relativePath) => inner.Describe(relativePath);
+
+    public string? TryReadText(string relativePath) =>
+        relativePath == path && inner.TryReadText(path) is { } text ? edit(text) : inner.TryReadText(relativePath);
 }
