@@ -251,9 +251,9 @@ public partial class LauncherMain
 
     private async Task PlayOrUpdateAsync()
     {
-        // On the ready screen with a build on offer, the button installs that offer instead of
+        // With a newer build on offer, the button (reading "Update") installs that offer instead of
         // playing.
-        if (_status.Screen == LauncherScreen.Ready && !_status.Busy && _offer is { } current)
+        if (_status.Screen == LauncherScreen.UpdateAvailable && !_status.Busy && _offer is { } current)
         {
             await InstallAsync(Updater(Credential()), current);
             return;
