@@ -10,10 +10,23 @@
  * --sign-in-takes  seconds the player spends on "Discord" after the start page opens (default 0),
  *          so that a run can show the launcher waiting and its Cancel
  * Runs until Ctrl+C.
+ *
+ *   dotnet run --project stubs/AccessService -- --sign FILE --key PRIVATE-KEY-FILE
+ *
+ * writes FILE.sig (base64 Ed25519, as the launcher reads feeds) with the base64 private key that
+ * examples/Publish writes, and exits: for making signed releases.<channel>.json and installers.json.
  */
+using ObroLor.Launcher.Core.Manifests;
 using ObroLor.Stubs;
 
 string? Option(string name) => Array.IndexOf(args, name) is var at and >= 0 && at + 1 < args.Length ? args[at + 1] : null;
+
+if (Option("--sign") is { } signed && Option("--key") is { } key)
+{
+    var privateKey = Convert.FromBase64String(File.ReadAllText(key).Trim());
+    File.WriteAllText(signed + ".sig", Convert.ToBase64String(ManifestSigning.Sign(File.ReadAllBytes(signed), privateKey)));
+    return;
+}
 
 var port = int.TryParse(Option("--port"), out var given) ? given : 5199;
 var takes = TimeSpan.FromSeconds(int.TryParse(Option("--sign-in-takes"), out var seconds) ? seconds : 0);
