@@ -485,7 +485,7 @@ internal static class WorldPlanGenerator
                     + Math.Max(0.0, r.RoadClearance * step.DistanceScale - (_roadDistance[n] - _slice.Road.HalfWidth - outer))
                     + Math.Max(0.0, r.PadClearance * step.DistanceScale - pads)
                     + Math.Max(0.0, r.TerritoryClearance * step.DistanceScale - (at.DistanceTo(territory.Centre) - territory.Radius - outer))
-                    + Math.Max(0.0, -(at.DistanceTo(meadow.Centre) - meadow.Radius - outer));
+                    + Math.Max(0.0, _rules.Meadow.MinSiteGap * step.DistanceScale - (at.DistanceTo(meadow.Centre) - meadow.Radius - outer));
             }
 
             // Low ground is preferred: the node's height against the mean around it.
