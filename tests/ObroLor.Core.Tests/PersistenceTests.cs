@@ -150,6 +150,51 @@ public sealed class PersistenceTests(SavedWorld world) : IClassFixture<SavedWorl
             Assert.Equal(refusal, WorldServer.Load(save, world.Generation, simulation, world.Digest).Refusal);
     }
 
+    [Fact]
+    public void AutosaveFallsDueAfterItsIntervalAndAfterADeathButNotWhilePaused()
+    {
+        var schedule = new AutosaveSchedule(60, deathsAlreadySaved: 1);
+        Assert.Null(schedule.Advance(59, paused: false, survivorDeaths: 1));
+        Assert.Null(schedule.Advance(30, paused: true, survivorDeaths: 1));
+        Assert.Equal("death", schedule.Advance(0.5, paused: false, survivorDeaths: 2));
+        Assert.Equal("autosave", schedule.Advance(0.5, paused: false, survivorDeaths: 2));
+        schedule.Saved();
+        Assert.Null(schedule.Advance(1, paused: false, survivorDeaths: 2));
+    }
+
+    [Fact]
+    public void DumpRendersASavedWorldAsJson()
+    {
+        var slot = new SaveSlot(Folder());
+        slot.Write(world.Save);
+        using var dump = System.Text.Json.JsonDocument.Parse(SaveDump.ToJson(slot.Directory));
+        Assert.Equal(world.Save.Manifest.Tick, dump.RootElement.GetProperty("manifest").GetProperty("tick").GetInt64());
+        var away = dump.RootElement.GetProperty("world").GetProperty("away_characters").GetProperty("away");
+        Assert.Equal("flint_hatchet", away[0].GetProperty("knowledge")[0].GetProperty("id").GetString());
+    }
+
+    [Fact]
+    public void FolderMoveCarriesOldDataOverLeavingWhatIsPresent()
+    {
+        string root = Path.GetDirectoryName(Folder())!, old = Path.Combine(root, "old"), now = Path.Combine(root, "new");
+        Directory.CreateDirectory(Path.Combine(old, "Game"));
+        File.WriteAllText(Path.Combine(old, "Game", "save.txt"), "old save");
+        Assert.True(FolderMove.MoveRoot(old, now, ["Launcher", "Game"]).Renamed);
+        Assert.Equal("old save", File.ReadAllText(Path.Combine(now, "Game", "save.txt")));
+
+        Directory.CreateDirectory(Path.Combine(old, "Game"));
+        Directory.CreateDirectory(Path.Combine(old, "Launcher"));
+        File.WriteAllText(Path.Combine(old, "Game", "save.txt"), "older save");
+        File.WriteAllText(Path.Combine(old, "Launcher", "prefs.json"), "{}");
+        var moved = FolderMove.MoveRoot(old, now, ["Launcher", "Game"]);
+        Assert.Equal(["Launcher"], moved.Moved);
+        Assert.Equal(["Game"], moved.Conflicts);
+        Assert.Equal("old save", File.ReadAllText(Path.Combine(now, "Game", "save.txt")));
+        Assert.Equal("{}", File.ReadAllText(Path.Combine(now, "Launcher", "prefs.json")));
+        Assert.True(FolderMove.WasMoved(old));
+        Assert.True(FolderMove.MoveOnce(old, now, ["Launcher", "Game"]).NothingToDo);
+    }
+
     static WorldSave Renamed(WorldSave save, string name, string sameLength) => Patched(save, bytes =>
         System.Text.Encoding.UTF8.GetBytes(sameLength).CopyTo(bytes, bytes.AsSpan().IndexOf(System.Text.Encoding.UTF8.GetBytes(name))));
 
@@ -177,13 +222,13 @@ public sealed class PersistenceTests(SavedWorld world) : IClassFixture<SavedWorl
         }
         return ~crc;
     }
-}
 
-/// <summary>Serves the data with one file changed, as a later build's content would be.</summary>
-sealed class EditedSource(IDataSource inner, string path, Func<string, string> edit) : IDataSource
-{
-    public string Describe(string relativePath) => inner.Describe(relativePath);
+    /// <summary>Serves the data with one file changed, as a later build's content would be.</summary>
+    sealed class EditedSource(IDataSource inner, string path, Func<string, string> edit) : IDataSource
+    {
+        public string Describe(string relativePath) => inner.Describe(relativePath);
 
-    public string? TryReadText(string relativePath) =>
-        relativePath == path && inner.TryReadText(path) is { } text ? edit(text) : inner.TryReadText(relativePath);
+        public string? TryReadText(string relativePath) =>
+            relativePath == path && inner.TryReadText(path) is { } text ? edit(text) : inner.TryReadText(relativePath);
+    }
 }
