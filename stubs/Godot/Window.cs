@@ -18,6 +18,17 @@ public partial class Viewport : Node
 
     internal virtual Vector2I PixelSize => Vector2I.Zero;
 
+    /// <summary>A key no control took: offered to the nodes from the last in the tree up, until one handles it.</summary>
+    internal void PushUnhandledKey(InputEventKey key)
+    {
+        InputHandled = false;
+        foreach (var node in Walk().Reverse().ToList())
+        {
+            SceneTree.Guarded(() => node._UnhandledKeyInput(key));
+            if (InputHandled) return;
+        }
+    }
+
     internal void RaiseSizeChanged() => SizeChanged?.Invoke();
 }
 

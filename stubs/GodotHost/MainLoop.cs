@@ -6,8 +6,8 @@
  * continuations posted to the main thread, as Godot's synchronization context does.
  *
  * The desktop's part also arrives here: Ctrl+C or SIGTERM is the window's close button (the close
- * request goes to every node, then the tree quits), and a line on standard input of "focus" or
- * "close" is the window gaining focus or being closed.
+ * request goes to every node, then the tree quits), and a line on standard input of "focus",
+ * "close" or "key NAME" (F11, Alt+Enter) is the window gaining focus, being closed, or a key press.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -37,6 +37,7 @@ public static class MainLoop
             {
                 if (line.Trim() == "focus") context.Post(_ => tree.Root.Propagate(Node.NotificationApplicationFocusIn), null);
                 else if (line.Trim() == "close") context.Post(_ => CloseRequested(tree), null);
+                else if (Key(line) is { } key) context.Post(_ => tree.Root.PushUnhandledKey(key), null);
             }
         }) { IsBackground = true, Name = "desktop events" };
         desktop.Start();
@@ -64,6 +65,17 @@ public static class MainLoop
             signal.Cancel = true;
             context.Post(_ => CloseRequested(tree), null);
         }
+    }
+
+    /// <summary>A "key F11" or "key Alt+Enter" line as the key press it stands for.</summary>
+    private static InputEventKey? Key(string line)
+    {
+        var parts = line.Trim().Split(' ', 2);
+        if (parts is not ["key", var name]) return null;
+        var alt = name.StartsWith("Alt+", StringComparison.OrdinalIgnoreCase);
+        return Enum.TryParse<Key>(alt ? name[4..] : name, ignoreCase: true, out var code)
+            ? new InputEventKey { Keycode = code, Pressed = true, AltPressed = alt }
+            : null;
     }
 
     /// <summary>The window's close button: every node hears the request, then the tree quits.</summary>
