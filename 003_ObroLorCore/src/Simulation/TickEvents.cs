@@ -77,7 +77,8 @@ internal sealed class TickEvents
         PickupsTaken.Clear();
         PlayerMessages.Clear();
         Blows.Clear();
-        Noises.Clear();
+        // Noises are made by traversal, after the creatures have listened: CreatureSystem
+        // clears them once the wolves have heard them, on the next tick.
         CharactersAppeared.Clear();
         CharactersRemoved.Clear();
         CorpsesAppeared.Clear();

@@ -72,6 +72,9 @@ namespace ObroLor.Core.Simulation.Systems
                 world.Creatures.Set(decision.Wolf);
             }
 
+            /// Every wolf has now heard last tick's noises.
+            world.Events.Noises.Clear();
+
             /// A howl alerts every other wolf that is not already hunting, exhausted or fleeing:
             /// it becomes aware of the howler's target and looks where the howler was looking.
             foreach (var speaker in _howls)
