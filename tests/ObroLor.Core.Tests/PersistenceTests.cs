@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using ObroLor.Core.Characters;
 using ObroLor.Core.Data;
+using ObroLor.Core.Generation;
 using ObroLor.Core.Generation.Definitions;
 using ObroLor.Core.Networking;
 using ObroLor.Core.Persistence;
@@ -38,6 +39,12 @@ public sealed class SavedWorld
         link.Client.Send(new CombineIntent([0, 1]));
         guest.Client.Send(new DebugGiveItemRequest("branch", 2, 2));
         victim.Client.Send(new DebugCommandRequest(DebugCommand.KillSelf));
+        link.Client.Send(new DebugCommandRequest(DebugCommand.GoToRuin));
+        for (int i = 0; i < 5; i++) Server.RunTick();
+        var chest = ContainerRef.Chest(new WorldGenerator(new GenerationContext(42, Generation)).Ruin.Chest.Id);
+        link.Client.Send(new OpenContainerIntent(chest));
+        Server.RunTick();
+        link.Client.Send(new TakeFromContainerIntent(chest, -1));
         link.Client.Send(new MoveIntent(1, new PlanarVector(1, 0), Gait.Run, false, new PlanarVector(1, 0)));
         for (int i = 0; i < 60; i++) Server.RunTick();
         Survivor = Joined(link);
@@ -80,7 +87,7 @@ public sealed class PersistenceTests(SavedWorld world) : IClassFixture<SavedWorl
     public void SaveWritesAVerifiedSlotThatKeepsThePrevious()
     {
         Assert.Equal(world.Server.DescribeSaveTables(), world.Save.Counts);
-        Assert.Equal((1, 1, 1), (world.Save.Counts.AwayCharacters, world.Save.Counts.GroundItems, world.Save.Counts.Corpses));
+        Assert.Equal((1, 1, 1, 1), (world.Save.Counts.AwayCharacters, world.Save.Counts.GroundItems, world.Save.Counts.Corpses, world.Save.Counts.LootStates));
         var slot = new SaveSlot(Folder());
         Assert.True(slot.Write(world.Save).Succeeded);
         var second = slot.Write(world.Save);
