@@ -4,6 +4,8 @@
  * EdgeFinder found, and the reaches of running water crossing the region. Everything is in
  * region-local metres. EdgesNear and TryGetReach are plain scans over the region's own lists.
  */
+using ObroLor.Core.Generation.Settlements;
+
 namespace ObroLor.Core.Generation.Regions;
 
 /// <summary>
@@ -13,14 +15,7 @@ namespace ObroLor.Core.Generation.Regions;
 public readonly record struct WaterReach(float AX, float AZ, float BX, float BZ, float HalfWidth, float Flow)
 {
     /// <summary>The distance from a point to the centre line.</summary>
-    public double DistanceTo(double x, double z)
-    {
-        double ex = BX - AX, ez = BZ - AZ;
-        double l2 = ex * ex + ez * ez;
-        // A reach whose ends coincide measures straight to A.
-        double t = l2 > 0 ? GenMath.Clamp01(((x - AX) * ex + (z - AZ) * ez) / l2) : 0;
-        return GenMath.Length(x - (AX + ex * t), z - (AZ + ez * t));
-    }
+    public double DistanceTo(double x, double z) => StructureShape.PointSegmentDistance(x, z, AX, AZ, BX, BZ);
 }
 
 /// <summary>One region's water on the 65×65 sample grid, or all dry.</summary>
@@ -80,8 +75,7 @@ public sealed class RegionWater
         for (int i = 0; i < _edges.Length && count < ids.Length; i++)
         {
             var edge = _edges[i];
-            var reach = new WaterReach(edge.X0, edge.Z0, edge.X1, edge.Z1, 0f, 0f);
-            if (reach.DistanceTo(x, z) <= range)
+            if (StructureShape.PointSegmentDistance(x, z, edge.X0, edge.Z0, edge.X1, edge.Z1) <= range)
             {
                 ids[count++] = i;
             }
