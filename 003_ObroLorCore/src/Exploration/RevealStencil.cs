@@ -80,10 +80,12 @@ public sealed class RevealStencil
         ArgumentNullException.ThrowIfNull(map);
 
         // Region slots live on the stack and are found by linear search, so each distinct region
-        // the sweep touches gets one slot and one Mark call.
-        Span<long> regionXs = stackalloc long[9];
-        Span<long> regionZs = stackalloc long[9];
-        Span<ulong> masks = stackalloc ulong[9];
+        // the sweep touches gets one slot and one Mark call. A span of 2 * Reach + 1 cells touches
+        // at most (2 * Reach + 7) / 8 + 1 regions along each axis.
+        int slots = (((2 * Reach) + 7) / 8) + 1;
+        Span<long> regionXs = stackalloc long[slots * slots];
+        Span<long> regionZs = stackalloc long[slots * slots];
+        Span<ulong> masks = stackalloc ulong[slots * slots];
         int regionCount = 0;
 
         for (int dz = -Reach; dz <= Reach; dz++)

@@ -1186,6 +1186,7 @@ public sealed class WorldServer
             _world.Creatures.Remove(wolf.Character);
             _world.Bodies.Remove(wolf.Character);
             _world.Characters.Remove(wolf.Character);
+            _world.DormantCharacters.Remove(wolf.Character);
             _world.Events.CharactersRemoved.Add(wolf.Character);
         }
 
@@ -1299,9 +1300,11 @@ public sealed class WorldServer
         foreach (var corpse in events.CorpsesAppeared)
             SendWhereSeen(corpse.Position.Region, new CorpseAppeared(corpse));
 
-        // An appearance is announced only if the character still exists when events are sent.
+        // An appearance is announced only if the character still exists, simulated or dormant,
+        // when events are sent.
         foreach (var character in events.CharactersAppeared)
-            if (_world.Characters.TryGet(character, out var spawned))
+            if (_world.Characters.TryGet(character, out var spawned)
+                || _world.DormantCharacters.TryGet(character, out spawned))
                 Broadcast(new CharacterAppeared(spawned.Id, spawned.Owner, spawned.Appearance,
                     RoleOf(spawned.Id), spawned.Definition), except: null);
 
@@ -1661,9 +1664,9 @@ public sealed class WorldServer
     void RecordTickTime(double milliseconds)
     {
         _lastTickMs = milliseconds;
-        // The average is seeded from the sample while the world clock is at tick 1 or earlier,
-        // then smoothed like the part averages.
-        _averageTickMs = _world.Clock.Tick <= 1
+        // The average is seeded from this server's first simulated tick, so a loaded world's
+        // starts from its own first tick too, then smoothed like the part averages.
+        _averageTickMs = SimulatedTicks <= 1
             ? milliseconds
             : _averageTickMs + AverageWeight * (milliseconds - _averageTickMs);
         // The peak is tracked over a window of 30 recorded tick times, about one second at 30
