@@ -161,16 +161,14 @@ public partial class Popup : Window
 {
 }
 
-/// <summary>A menu of items; a click on one raises IdPressed (no clicks come without input).</summary>
+/// <summary>A menu of items; a click on one raises IdPressed.</summary>
 public partial class PopupMenu : Popup
 {
     private readonly List<Item> _items = [];
 
     public delegate void IdPressedEventHandler(long id);
 
-#pragma warning disable CS0067 // raised by a click, and no input reaches this stand-in
     public event IdPressedEventHandler IdPressed;
-#pragma warning restore CS0067
 
     public int ItemCount
     {
@@ -197,6 +195,15 @@ public partial class PopupMenu : Popup
     public void Clear() => _items.Clear();
 
     public void Clear(bool freeSubmenus) => _items.Clear();
+
+    /// <summary>A click on the item with this id, when the menu is open and the item enabled.</summary>
+    internal bool Choose(long id)
+    {
+        if (!Visible || _items.Find(item => item.Id == id && !item.Separator) is not { Disabled: false }) return false;
+        Hide();
+        IdPressed?.Invoke(id);
+        return true;
+    }
 
     /// <summary>Eight pixels a letter and twenty a row: enough to place the menu by.</summary>
     internal override Vector2I ContentSize() =>

@@ -7,7 +7,8 @@
  *
  * The desktop's part also arrives here: Ctrl+C or SIGTERM is the window's close button (the close
  * request goes to every node, then the tree quits), and a line on standard input of "focus",
- * "close" or "key NAME" (F11, Alt+Enter) is the window gaining focus, being closed, or a key press.
+ * "close", "key NAME" (F11, Alt+Enter) or "choose ID" is the window gaining focus, being closed, a
+ * key press, or a click on the item with that id in the open menu.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -38,6 +39,8 @@ public static class MainLoop
                 if (line.Trim() == "focus") context.Post(_ => tree.Root.Propagate(Node.NotificationApplicationFocusIn), null);
                 else if (line.Trim() == "close") context.Post(_ => CloseRequested(tree), null);
                 else if (Key(line) is { } key) context.Post(_ => tree.Root.PushUnhandledKey(key), null);
+                else if (line.Trim().Split(' ') is ["choose", var item] && long.TryParse(item, out var id))
+                    context.Post(_ => Choose(tree, id), null);
             }
         }) { IsBackground = true, Name = "desktop events" };
         desktop.Start();
@@ -76,6 +79,13 @@ public static class MainLoop
         return Enum.TryParse<Key>(alt ? name[4..] : name, ignoreCase: true, out var code)
             ? new InputEventKey { Keycode = code, Pressed = true, AltPressed = alt }
             : null;
+    }
+
+    /// <summary>A click on the item with this id in whichever menu is open.</summary>
+    private static void Choose(SceneTree tree, long id)
+    {
+        foreach (var node in tree.Root.Walk().ToList())
+            if (node is PopupMenu menu && menu.Choose(id)) return;
     }
 
     /// <summary>The window's close button: every node hears the request, then the tree quits.</summary>
