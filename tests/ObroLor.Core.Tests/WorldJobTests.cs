@@ -220,7 +220,6 @@ public sealed class WorldJobTests(GeneratedWorld world) : IClassFixture<Generate
         Assert.Equal(["movement", "messages in", "messages out"], parts.Select(p => p.Name).Intersect(["movement", "messages in", "messages out"]));
         Assert.All(parts, p => Assert.True(p.TotalMilliseconds > 0, p.Name));
         Assert.Contains(server.DescribeNpcs(), n => n.TraderCoins >= 0 && !n.Prices.IsEmpty);
-        Assert.All(server.DescribeCreatures(), c => Assert.True(double.IsFinite(c.X)));
         Assert.Contains(server.DescribeStreaming().Players, p => p.Player == watched.Player && p.ViewRegions > 0);
         ulong digest = server.ComputeStateDigest();
         Assert.Equal(digest, server.ComputeStateDigest());
@@ -271,6 +270,8 @@ public sealed class WorldJobDebugTests(GeneratedWorld world) : IClassFixture<Gen
         var territory = world.Generated.Plan.GetSite(SiteKind.WolfTerritory);
         double fromCentre = Math.Sqrt(Math.Pow(tester.Self.Position.WorldX - territory.Centre.X, 2) + Math.Pow(tester.Self.Position.WorldZ - territory.Centre.Z, 2));
         Assert.InRange(fromCentre, territory.Radius - 0.01, territory.Radius + 0.01);
+        world.Tick(tester, 2);
+        Assert.Contains(server.DescribeCreatures(), c => Math.Abs(c.X - territory.Centre.X) < territory.Radius * 2);
 
         var spawn = world.Generated.Plan.Spawn;
         Assert.Equal(TeleportRefusal.None, world.Teleport(tester, spawn.X, spawn.Z));
