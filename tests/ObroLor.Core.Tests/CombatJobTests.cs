@@ -303,10 +303,10 @@ public sealed class CombatDuel(ITestOutputHelper output)
         ann.Send(new DebugGiveItemRequest("hatchet", 1, 6));
         var wolves = world.Server.DescribeCreatures().Select(w => w.Character).ToHashSet();
         var self = ann.Character;
-        int read = ann.Received.Count, tick = 0, swung = 0;
+        int read = ann.Received.Count, tick = 0;
         CharacterId? died = null;
 
-        // Ann faces the nearest wolf and swings whenever one is in reach.
+        // Ann faces the nearest wolf.
         bool Fight()
         {
             tick++;
@@ -324,12 +324,9 @@ public sealed class CombatDuel(ITestOutputHelper output)
             {
                 var toward = new PlanarVector((float)(near.X - me.Position.WorldX), (float)(near.Z - me.Position.WorldZ));
                 world.Face(ann, toward);
-                // One swing a second at most, so the wolves get their bites in too.
-                if (toward.Length < 1.9 && me.Action.IsNone && tick - swung > 30)
-                {
+                // She answers a lunge rather than striking first, so the wolves get their bites in too.
+                if (toward.Length < 2.2 && me.Action.IsNone && near.Phase == WolfPhase.Lunge)
                     ann.Send(new PrimaryActionIntent());
-                    swung = tick;
-                }
             }
             return died is not null;
         }
