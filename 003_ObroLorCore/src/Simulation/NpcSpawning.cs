@@ -31,7 +31,7 @@ internal static class NpcSpawning
             var role = world.Definitions.Npcs.Find(plan.Id.Role);
             var character = world.Characters.AllocateId();
 
-            // If working, the NPC gets its work stand, its stored facing, Working and the last
+            // If working, the NPC gets its work stand, its stored facing, AtWork and the last
             // route index, so a four-stop route starts at index 3. If not, it gets its home
             // interior, +Z facing, AtHome and index 0.
             var working = role.IsWorkingHour(world.Clock.HourOfDay);

@@ -1,0 +1,254 @@
+using ObroLor.Core.Characters;
+using ObroLor.Core.Crafting;
+using ObroLor.Core.Generation.Forage;
+using ObroLor.Core.Npcs;
+using ObroLor.Core.Trade;
+using ObroLor.Core.Generation;
+using ObroLor.Core.Generation.Regions;
+using ObroLor.Core.Items;
+using ObroLor.Core.Networking;
+using ObroLor.Core.Simulation;
+using ObroLor.Core.World;
+
+namespace ObroLor.Core.Tests;
+
+/// <summary>The item jobs through WorldServer and the in-process connection, on the project's data.</summary>
+public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixture>
+{
+    [Fact]
+    public void ChoppingATreeFellsItLaysItsWoodWearsTheToolAndTheTreeStaysFelled()
+    {
+        var ann = world.Join("Chopper");
+        var (region, tree) = StandBeside(ann);
+        int slot = Give(ann, "hatchet", 1);
+        ann.Send(new SelectHotbarSlotIntent(slot));
+        var progress = new List<double>();
+        var got = Chop(ann, tree, progress);
+        Assert.True(progress.Count > 2 && progress[^1] < 0, string.Join(",", progress));
+        Assert.Equal(progress.SkipLast(1).Order(), progress.SkipLast(1));
+        var wood = got.OfType<GroundItemsChanged>().SelectMany(m => m.Items).Select(i => i.Item.Definition.Value).ToList();
+        Assert.Contains("log", wood);
+        Assert.Contains("branch", wood);
+        var worn = ann.Received.OfType<InventoryUpdated>().Last().Slots[slot];
+        Assert.Equal(worn.Condition.Max - progress.Count, worn.Condition.Current);
+
+        // A poor hatchet (six uses) on the next tree breaks and leaves the hand.
+        ann.Send(new SelectHotbarSlotIntent(Give(ann, "hatchet", 1, halfStars: 1)));
+        got = Chop(ann, StandBeside(ann, except: tree.Id).Tree, []);
+        Assert.Contains(got.OfType<ItemBroke>(), b => b.Item.Condition.IsBroken);
+
+        // Away past the streamed view and back: the region comes in again with the tree felled.
+        Assert.Equal(TeleportRefusal.None, Teleport(ann, new RegionCoord(region.X + 6, region.Z), 20, 20).Refusal);
+        Teleport(ann, region, tree.LocalX - 3, tree.LocalZ);
+        Assert.Contains(ann.Received.OfType<RegionEntered>().Last(e => e.Region == region).TreeChanges,
+            c => c.Tree == tree.Id && c.Felled);
+    }
+
+    [Fact]
+    public void ForagingTakesAPickupAndADroppedItemIsPickedUpAgain()
+    {
+        var bo = world.Join("Forager");
+        var pickup = StandAtForage(bo, "flint");
+        bo.Send(new InteractIntent(InteractTarget.Of(pickup.Id)));
+        var got = Run(bo, 1);
+        Assert.Contains(got.OfType<PickupsTaken>(), m => m.Pickups.Contains(pickup.Id));
+        int slot = got.OfType<InventoryUpdated>().Single().Slots.ToList().FindIndex(s => s.Definition == pickup.Item);
+        Assert.Equal(pickup.Count, got.OfType<InventoryUpdated>().Single().Slots[slot].Count);
+
+        bo.Send(new SelectHotbarSlotIntent(slot));
+        bo.Send(new DropHeldItemIntent());
+        got = Run(bo, 1);
+        var dropped = Assert.Single(got.OfType<GroundItemsChanged>().Single().Items);
+        Assert.Equal(pickup.Item, dropped.Item.Definition);
+        Assert.True(got.OfType<InventoryUpdated>().Single().Slots[slot].IsEmpty);
+
+        bo.Send(new InteractIntent(InteractTarget.Of(dropped.Id)));
+        bo.Send(new InteractIntent(InteractTarget.Of(pickup.Id)));
+        got = Run(bo, 1);
+        Assert.Equal(dropped.Id, Assert.Single(got.OfType<GroundItemsRemoved>().Single().Items));
+        Assert.Equal(pickup.Count, got.OfType<InventoryUpdated>().Single().Slots[slot].Count);
+        Assert.Empty(got.OfType<PickupsTaken>());
+    }
+
+    [Fact]
+    public void InventoryMovesSplitsSelectsAndRefusesAMoveThatDoesNotFit()
+    {
+        var cy = world.Join("Packer");
+        int logs = Give(cy, "log", 5);
+        cy.Send(new MoveItemIntent(logs, 3, 2));
+        cy.Send(new SelectHotbarSlotIntent(3));
+        var update = Run(cy, 1).OfType<InventoryUpdated>().Single();
+        Assert.Equal((3, 2), (update.Slots[logs].Count, update.Slots[3].Count));
+        Assert.Equal(3, update.SelectedSlot);
+        Assert.Equal((40d, 25d, 50d), (update.Weight, update.CarryThreshold, update.CarryLimit));
+        Assert.Equal(new ItemDefinitionId("log"), cy.Self.HeldItem);
+
+        // Part of a stack onto another item's stack does not fit: nothing changes, nothing is sent.
+        int branches = Give(cy, "branch", 3);
+        cy.Send(new MoveItemIntent(branches, 3, 1));
+        cy.Send(new MoveItemIntent(3, 9, 5));
+        Assert.Empty(Run(cy, 1).OfType<InventoryUpdated>());
+    }
+
+    [Fact]
+    public void CombiningDiscoversATechniqueThatIsThenMadeByName()
+    {
+        var di = world.Join("Maker");
+        di.Send(new MakeIntent("flint_hatchet"));
+        Assert.Equal(CraftRefusal.NotKnown, Run(di, 1).OfType<CraftResult>().Single().Refusal);
+        int branch = Give(di, "branch", 1), flint = Give(di, "flint", 2);
+        di.Send(new CombineIntent([flint, branch]));
+        var got = Run(di, 1);
+        var made = got.OfType<CraftResult>().Single();
+        Assert.Equal((CraftRefusal.None, "flint_hatchet", "hatchet", true),
+            (made.Refusal, made.Technique, made.Made.Definition.Value, made.Discovered));
+        Assert.Contains(got.OfType<KnowledgeUpdated>().Single().Entries, e => e.Id.Value == "flint_hatchet" && e.IsKnown);
+        Assert.Equal(["hatchet"], got.OfType<InventoryUpdated>().Single().Slots.Where(s => !s.IsEmpty).Select(s => s.Definition.Value));
+
+        di.Send(new MakeIntent("flint_hatchet"));
+        Assert.Equal(CraftRefusal.MissingInputs, Run(di, 1).OfType<CraftResult>().Single().Refusal);
+        Give(di, "branch", 1);
+        Give(di, "flint", 2);
+        di.Send(new MakeIntent("flint_hatchet"));
+        made = Run(di, 1).OfType<CraftResult>().Single();
+        Assert.Equal((CraftRefusal.None, false), (made.Refusal, made.Discovered));
+    }
+
+    [Fact]
+    public void TradingWithTheTraderAtWork()
+    {
+        var ed = world.Join("Seller");
+        var trader = StandByTrader(ed);
+        ed.Send(new TradeOfferIntent(trader, [new TradeLine(new("log"), 2)], []));
+        Assert.Equal(TradeRefusal.PlayerLacksItems, Run(ed, 1).OfType<TradeResult>().Single().Refusal);
+
+        Give(ed, "log", 3);
+        ed.Send(new InteractIntent(InteractTarget.Of(trader)));
+        var prices = Run(ed, 1).OfType<TraderPrices>().Single();
+        var logPrices = prices.Goods.Single(g => g.Item.Value == "log").BuyPrices;
+        int coins = logPrices[0] + logPrices[1];
+        ed.Send(new TradeOfferIntent(trader, [new TradeLine(new("log"), 2)], [new TradeLine(new("coin"), coins)]));
+        var got = Run(ed, 1);
+        Assert.Equal(new TradeResult(trader, TradeRefusal.None, coins, coins), got.OfType<TradeResult>().Single());
+        var slots = got.OfType<InventoryUpdated>().Single().Slots;
+        Assert.Equal((1, coins), (slots.Single(s => s.Definition.Value == "log").Count, slots.Single(s => s.Definition.Value == "coin").Count));
+        Assert.Equal(prices.TraderCoins - coins, got.OfType<TraderPrices>().Single().TraderCoins);
+
+        ed.Send(new TradeOfferIntent(trader, [], [new TradeLine(new("coin"), 1)]));
+        ed.Send(new TradeOfferIntent(trader, [new TradeLine(new("log"), 1)], [new TradeLine(new("coin"), 100)]));
+        ed.Send(new TradeOfferIntent(trader, [], [new TradeLine(new("bandage"), 6)]));
+        ed.Send(new TradeOfferIntent(trader, [new TradeLine(new("coin"), 1)], [new TradeLine(new("pelt"), 1)]));
+        ed.Send(new TradeOfferIntent(trader, [new TradeLine(new("log"), 1)], [new TradeLine(new("coin"), 1000)]));
+        ed.Send(new CloseTradeIntent(trader));
+        got = Run(ed, 1);
+        Assert.Equal([TradeRefusal.Unbalanced, TradeRefusal.Unbalanced, TradeRefusal.TraderLacksGoods, TradeRefusal.NotForSale, TradeRefusal.TraderLacksCoins],
+            got.OfType<TradeResult>().Select(r => r.Refusal));
+        Assert.Equal(new TradeClosed(trader, TradeCloseReason.Closed), got.OfType<TradeClosed>().Single());
+    }
+
+    // ---- helpers ----
+
+    uint _sequence;
+
+    List<ServerMessage> Run(WorldFixture.Client client, int ticks)
+    {
+        var got = new List<ServerMessage>();
+        for (int i = 0; i < ticks; i++)
+        {
+            world.Server.RunTick();
+            got.AddRange(client.Drain());
+        }
+        return got;
+    }
+
+    /// <summary>Turns the survivor by aiming along <paramref name="facing"/>, standing still.</summary>
+    void Face(WorldFixture.Client client, PlanarVector facing)
+    {
+        client.Send(new MoveIntent(++_sequence, PlanarVector.Zero, Gait.Walk, true, facing));
+        Run(client, 30);
+        client.Send(new MoveIntent(++_sequence, PlanarVector.Zero, Gait.Walk, false, facing));
+        Run(client, 1);
+    }
+
+    DebugTeleportResult Teleport(WorldFixture.Client client, RegionCoord region, double x, double z)
+    {
+        client.Send(new DebugTeleportRequest(region, x, z));
+        // The ground around the target may still be generating on the store's workers.
+        for (int i = 0; i < 3000; i++, Thread.Sleep(2))
+            if (Run(client, 1).OfType<DebugTeleportResult>().LastOrDefault() is { } result)
+                return result;
+        throw new TimeoutException("no teleport result");
+    }
+
+    /// <summary>Gives by the debug command and returns the last slot holding the item.</summary>
+    int Give(WorldFixture.Client client, string item, int count, int halfStars = 5)
+    {
+        client.Send(new DebugGiveItemRequest(item, count, halfStars));
+        var slots = Run(client, 1).OfType<InventoryUpdated>().Last().Slots;
+        return slots.ToList().FindLastIndex(s => s.Definition.Value == item);
+    }
+
+    /// <summary>
+    /// Swings until the tree falls or the tool breaks, noting each blow's progress on the tree
+    /// (a fall as -1), and returns what came back meanwhile.
+    /// </summary>
+    List<ServerMessage> Chop(WorldFixture.Client client, TreeRecord tree, List<double> progress)
+    {
+        var got = new List<ServerMessage>();
+        for (int swing = 0; swing < 60 && !progress.Contains(-1) && !got.OfType<ItemBroke>().Any(); swing++)
+        {
+            client.Send(new PrimaryActionIntent());
+            var fresh = Run(client, 30);
+            got.AddRange(fresh);
+            foreach (var change in fresh.OfType<TreesChanged>().SelectMany(m => m.Changes).Where(c => c.Tree == tree.Id))
+                progress.Add(change.Felled ? -1 : change.Progress);
+        }
+        return got;
+    }
+
+    /// <summary>Stands the survivor on the first generated pickup of the item near its home it can stand on.</summary>
+    ForagePickup StandAtForage(WorldFixture.Client client, string item)
+    {
+        var home = client.Self.Position.Region;
+        var generator = new WorldGenerator(new GenerationContext(world.Server.Seed, world.Generation));
+        foreach (var region in Enumerable.Range(0, 25).Select(i => new RegionCoord(home.X + i % 5 - 2, home.Z + i / 5 - 2)))
+            foreach (var pickup in generator.Generate(region).Forage.Where(p => p.Item.Value == item))
+                if (Teleport(client, region, pickup.LocalX + 0.5, pickup.LocalZ).Refusal == TeleportRefusal.None)
+                    return pickup;
+        throw new InvalidOperationException($"no {item} to stand at");
+    }
+
+    /// <summary>Stands the survivor a step from the trader, who is at work, and returns the trader.</summary>
+    CharacterId StandByTrader(WorldFixture.Client client)
+    {
+        var trader = world.Server.DescribeNpcs().Single(n => n.TraderCoins >= 0);
+        Assert.Equal(NpcActivity.AtWork, trader.Activity);
+        foreach (var (dx, dz) in new[] { (1.5, 0d), (-1.5, 0d), (0d, 1.5), (0d, -1.5) })
+        {
+            var spot = WorldPosition.FromWorldMetres(trader.X + dx, 0, trader.Z + dz);
+            if (Teleport(client, spot.Region, spot.LocalX, spot.LocalZ).Refusal == TeleportRefusal.None)
+                return trader.Character;
+        }
+        throw new InvalidOperationException("nowhere to stand by the trader");
+    }
+
+    /// <summary>Stands the survivor west of a lone generated tree in its region, facing it.</summary>
+    (RegionCoord Region, TreeRecord Tree) StandBeside(WorldFixture.Client client, TreeId except = default)
+    {
+        var home = client.Self.Position.Region;
+        var generator = new WorldGenerator(new GenerationContext(world.Server.Seed, world.Generation));
+        foreach (var region in Enumerable.Range(0, 25).Select(i => new RegionCoord(home.X + i % 5 - 2, home.Z + i / 5 - 2)))
+        {
+            var trees = generator.Generate(region).Data.Trees;
+            foreach (var tree in trees)
+            {
+                if (tree.Id == except || trees.Any(o => o.Id != tree.Id && Math.Abs(o.LocalX - tree.LocalX) < 4 && Math.Abs(o.LocalZ - tree.LocalZ) < 4)
+                    || Teleport(client, region, tree.LocalX - tree.TrunkRadius - 0.7, tree.LocalZ).Refusal != TeleportRefusal.None)
+                    continue;
+                Face(client, new PlanarVector(1, 0));
+                return (region, tree);
+            }
+        }
+        throw new InvalidOperationException("no lone tree to stand beside");
+    }
+}
