@@ -216,8 +216,18 @@ public sealed class CombatJobTests
         Assert.Equal(pack.Length, watcher.Received.OfType<CharacterAppeared>().Count(a => a.Definition == CharacterDefinitionId.Wolf));
         world.PlaceNear(watcher, den.Centre.X, den.Centre.Z, 70);
         var ann = world.Add("Ann");
-        world.PlaceNear(ann, den.Centre.X, den.Centre.Z, 10);
 
+        // Standing still behind a wolf she goes unseen; running there she is heard.
+        world.PlaceNear(ann, den.Centre.X, den.Centre.Z, 45);
+        var wolf = CombatWorld.Seen(ann, pack[0].Character);
+        Assert.Equal(TeleportRefusal.None, world.Teleport(ann, wolf.Position.WorldX - wolf.Facing.X * 9, wolf.Position.WorldZ - wolf.Facing.Z * 9));
+        Assert.Equal(WolfMind.Unaware, world.Server.DescribeCreatures()[0].Mind);
+        world.Move(ann, wolf.Facing * -1, Gait.Run);
+        world.Tick(20, () => world.Server.DescribeCreatures()[0].Mind != WolfMind.Unaware);
+        Assert.Equal((WolfMind.Suspicious, ann.Character), (world.Server.DescribeCreatures()[0].Mind, world.Server.DescribeCreatures()[0].Target));
+
+        world.Move(ann, PlanarVector.Zero);
+        world.PlaceNear(ann, den.Centre.X, den.Centre.Z, 10);
         var minds = new HashSet<WolfMind>();
         var phases = new HashSet<WolfPhase>();
         var last = new Dictionary<CharacterId, WolfMind>();
