@@ -271,6 +271,8 @@ public sealed class LauncherJobTests : IDisposable
         public Run(string[] switches)
         {
             _output = TextWriter.Synchronized(_printed);
+            // A process runs one launcher; the last one's screen lookup (its node is gone) stays behind in UiTheme.
+            UiTheme.AutoScreen = null;
             Console.SetIn(_desktop);
             Console.SetOut(_output);
             Console.SetError(_output);
