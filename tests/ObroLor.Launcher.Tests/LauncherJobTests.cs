@@ -150,7 +150,7 @@ public sealed class LauncherJobTests : IDisposable
             run.Press(nameof(PlayMenuItem.VerifyFiles));
             Assert.True(SpinWait.SpinUntil(() => Log().Contains("Verified 0.1.0: 2 files checked, 1 repaired"), 10_000));
             run.Press(nameof(PlayMenuItem.OpenGameFolder));
-            Assert.True(SpinWait.SpinUntil(() => run.Output.Contains("OS.ShellOpen: " + Games), 5_000));
+            Assert.True(SpinWait.SpinUntil(() => run.Output.Contains($"OS.ShellOpen: {Games}{System.Environment.NewLine}"), 5_000));
         }
 
         Assert.Equal(good, File.ReadAllBytes(world));
