@@ -1,4 +1,5 @@
 using ObroLor.Core.Characters;
+using ObroLor.Core.Combat;
 using ObroLor.Core.Crafting;
 using ObroLor.Core.Generation.Forage;
 using ObroLor.Core.Npcs;
@@ -34,7 +35,7 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
 
         // A poor hatchet (six uses) on the next tree breaks and leaves the hand.
         ann.Send(new SelectHotbarSlotIntent(Give(ann, "hatchet", 1, halfStars: 1)));
-        got = Chop(ann, StandBeside(ann, except: tree.Id).Tree, []);
+        got = Chop(ann, StandBeside(ann).Tree, []);
         Assert.Contains(got.OfType<ItemBroke>(), b => b.Item.Condition.IsBroken);
 
         // Away past the streamed view and back: the region comes in again with the tree felled.
@@ -146,9 +147,126 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         Assert.Equal(new TradeClosed(trader, TradeCloseReason.Closed), got.OfType<TradeClosed>().Single());
     }
 
+    [Fact]
+    public void TheRuinChestRollsFromTheSeedKeepsAPerPlayerLedgerAndClosesWhenWalkedAway()
+    {
+        var fi = world.Join("Looter");
+        var gus = world.Join("Second");
+        var chest = ContainerRef.Chest(Generator.Ruin.Chest.Id);
+        foreach (var who in new[] { fi, gus })
+        {
+            who.Send(new DebugCommandRequest(DebugCommand.GoToRuin));
+            who.Send(new OpenContainerIntent(chest));
+        }
+        var rolled = Run(fi, 1).OfType<ContainerContents>().Single();
+        Assert.True(rolled.IsOpen);
+        Assert.Equal(["coin", "bandage"], rolled.Items.Select(i => i.Definition.Value));
+        Assert.Equal(rolled.Items.AsEnumerable(), gus.Drain().OfType<ContainerContents>().Single().Items);
+
+        fi.Send(new TakeFromContainerIntent(chest, 0));
+        var got = Run(fi, 1);
+        Assert.Equal(rolled.Items[0], got.OfType<InventoryUpdated>().Single().Slots[0]);
+        Assert.True(got.OfType<ContainerContents>().Single().Items[0].IsEmpty);
+        fi.Send(new TakeFromContainerIntent(chest, TakeFromContainerIntent.All));
+        got = Run(fi, 1);
+        Assert.Equal(rolled.Items[1], got.OfType<InventoryUpdated>().Single().Slots[1]);
+        Assert.All(got.OfType<ContainerContents>().Single().Items, i => Assert.True(i.IsEmpty));
+
+        // The other player's share is untouched, until a full pack leaves no room for it.
+        Give(gus, "log", 80);
+        gus.Send(new TakeFromContainerIntent(chest, TakeFromContainerIntent.All));
+        var refused = Run(gus, 1).OfType<ContainerContents>().Single();
+        Assert.Equal((ContainerRefusal.NoRoom, true), (refused.Refusal, refused.IsOpen));
+        Assert.Equal(rolled.Items.AsEnumerable(), refused.Items);
+
+        // Closed, it stays quiet; opened again and walked away from, it closes itself.
+        fi.Send(new CloseContainerIntent(chest));
+        Assert.Empty(Run(fi, 1).OfType<ContainerContents>());
+        fi.Send(new OpenContainerIntent(chest));
+        Run(fi, 1);
+        var ruin = Generator.Ruin.Chest.Position;
+        var away = WorldPosition.FromWorldMetres(ruin.X + 30, 0, ruin.Z);
+        fi.Send(new DebugTeleportRequest(away.Region, away.LocalX, away.LocalZ));
+        got = Run(fi, 5);
+        Assert.Equal(new ContainerContents(chest, [], false), got.OfType<ContainerContents>().Single(), ContentsComparer);
+    }
+
+    [Fact]
+    public void AWolfsCorpseGivesItsPeltAndAPackResetClearsItsLedger()
+    {
+        var hal = world.Join("Hunter");
+        hal.Send(new SelectHotbarSlotIntent(Give(hal, "hatchet", 1, halfStars: 10)));
+        hal.Send(new DebugCommandRequest(DebugCommand.GoToWolves));
+        var corpse = Hunt(hal);
+        var spot = WorldPosition.FromWorldMetres(corpse.Position.WorldX + 0.8, 0, corpse.Position.WorldZ);
+        Teleport(hal, spot.Region, spot.LocalX, spot.LocalZ);
+
+        var body = new ContainerRef(ContainerKind.Corpse, corpse.Character.Value);
+        hal.Send(new OpenContainerIntent(body));
+        hal.Send(new TakeFromContainerIntent(body, TakeFromContainerIntent.All));
+        var got = Run(hal, 1);
+        Assert.Equal(["1 x pelt", "empty"], got.OfType<ContainerContents>().Select(c => c.Items.Single().ToString()));
+        Assert.Contains(got.OfType<InventoryUpdated>().Single().Slots, i => i.Definition.Value == "pelt");
+
+        int ledger = world.Server.DescribeSaveTables().LootStates;
+        hal.Send(new DebugCommandRequest(DebugCommand.ResetPack));
+        got = Run(hal, 1);
+        Assert.Contains(got.OfType<CorpseRemoved>(), r => r.Character == corpse.Character);
+        Assert.Contains(got.OfType<ContainerContents>(), c => c.Container == body && !c.IsOpen);
+        Assert.Equal(ledger - 1, world.Server.DescribeSaveTables().LootStates);
+    }
+
+    /// <summary>The loop the items serve: forage a branch and flint, craft the hatchet, chop, sell the logs.</summary>
+    [Fact]
+    public void ChopToTradeLoop()
+    {
+        var jo = world.Join("Woodcutter");
+        foreach (var item in new[] { "branch", "flint", "flint" })
+        {
+            var pickup = StandAtForage(jo, item);
+            jo.Send(new InteractIntent(InteractTarget.Of(pickup.Id)));
+            Assert.NotEmpty(Run(jo, 1).OfType<PickupsTaken>());
+        }
+        var slots = jo.Received.OfType<InventoryUpdated>().Last().Slots.ToList();
+        jo.Send(new CombineIntent([slots.FindIndex(s => s.Definition.Value == "branch"), slots.FindIndex(s => s.Definition.Value == "flint")]));
+        var made = Run(jo, 1).OfType<CraftResult>().Single();
+        Assert.Equal("hatchet", made.Made.Definition.Value);
+
+        jo.Send(new SelectHotbarSlotIntent(jo.Received.OfType<InventoryUpdated>().Last().Slots.IndexOf(made.Made)));
+        var tree = StandBeside(jo).Tree;
+        var felled = new List<double>();
+        var logs = Chop(jo, tree, felled).OfType<GroundItemsChanged>().SelectMany(m => m.Items).Where(i => i.Item.Definition.Value == "log").ToList();
+        Assert.Equal(-1, felled[^1]);
+        foreach (var log in logs)
+        {
+            Teleport(jo, log.Position.Region, log.Position.LocalX + 0.5, log.Position.LocalZ);
+            jo.Send(new InteractIntent(InteractTarget.Of(log.Id)));
+            Run(jo, 1);
+        }
+        int carried = jo.Received.OfType<InventoryUpdated>().Last().Slots.Where(s => s.Definition.Value == "log").Sum(s => s.Count);
+        Assert.Equal(logs.Count, carried);
+
+        var trader = StandByTrader(jo);
+        jo.Send(new InteractIntent(InteractTarget.Of(trader)));
+        int coins = Run(jo, 1).OfType<TraderPrices>().Single().Goods.Single(g => g.Item.Value == "log").BuyPrices.Take(carried).Sum();
+        jo.Send(new TradeOfferIntent(trader, [new TradeLine(new("log"), carried)], [new TradeLine(new("coin"), coins)]));
+        var got = Run(jo, 1);
+        Assert.Equal(TradeRefusal.None, got.OfType<TradeResult>().Single().Refusal);
+        Assert.Equal(coins, got.OfType<InventoryUpdated>().Single().Slots.Single(s => s.Definition.Value == "coin").Count);
+    }
+
     // ---- helpers ----
 
     uint _sequence;
+    static WorldGenerator? _generator;
+    /// <summary>Trees the tests of this world have already gone to, so each goes to a fresh one.</summary>
+    static readonly HashSet<TreeId> _struck = [];
+
+    /// <summary>The client's own generator for this world, as the game rebuilds the ground it streams.</summary>
+    WorldGenerator Generator => _generator ??= new WorldGenerator(new GenerationContext(world.Server.Seed, world.Generation));
+
+    static readonly IEqualityComparer<ContainerContents> ContentsComparer = EqualityComparer<ContainerContents>.Create(
+        (a, b) => a!.Container == b!.Container && a.IsOpen == b.IsOpen && a.Refusal == b.Refusal && a.Items.SequenceEqual(b.Items));
 
     List<ServerMessage> Run(WorldFixture.Client client, int ticks)
     {
@@ -206,11 +324,34 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         return got;
     }
 
+    /// <summary>
+    /// Goes at the nearest wolf, aiming at it and swinging in reach, healed now and then,
+    /// until a wolf's corpse appears.
+    /// </summary>
+    CorpseState Hunt(WorldFixture.Client client)
+    {
+        var self = client.Character;
+        for (int tick = 0; tick < 9000; tick++)
+        {
+            // Read from this tick's messages: the client's whole history grows with every tick.
+            var fresh = Run(client, 1);
+            if (fresh.OfType<CorpseAppeared>().FirstOrDefault(c => c.Corpse.Definition == CharacterDefinitionId.Wolf) is { } dead)
+                return dead.Corpse;
+            var me = fresh.OfType<WorldSnapshot>().Last().Characters.Single(c => c.Character == self).Position;
+            var wolf = world.Server.DescribeCreatures().MinBy(w => Math.Pow(w.X - me.WorldX, 2) + Math.Pow(w.Z - me.WorldZ, 2))!;
+            var toward = new PlanarVector((float)(wolf.X - me.WorldX), (float)(wolf.Z - me.WorldZ));
+            client.Send(new MoveIntent(++_sequence, toward.Length > 1.4 ? toward.NormalisedOrZero(0) : PlanarVector.Zero, Gait.Run, true, toward));
+            if (toward.Length < 2) client.Send(new PrimaryActionIntent());
+            if (tick % 60 == 0) client.Send(new DebugCommandRequest(DebugCommand.Heal));
+        }
+        throw new TimeoutException("no wolf fell");
+    }
+
     /// <summary>Stands the survivor on the first generated pickup of the item near its home it can stand on.</summary>
     ForagePickup StandAtForage(WorldFixture.Client client, string item)
     {
         var home = client.Self.Position.Region;
-        var generator = new WorldGenerator(new GenerationContext(world.Server.Seed, world.Generation));
+        var generator = Generator;
         foreach (var region in Enumerable.Range(0, 25).Select(i => new RegionCoord(home.X + i % 5 - 2, home.Z + i / 5 - 2)))
             foreach (var pickup in generator.Generate(region).Forage.Where(p => p.Item.Value == item))
                 if (Teleport(client, region, pickup.LocalX + 0.5, pickup.LocalZ).Refusal == TeleportRefusal.None)
@@ -232,17 +373,17 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         throw new InvalidOperationException("nowhere to stand by the trader");
     }
 
-    /// <summary>Stands the survivor west of a lone generated tree in its region, facing it.</summary>
-    (RegionCoord Region, TreeRecord Tree) StandBeside(WorldFixture.Client client, TreeId except = default)
+    /// <summary>Stands the survivor west of a lone generated tree near it, not gone to before, facing it.</summary>
+    (RegionCoord Region, TreeRecord Tree) StandBeside(WorldFixture.Client client)
     {
         var home = client.Self.Position.Region;
-        var generator = new WorldGenerator(new GenerationContext(world.Server.Seed, world.Generation));
+        var generator = Generator;
         foreach (var region in Enumerable.Range(0, 25).Select(i => new RegionCoord(home.X + i % 5 - 2, home.Z + i / 5 - 2)))
         {
             var trees = generator.Generate(region).Data.Trees;
             foreach (var tree in trees)
             {
-                if (tree.Id == except || trees.Any(o => o.Id != tree.Id && Math.Abs(o.LocalX - tree.LocalX) < 4 && Math.Abs(o.LocalZ - tree.LocalZ) < 4)
+                if (!_struck.Add(tree.Id) || trees.Any(o => o.Id != tree.Id && Math.Abs(o.LocalX - tree.LocalX) < 4 && Math.Abs(o.LocalZ - tree.LocalZ) < 4)
                     || Teleport(client, region, tree.LocalX - tree.TrunkRadius - 0.7, tree.LocalZ).Refusal != TeleportRefusal.None)
                     continue;
                 Face(client, new PlanarVector(1, 0));
