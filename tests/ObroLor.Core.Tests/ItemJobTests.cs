@@ -1,14 +1,14 @@
 using ObroLor.Core.Characters;
 using ObroLor.Core.Combat;
 using ObroLor.Core.Crafting;
-using ObroLor.Core.Generation.Forage;
-using ObroLor.Core.Npcs;
-using ObroLor.Core.Trade;
 using ObroLor.Core.Generation;
+using ObroLor.Core.Generation.Forage;
 using ObroLor.Core.Generation.Regions;
 using ObroLor.Core.Items;
 using ObroLor.Core.Networking;
+using ObroLor.Core.Npcs;
 using ObroLor.Core.Simulation;
+using ObroLor.Core.Trade;
 using ObroLor.Core.World;
 
 namespace ObroLor.Core.Tests;
