@@ -145,6 +145,12 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         Assert.Equal([TradeRefusal.Unbalanced, TradeRefusal.Unbalanced, TradeRefusal.TraderLacksGoods, TradeRefusal.NotForSale, TradeRefusal.TraderLacksCoins],
             got.OfType<TradeResult>().Select(r => r.Refusal));
         Assert.Equal(new TradeClosed(trader, TradeCloseReason.Closed), got.OfType<TradeClosed>().Single());
+
+        // Reopened and walked away from, the window closes itself.
+        ed.Send(new InteractIntent(InteractTarget.Of(trader)));
+        var self = Run(ed, 1).OfType<WorldSnapshot>().Last().Characters.Single(c => c.Character == ed.Character).Position;
+        Teleport(ed, self.Region, self.LocalX + 8, self.LocalZ);
+        Assert.Equal(new TradeClosed(trader, TradeCloseReason.OutOfReach), ed.Received.OfType<TradeClosed>().Last());
     }
 
     [Fact]
