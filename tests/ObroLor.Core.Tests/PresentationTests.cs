@@ -135,6 +135,23 @@ public sealed class PresentationTests
     }
 
     [Fact]
+    public void AmbienceHearsTheSeaOnACoast()
+    {
+        // The shipped world is all land; with no continent cell the home slice stays land and the sea lies a few km off.
+        var coast = new EditedSource(Source, "world/climate.json", text => text.Replace("\"continent_chance\": 1,", "\"continent_chance\": 0,"));
+        var world = new WorldGenerator(new GenerationContext(7, GenerationDefinitions.Load(coast)));
+        AmbienceDefinition ambience = AudioDefinitions.Load(Source).Ambience;
+        var regions = new Dictionary<RegionCoord, RegionData>();
+        RegionData At(RegionCoord coord) => regions.TryGetValue(coord, out var data) ? data : regions[coord] = world.Generate(coord).Data;
+
+        // Sea-level water over the first sea bed on a coarse walk out from the origin is heard as sea, not as lake or river.
+        (double X, double Z) sea = (from x in Enumerable.Range(0, 9) from z in Enumerable.Range(0, 9)
+            select (X: x * 1000.0, Z: z * 1000.0)).First(p => world.SurfaceAt(p.X, p.Z) == SurfaceType.SeaBed);
+        AmbiencePlace bySea = AmbienceListener.Judge(world.Biomes, At, ambience.Features, sea.X, sea.Z, 0, 0);
+        Assert.True(bySea.Sea > 0.5 && bySea.Lake == 0 && bySea.River == 0, $"{bySea}");
+    }
+
+    [Fact]
     public void PlacesOfAGeneratedWorldKeepTheirNames()
     {
         PlaceNames names = PlaceNames.Load(Source);
@@ -247,6 +264,15 @@ public sealed class PresentationTests
         Assert.Equal("Auto (2)", GuiScale.Label(GuiScale.Auto, 1920, 1080));
         Assert.Equal("2", GuiScale.Label(5, 1280, 720));
         Assert.Equal((16, 48), (UiTextSizes.FontSizeFor(2), UiTextSizes.DisplayFontSize(2)));
+    }
+
+    /// <summary>The served data with one file's text edited.</summary>
+    private sealed class EditedSource(IDataSource inner, string path, Func<string, string> edit) : IDataSource
+    {
+        public string Describe(string relativePath) => inner.Describe(relativePath);
+
+        public string? TryReadText(string relativePath) =>
+            relativePath == path && inner.TryReadText(path) is { } text ? edit(text) : inner.TryReadText(relativePath);
     }
 
     private static JsonObject PaletteJson() =>
