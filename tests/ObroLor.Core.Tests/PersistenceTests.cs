@@ -229,13 +229,4 @@ public sealed class PersistenceTests(SavedWorld world) : IClassFixture<SavedWorl
         }
         return ~crc;
     }
-
-    /// <summary>Serves the data with one file changed, as a later build's content would be.</summary>
-    sealed class EditedSource(IDataSource inner, string path, Func<string, string> edit) : IDataSource
-    {
-        public string Describe(string relativePath) => inner.Describe(relativePath);
-
-        public string? TryReadText(string relativePath) =>
-            relativePath == path && inner.TryReadText(path) is { } text ? edit(text) : inner.TryReadText(relativePath);
-    }
 }

@@ -266,15 +266,6 @@ public sealed class PresentationTests
         Assert.Equal((16, 48), (UiTextSizes.FontSizeFor(2), UiTextSizes.DisplayFontSize(2)));
     }
 
-    /// <summary>The served data with one file's text edited.</summary>
-    private sealed class EditedSource(IDataSource inner, string path, Func<string, string> edit) : IDataSource
-    {
-        public string Describe(string relativePath) => inner.Describe(relativePath);
-
-        public string? TryReadText(string relativePath) =>
-            relativePath == path && inner.TryReadText(path) is { } text ? edit(text) : inner.TryReadText(relativePath);
-    }
-
     private static JsonObject PaletteJson() =>
         JsonNode.Parse(File.ReadAllText(Path.Combine(DataRoot, PaletteDefinition.FilePath)))!.AsObject();
 }
