@@ -136,7 +136,7 @@ public sealed class AccessTests : IDisposable
 
     private string Folder(string name) => Directory.CreateDirectory(Path.Combine(_files.FullName, "downloads", name)).FullName;
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         TcpListener probe = new(IPAddress.Loopback, 0);
         probe.Start();

@@ -213,6 +213,22 @@ public sealed class LauncherJobTests : IDisposable
         Assert.False(status.CheckDue(checkedAt + LauncherStatus.FocusGap, focusGained: false));
     }
 
+    [Fact]
+    public void A_changed_code_is_refused_by_the_tester_service_and_the_code_screen_comes_back_with_the_problem()
+    {
+        using ObroLor.Stubs.AccessService service = new(AccessTests.FreePort());
+        using Run run = new(["--access-url", service.Uri.AbsoluteUri, "--public-key", PublicKey, "--install-root", Games, "--launcher-data", Data]);
+        run.Until("sign-in");
+        run.Press("UseCode");
+        run.Until("code");
+        run.On(w => ((LineEdit)w.FindChild("Code", true, false)).Text = "7K3QD-M2XWA-9RTHE-Q4N8B");
+        run.Press("Continue");
+
+        Assert.True(SpinWait.SpinUntil(() => run.On(w => (w.Screen, (w.FindChild("Warning", true, false) as Label)?.Text))
+            == ("code", "This tester code is not valid any more. Ask for a new one."), 10_000), run.Output);
+        Assert.False(File.Exists(Path.Combine(Data, "tester-code")), "a refused code is not kept");
+    }
+
     /// <summary>The current run's log, read beside the launcher that writes it.</summary>
     private string Log()
     {
