@@ -7,8 +7,9 @@
  *
  * The desktop's part also arrives here: Ctrl+C or SIGTERM is the window's close button (the close
  * request goes to every node, then the tree quits), and a line on standard input of "focus",
- * "close", "key NAME" (F11, Alt+Enter) or "choose ID" is the window gaining focus, being closed, a
- * key press, or a click on the item with that id in the open menu.
+ * "close", "key NAME" (F11, Alt+Enter), "choose ID" or "text STRING" is the window gaining focus,
+ * being closed, a key press, a click on the item with that id in the open menu, or STRING typed
+ * into the focused line edit followed by Enter.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -41,6 +42,8 @@ public static class MainLoop
                 else if (Key(line) is { } key) context.Post(_ => tree.Root.PushUnhandledKey(key), null);
                 else if (line.Trim().Split(' ') is ["choose", var item] && long.TryParse(item, out var id))
                     context.Post(_ => Choose(tree, id), null);
+                else if (line.TrimStart().StartsWith("text ", StringComparison.Ordinal))
+                    context.Post(_ => Type(tree, line.TrimStart()[5..]), null);
             }
         }) { IsBackground = true, Name = "desktop events" };
         desktop.Start();
@@ -86,6 +89,14 @@ public static class MainLoop
     {
         foreach (var node in tree.Root.Walk().ToList())
             if (node is PopupMenu menu && menu.Choose(id)) return;
+    }
+
+    /// <summary>Typing into the focused line edit, then Enter.</summary>
+    private static void Type(SceneTree tree, string text)
+    {
+        if (tree.Root.FocusOwner is not LineEdit edit) return;
+        edit.Text = text;
+        edit.Submit();
     }
 
     /// <summary>The window's close button: every node hears the request, then the tree quits.</summary>
