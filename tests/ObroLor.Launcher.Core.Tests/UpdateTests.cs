@@ -113,6 +113,22 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
+    public async Task AnEmptyFileInstallsAndIsRepaired()
+    {
+        var install = new GameInstall(_kit.Folder("game"), _kit.PublicKey);
+        _kit.Stage(Kit.Request(_kit.Export("v1", ("ObroLor.x86_64", Program), ("data/empty.bin", [])), "0.1.0"));
+
+        await Updater(install).InstallAsync(await Updater(install).CheckAsync(default), null, default);
+        string empty = ManifestPaths.ToDisk(install.VersionFolder(Kit.Version("0.1.0")), "data/empty.bin");
+        Assert.Equal(0, new FileInfo(empty).Length);
+
+        File.Delete(empty);
+        var repair = await Updater(install).RepairAsync(null, default);
+        Assert.Equal((2, 1), (repair!.Checked, repair.Repaired));
+        Assert.Equal(0, new FileInfo(empty).Length);
+    }
+
+    [Fact]
     public async Task CheckRefusesAnotherChannelPlatformOrAnOlderBuild()
     {
         var install = new GameInstall(_kit.Folder("game"), _kit.PublicKey);

@@ -75,9 +75,9 @@ public sealed class Downloader
         }
 
         var transferred = 0L;
-        // When have equals size the network is skipped, and the existing part goes straight to the
-        // hash check below.
-        if (have < size)
+        // When an existing part has the full size the network is skipped, and it goes straight to
+        // the hash check below; an empty object with no part yet is opened, so its part is created.
+        if (have < size || !File.Exists(part))
         {
             var (body, offset) = await _source.OpenAsync(link, have, cancellation)
                 .ConfigureAwait(false);
