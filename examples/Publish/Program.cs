@@ -59,7 +59,17 @@ if (args.Length == 1)
     File.WriteAllBytes(Path.Combine(export, "data", "world.bin"), data);
 }
 
-if (ExportCheck.Problems(export) is { Count: > 0 } problems)
+IReadOnlyList<string> problems;
+try
+{
+    problems = ExportCheck.Problems(export);
+}
+catch (InvalidDataException error)
+{
+    // A .pck the check cannot read is a problem of the export like the others.
+    problems = [error.Message];
+}
+if (problems.Count > 0)
 {
     Console.Error.WriteLine("The export is not fit for a release:\n  " + string.Join("\n  ", problems));
     return 1;
