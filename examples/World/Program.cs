@@ -96,6 +96,11 @@ static void Print(IClientConnection client)
                 + string.Concat(s.Characters.Where(c => !c.Owner.IsNone).Select(c => $" [{c.Character} at {c.Position} {c.Movement} stamina {c.Stamina:0.0}]")),
             MapRevealed m => $"  < MapRevealed {m.Regions.Length} regions complete={m.Complete}",
             CharacterAppeared a => $"  < CharacterAppeared {a.Character} {a.Definition} owner {a.Owner} {a.Role}",
+            InventoryUpdated i => $"  < InventoryUpdated {i.Character} weight {i.Weight} slots"
+                + string.Concat(i.Slots.Select(slot => slot.IsEmpty ? " [-]" : $" [{slot.Definition} x{slot.Count}]")),
+            KnowledgeUpdated k => $"  < KnowledgeUpdated {k.Character} {k.Entries.Length} entries" + string.Concat(k.Entries.Select(e => $" [{e.Id} {e.State} {e.Practice}]")),
+            BodyUpdated b => $"  < BodyUpdated {b.Character}" + string.Concat(b.Parts.Select(p =>
+                $" [{p.Part} cut {p.Cut} bruise {p.Bruise}{(p.Bleeding ? " bleeding" : "")}{(p.Bandaged ? " bandaged" : "")}]")),
             _ => $"  < {message}",
         });
     }

@@ -3,7 +3,7 @@
  * simulation fills while the tick runs and reads afterwards to tell players. The lists keep the
  * order things happened and keep repeats, while the sets and the dictionary are keyed by
  * CharacterId. Every property is get-only, so the same collection objects live for the whole
- * object's life and are emptied in place by Clear.
+ * object's life and are emptied in place: by Clear, and the noises by CreatureSystem.
  */
 using ObroLor.Core.Actions;
 using ObroLor.Core.Characters;
@@ -60,7 +60,8 @@ internal sealed class TickEvents
     public List<CharacterId> CorpsesRemoved { get; } = new();
 
     /// <summary>
-    /// Empties every collection in place, so references taken earlier stay valid but see nothing.
+    /// Empties every collection but <see cref="Noises"/> in place, so references taken earlier stay
+    /// valid but see nothing; CreatureSystem clears the noises once the wolves have heard them.
     /// It has to run between ticks, or the next report would repeat this tick's events.
     /// </summary>
     public void Clear()
