@@ -126,9 +126,9 @@ public sealed class PresentationTests
         Assert.Equal(1.0, inVillage.Biomes.Sum(biome => biome.Weight), 6);
         Assert.Contains(inVillage.Biomes, biome => biome.Id == "forest");
 
-        // The first lake bed on a coarse walk out from the origin is heard as a lake.
-        (double X, double Z) lake = (from x in Enumerable.Range(0, 9) from z in Enumerable.Range(0, 9)
-            select (X: x * 1000.0, Z: z * 1000.0)).First(p => world.SurfaceAt(p.X, p.Z) == SurfaceType.LakeBed);
+        // The first lake bed on a coarse walk south-east from the origin is heard as a lake.
+        (double X, double Z) lake = (from x in Enumerable.Range(0, 9) from z in Enumerable.Range(0, 10)
+            select (X: x * 1000.0, Z: z * -1000.0)).First(p => world.SurfaceAt(p.X, p.Z) == SurfaceType.LakeBed);
         AmbiencePlace byLake = Judge(lake.X, lake.Z);
         Assert.True(byLake.Lake > 0.5 && byLake.River == 0, $"{byLake}");
         Assert.True(ambience.Beds[0].LevelAt(TimeOfDay.At(Simulation.Value.Clock.Light, 12), byLake) > 0);
@@ -137,9 +137,8 @@ public sealed class PresentationTests
     [Fact]
     public void AmbienceHearsTheSeaOnACoast()
     {
-        // The shipped world is all land; with no continent cell the home slice stays land and the sea lies a few km off.
-        var coast = new EditedSource(Source, "world/climate.json", text => text.Replace("\"continent_chance\": 1,", "\"continent_chance\": 0,"));
-        var world = new WorldGenerator(new GenerationContext(7, GenerationDefinitions.Load(coast)));
+        // The shipped world has inland seas; for seed 7 the walk meets one 8 km by 8 km off the origin.
+        WorldGenerator world = World.Value;
         AmbienceDefinition ambience = AudioDefinitions.Load(Source).Ambience;
         var regions = new Dictionary<RegionCoord, RegionData>();
         RegionData At(RegionCoord coord) => regions.TryGetValue(coord, out var data) ? data : regions[coord] = world.Generate(coord).Data;
