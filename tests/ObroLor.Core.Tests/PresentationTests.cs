@@ -126,6 +126,12 @@ public sealed class PresentationTests
         Assert.Equal(1.0, inVillage.Biomes.Sum(biome => biome.Weight), 6);
         Assert.Contains(inVillage.Biomes, biome => biome.Id == "forest");
 
+        // The river bed is heard beside the creek and not in the village, away from water.
+        AmbienceBed river = ambience.Beds.Single(bed => bed.Id == "river");
+        TimeOfDay noon = TimeOfDay.At(Simulation.Value.Clock.Light, 12);
+        Assert.True(river.LevelAt(noon, byCreek) > 0);
+        Assert.Equal(0.0, river.LevelAt(noon, inVillage));
+
         // The first lake bed on a coarse walk south-east from the origin is heard as a lake.
         (double X, double Z) lake = (from x in Enumerable.Range(0, 9) from z in Enumerable.Range(0, 10)
             select (X: x * 1000.0, Z: z * -1000.0)).First(p => world.SurfaceAt(p.X, p.Z) == SurfaceType.LakeBed);
