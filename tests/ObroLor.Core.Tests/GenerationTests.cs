@@ -70,6 +70,18 @@ public class GenerationTests
         }
     }
 
+    [Fact]
+    public void A_river_of_the_shipped_data_cuts_its_bed_into_the_region_it_runs_through()
+    {
+        var world = World.Value;
+        var fields = world.Biomes.Fields;
+        var (i, j) = fields.Hydrology.TileAt(fields.OriginX + world.Plan.Spawn.X, fields.OriginZ + world.Plan.Spawn.Z);
+        var river = fields.Hydrology.Tile(i, j).Courses.First(course => !course.ThroughLake);
+        double x = river.X(river.Count / 2) - fields.OriginX, z = river.Z(river.Count / 2) - fields.OriginZ;
+        var region = world.Generate(WorldPosition.FromWorldMetres(x, 0, z).Region);
+        Assert.Contains(SurfaceType.RiverBed, region.Data.Surfaces.ToArray());
+    }
+
     static (RegionData Data, double LocalX, double LocalZ) At(GeneratedSlice slice, double x, double z)
     {
         var coord = WorldPosition.FromWorldMetres(x, 0, z).Region;
