@@ -137,7 +137,7 @@ public sealed class PresentationTests
             select (X: x * 1000.0, Z: z * -1000.0)).First(p => world.SurfaceAt(p.X, p.Z) == SurfaceType.LakeBed);
         AmbiencePlace byLake = Judge(lake.X, lake.Z);
         Assert.True(byLake.Lake > 0.5 && byLake.River == 0, $"{byLake}");
-        Assert.True(ambience.Beds[0].LevelAt(TimeOfDay.At(Simulation.Value.Clock.Light, 12), byLake) > 0);
+        Assert.True(ambience.Beds[0].LevelAt(noon, byLake) > 0);
     }
 
     [Fact]
