@@ -190,8 +190,6 @@ public partial class Control : CanvasItem
         NotifyThemeChanged();
     }
 
-    internal void RaiseGuiInput(InputEvent @event) => GuiInput?.Invoke(@event);
-
     private void NotifyThemeChanged()
     {
         _Notification((int)NotificationThemeChanged);

@@ -14,7 +14,6 @@ public partial class Node : GodotObject
 
     private static long _lastId;
     private readonly List<Node> _children = [];
-    private readonly HashSet<string> _groups = new(StringComparer.Ordinal);
     private Node _parent;
     private SceneTree _tree;
     private bool _ready;
@@ -117,7 +116,8 @@ public partial class Node : GodotObject
         return null;
     }
 
-    public bool IsInGroup(StringName group) => _groups.Contains(group);
+    // Nodes made in code join no group.
+    public bool IsInGroup(StringName group) => false;
 
     internal bool IsInsideTree => _tree is not null;
 
@@ -127,7 +127,7 @@ public partial class Node : GodotObject
     internal IEnumerable<Node> Walk()
     {
         yield return this;
-        foreach (var child in _children.ToList())
+        foreach (var child in _children)
             foreach (var node in child.Walk())
                 yield return node;
     }

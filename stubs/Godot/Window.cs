@@ -40,7 +40,6 @@ public partial class Window : Viewport
     private Vector2I _windowedSize;
     private ModeEnum _mode = ModeEnum.Windowed;
     private readonly Dictionary<string, object> _overrides = new(StringComparer.Ordinal);
-    private bool _isRoot;
 
     public enum ModeEnum : long
     {
@@ -147,11 +146,8 @@ public partial class Window : Viewport
 
     internal override Vector2I PixelSize => _size;
 
-    internal bool IsRoot => _isRoot;
-
     internal void MakeRoot(SceneTree tree)
     {
-        _isRoot = true;
         EnterTree(tree);
         PropagateReady();
     }
