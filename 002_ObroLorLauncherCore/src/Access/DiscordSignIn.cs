@@ -29,8 +29,6 @@ public sealed class DiscordSignIn
 
     private const string Alphabet = "0123456789ABCDEFGHJKMNPQRSTVWXYZ";
 
-    private static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
-
     private readonly HttpClient _http;
     private readonly Uri _root;
 
@@ -42,7 +40,7 @@ public sealed class DiscordSignIn
     }
 
     /// <summary>A fresh secret for one sign-in: 32 random bytes as unpadded base64url.</summary>
-    public static string NewVerifier() => Base64Url(RandomNumberGenerator.GetBytes(32));
+    public static string NewVerifier() => LaunchTicket.Base64Url(RandomNumberGenerator.GetBytes(32));
 
     /// <summary>The short code shown in the launcher while the browser signs in.</summary>
     public static string ConfirmationCode(string verifier)
@@ -61,7 +59,7 @@ public sealed class DiscordSignIn
     /// The page the browser opens: <c>GET discord/start?challenge=CHALLENGE</c>. The service sends the
     /// browser on to Discord and, once Discord answers, ties that account to the challenge.
     /// </summary>
-    public Uri StartUri(string verifier) => new(_root, "discord/start?challenge=" + Base64Url(Hash(verifier)));
+    public Uri StartUri(string verifier) => new(_root, "discord/start?challenge=" + LaunchTicket.Base64Url(Hash(verifier)));
 
     /// <summary>
     /// Waits for the sign-in the browser was sent to: <c>POST discord/session</c> with
@@ -115,7 +113,7 @@ public sealed class DiscordSignIn
     {
         try
         {
-            return await _http.PostAsJsonAsync(new Uri(_root, path), body, Json, cancellation).ConfigureAwait(false);
+            return await _http.PostAsJsonAsync(new Uri(_root, path), body, DiscordSession.Json, cancellation).ConfigureAwait(false);
         }
         catch (HttpRequestException exception)
         {
@@ -128,15 +126,12 @@ public sealed class DiscordSignIn
     }
 
     private static byte[] Hash(string verifier) => SHA256.HashData(Encoding.ASCII.GetBytes(verifier));
-
-    private static string Base64Url(byte[] bytes) =>
-        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }
 
 /// <summary>A finished Discord sign-in: the name to show and the token requests are made with.</summary>
 public sealed record DiscordSession(string Name, string Token)
 {
-    private static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
+    internal static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
     /// <summary>A session from its <see cref="Serialize"/>d text (or the service's reply), or null for none.</summary>
     public static DiscordSession? Parse(string? text)

@@ -180,7 +180,7 @@ public static class LaunchTicket
     /// Standard base64 made URL-safe and unpadded: the bytes FB FF give "+/8=", which becomes
     /// "-_8".
     /// </summary>
-    private static string Base64Url(byte[] bytes) =>
+    internal static string Base64Url(byte[] bytes) =>
         Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     private static byte[]? FromBase64Url(string text)
