@@ -173,7 +173,7 @@ internal sealed class CoarseGrid
     public double Relief(int index, double radius)
     {
         // Throws away the mean and keeps only the highest minus the lowest height.
-        return HeightRange(index, radius, out _);
+        return Range(Height, index, radius, out _);
     }
 
     /// <summary>
@@ -183,15 +183,25 @@ internal sealed class CoarseGrid
     {
         // Runs the same scan as Relief. A caller that wants both values scans the neighbourhood
         // twice.
-        _ = HeightRange(index, radius, out var mean);
+        _ = Range(Height, index, radius, out var mean);
 
         return mean;
     }
 
     /// <summary>
-    /// The height range and the mean height over the nodes within the radius.
+    /// The mean forest density over the nodes within the radius.
     /// </summary>
-    private double HeightRange(int index, double radius, out double mean)
+    public double MeanDensity(int index, double radius)
+    {
+        _ = Range(Density, index, radius, out var mean);
+
+        return mean;
+    }
+
+    /// <summary>
+    /// The range and the mean of the values (heights or densities) over the nodes within the radius.
+    /// </summary>
+    private double Range(double[] values, int index, double radius, out double mean)
     {
         var i = I(index);
         var j = J(index);
@@ -221,7 +231,7 @@ internal sealed class CoarseGrid
                     continue;
                 }
 
-                var at = Height[Index(m, n)];
+                var at = values[Index(m, n)];
 
                 lowest = Math.Min(lowest, at);
                 highest = Math.Max(highest, at);

@@ -514,7 +514,7 @@ internal static class WorldPlanGenerator
 
         private double MeanHeight(int node, double radius) => Field(1, radius, n => _grid.MeanHeight(n, radius))[node];
 
-        private double MeanDensity(int node, double radius) => Field(2, radius, n => DensityOver(n, radius))[node];
+        private double MeanDensity(int node, double radius) => Field(2, radius, n => _grid.MeanDensity(n, radius))[node];
 
         private double[] Field(int kind, double radius, Func<int, double> measure)
         {
@@ -530,29 +530,6 @@ internal static class WorldPlanGenerator
             }
 
             return values;
-        }
-
-        private double DensityOver(int node, double radius)
-        {
-            var centre = _grid.Point(node);
-            var reach = (int)Math.Floor(radius / _grid.Spacing);
-            var (i, j) = (_grid.I(node), _grid.J(node));
-            var sum = 0.0;
-            var count = 0;
-            for (var n = Math.Max(0, j - reach); n <= Math.Min(_grid.NodesPerSide - 1, j + reach); n++)
-            {
-                for (var m = Math.Max(0, i - reach); m <= Math.Min(_grid.NodesPerSide - 1, i + reach); m++)
-                {
-                    var at = _grid.Index(m, n);
-                    if (_grid.Point(at).DistanceTo(centre) <= radius)
-                    {
-                        sum += _grid.Density[at];
-                        count++;
-                    }
-                }
-            }
-
-            return sum / count;
         }
 
         private int Nearest(PlanPoint point)
