@@ -59,7 +59,7 @@ public sealed partial class WorldGenerator
             for (var sx = 0; sx < Side; sx++)
             {
                 double x = coord.MinWorldX + sx, z = coord.MinWorldZ + sz;
-                var ground = Column(locale, x, z, withPools: true);
+                var ground = Column(locale, x, z);
                 var surface = ground.Surface;
                 if (muddy && IsNatural(surface) && ground.Level - ground.Height < DryDepth)
                 {
@@ -86,17 +86,8 @@ public sealed partial class WorldGenerator
 
         // Samples past the border come from the neighbours' own ground, each neighbourhood built once.
         var neighbours = new Dictionary<RegionCoord, Locale> { [coord] = locale };
-        var edges = EdgeFinder.Find(coord, heights, levels, Context.Definitions.Relief.Edges, (x, z) =>
-        {
-            var at = WorldPosition.FromWorldMetres(x, 0, z).Region;
-            if (!neighbours.TryGetValue(at, out var near))
-            {
-                near = new Locale(this, at);
-                neighbours[at] = near;
-            }
-
-            return Column(near, x, z, withPools: true).Height;
-        });
+        var edges = EdgeFinder.Find(coord, heights, levels, Context.Definitions.Relief.Edges,
+            (x, z) => Column(LocaleIn(neighbours, x, z), x, z).Height);
 
         var water = new RegionWater(levels, rock, edges, Reaches(locale));
         var obstacles = ObstaclesNear(coord);
@@ -205,7 +196,7 @@ public sealed partial class WorldGenerator
                 }
 
                 var index = NearestSample(lx, lz);
-                var ground = Bilinear(heights, lx, lz);
+                var ground = RegionData.Bilinear(heights, lx, lz);
                 if (!IsNatural(surfaces[index]) || levels[index] - heights[index] >= DryDepth
                     || ground > biomes.TreeLineAt(lx, lz)
                     || locale.Road.Nearest(x, z).Distance < _slice.Road.HalfWidth + rules.RoadClearance
@@ -278,8 +269,8 @@ public sealed partial class WorldGenerator
             }
         }
 
-        return Context.Definitions.FindTreeSpecies(new TreeSpeciesId(forest.Species[chosen].SpeciesId))
-            ?? Biomes.Set.SpeciesOf(biome)[chosen];
+        // The biome set resolved each share's species in the file's order when the data loaded.
+        return Biomes.Set.SpeciesOf(biome)[chosen];
     }
 
     /// <summary>The low plants: one draw per slot, thinner under the trees.</summary>
@@ -360,7 +351,7 @@ public sealed partial class WorldGenerator
                     continue;
                 }
 
-                plants.Add(new LowPlantRecord(j * perEdge + i, plant.Id, (float)lx, (float)lz, (float)Bilinear(heights, lx, lz),
+                plants.Add(new LowPlantRecord(j * perEdge + i, plant.Id, (float)lx, (float)lz, (float)RegionData.Bilinear(heights, lx, lz),
                     (float)radius, (float)GenMath.Lerp(plant.HeightMin, plant.HeightMax, Unit(6)),
                     (float)(Unit(7) * Math.Tau), (float)Unit(8)));
             }
@@ -406,7 +397,7 @@ public sealed partial class WorldGenerator
 
         void Add(ForageSource source, int slot, ItemDefinitionId item, double lx, double lz, double turn) =>
             pickups.Add(new ForagePickup(new GeneratedPickupId(coord, source, slot), item, 1, (float)lx, (float)lz,
-                (float)Bilinear(heights, lx, lz), (float)(turn * Math.Tau)));
+                (float)RegionData.Bilinear(heights, lx, lz), (float)(turn * Math.Tau)));
 
         // Branches: each tree draws for the ones lying between its trunk and the canopy's reach.
         var branches = rules.Branches;
@@ -464,7 +455,7 @@ public sealed partial class WorldGenerator
 
                 var lx = (ci + Unit(1)) * flint.CellSize;
                 var lz = (cj + Unit(2)) * flint.CellSize;
-                var rise = Bilinear(heights, lx, lz) - water;
+                var rise = RegionData.Bilinear(heights, lx, lz) - water;
                 if (water > double.MinValue && rise >= flint.BankMin && rise <= flint.BankMax && Clear(lx, lz))
                 {
                     Add(ForageSource.BankFlint, cj * cells + ci, flint.Item, lx, lz, Unit(3));
@@ -517,16 +508,4 @@ public sealed partial class WorldGenerator
     /// <summary>The index of the sample nearest a region-local point.</summary>
     private static int NearestSample(double lx, double lz) =>
         RegionData.SampleIndex((int)Math.Clamp(Math.Round(lx), 0, Side - 1), (int)Math.Clamp(Math.Round(lz), 0, Side - 1));
-
-    /// <summary>A value of the 65×65 grid at a region-local point, bilinearly.</summary>
-    private static double Bilinear(float[] values, double lx, double lz)
-    {
-        var cx = (int)Math.Clamp(Math.Floor(lx), 0, Side - 2);
-        var cz = (int)Math.Clamp(Math.Floor(lz), 0, Side - 2);
-        var fx = GenMath.Clamp01(lx - cx);
-        var fz = GenMath.Clamp01(lz - cz);
-        var bottom = GenMath.Lerp(values[RegionData.SampleIndex(cx, cz)], values[RegionData.SampleIndex(cx + 1, cz)], fx);
-        var top = GenMath.Lerp(values[RegionData.SampleIndex(cx, cz + 1)], values[RegionData.SampleIndex(cx + 1, cz + 1)], fx);
-        return GenMath.Lerp(bottom, top, fz);
-    }
 }

@@ -157,10 +157,10 @@ public sealed partial class WorldGenerator : IRegionSource
     public IReadOnlyList<StructureObstacle> Obstacles { get; }
 
     /// <summary>The ground height at a world point: terrain, works and water, as regions hold it.</summary>
-    public double GroundHeight(double x, double z) => Column(LocaleOf(x, z), x, z, withPools: true).Height;
+    public double GroundHeight(double x, double z) => Column(LocaleOf(x, z), x, z).Height;
 
     /// <summary>What the ground at a world point is, as the den and the outcrops judge it.</summary>
-    public SurfaceType SurfaceAt(double x, double z) => Column(LocaleOf(x, z), x, z, withPools: true).Surface;
+    public SurfaceType SurfaceAt(double x, double z) => Column(LocaleOf(x, z), x, z).Surface;
 
     /// <summary>Distance from a world point to the plan's stream line, metres.</summary>
     public double StreamDistance(double x, double z) => Plan.Stream.Nearest(x, z).Distance;
@@ -228,18 +228,17 @@ public sealed partial class WorldGenerator : IRegionSource
     /// The neighbourhood of the region holding a world point: read from the constructor's cache
     /// while layouts are being built, built fresh afterwards.
     /// </summary>
-    private Locale LocaleOf(double x, double z)
+    private Locale LocaleOf(double x, double z) =>
+        _building is null ? new Locale(this, WorldPosition.FromWorldMetres(x, 0, z).Region) : LocaleIn(_building, x, z);
+
+    /// <summary>The neighbourhood of the region holding a world point, built once into a cache.</summary>
+    private Locale LocaleIn(Dictionary<RegionCoord, Locale> cache, double x, double z)
     {
         var coord = WorldPosition.FromWorldMetres(x, 0, z).Region;
-        if (_building is null)
-        {
-            return new Locale(this, coord);
-        }
-
-        if (!_building.TryGetValue(coord, out var locale))
+        if (!cache.TryGetValue(coord, out var locale))
         {
             locale = new Locale(this, coord);
-            _building[coord] = locale;
+            cache[coord] = locale;
         }
 
         return locale;
@@ -278,9 +277,9 @@ public sealed partial class WorldGenerator : IRegionSource
 
     /// <summary>
     /// The ground at a world point: the terrain, then the road, the stream and the site pads, the
-    /// water near it, the pond, and the pools when asked.
+    /// water near it, the pond, and the pools.
     /// </summary>
-    private Ground Column(Locale locale, double x, double z, bool withPools)
+    private Ground Column(Locale locale, double x, double z)
     {
         double height, rock;
         if (Terrain.HomeWeight(x, z) <= 0.0)
@@ -375,24 +374,21 @@ public sealed partial class WorldGenerator : IRegionSource
             PondBasin(x, z, ref height, ref level, ref surface);
         }
 
-        if (withPools)
+        foreach (var pool in locale.Pools)
         {
-            foreach (var pool in locale.Pools)
+            var distance = GenMath.Length(x - pool.X, z - pool.Z);
+            if (distance < pool.Radius)
             {
-                var distance = GenMath.Length(x - pool.X, z - pool.Z);
-                if (distance < pool.Radius)
+                height = Math.Min(height, pool.BedAt(distance));
+                if (pool.Level > height)
                 {
-                    height = Math.Min(height, pool.BedAt(distance));
-                    if (pool.Level > height)
-                    {
-                        level = Math.Max(level, pool.Level);
-                        surface = SurfaceType.PoolBed;
-                    }
+                    level = Math.Max(level, pool.Level);
+                    surface = SurfaceType.PoolBed;
                 }
-                else if (distance < pool.Radius + Pools.Rules.MudRim && IsNatural(surface))
-                {
-                    surface = SurfaceType.Mud;
-                }
+            }
+            else if (distance < pool.Radius + Pools.Rules.MudRim && IsNatural(surface))
+            {
+                surface = SurfaceType.Mud;
             }
         }
 

@@ -146,7 +146,7 @@ public sealed class RegionData
     /// <summary>Height at a point inside this region, bilinear on the 65x65 grid.</summary>
     public double SampleHeight(double localX, double localZ) => Bilinear(_heights, localX, localZ);
 
-    private static double Bilinear(ReadOnlySpan<float> values, double localX, double localZ)
+    internal static double Bilinear(ReadOnlySpan<float> values, double localX, double localZ)
     {
         // The cell index is capped at SampleCount-2, so x+1 and z+1 always stay on the grid. Local
         // coordinates are in sample units because CellSize is 1.

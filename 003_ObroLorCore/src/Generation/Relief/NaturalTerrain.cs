@@ -130,7 +130,8 @@ public sealed class NaturalTerrain
         return hill.Height * 0.5 * (1.0 + Math.Cos(Math.PI * d));
     }
 
-    private Hill[] HillsOfCell(long i, long j) => _cells.GetOrAdd((i, j), key => GrowHills(key.I, key.J));
+    private Hill[] HillsOfCell(long i, long j) =>
+        _cells.GetOrAdd((i, j), static (key, terrain) => terrain.GrowHills(key.I, key.J), this);
 
     /// <summary>
     /// Seeds one cell's hills: a drawn count, each tried up to the placement attempts at a point
