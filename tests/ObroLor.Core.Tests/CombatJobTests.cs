@@ -62,15 +62,6 @@ public sealed class CombatWorld : WorldFixture
     public void Face(Client client, PlanarVector facing, bool guard = false)
         => client.Send(new MoveIntent(++_sequence, PlanarVector.Zero, Gait.Walk, !guard, facing, guard));
 
-    /// <summary>The latest snapshot of <paramref name="character"/> that <paramref name="viewer"/> has.</summary>
-    public static CharacterSnapshot Seen(Client viewer, CharacterId character)
-    {
-        // From the end: long runs gather thousands of messages.
-        for (int i = viewer.Received.Count - 1; ; i--)
-            if (viewer.Received[i] is WorldSnapshot snapshot && snapshot.Characters.Any(c => c.Character == character))
-                return snapshot.Characters.First(c => c.Character == character);
-    }
-
     /// <summary>Puts <paramref name="defender"/> 1.2 m from <paramref name="attacker"/>, the two facing each other.</summary>
     public void Square(Client attacker, Client defender)
     {
@@ -116,7 +107,7 @@ public sealed class CombatJobTests
         {
             var blow = world.Strike(ann, new PrimaryActionIntent());
             Assert.Equal((ann.Character, ben.Character, BlowOutcome.Landed), (blow.Attacker, blow.Target, blow.Outcome));
-            Assert.True(CombatWorld.Seen(ann, ben.Character).Flinching);
+            Assert.True(ann.Seen(ben.Character).Flinching);
             parts.Add(blow.Part);
             world.Tick(20);
         }
@@ -133,7 +124,7 @@ public sealed class CombatJobTests
         var parried = world.Strike(ann, new PrimaryActionIntent());
         Assert.Equal(BlowOutcome.Parried, parried.Outcome);
         Assert.Equal("", parried.Part);
-        Assert.True(CombatWorld.Seen(ben, ann.Character).Staggered);
+        Assert.True(ben.Seen(ann.Character).Staggered);
         Assert.True(ben.Self.Guarding);
 
         // Held past the parry window the guard blocks; a charged blow is gathered first.
@@ -193,12 +184,12 @@ public sealed class CombatJobTests
             .First(d => world.Teleport(ben, pond.Centre.X + d.X * (pond.OuterRadius + 1), pond.Centre.Z + d.Z * (pond.OuterRadius + 1)) == TeleportRefusal.None);
         var swimmer = ben.Character;
         world.Move(ben, bank * -1);
-        world.Tick(600, () => CombatWorld.Seen(ben, swimmer).Movement == MovementState.Swim);
+        world.Tick(600, () => ben.Seen(swimmer).Movement == MovementState.Swim);
         world.Move(ben, PlanarVector.Zero);
-        world.Tick(1200, () => CombatWorld.Seen(ben, swimmer).Stamina <= 0);
+        world.Tick(1200, () => ben.Seen(swimmer).Stamina <= 0);
         health = world.Body(swimmer).Health;
         world.Tick(60);
-        Assert.Equal(MovementState.Swim, CombatWorld.Seen(ben, swimmer).Movement);
+        Assert.Equal(MovementState.Swim, ben.Seen(swimmer).Movement);
         Assert.True(world.Body(swimmer).Health < health - 1);
     }
 
@@ -219,7 +210,7 @@ public sealed class CombatJobTests
 
         // Standing still behind a wolf she goes unseen; running there she is heard.
         world.PlaceNear(ann, den.Centre.X, den.Centre.Z, 45);
-        var wolf = CombatWorld.Seen(ann, pack[0].Character);
+        var wolf = ann.Seen(pack[0].Character);
         Assert.Equal(TeleportRefusal.None, world.Teleport(ann, wolf.Position.WorldX - wolf.Facing.X * 9, wolf.Position.WorldZ - wolf.Facing.Z * 9));
         Assert.Equal(WolfMind.Unaware, world.Server.DescribeCreatures()[0].Mind);
         world.Move(ann, wolf.Facing * -1, Gait.Run);
@@ -328,7 +319,7 @@ public sealed class CombatDuel(ITestOutputHelper output)
                 if (ann.Received[read] is SurvivorDied survivor) died = survivor.Death.Character;
                 if (ann.Received[read] is CharacterRemoved removed && wolves.Contains(removed.Character)) died = removed.Character;
             }
-            var me = CombatWorld.Seen(ann, self);
+            var me = ann.Seen(self);
             var near = world.Server.DescribeCreatures().OrderBy(w => Math.Pow(w.X - me.Position.WorldX, 2) + Math.Pow(w.Z - me.Position.WorldZ, 2)).FirstOrDefault();
             if (near is not null)
             {

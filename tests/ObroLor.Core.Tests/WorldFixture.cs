@@ -51,7 +51,14 @@ public class WorldFixture
         public InProcessConnection Link { get; } = link;
         public List<ServerMessage> Received { get; } = [];
         public PlayerId Player => Received.OfType<Welcome>().Last().Player;
-        public CharacterId Character => Received.OfType<CharacterAppeared>().Last(a => a.Owner == Player).Character;
+        public CharacterId Character
+        {
+            get
+            {
+                var player = Player;
+                return Received.OfType<CharacterAppeared>().Last(a => a.Owner == player).Character;
+            }
+        }
 
         public void Send(ClientMessage message) => Link.Client.Send(message);
 
@@ -65,9 +72,17 @@ public class WorldFixture
         }
 
         /// <summary>This survivor in the latest snapshot that holds it.</summary>
-        public CharacterSnapshot Self => Received.OfType<WorldSnapshot>()
-            .Last(s => s.Characters.Any(c => c.Character == Character))
-            .Characters.First(c => c.Character == Character);
+        public CharacterSnapshot Self => Seen(Character);
+
+        /// <summary>The latest snapshot of <paramref name="character"/> this link has.</summary>
+        public CharacterSnapshot Seen(CharacterId character)
+        {
+            // From the end: long runs gather thousands of messages.
+            for (int i = Received.Count - 1; i >= 0; i--)
+                if (Received[i] is WorldSnapshot snapshot && snapshot.Characters.Any(c => c.Character == character))
+                    return snapshot.Characters.First(c => c.Character == character);
+            throw new InvalidOperationException($"no snapshot holds {character}");
+        }
     }
 }
 
