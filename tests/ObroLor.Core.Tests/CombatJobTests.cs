@@ -18,9 +18,7 @@ public sealed class CombatWorld : WorldFixture
     readonly List<Client> _clients = [];
     uint _sequence;
 
-    public WorldGenerator Generated { get; }
-
-    public CombatWorld() => Generated = new(new GenerationContext(42, Generation));
+    public WorldGenerator Generated => Seed42.Value;
 
     public Client Add(string name)
     {

@@ -1,6 +1,4 @@
-using ObroLor.Core.Data;
 using ObroLor.Core.Generation;
-using ObroLor.Core.Generation.Definitions;
 using ObroLor.Core.Generation.Planning;
 
 namespace ObroLor.Core.Tests;
@@ -11,7 +9,7 @@ public class GenerationPlanTests
     [Fact]
     public void The_village_pad_stands_within_reach_of_the_stream_and_above_its_water_and_the_seed_repeats_the_plan()
     {
-        var definitions = GenerationDefinitions.Load(new DirectoryDataSource(Path.Combine(AppContext.BaseDirectory, "data")));
+        var definitions = WorldFixture.Data.Value.Generation;
         var plan = new WorldGenerator(new GenerationContext(1, definitions)).Plan;
         var rules = definitions.Slice.Sites.Village;
         var stream = definitions.Slice.Stream;

@@ -1,6 +1,4 @@
-using ObroLor.Core.Data;
 using ObroLor.Core.Generation;
-using ObroLor.Core.Generation.Definitions;
 using ObroLor.Core.Generation.Planning;
 using ObroLor.Core.Generation.Regions;
 using ObroLor.Core.World;
@@ -10,8 +8,7 @@ namespace ObroLor.Core.Tests;
 /// <summary>World and region generation from the project's data: deterministic, and the layouts in the ground.</summary>
 public class GenerationTests
 {
-    static readonly Lazy<WorldGenerator> World = new(() => new WorldGenerator(new GenerationContext(7,
-        GenerationDefinitions.Load(new DirectoryDataSource(Path.Combine(AppContext.BaseDirectory, "data"))))));
+    static readonly Lazy<WorldGenerator> World = WorldFixture.Seed7;
 
     [Fact]
     public void A_region_generates_the_same_twice_and_on_two_threads_at_once()

@@ -264,12 +264,11 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
     // ---- helpers ----
 
     uint _sequence;
-    static WorldGenerator? _generator;
     /// <summary>Trees the tests of this world have already gone to, so each goes to a fresh one.</summary>
     static readonly HashSet<TreeId> _struck = [];
 
     /// <summary>The client's own generator for this world, as the game rebuilds the ground it streams.</summary>
-    WorldGenerator Generator => _generator ??= new WorldGenerator(new GenerationContext(world.Server.Seed, world.Generation));
+    static WorldGenerator Generator => WorldFixture.Seed42.Value;
 
     static readonly IEqualityComparer<ContainerContents> ContentsComparer = EqualityComparer<ContainerContents>.Create(
         (a, b) => a!.Container == b!.Container && a.IsOpen == b.IsOpen && a.Refusal == b.Refusal && a.Items.SequenceEqual(b.Items));

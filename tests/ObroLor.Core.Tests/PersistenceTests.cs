@@ -1,8 +1,6 @@
 using System.Buffers.Binary;
 using ObroLor.Core.Characters;
 using ObroLor.Core.Data;
-using ObroLor.Core.Generation;
-using ObroLor.Core.Generation.Definitions;
 using ObroLor.Core.Networking;
 using ObroLor.Core.Persistence;
 using ObroLor.Core.Players;
@@ -12,24 +10,15 @@ using ObroLor.Core.Simulation.Definitions;
 namespace ObroLor.Core.Tests;
 
 /// <summary>One world started, played a little by a profiled player who then leaves, and saved.</summary>
-public sealed class SavedWorld
+public sealed class SavedWorld : WorldFixture
 {
     public static readonly ProfileId Profile = new(7, 11);
-    public readonly GenerationDefinitions Generation;
-    public readonly SimulationDefinitions Simulation;
-    public readonly string Digest;
-    public readonly WorldServer Server;
     public readonly WorldSave Save;
     public readonly CharacterId Survivor;
     public readonly ulong DigestOneTickOn;
 
     public SavedWorld()
     {
-        var source = new DigestingDataSource(new DirectoryDataSource(Path.Combine(AppContext.BaseDirectory, "data")));
-        Generation = GenerationDefinitions.Load(source);
-        Simulation = SimulationDefinitions.Load(source, Generation);
-        Digest = source.Digest;
-        Server = WorldServer.Start(42, Generation, Simulation, allowDebugCommands: true);
         var link = Join("Ann", Profile);
         var guest = Join("Bo", default);
         var victim = Join("Cy", new ProfileId(7, 12));
@@ -41,7 +30,7 @@ public sealed class SavedWorld
         victim.Client.Send(new DebugCommandRequest(DebugCommand.KillSelf));
         link.Client.Send(new DebugCommandRequest(DebugCommand.GoToRuin));
         for (int i = 0; i < 5; i++) Server.RunTick();
-        var chest = ContainerRef.Chest(new WorldGenerator(new GenerationContext(42, Generation)).Ruin.Chest.Id);
+        var chest = ContainerRef.Chest(Seed42.Value.Ruin.Chest.Id);
         link.Client.Send(new OpenContainerIntent(chest));
         Server.RunTick();
         link.Client.Send(new TakeFromContainerIntent(chest, -1));

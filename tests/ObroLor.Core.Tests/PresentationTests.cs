@@ -5,7 +5,6 @@ using ObroLor.Core.Characters;
 using ObroLor.Core.Combat;
 using ObroLor.Core.Data;
 using ObroLor.Core.Generation;
-using ObroLor.Core.Generation.Definitions;
 using ObroLor.Core.Generation.Naming;
 using ObroLor.Core.Generation.Planning;
 using ObroLor.Core.Generation.Regions;
@@ -21,17 +20,15 @@ public sealed class PresentationTests
 {
     private static readonly string DataRoot = Path.Combine(AppContext.BaseDirectory, "data");
     private static readonly IDataSource Source = new DirectoryDataSource(DataRoot);
-    private static readonly Lazy<SimulationDefinitions> Simulation =
-        new(() => SimulationDefinitions.Load(Source, GenerationDefinitions.Load(Source)));
-    private static readonly Lazy<WorldGenerator> World =
-        new(() => new WorldGenerator(new GenerationContext(7, GenerationDefinitions.Load(Source))));
+    private static SimulationDefinitions Simulation => WorldFixture.Data.Value.Simulation;
+    private static readonly Lazy<WorldGenerator> World = WorldFixture.Seed7;
 
     [Fact]
     public void AudioCuesNameBankSoundsForEveryUse()
     {
-        AudioDefinitions audio = AudioDefinitions.Load(Source, Simulation.Value.Items);
+        AudioDefinitions audio = AudioDefinitions.Load(Source, Simulation.Items);
         AudioCueDefinition cues = audio.Cues;
-        var hearing = Simulation.Value.WolfPack.Hearing;
+        var hearing = Simulation.WolfPack.Hearing;
 
         foreach (SurfaceType surface in Enum.GetValues<SurfaceType>())
         {
@@ -86,7 +83,7 @@ public sealed class PresentationTests
     public void AmbienceBedsAndEventsFollowTheTimeOfDayAndPlace()
     {
         AmbienceDefinition ambience = AudioDefinitions.Load(Source).Ambience;
-        var light = Simulation.Value.Clock.Light;
+        var light = Simulation.Clock.Light;
         TimeOfDay noon = TimeOfDay.At(light, 12), midnight = TimeOfDay.At(light, 0), dawn = TimeOfDay.At(light, 6);
         var forest = AmbiencePlace.Open with { Forest = 1 };
 
@@ -128,7 +125,7 @@ public sealed class PresentationTests
 
         // The river bed is heard beside the creek and not in the village, away from water.
         AmbienceBed river = ambience.Beds.Single(bed => bed.Id == "river");
-        TimeOfDay noon = TimeOfDay.At(Simulation.Value.Clock.Light, 12);
+        TimeOfDay noon = TimeOfDay.At(Simulation.Clock.Light, 12);
         Assert.True(river.LevelAt(noon, byCreek) > 0);
         Assert.Equal(0.0, river.LevelAt(noon, inVillage));
 
@@ -217,7 +214,7 @@ public sealed class PresentationTests
     [Fact]
     public void LightFollowsTheDay()
     {
-        var light = Simulation.Value.Clock.Light;
+        var light = Simulation.Clock.Light;
         LightingDefinition lighting = LightingDefinition.Load(Source);
         TimeOfDay previous = TimeOfDay.At(light, 0);
         for (double hour = 0.05; hour <= 24; hour += 0.05)

@@ -1,5 +1,6 @@
 using ObroLor.Core.Characters;
 using ObroLor.Core.Data;
+using ObroLor.Core.Generation;
 using ObroLor.Core.Generation.Definitions;
 using ObroLor.Core.Networking;
 using ObroLor.Core.Players;
@@ -14,12 +15,19 @@ namespace ObroLor.Core.Tests;
 /// </summary>
 public class WorldFixture
 {
-    static readonly Lazy<(GenerationDefinitions Generation, SimulationDefinitions Simulation, string Digest)> Data = new(() =>
+    public static readonly Lazy<(GenerationDefinitions Generation, SimulationDefinitions Simulation, string Digest)> Data = new(() =>
     {
         var source = new DigestingDataSource(new DirectoryDataSource(Path.Combine(AppContext.BaseDirectory, "data")));
         var generation = GenerationDefinitions.Load(source);
         return (generation, SimulationDefinitions.Load(source, generation), source.Digest);
     });
+
+    /// <summary>
+    /// The data's generators of seed 42 (this world's) and seed 7, built once per test run for the
+    /// tests that only read from them: generation is deterministic and safe on many threads.
+    /// </summary>
+    public static readonly Lazy<WorldGenerator> Seed42 = new(() => new WorldGenerator(new GenerationContext(42, Data.Value.Generation)));
+    public static readonly Lazy<WorldGenerator> Seed7 = new(() => new WorldGenerator(new GenerationContext(7, Data.Value.Generation)));
 
     public GenerationDefinitions Generation => Data.Value.Generation;
     public SimulationDefinitions Simulation => Data.Value.Simulation;

@@ -17,9 +17,7 @@ namespace ObroLor.Core.Tests;
 /// <summary>The shared world, and the same seed's generator for finding places in it.</summary>
 public sealed class GeneratedWorld : WorldFixture
 {
-    public WorldGenerator Generated { get; }
-
-    public GeneratedWorld() => Generated = new WorldGenerator(new GenerationContext(42, Generation));
+    public WorldGenerator Generated => Seed42.Value;
 
     /// <summary>Runs ticks as the game does, one frame's time per call, and returns what arrived.</summary>
     public List<ServerMessage> Tick(Client client, int ticks = 1)
