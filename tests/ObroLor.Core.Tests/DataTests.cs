@@ -39,27 +39,11 @@ public sealed class DataTests
     [Fact]
     public void ABrokenFieldIsNamedWithItsFile()
     {
-        string copy = Path.Combine(Path.GetTempPath(), "obrolor-data-" + Guid.NewGuid().ToString("N"), "data");
-        try
-        {
-            foreach (string file in Directory.GetFiles(DataRoot, "*.json", SearchOption.AllDirectories))
-            {
-                string target = Path.Combine(copy, Path.GetRelativePath(DataRoot, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                File.Copy(file, target);
-            }
-            string wolf = Path.Combine(copy, "characters", "wolf.json");
-            File.WriteAllText(wolf, File.ReadAllText(wolf).Replace("\"health\": 60", "\"health\": 60.5e9"));
+        var source = new DigestingDataSource(new EditedSource(new DirectoryDataSource(DataRoot), "characters/wolf.json",
+            text => text.Replace("\"health\": 60", "\"health\": 60.5e9")));
+        DataLoadException problem = Assert.Throws<DataLoadException>(() => LoadAll(source));
 
-            var source = new DigestingDataSource(new DirectoryDataSource(copy));
-            DataLoadException problem = Assert.Throws<DataLoadException>(() => LoadAll(source));
-
-            Assert.Equal("data/characters/wolf.json", problem.File);
-            Assert.Equal("health", problem.Field);
-        }
-        finally
-        {
-            Directory.Delete(Path.GetDirectoryName(copy)!, recursive: true);
-        }
+        Assert.Equal("data/characters/wolf.json", problem.File);
+        Assert.Equal("health", problem.Field);
     }
 }
