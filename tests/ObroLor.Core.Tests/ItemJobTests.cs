@@ -39,8 +39,8 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         Assert.Contains(got.OfType<ItemBroke>(), b => b.Item.Condition.IsBroken);
 
         // Away past the streamed view and back: the region comes in again with the tree felled.
-        Assert.Equal(TeleportRefusal.None, Teleport(ann, new RegionCoord(region.X + 6, region.Z), 20, 20).Refusal);
-        Teleport(ann, region, tree.LocalX - 3, tree.LocalZ);
+        Assert.Equal(TeleportRefusal.None, world.Teleport(ann, new RegionCoord(region.X + 6, region.Z), 20, 20).Refusal);
+        world.Teleport(ann, region, tree.LocalX - 3, tree.LocalZ);
         Assert.Contains(ann.Received.OfType<RegionEntered>().Last(e => e.Region == region).TreeChanges,
             c => c.Tree == tree.Id && c.Felled);
     }
@@ -51,21 +51,21 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         var bo = world.Join("Forager");
         var pickup = StandAtForage(bo, "flint");
         bo.Send(new InteractIntent(InteractTarget.Of(pickup.Id)));
-        var got = Run(bo, 1);
+        var got = world.Tick(bo);
         Assert.Contains(got.OfType<PickupsTaken>(), m => m.Pickups.Contains(pickup.Id));
         int slot = got.OfType<InventoryUpdated>().Single().Slots.ToList().FindIndex(s => s.Definition == pickup.Item);
         Assert.Equal(pickup.Count, got.OfType<InventoryUpdated>().Single().Slots[slot].Count);
 
         bo.Send(new SelectHotbarSlotIntent(slot));
         bo.Send(new DropHeldItemIntent());
-        got = Run(bo, 1);
+        got = world.Tick(bo);
         var dropped = Assert.Single(got.OfType<GroundItemsChanged>().Single().Items);
         Assert.Equal(pickup.Item, dropped.Item.Definition);
         Assert.True(got.OfType<InventoryUpdated>().Single().Slots[slot].IsEmpty);
 
         bo.Send(new InteractIntent(InteractTarget.Of(dropped.Id)));
         bo.Send(new InteractIntent(InteractTarget.Of(pickup.Id)));
-        got = Run(bo, 1);
+        got = world.Tick(bo);
         Assert.Equal(dropped.Id, Assert.Single(got.OfType<GroundItemsRemoved>().Single().Items));
         Assert.Equal(pickup.Count, got.OfType<InventoryUpdated>().Single().Slots[slot].Count);
         Assert.Empty(got.OfType<PickupsTaken>());
@@ -78,7 +78,7 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         int logs = Give(cy, "log", 5);
         cy.Send(new MoveItemIntent(logs, 3, 2));
         cy.Send(new SelectHotbarSlotIntent(3));
-        var update = Run(cy, 1).OfType<InventoryUpdated>().Single();
+        var update = world.Tick(cy).OfType<InventoryUpdated>().Single();
         Assert.Equal((3, 2), (update.Slots[logs].Count, update.Slots[3].Count));
         Assert.Equal(3, update.SelectedSlot);
         Assert.Equal((40d, 25d, 50d), (update.Weight, update.CarryThreshold, update.CarryLimit));
@@ -88,7 +88,7 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         int branches = Give(cy, "branch", 3);
         cy.Send(new MoveItemIntent(branches, 3, 1));
         cy.Send(new MoveItemIntent(3, 9, 5));
-        Assert.Empty(Run(cy, 1).OfType<InventoryUpdated>());
+        Assert.Empty(world.Tick(cy).OfType<InventoryUpdated>());
     }
 
     [Fact]
@@ -96,10 +96,10 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
     {
         var di = world.Join("Maker");
         di.Send(new MakeIntent("flint_hatchet"));
-        Assert.Equal(CraftRefusal.NotKnown, Run(di, 1).OfType<CraftResult>().Single().Refusal);
+        Assert.Equal(CraftRefusal.NotKnown, world.Tick(di).OfType<CraftResult>().Single().Refusal);
         int branch = Give(di, "branch", 1), flint = Give(di, "flint", 2);
         di.Send(new CombineIntent([flint, branch]));
-        var got = Run(di, 1);
+        var got = world.Tick(di);
         var made = got.OfType<CraftResult>().Single();
         Assert.Equal((CraftRefusal.None, "flint_hatchet", "hatchet", true),
             (made.Refusal, made.Technique, made.Made.Definition.Value, made.Discovered));
@@ -107,11 +107,11 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         Assert.Equal(["hatchet"], got.OfType<InventoryUpdated>().Single().Slots.Where(s => !s.IsEmpty).Select(s => s.Definition.Value));
 
         di.Send(new MakeIntent("flint_hatchet"));
-        Assert.Equal(CraftRefusal.MissingInputs, Run(di, 1).OfType<CraftResult>().Single().Refusal);
+        Assert.Equal(CraftRefusal.MissingInputs, world.Tick(di).OfType<CraftResult>().Single().Refusal);
         Give(di, "branch", 1);
         Give(di, "flint", 2);
         di.Send(new MakeIntent("flint_hatchet"));
-        made = Run(di, 1).OfType<CraftResult>().Single();
+        made = world.Tick(di).OfType<CraftResult>().Single();
         Assert.Equal((CraftRefusal.None, false), (made.Refusal, made.Discovered));
     }
 
@@ -121,15 +121,15 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         var ed = world.Join("Seller");
         var trader = StandByTrader(ed);
         ed.Send(new TradeOfferIntent(trader, [new TradeLine(new("log"), 2)], []));
-        Assert.Equal(TradeRefusal.PlayerLacksItems, Run(ed, 1).OfType<TradeResult>().Single().Refusal);
+        Assert.Equal(TradeRefusal.PlayerLacksItems, world.Tick(ed).OfType<TradeResult>().Single().Refusal);
 
         Give(ed, "log", 3);
         ed.Send(new InteractIntent(InteractTarget.Of(trader)));
-        var prices = Run(ed, 1).OfType<TraderPrices>().Single();
+        var prices = world.Tick(ed).OfType<TraderPrices>().Single();
         var logPrices = prices.Goods.Single(g => g.Item.Value == "log").BuyPrices;
         int coins = logPrices[0] + logPrices[1];
         ed.Send(new TradeOfferIntent(trader, [new TradeLine(new("log"), 2)], [new TradeLine(new("coin"), coins)]));
-        var got = Run(ed, 1);
+        var got = world.Tick(ed);
         Assert.Equal(new TradeResult(trader, TradeRefusal.None, coins, coins), got.OfType<TradeResult>().Single());
         var slots = got.OfType<InventoryUpdated>().Single().Slots;
         Assert.Equal((1, coins), (slots.Single(s => s.Definition.Value == "log").Count, slots.Single(s => s.Definition.Value == "coin").Count));
@@ -141,15 +141,15 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         ed.Send(new TradeOfferIntent(trader, [new TradeLine(new("coin"), 1)], [new TradeLine(new("pelt"), 1)]));
         ed.Send(new TradeOfferIntent(trader, [new TradeLine(new("log"), 1)], [new TradeLine(new("coin"), 1000)]));
         ed.Send(new CloseTradeIntent(trader));
-        got = Run(ed, 1);
+        got = world.Tick(ed);
         Assert.Equal([TradeRefusal.Unbalanced, TradeRefusal.Unbalanced, TradeRefusal.TraderLacksGoods, TradeRefusal.NotForSale, TradeRefusal.TraderLacksCoins],
             got.OfType<TradeResult>().Select(r => r.Refusal));
         Assert.Equal(new TradeClosed(trader, TradeCloseReason.Closed), got.OfType<TradeClosed>().Single());
 
         // Reopened and walked away from, the window closes itself.
         ed.Send(new InteractIntent(InteractTarget.Of(trader)));
-        var self = Run(ed, 1).OfType<WorldSnapshot>().Last().Characters.Single(c => c.Character == ed.Character).Position;
-        Teleport(ed, self.Region, self.LocalX + 8, self.LocalZ);
+        var self = world.Tick(ed).OfType<WorldSnapshot>().Last().Characters.Single(c => c.Character == ed.Character).Position;
+        world.Teleport(ed, self.Region, self.LocalX + 8, self.LocalZ);
         Assert.Equal(new TradeClosed(trader, TradeCloseReason.OutOfReach), ed.Received.OfType<TradeClosed>().Last());
     }
 
@@ -164,36 +164,36 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
             who.Send(new DebugCommandRequest(DebugCommand.GoToRuin));
             who.Send(new OpenContainerIntent(chest));
         }
-        var rolled = Run(fi, 1).OfType<ContainerContents>().Single();
+        var rolled = world.Tick(fi).OfType<ContainerContents>().Single();
         Assert.True(rolled.IsOpen);
         Assert.Equal(["coin", "bandage"], rolled.Items.Select(i => i.Definition.Value));
         Assert.Equal(rolled.Items.AsEnumerable(), gus.Drain().OfType<ContainerContents>().Single().Items);
 
         fi.Send(new TakeFromContainerIntent(chest, 0));
-        var got = Run(fi, 1);
+        var got = world.Tick(fi);
         Assert.Equal(rolled.Items[0], got.OfType<InventoryUpdated>().Single().Slots[0]);
         Assert.True(got.OfType<ContainerContents>().Single().Items[0].IsEmpty);
         fi.Send(new TakeFromContainerIntent(chest, TakeFromContainerIntent.All));
-        got = Run(fi, 1);
+        got = world.Tick(fi);
         Assert.Equal(rolled.Items[1], got.OfType<InventoryUpdated>().Single().Slots[1]);
         Assert.All(got.OfType<ContainerContents>().Single().Items, i => Assert.True(i.IsEmpty));
 
         // The other player's share is untouched, until a full pack leaves no room for it.
         Give(gus, "log", 80);
         gus.Send(new TakeFromContainerIntent(chest, TakeFromContainerIntent.All));
-        var refused = Run(gus, 1).OfType<ContainerContents>().Single();
+        var refused = world.Tick(gus).OfType<ContainerContents>().Single();
         Assert.Equal((ContainerRefusal.NoRoom, true), (refused.Refusal, refused.IsOpen));
         Assert.Equal(rolled.Items.AsEnumerable(), refused.Items);
 
         // Closed, it stays quiet; opened again and walked away from, it closes itself.
         fi.Send(new CloseContainerIntent(chest));
-        Assert.Empty(Run(fi, 1).OfType<ContainerContents>());
+        Assert.Empty(world.Tick(fi).OfType<ContainerContents>());
         fi.Send(new OpenContainerIntent(chest));
-        Run(fi, 1);
+        world.Tick(fi);
         var ruin = Generator.Ruin.Chest.Position;
         var away = WorldPosition.FromWorldMetres(ruin.X + 30, 0, ruin.Z);
         fi.Send(new DebugTeleportRequest(away.Region, away.LocalX, away.LocalZ));
-        got = Run(fi, 5);
+        got = world.Tick(fi, 5);
         Assert.Equal(new ContainerContents(chest, [], false), got.OfType<ContainerContents>().Single(), ContentsComparer);
     }
 
@@ -205,18 +205,18 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         hal.Send(new DebugCommandRequest(DebugCommand.GoToWolves));
         var corpse = Hunt(hal);
         var spot = WorldPosition.FromWorldMetres(corpse.Position.WorldX + 0.8, 0, corpse.Position.WorldZ);
-        Teleport(hal, spot.Region, spot.LocalX, spot.LocalZ);
+        world.Teleport(hal, spot.Region, spot.LocalX, spot.LocalZ);
 
         var body = new ContainerRef(ContainerKind.Corpse, corpse.Character.Value);
         hal.Send(new OpenContainerIntent(body));
         hal.Send(new TakeFromContainerIntent(body, TakeFromContainerIntent.All));
-        var got = Run(hal, 1);
+        var got = world.Tick(hal);
         Assert.Equal(["1 x pelt", "empty"], got.OfType<ContainerContents>().Select(c => c.Items.Single().ToString()));
         Assert.Contains(got.OfType<InventoryUpdated>().Single().Slots, i => i.Definition.Value == "pelt");
 
         int ledger = world.Server.DescribeSaveTables().LootStates;
         hal.Send(new DebugCommandRequest(DebugCommand.ResetPack));
-        got = Run(hal, 1);
+        got = world.Tick(hal);
         Assert.Contains(got.OfType<CorpseRemoved>(), r => r.Character == corpse.Character);
         Assert.Contains(got.OfType<ContainerContents>(), c => c.Container == body && !c.IsOpen);
         Assert.Equal(ledger - 1, world.Server.DescribeSaveTables().LootStates);
@@ -231,11 +231,11 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         {
             var pickup = StandAtForage(jo, item);
             jo.Send(new InteractIntent(InteractTarget.Of(pickup.Id)));
-            Assert.NotEmpty(Run(jo, 1).OfType<PickupsTaken>());
+            Assert.NotEmpty(world.Tick(jo).OfType<PickupsTaken>());
         }
         var slots = jo.Received.OfType<InventoryUpdated>().Last().Slots.ToList();
         jo.Send(new CombineIntent([slots.FindIndex(s => s.Definition.Value == "branch"), slots.FindIndex(s => s.Definition.Value == "flint")]));
-        var made = Run(jo, 1).OfType<CraftResult>().Single();
+        var made = world.Tick(jo).OfType<CraftResult>().Single();
         Assert.Equal("hatchet", made.Made.Definition.Value);
 
         jo.Send(new SelectHotbarSlotIntent(jo.Received.OfType<InventoryUpdated>().Last().Slots.IndexOf(made.Made)));
@@ -245,18 +245,18 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         Assert.Equal(-1, felled[^1]);
         foreach (var log in logs)
         {
-            Teleport(jo, log.Position.Region, log.Position.LocalX + 0.5, log.Position.LocalZ);
+            world.Teleport(jo, log.Position.Region, log.Position.LocalX + 0.5, log.Position.LocalZ);
             jo.Send(new InteractIntent(InteractTarget.Of(log.Id)));
-            Run(jo, 1);
+            world.Tick(jo);
         }
         int carried = jo.Received.OfType<InventoryUpdated>().Last().Slots.Where(s => s.Definition.Value == "log").Sum(s => s.Count);
         Assert.Equal(logs.Count, carried);
 
         var trader = StandByTrader(jo);
         jo.Send(new InteractIntent(InteractTarget.Of(trader)));
-        int coins = Run(jo, 1).OfType<TraderPrices>().Single().Goods.Single(g => g.Item.Value == "log").BuyPrices.Take(carried).Sum();
+        int coins = world.Tick(jo).OfType<TraderPrices>().Single().Goods.Single(g => g.Item.Value == "log").BuyPrices.Take(carried).Sum();
         jo.Send(new TradeOfferIntent(trader, [new TradeLine(new("log"), carried)], [new TradeLine(new("coin"), coins)]));
-        var got = Run(jo, 1);
+        var got = world.Tick(jo);
         Assert.Equal(TradeRefusal.None, got.OfType<TradeResult>().Single().Refusal);
         Assert.Equal(coins, got.OfType<InventoryUpdated>().Single().Slots.Single(s => s.Definition.Value == "coin").Count);
     }
@@ -273,41 +273,20 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
     static readonly IEqualityComparer<ContainerContents> ContentsComparer = EqualityComparer<ContainerContents>.Create(
         (a, b) => a!.Container == b!.Container && a.IsOpen == b.IsOpen && a.Refusal == b.Refusal && a.Items.SequenceEqual(b.Items));
 
-    List<ServerMessage> Run(WorldFixture.Client client, int ticks)
-    {
-        var got = new List<ServerMessage>();
-        for (int i = 0; i < ticks; i++)
-        {
-            world.Server.RunTick();
-            got.AddRange(client.Drain());
-        }
-        return got;
-    }
-
     /// <summary>Turns the survivor by aiming along <paramref name="facing"/>, standing still.</summary>
     void Face(WorldFixture.Client client, PlanarVector facing)
     {
         client.Send(new MoveIntent(++_sequence, PlanarVector.Zero, Gait.Walk, true, facing));
-        Run(client, 30);
+        world.Tick(client, 30);
         client.Send(new MoveIntent(++_sequence, PlanarVector.Zero, Gait.Walk, false, facing));
-        Run(client, 1);
-    }
-
-    DebugTeleportResult Teleport(WorldFixture.Client client, RegionCoord region, double x, double z)
-    {
-        client.Send(new DebugTeleportRequest(region, x, z));
-        // The ground around the target may still be generating on the store's workers.
-        for (int i = 0; i < 3000; i++, Thread.Sleep(2))
-            if (Run(client, 1).OfType<DebugTeleportResult>().LastOrDefault() is { } result)
-                return result;
-        throw new TimeoutException("no teleport result");
+        world.Tick(client);
     }
 
     /// <summary>Gives by the debug command and returns the last slot holding the item.</summary>
     int Give(WorldFixture.Client client, string item, int count, int halfStars = 5)
     {
         client.Send(new DebugGiveItemRequest(item, count, halfStars));
-        var slots = Run(client, 1).OfType<InventoryUpdated>().Last().Slots;
+        var slots = world.Tick(client).OfType<InventoryUpdated>().Last().Slots;
         return slots.ToList().FindLastIndex(s => s.Definition.Value == item);
     }
 
@@ -321,7 +300,7 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         for (int swing = 0; swing < 60 && !progress.Contains(-1) && !got.OfType<ItemBroke>().Any(); swing++)
         {
             client.Send(new PrimaryActionIntent());
-            var fresh = Run(client, 30);
+            var fresh = world.Tick(client, 30);
             got.AddRange(fresh);
             foreach (var change in fresh.OfType<TreesChanged>().SelectMany(m => m.Changes).Where(c => c.Tree == tree.Id))
                 progress.Add(change.Felled ? -1 : change.Progress);
@@ -339,7 +318,7 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         for (int tick = 0; tick < 9000; tick++)
         {
             // Read from this tick's messages: the client's whole history grows with every tick.
-            var fresh = Run(client, 1);
+            var fresh = world.Tick(client);
             if (fresh.OfType<CorpseAppeared>().FirstOrDefault(c => c.Corpse.Definition == CharacterDefinitionId.Wolf) is { } dead)
                 return dead.Corpse;
             var me = fresh.OfType<WorldSnapshot>().Last().Characters.Single(c => c.Character == self).Position;
@@ -359,7 +338,7 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         var generator = Generator;
         foreach (var region in Enumerable.Range(0, 25).Select(i => new RegionCoord(home.X + i % 5 - 2, home.Z + i / 5 - 2)))
             foreach (var pickup in generator.Generate(region).Forage.Where(p => p.Item.Value == item))
-                if (Teleport(client, region, pickup.LocalX + 0.5, pickup.LocalZ).Refusal == TeleportRefusal.None)
+                if (world.Teleport(client, region, pickup.LocalX + 0.5, pickup.LocalZ).Refusal == TeleportRefusal.None)
                     return pickup;
         throw new InvalidOperationException($"no {item} to stand at");
     }
@@ -372,7 +351,7 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
         foreach (var (dx, dz) in new[] { (1.5, 0d), (-1.5, 0d), (0d, 1.5), (0d, -1.5) })
         {
             var spot = WorldPosition.FromWorldMetres(trader.X + dx, 0, trader.Z + dz);
-            if (Teleport(client, spot.Region, spot.LocalX, spot.LocalZ).Refusal == TeleportRefusal.None)
+            if (world.Teleport(client, spot.Region, spot.LocalX, spot.LocalZ).Refusal == TeleportRefusal.None)
                 return trader.Character;
         }
         throw new InvalidOperationException("nowhere to stand by the trader");
@@ -389,7 +368,7 @@ public sealed class ItemJobTests(WorldFixture world) : IClassFixture<WorldFixtur
             foreach (var tree in trees)
             {
                 if (!_struck.Add(tree.Id) || trees.Any(o => o.Id != tree.Id && Math.Abs(o.LocalX - tree.LocalX) < 4 && Math.Abs(o.LocalZ - tree.LocalZ) < 4)
-                    || Teleport(client, region, tree.LocalX - tree.TrunkRadius - 0.7, tree.LocalZ).Refusal != TeleportRefusal.None)
+                    || world.Teleport(client, region, tree.LocalX - tree.TrunkRadius - 0.7, tree.LocalZ).Refusal != TeleportRefusal.None)
                     continue;
                 Face(client, new PlanarVector(1, 0));
                 return (region, tree);

@@ -6,6 +6,7 @@ using ObroLor.Core.Networking;
 using ObroLor.Core.Players;
 using ObroLor.Core.Simulation;
 using ObroLor.Core.Simulation.Definitions;
+using ObroLor.Core.World;
 
 namespace ObroLor.Core.Tests;
 
@@ -51,6 +52,26 @@ public class WorldFixture
         Server.RunTick();
         client.Drain();
         return client;
+    }
+
+    /// <summary>
+    /// Runs ticks as the game does, one frame's time per call (on a running server exactly one
+    /// tick each), and returns what arrived.
+    /// </summary>
+    public List<ServerMessage> Tick(Client client, int ticks = 1)
+    {
+        for (int i = 0; i < ticks; i++) Server.Advance(1d / 30);
+        return client.Drain();
+    }
+
+    public DebugTeleportResult Teleport(Client client, RegionCoord region, double x, double z)
+    {
+        client.Send(new DebugTeleportRequest(region, x, z));
+        // The ground around the target may still be generating on the store's workers.
+        for (int i = 0; i < 3000; i++, Thread.Sleep(2))
+            if (Tick(client).OfType<DebugTeleportResult>().LastOrDefault() is { } result)
+                return result;
+        throw new TimeoutException("no teleport result");
     }
 
     /// <summary>One joined link and everything it has received so far.</summary>

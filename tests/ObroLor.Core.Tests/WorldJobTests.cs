@@ -19,21 +19,10 @@ public sealed class GeneratedWorld : WorldFixture
 {
     public WorldGenerator Generated => Seed42.Value;
 
-    /// <summary>Runs ticks as the game does, one frame's time per call, and returns what arrived.</summary>
-    public List<ServerMessage> Tick(Client client, int ticks = 1)
-    {
-        for (int i = 0; i < ticks; i++) Server.Advance(1d / 30);
-        return client.Drain();
-    }
-
     public TeleportRefusal Teleport(Client client, double x, double z)
     {
         var at = WorldPosition.FromWorldMetres(x, 0, z);
-        client.Send(new DebugTeleportRequest(at.Region, at.LocalX, at.LocalZ));
-        // The ground around the target loads on the store's workers, in real time.
-        for (int i = 0; i < 300; i++, Thread.Sleep(10))
-            if (Tick(client).OfType<DebugTeleportResult>().FirstOrDefault() is { } result) return result.Refusal;
-        throw new TimeoutException("no teleport result");
+        return Teleport(client, at.Region, at.LocalX, at.LocalZ).Refusal;
     }
 }
 
@@ -297,18 +286,12 @@ public sealed class WorldJobDebugTests(GeneratedWorld world) : IClassFixture<Gen
 /// <summary>Pause and debug-off, on a world of their own: pausing needs a lone player.</summary>
 public sealed class WorldJobPauseTests(NoDebugWorld world) : IClassFixture<NoDebugWorld>
 {
-    List<ServerMessage> Tick(Client client)
-    {
-        world.Server.Advance(1d / 30);
-        return client.Drain();
-    }
-
     [Fact]
     public void TheHostAlonePausesAndASecondPlayerResumes()
     {
         var host = world.Join("Host", host: true);
         host.Send(new PauseRequest(true));
-        Assert.Contains(new PauseChanged(true, PauseRefusal.None), Tick(host));
+        Assert.Contains(new PauseChanged(true, PauseRefusal.None), world.Tick(host));
         long tick = world.Server.Clock.Tick;
         Assert.Equal(0, world.Server.Advance(1));
         Assert.Equal(tick, world.Server.Clock.Tick);
@@ -318,13 +301,13 @@ public sealed class WorldJobPauseTests(NoDebugWorld world) : IClassFixture<NoDeb
         Assert.Contains(new PauseChanged(false, PauseRefusal.PlayerJoined), host.Drain());
         Assert.False(world.Server.IsPaused);
         guest.Send(new PauseRequest(true));
-        Assert.Contains(new PauseChanged(false, PauseRefusal.NotHost), Tick(guest));
+        Assert.Contains(new PauseChanged(false, PauseRefusal.NotHost), world.Tick(guest));
         host.Send(new PauseRequest(true));
-        Assert.Contains(new PauseChanged(false, PauseRefusal.OtherPlayers), Tick(host));
+        Assert.Contains(new PauseChanged(false, PauseRefusal.OtherPlayers), world.Tick(host));
         Assert.True(world.Server.Advance(1d / 30) == 1);
         host.Send(new LeaveRequest());
         guest.Send(new LeaveRequest());
-        Tick(guest);
+        world.Tick(guest);
     }
 
     [Fact]
@@ -336,11 +319,11 @@ public sealed class WorldJobPauseTests(NoDebugWorld world) : IClassFixture<NoDeb
         player.Send(new DebugCommandRequest(DebugCommand.KillSelf));
         player.Send(new DebugGiveItemRequest("flint", 1, 2));
         player.Send(new DebugTeleportRequest(before.Region, 1, 1));
-        var got = Tick(player);
+        var got = world.Tick(player);
         Assert.Equal(TeleportRefusal.DebugCommandsOff, got.OfType<DebugTeleportResult>().Single().Refusal);
         Assert.DoesNotContain(got, m => m is InventoryUpdated or SurvivorDied or CharacterRemoved);
         Assert.Equal(before, player.Self.Position);
         player.Send(new LeaveRequest());
-        Tick(player);
+        world.Tick(player);
     }
 }
