@@ -49,7 +49,7 @@ public sealed class Kit : IDisposable
 
     /// <summary>Stages an export into <see cref="Staged"/>, patching against the previous stage's blobs.</summary>
     public StageResult Stage(StageRequest request, BuildManifest? previous = null, string? into = null) =>
-        BuildStager.Stage(request, previous, sha => Path.Combine(into ?? Staged, "game", "blobs", sha) is var blob && File.Exists(blob) ? blob : null,
+        BuildStager.Stage(request, previous, sha => ManifestPaths.ToDisk(into ?? Staged, StorageKeys.Blob(sha)) is var blob && File.Exists(blob) ? blob : null,
             PrivateKey, into ?? Staged);
 
     public static GameVersion Version(string text) => GameVersion.TryParse(text, out var version) ? version : throw new ArgumentException(text);

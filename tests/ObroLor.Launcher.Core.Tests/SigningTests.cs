@@ -18,20 +18,22 @@ public sealed class SigningTests : IDisposable
             "ObroLor.x86_64", "Notes", [new ManifestFile("ObroLor.x86_64", 3, Hash, [])]);
         byte[] bytes = manifest.ToJsonBytes();
         byte[] signature = ManifestSigning.Sign(bytes, _kit.PrivateKey);
+        using var other = new Kit();
 
         var opened = new SignedManifest(bytes, signature).Open(_kit.PublicKey);
 
         Assert.Equal("0.2.0 (abc)", opened.DisplayVersion);
         Assert.Equal(bytes, opened.ToJsonBytes());
         Assert.False(ManifestSigning.Verify(bytes, signature[..63], _kit.PublicKey));
-        Assert.False(ManifestSigning.Verify(bytes, signature, new Kit().PublicKey));
+        Assert.False(ManifestSigning.Verify(bytes, signature, other.PublicKey));
     }
 
     [Fact]
     public void ABadSignatureIsRefusedBeforeTheManifestOrListIsRead()
     {
         byte[] notJson = "{ not json"u8.ToArray();
-        byte[] wrong = ManifestSigning.Sign(notJson, new Kit().PrivateKey);
+        using var other = new Kit();
+        byte[] wrong = ManifestSigning.Sign(notJson, other.PrivateKey);
 
         var manifest = Assert.Throws<ManifestRejectedException>(() => new SignedManifest(notJson, wrong).Open(_kit.PublicKey));
         Assert.Contains("signature", manifest.Message);
@@ -85,6 +87,7 @@ public sealed class SigningTests : IDisposable
     {
         var now = DateTimeOffset.FromUnixTimeSeconds(1_800_000_000);
         var version = Kit.Version("0.2.0");
+        using var other = new Kit();
         string ticket = LaunchTicket.Issue(new LaunchTicketClaims(Hash, "beta", "linux-x64", version, now, now + LaunchTicket.Lifetime), _kit.PrivateKey);
         TicketVerdict Check(string? t = null, string channel = "beta", string platform = "linux-x64", string v = "0.2.0", double minutes = 0, byte[]? key = null) =>
             LaunchTicket.Check(t ?? ticket, key ?? _kit.PublicKey, Kit.Version(v), channel, platform, now.AddMinutes(minutes));
@@ -95,7 +98,7 @@ public sealed class SigningTests : IDisposable
         Assert.Equal(TicketVerdict.WrongPlatform, Check(platform: "windows-x64"));
         Assert.Equal(TicketVerdict.Expired, Check(minutes: 26));
         Assert.Equal(TicketVerdict.NotYetValid, Check(minutes: -11));
-        Assert.Equal(TicketVerdict.BadSignature, Check(key: new Kit().PublicKey));
+        Assert.Equal(TicketVerdict.BadSignature, Check(key: other.PublicKey));
         Assert.Equal(TicketVerdict.Malformed, Check(t: ticket + ".x"));
         Assert.Equal(TicketVerdict.Missing, LaunchTicket.Check("", _kit.PublicKey, version, "beta", "linux-x64", now));
         Assert.Equal(ticket, LaunchTicket.FromArguments(["--", "--launch-ticket=" + ticket, "--window-mode=windowed"]));

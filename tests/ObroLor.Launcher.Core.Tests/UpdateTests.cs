@@ -11,8 +11,9 @@ public sealed class UpdateTests : IDisposable
 
     public void Dispose() => _kit.Dispose();
 
-    private GameUpdater Updater(GameInstall install, string channel = "beta", string platform = GamePlatform.LinuxX64, string? staged = null) =>
-        new(install, new FolderAccess(staged ?? _kit.Staged, "beta", GamePlatform.LinuxX64), new HttpObjectSource(new HttpClient()),
+    private GameUpdater Updater(GameInstall install, string channel = "beta", string platform = GamePlatform.LinuxX64, string? staged = null,
+        IObjectSource? source = null) =>
+        new(install, new FolderAccess(staged ?? _kit.Staged, "beta", GamePlatform.LinuxX64), source ?? new HttpObjectSource(new HttpClient()),
             _kit.PublicKey, channel, platform);
 
     [Fact]
@@ -150,7 +151,7 @@ public sealed class UpdateTests : IDisposable
         byte[] big = Kit.Noise(300_000, 6);
         _kit.Stage(Kit.Request(_kit.Export("v1", ("ObroLor.x86_64", Program), ("data/pack.bin", big)), "0.1.0"));
         var source = new MemorySource(big) { FirstCallStopsAt = 100_000, Files = true };
-        var updater = new GameUpdater(install, new FolderAccess(_kit.Staged, "beta", GamePlatform.LinuxX64), source, _kit.PublicKey, "beta", GamePlatform.LinuxX64);
+        var updater = Updater(install, source: source);
 
         await updater.InstallAsync(await updater.CheckAsync(default), null, default);
 
