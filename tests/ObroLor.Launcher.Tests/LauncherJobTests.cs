@@ -83,7 +83,21 @@ public sealed class LauncherJobTests : IDisposable
     {
         Stage(1);
         using (var run = Launcher())
+        {
             run.Until("ready");
+            // The Options menu opened and closed during an update leaves the bar taking progress.
+            Assert.Equal("Downloading: 1.5 KB of 3 KB", run.On(w =>
+            {
+                var updating = new LauncherStatus();
+                updating.UpdateStarted();
+                w.Present(updating, null, _ => true);
+                w.Press("Options");
+                ((PopupMenu)w.FindChild("OptionsItems", true, false)).Hide();
+                w.SetProgress("Downloading", 1536, 3072);
+                return ((Label)w.FindChild("Bytes", true, false)).Text;
+            }));
+        }
+
         Assert.Contains("Installed 0.1.0 (test): 262207 bytes downloaded of 262207 (0 reused, 0 patched, 2 downloaded whole)", Log());
         Assert.Equal(File.ReadAllBytes(Path.Combine(_root, "export-1", "data", "world.bin")), File.ReadAllBytes(Path.Combine(Games, "versions", "0.1.0", "data", "world.bin")));
 

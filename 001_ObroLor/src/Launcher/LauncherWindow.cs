@@ -403,9 +403,9 @@ public partial class LauncherWindow : CanvasLayer
     /// </summary>
     public void SetProgress(string what, long done, long total)
     {
-        // Only a Home panel that built a bar and still names one of the three progress screens
-        // takes updates; with any other Screen value the call returns.
-        if (_bar is null || _progressNote is null || Screen is not ("update" or "verify" or "moving"))
+        // Only a Home panel that built a bar for one of the three progress screens takes updates;
+        // with any other built panel the call returns.
+        if (_bar is null || _progressNote is null || _builtScreen is not (LauncherScreen.Updating or LauncherScreen.Verifying or LauncherScreen.Moving))
             return;
 
         // A total of zero or less fills the bar and shows only the description; otherwise the
