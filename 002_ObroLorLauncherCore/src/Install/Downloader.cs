@@ -75,9 +75,9 @@ public sealed class Downloader
         }
 
         var transferred = 0L;
-        // When an existing part has the full size the network is skipped, and it goes straight to
-        // the hash check below; an empty object with no part yet is opened, so its part is created.
-        if (have < size || !File.Exists(part))
+        // When have equals size the network is skipped, and the existing part goes straight to the
+        // hash check below.
+        if (have < size)
         {
             var (body, offset) = await _source.OpenAsync(link, have, cancellation)
                 .ConfigureAwait(false);
@@ -114,6 +114,12 @@ public sealed class Downloader
             }
 
             await stream.FlushAsync(cancellation).ConfigureAwait(false);
+        }
+
+        // An empty object with no part file on disk needs no fetch; an empty part stands in for it.
+        if (!File.Exists(part))
+        {
+            File.Create(part).Dispose();
         }
 
         // Measured from disk rather than from written, so the path that skipped the network is
