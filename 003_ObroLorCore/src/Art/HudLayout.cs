@@ -107,9 +107,9 @@ public static class HudLayout
         // Example: a 500-wide band splits at 246, and the right half starts 254 in and is 246
         // wide. An odd leftover pixel goes to the right half, and a panel wider than its half is
         // clamped by Place.
-        int splitAt = (band.Width - PanelGap) / 2;
+        int splitAt = Math.Max(0, (band.Width - PanelGap) / 2);
         UiRect front = band with { Width = splitAt };
-        UiRect back = band with { X = band.X + splitAt + PanelGap, Width = band.Width - splitAt - PanelGap };
+        UiRect back = band with { X = band.X + splitAt + PanelGap, Width = Math.Max(0, band.Width - splitAt - PanelGap) };
         return (Place(front, inventory.Width, inventory.Height, HudAlign.Right),
                 Place(back, loot.Width, loot.Height, HudAlign.Left));
     }
