@@ -1,4 +1,5 @@
 using ObroLor.Core.Generation;
+using ObroLor.Core.Generation.Outcrops;
 using ObroLor.Core.Generation.Planning;
 using ObroLor.Core.Generation.Regions;
 using ObroLor.Core.World;
@@ -53,6 +54,9 @@ public class GenerationTests
         Assert.True(creek.SampleWaterDepth(cx, cz) > 0.0);
 
         Assert.Contains(world.Den.Obstacles[0], world.Obstacles);
+        // Outcrops on ground below both floors only top the steep and hilltop ones up to count_min.
+        int strong = world.Outcrops.Count(outcrop => outcrop.Ground is OutcropGround.Steep or OutcropGround.Hilltop);
+        Assert.InRange(world.Outcrops.Count - strong, 0, Math.Max(0, world.Context.Definitions.Outcrops.CountMin - strong));
         var road = world.Context.Definitions.Slice.Road.HalfWidth;
         foreach (var region in slice.GeneratedRegions)
         {

@@ -186,10 +186,10 @@ public static class OutcropGenerator
                 var cell = gz * grid + gx;
                 var (slope, hilltop) = Score(terrain, rules, x, z);
                 // Steep or Hilltop needs one score to reach its floor of 1.0, and the larger score
-                // names the ground, with ties going to Steep; otherwise the ground is Bare.
+                // names the ground, with ties going to Steep; otherwise the ground is Relaxed.
                 var ground = slope >= 1.0 || hilltop >= 1.0
                     ? slope >= hilltop ? OutcropGround.Steep : OutcropGround.Hilltop
-                    : OutcropGround.Bare;
+                    : OutcropGround.Relaxed;
 
                 // A seeded bump keeps two scores that are nearly equal from being decided by proximity to the
                 // origin, which would otherwise leave one corner of the world without outcrops.
