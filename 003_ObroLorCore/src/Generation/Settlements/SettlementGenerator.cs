@@ -2144,9 +2144,9 @@ public static class SettlementGenerator
                     return candidate;
                 }
 
-                // Removes the most recently placed blocking prop first, then rebuilds the grid and
-                // tests again.
-                int last = placed.FindLastIndex(prop => _parts.GetObject(prop.Object).BlocksMovement);
+                // Removes the most recently placed prop first, since the grid counts every prop's
+                // shapes, then rebuilds the grid and tests again.
+                int last = placed.Count - 1;
 
                 if (last < 0)
                 {
