@@ -82,7 +82,8 @@ public static class FolderMove
         {
             var from = Path.Combine(folder, entry);
             var beside = Path.Combine(set, entry);
-            if (File.Exists(beside) || Directory.Exists(beside))
+            if ((File.Exists(from) || Directory.Exists(from)) &&
+                (File.Exists(beside) || Directory.Exists(beside)))
             {
                 throw new IOException($"{beside} already exists; nothing was set aside over it.");
             }
