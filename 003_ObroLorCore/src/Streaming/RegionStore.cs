@@ -217,9 +217,10 @@ public sealed class RegionStore
         try { region = _source.Generate(coord); }
         catch
         {
-            // Removing the entry lets a later Request or Get start over. The exception still
-            // reaches the caller.
-            lock (_gate) { _failures++; _entries.Remove(coord); }
+            // Removing the entry lets a later Request or Get start over, and setting its event
+            // wakes a thread waiting in Get, which then generates the region itself. The exception
+            // still reaches the caller.
+            lock (_gate) { _failures++; if (_entries.TryGetValue(coord, out var entry)) { _entries.Remove(coord); entry.Done?.Set(); } }
             throw;
         }
         Finish(coord, region, System.Diagnostics.Stopwatch.GetElapsedTime(start).TotalMilliseconds, true);
