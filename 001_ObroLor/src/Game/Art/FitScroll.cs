@@ -54,7 +54,7 @@ public partial class FitScroll : ScrollContainer
 
 	public override void _Notification(int what)
 	{
-		if ((long)what == NotificationThemeChanged)
+		if (what == NotificationThemeChanged)
 		{
 			Fit();
 		}
