@@ -66,15 +66,15 @@ public partial class FitScroll : ScrollContainer
 		// When the content is taller than the limit, the vertical scrollbar will show, so its
 		// width is added before the width is tested: limit (300, 200), content (250, 220) and a
 		// 12-pixel bar give width 262 and height 200.
-		var titled = Cut(want.Y, _limit.Y);
-		var bar = titled ? GetVScrollBar().GetCombinedMinimumSize().X : 0f;
+		var tall = Cut(want.Y, _limit.Y);
+		var bar = tall ? GetVScrollBar().GetCombinedMinimumSize().X : 0f;
 		var scroll = Cut(want.X + bar, _limit.X);
 		var width = scroll ? _limit.X : want.X + bar;
 		// A height only reaches the cap when something is cut, or a menu would paint empty space a new line filled before a scroll was ever wanted.
-		var height = titled ? _limit.Y : want.Y + (scroll ? GetHScrollBar().GetCombinedMinimumSize().Y : 0f);
+		var height = tall ? _limit.Y : want.Y + (scroll ? GetHScrollBar().GetCombinedMinimumSize().Y : 0f);
 		// A horizontal scrollbar can push an otherwise fitting height over the cap: content (350,
 		// 190) with a 12-pixel bar gives width 300 and height 202, cut back to 200.
-		if (!titled && Cut(height, _limit.Y))
+		if (!tall && Cut(height, _limit.Y))
 		{
 			height = _limit.Y;
 		}
