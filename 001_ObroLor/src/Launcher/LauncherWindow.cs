@@ -466,7 +466,7 @@ public partial class LauncherWindow : CanvasLayer
     {
         // Saves the announced screen; replaying Present and ShowSection overwrites Screen, and it
         // is put back at the end.
-        var section = Screen;
+        var screen = Screen;
         // Removing the old root before freeing it keeps the old and the new trees from sharing the
         // layer until the end of the frame.
         RemoveChild(_root);
@@ -494,7 +494,7 @@ public partial class LauncherWindow : CanvasLayer
         ShowSection(_section, announce: false);
         // Because Screen is restored after Present re-announced the panel, that announcement's
         // timer only raises ScreenShown if the saved name equals it.
-        Screen = section;
+        Screen = screen;
     }
 
     // --- construction -------------------------------------------------
