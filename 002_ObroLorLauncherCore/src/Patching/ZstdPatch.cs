@@ -142,7 +142,7 @@ public static class ZstdPatch
             // zstd returns 0 only once a frame is fully decoded and flushed. Starting at 1 means
             // "frame not finished", so the first chunk is not mistaken for trailing data.
             nuint lastResult = 1;
-            bool finished = false;
+            bool started = false;
             fixed (byte* dictionary = reference)
             fixed (byte* src = inChunk)
             fixed (byte* dst = outChunk)
@@ -161,7 +161,7 @@ public static class ZstdPatch
                     {
                         ZSTD_outBuffer_s outBuffer = new() { dst = dst, size = (nuint)outChunk.Length, pos = 0 };
                         lastResult = Check(Methods.ZSTD_decompressStream(dctx, &outBuffer, &inBuffer));
-                        finished = true;
+                        started = true;
                         output.Write(outChunk, 0, (int)outBuffer.pos);
                         // The loop stops when the frame is complete. It also stops when this
                         // chunk's input is used up and zstd left room in the output, which means
@@ -180,9 +180,9 @@ public static class ZstdPatch
                 }
             }
 
-            // finished stays false only when the patch file gave no bytes at all. A non-zero
+            // started stays false only when the patch file gave no bytes at all. A non-zero
             // lastResult means the input ran out in the middle of the frame.
-            if (!finished || lastResult != 0)
+            if (!started || lastResult != 0)
             {
                 throw new InvalidDataException("The patch ended early (it is truncated).");
             }
