@@ -13,12 +13,12 @@ public static class GameWindowArgument
     public const string Name = "--window-mode";
 
     /// <summary>
-    /// The argument for an explicit mode. Null for <see cref="GameWindowMode.Default"/>,
+    /// The argument for an explicit mode. Null for <see cref="GameWindowMode.GameSetting"/>,
     /// which asks for nothing so the game keeps its own preference.
     /// </summary>
     public static string? For(GameWindowMode mode)
     {
-        // Default and any other value give null, so no argument is added to the launch.
+        // GameSetting and any other value give null, so no argument is added to the launch.
         return mode switch
         {
             GameWindowMode.FullScreen => Name + "=fullscreen",
