@@ -587,9 +587,8 @@ public partial class LauncherWindow : CanvasLayer
             var nav = ColumnButton(column, section, text, palette);
             nav.ToggleMode = true;
             nav.ButtonGroup = group;
-            var name = section;
             // Each button captures its own section key and shows that section, announcing it.
-            nav.Pressed += () => ShowSection(name, announce: true);
+            nav.Pressed += () => ShowSection(section, announce: true);
             _nav[section] = nav;
         }
 
@@ -1327,7 +1326,7 @@ public partial class LauncherWindow : CanvasLayer
 
     private static Label Muted(string name, string text)
     {
-        var label = new Label
+        return new Label
         {
             Name = name,
             Text = text,
@@ -1335,7 +1334,6 @@ public partial class LauncherWindow : CanvasLayer
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
-        return label;
     }
 
     private static Label Wrapped(string text) => new()

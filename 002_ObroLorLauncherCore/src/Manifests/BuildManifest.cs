@@ -174,8 +174,7 @@ public sealed class BuildManifest
         };
         // Serialize returns a string, and the newline is appended before encoding so the bytes end
         // with exactly one.
-        string text = JsonSerializer.Serialize(dto, Json) + "\n";
-        return Encoding.UTF8.GetBytes(text);
+        return Encoding.UTF8.GetBytes(JsonSerializer.Serialize(dto, Json) + "\n");
     }
 
     /// <summary>
