@@ -9,6 +9,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using ObroLor.Launcher.Core.Manifests;
 
 namespace ObroLor.Launcher.Core.Access;
 
@@ -64,7 +65,7 @@ public sealed record LauncherSettings(
 
     /// <summary>Why this launcher can fetch builds, when it cannot.</summary>
     public string? Problem
-        => PublicKey.Length != 32
+        => PublicKey.Length != ManifestSigning.KeySize
             ? "This launcher has no signing key; it was built without the publish script."
             : AccessUrl is null && LocalSource is null
                 ? "This launcher does not know where builds come from."

@@ -64,7 +64,7 @@ public static class BuildStager
         // Every file leaves here with an empty patch list; Stage adds patches to its own copy of
         // the list.
         return new BuildManifest(
-            2,
+            BuildManifest.CurrentFormat,
             request.Channel,
             request.Platform,
             request.Version,
@@ -116,7 +116,7 @@ public static class BuildStager
             // file is at least MinPatchSize, and neither version is over 1 GiB; every other file
             // keeps its empty patch list.
             if (old is null || old.Sha256 == file.Sha256 || file.Size < MinPatchSize
-                || file.Size > 1024L * 1024 * 1024 || old.Size > 1024L * 1024 * 1024)
+                || file.Size > ZstdPatch.MaxFileSize || old.Size > ZstdPatch.MaxFileSize)
             {
                 files.Add(file);
                 continue;
@@ -133,7 +133,7 @@ public static class BuildStager
 
             string patch = Key(outputFolder, StorageKeys.Patch(old.Sha256, file.Sha256));
             Directory.CreateDirectory(Path.GetDirectoryName(patch)!);
-            long size = ZstdPatch.Create(oldPath, disk, patch, 19);
+            long size = ZstdPatch.Create(oldPath, disk, patch, ZstdPatch.DefaultLevel);
             // The patch must be smaller than 90% of the new file: for a 1,000,000-byte file the
             // threshold is 900,000, so 899,999 bytes is kept and 900,000 is deleted.
             bool worthIt = size < file.Size * 9 / 10;
