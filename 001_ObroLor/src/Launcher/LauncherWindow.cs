@@ -539,7 +539,7 @@ public partial class LauncherWindow : CanvasLayer
         frame.AddChild(body);
 
         var columns = new HBoxContainer { Name = "Columns" };
-        columns.AddThemeConstantOverride("separation", (int)UiTheme.Grid(8));
+        columns.AddThemeConstantOverride("separation", (int)UiTheme.Grid(Gap));
         body.AddChild(columns);
 
         // The column and the main area sit side by side; the status bar goes into the frame below
@@ -556,7 +556,7 @@ public partial class LauncherWindow : CanvasLayer
         var column = new VBoxContainer
         {
             Name = "Column",
-            CustomMinimumSize = new Vector2(UiTheme.Grid(128), 0),
+            CustomMinimumSize = new Vector2(UiTheme.Grid(ColumnWidth), 0),
         };
         column.AddThemeConstantOverride("separation", (int)UiTheme.Grid(4));
         parent.AddChild(column);
@@ -653,7 +653,7 @@ public partial class LauncherWindow : CanvasLayer
         _tabs = new HBoxContainer { Name = "Tabs", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         _tabs.AddThemeConstantOverride("separation", (int)UiTheme.Grid(2));
         top.AddChild(_tabs);
-        var options = new Button { Name = "Options", Text = "Options", Icon = PixelIcon(Gear, palette.Swatch("ui_text")), Flat = true, CustomMinimumSize = new Vector2(0, UiTheme.Grid(18)) };
+        var options = new Button { Name = "Options", Text = "Options", Icon = PixelIcon(Gear, palette.Swatch("ui_text")), Flat = true, CustomMinimumSize = new Vector2(0, UiTheme.Grid(RowHeight)) };
         options.AddThemeConstantOverride("h_separation", (int)UiTheme.Grid(3));
         // The Options menu is filled each time it opens, so its full-screen tick and scale steps
         // match the window at that moment.
@@ -817,7 +817,7 @@ public partial class LauncherWindow : CanvasLayer
         frame.AddChild(bar);
 
         var row = new HBoxContainer();
-        row.AddThemeConstantOverride("separation", (int)UiTheme.Grid(8));
+        row.AddThemeConstantOverride("separation", (int)UiTheme.Grid(Gap));
         bar.AddChild(row);
         _statusText = new Label { Name = "Status", ClipText = true, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         _statusText.GuiInput += input =>
@@ -1360,7 +1360,7 @@ public partial class LauncherWindow : CanvasLayer
             Name = name,
             Text = text,
             SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin,
-            CustomMinimumSize = new Vector2(UiTheme.Grid(150), UiTheme.Grid(18)),
+            CustomMinimumSize = new Vector2(UiTheme.Grid(150), UiTheme.Grid(RowHeight)),
         };
         button.Pressed += pressed;
         column.AddChild(button);
@@ -1375,7 +1375,7 @@ public partial class LauncherWindow : CanvasLayer
             Text = text,
             Alignment = HorizontalAlignment.Left,
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
-            CustomMinimumSize = new Vector2(0, UiTheme.Grid(18)),
+            CustomMinimumSize = new Vector2(0, UiTheme.Grid(RowHeight)),
         };
         StyleSelectable(button, palette, 6);
         column.AddChild(button);
@@ -1389,7 +1389,7 @@ public partial class LauncherWindow : CanvasLayer
             Name = name,
             Text = text,
             ToggleMode = true,
-            CustomMinimumSize = new Vector2(0, UiTheme.Grid(18)),
+            CustomMinimumSize = new Vector2(0, UiTheme.Grid(RowHeight)),
         };
         StyleSelectable(button, palette, 8);
         row.AddChild(button);
