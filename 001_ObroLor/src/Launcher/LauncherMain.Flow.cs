@@ -313,9 +313,9 @@ public partial class LauncherMain
             {
                 // Update.exe sits in the folder above the one holding the executable. It is
                 // started there and not waited for, since this process quits right after.
-                var root = Path.GetDirectoryName(OS.GetExecutablePath())!;
-                var update = Path.Combine(Path.GetDirectoryName(root)!, "Update.exe");
-                ProcessStartInfo uninstall = new(update) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(root) };
+                var programFolder = Path.GetDirectoryName(OS.GetExecutablePath())!;
+                var update = Path.Combine(Path.GetDirectoryName(programFolder)!, "Update.exe");
+                ProcessStartInfo uninstall = new(update) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(programFolder) };
                 uninstall.ArgumentList.Add("uninstall");
                 uninstall.ArgumentList.Add("--silent");
                 Process.Start(uninstall)?.Dispose();
