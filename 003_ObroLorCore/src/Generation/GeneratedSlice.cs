@@ -38,22 +38,22 @@ public sealed class GeneratedSlice
     /// The seeded context every value in this slice was generated from.
     public GenerationContext Context => Generator.Context;
 
-    /// The authored planning layer of this world (crate 7): lakes, the river, and sites.
+    /// The authored planning layer of this world: lakes, the river, and sites.
     public Planning.WorldPlan Plan => Generator.Plan;
 
-    /// The village's resolved placement and geometry (crate 8); null when the world has none.
+    /// The village's resolved placement and geometry; null when the world has none.
     public Settlements.SettlementLayout? Village => Generator.Village;
 
-    /// The ruin's resolved layout and entrance (crate 11); null when the world has none.
+    /// The ruin's resolved layout and entrance; null when the world has none.
     public Ruins.RuinLayout? Ruin => Generator.Ruin;
 
-    /// The den's resolved layout and entrance (crate 12); null when the world has none.
+    /// The den's resolved layout and entrance; null when the world has none.
     public Dens.DenLayout? Den => Generator.Den;
 
-    /// The pond's resolved layout and depths (crate 13); null when the world has none.
+    /// The pond's resolved layout and depths; null when the world has none.
     public Ponds.PondLayout? Pond => Generator.Pond;
 
-    /// The outcroppings' resolved layouts (crate 13a); empty when the world has none.
+    /// The outcroppings' resolved layouts; empty when the world has none.
     public IReadOnlyList<Outcrops.OutcropLayout> Outcrops => Generator.Outcrops;
 
     /// Every structure obstacle, for the trees that must keep clear of buildings.

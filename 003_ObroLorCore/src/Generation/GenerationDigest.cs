@@ -177,7 +177,7 @@ public sealed class GenerationDigest
     }
 
     /// A tile's tracks and lakes, in the order the water step records them; the
-    /// coarse-grid tests compare this across edits and across seeds (crate 10).
+    /// coarse-grid tests compare this across edits and across seeds.
     public static ulong Of(RiverTile tile)
     {
         ArgumentNullException.ThrowIfNull(tile);
@@ -231,7 +231,7 @@ public sealed class GenerationDigest
     }
 
     /// Every candidate pool a patch of cells pools to, ordered by cell and then by
-    /// member so live and stored agree (crate 10).
+    /// member so live and stored agree.
     public static ulong Of(PoolField pools, long minCellX, long minCellZ, int cells)
     {
         ArgumentNullException.ThrowIfNull(pools);
@@ -372,7 +372,7 @@ public sealed class GenerationDigest
         return digest.Value;
     }
 
-    /// A ruin's placement, walls, entrance, and chest (crate 11) -- every field the
+    /// A ruin's placement, walls, entrance, and chest -- every field the
     /// generator produces, so the tests compare all of it across a save round-trip.
     public static ulong Of(RuinLayout ruin)
     {
@@ -403,7 +403,7 @@ public sealed class GenerationDigest
         return digest.Value;
     }
 
-    /// A den's placement, entrance, bones, mound, footprint, and obstacles (crate 12)
+    /// A den's placement, entrance, bones, mound, footprint, and obstacles
     /// -- every field the generator produces, so the tests compare all of it across a
     /// save round-trip.
     public static ulong Of(DenLayout den)
@@ -432,7 +432,7 @@ public sealed class GenerationDigest
         return digest.Value;
     }
 
-    /// A pond's placement, rim curve, shore radii, bank, and depthfield (crate 13) --
+    /// A pond's placement, rim curve, shore radii, bank, and depthfield --
     /// every field the generator produces, so the tests compare all of it across a
     /// save round-trip.
     public static ulong Of(PondLayout pond)
@@ -454,7 +454,7 @@ public sealed class GenerationDigest
         return digest.Value;
     }
 
-    /// The outcroppings' layouts (crate 13a) in their order, boulders and obstacles
+    /// The outcroppings' layouts in their order, boulders and obstacles
     /// alike, so the tests compare all of it across a save round-trip.
     public static ulong Of(IReadOnlyList<OutcropLayout> outcrops)
     {
