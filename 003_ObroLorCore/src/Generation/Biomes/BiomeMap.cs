@@ -330,5 +330,5 @@ public sealed class BiomeMap
     /// distance.</summary>
     internal static double WobbleAt(ulong seed, BiomeTableDefinition table, double worldX, double worldZ)
         => table.BorderWobbleDistance
-            * ValueNoise.Fractal(seed, 3073UL, table.BorderWobble, worldX, worldZ);
+            * ValueNoise.Fractal(seed, HashChannels.BiomeEdge, table.BorderWobble, worldX, worldZ);
 }

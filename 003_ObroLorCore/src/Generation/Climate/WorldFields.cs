@@ -442,10 +442,10 @@ public sealed class WorldFields
         var def = _climate.Continentalness;
 
         // Domain warp for the detail noise.
-        double wx = fx + def.WarpDistance * ValueNoise.Fractal(_seed, 2818, def.Warp, fx, fz);
+        double wx = fx + def.WarpDistance * ValueNoise.Fractal(_seed, HashChannels.ContinentWarpX, def.Warp, fx, fz);
         // Both warp offsets are sampled at the unwarped point, and the warped point is used only
         // for the detail noise. The layer and the seas stay unwarped.
-        double wz = fz + def.WarpDistance * ValueNoise.Fractal(_seed, 2819, def.Warp, fx, fz);
+        double wz = fz + def.WarpDistance * ValueNoise.Fractal(_seed, HashChannels.ContinentWarpZ, def.Warp, fx, fz);
 
         // The signed continent layer: positive on continents, negative in open sea.
         double layer = ContinentLayerAt(fx, fz).Layer;
@@ -453,9 +453,9 @@ public sealed class WorldFields
         // Inland seas depress the continentalness where their noise crosses the threshold, eased
         // in over `Width` rather than switched on.
         double seas = def.Seas.Strength * GenMath.SmoothStep(
-            (ValueNoise.Fractal(_seed, 2827, def.Seas.Noise, fx, fz) - def.Seas.Threshold) / def.Seas.Width);
+            (ValueNoise.Fractal(_seed, HashChannels.InlandSeas, def.Seas.Noise, fx, fz) - def.Seas.Threshold) / def.Seas.Width);
 
-        double detail = def.NoiseAmplitude * ValueNoise.Fractal(_seed, 2817, def.Noise, wx, wz);
+        double detail = def.NoiseAmplitude * ValueNoise.Fractal(_seed, HashChannels.Continentalness, def.Noise, wx, wz);
 
         // Bias, layer and detail add, and seas subtract. The raw layer is also returned so coarse
         // height can judge ocean depth from it alone.
@@ -473,10 +473,10 @@ public sealed class WorldFields
     {
         var def = _climate.Continentalness.Continents;
 
-        double wx = fx + def.WarpDistance * ValueNoise.Fractal(_seed, 2825, def.Warp, fx, fz);
+        double wx = fx + def.WarpDistance * ValueNoise.Fractal(_seed, HashChannels.ContinentCellWarpX, def.Warp, fx, fz);
         // The row shift moves the whole cell grid in z by RowShift cells. ContinentCentre
         // subtracts the same amount again.
-        double wz = fz + def.RowShift * def.CellSize + def.WarpDistance * ValueNoise.Fractal(_seed, 2826, def.Warp, fx, fz);
+        double wz = fz + def.RowShift * def.CellSize + def.WarpDistance * ValueNoise.Fractal(_seed, HashChannels.ContinentCellWarpZ, def.Warp, fx, fz);
 
         double cs = def.CellSize;
         long ci = (long)Math.Floor(wx / cs), cj = (long)Math.Floor(wz / cs);
@@ -644,7 +644,7 @@ public sealed class WorldFields
     public double SeaCliffShare(double fx, double fz)
     {
         var def = _relief.SeaCliffs;
-        return GenMath.SmoothStep((ValueNoise.Fractal(_seed, 3329, def.Noise, fx, fz) - def.Threshold) / def.Width);
+        return GenMath.SmoothStep((ValueNoise.Fractal(_seed, HashChannels.SeaCliffs, def.Noise, fx, fz) - def.Threshold) / def.Width);
     }
 
     private double ElevationAt(double fx, double fz, double continentalness)
@@ -657,7 +657,7 @@ public sealed class WorldFields
         // Sea and coast points have no elevation, so the noise below is never sampled for them.
         if (rise <= 0.0) return 0.0;
 
-        double ridged = 1.0 - Math.Abs(ValueNoise.Fractal(_seed, 2820, def.Ridges, fx, fz));
+        double ridged = 1.0 - Math.Abs(ValueNoise.Fractal(_seed, HashChannels.ElevationRidges, def.Ridges, fx, fz));
 
         // Sharpen the ridges by raising them to the power RidgeSharpness.
         double ridge = 1.0;
@@ -666,10 +666,10 @@ public sealed class WorldFields
         // and 2 squares ridged, narrowing crests.
         for (int s = 0; s < def.RidgeSharpness; s++) ridge *= ridged;
 
-        double hills = ValueNoise.Fractal(_seed, 2821, def.Uplands, fx, fz);
+        double hills = ValueNoise.Fractal(_seed, HashChannels.ElevationUplands, def.Uplands, fx, fz);
 
         // The ranges mask confines ridges to some regions, eased in rather than switched on.
-        double mask = GenMath.SmoothStep(def.RidgeMaskBias + def.RidgeMaskGain * ValueNoise.Fractal(_seed, 2829, def.Ranges, fx, fz));
+        double mask = GenMath.SmoothStep(def.RidgeMaskBias + def.RidgeMaskGain * ValueNoise.Fractal(_seed, HashChannels.ElevationRanges, def.Ranges, fx, fz));
 
         // The saddle share cuts ridge height by up to Saddles.Depth, making passes. Uplands go
         // through SoftRamp, so negative hill noise adds nothing.
@@ -683,7 +683,7 @@ public sealed class WorldFields
     internal double SaddleShare(double fx, double fz)
     {
         var def = _climate.Elevation.Saddles;
-        return GenMath.SmoothStep((ValueNoise.Fractal(_seed, 2828, def.Noise, fx, fz) - def.Threshold) / def.Width);
+        return GenMath.SmoothStep((ValueNoise.Fractal(_seed, HashChannels.Saddles, def.Noise, fx, fz) - def.Threshold) / def.Width);
     }
 
     private double TemperatureAt(double fx, double fz, double continentalness, double coarseHeight)
@@ -696,7 +696,7 @@ public sealed class WorldFields
         // Below-sea heights are floored to zero, so only land cools with height. Example:
         // LapsePerKilometre 6.5 and height 200 subtract 1.3.
         double lapse = def.LapsePerKilometre * Math.Max(0.0, coarseHeight) / 1000.0;
-        double noise = def.NoiseAmplitude * ValueNoise.Fractal(_seed, 2822, def.Noise, fx, fz) - lapse;
+        double noise = def.NoiseAmplitude * ValueNoise.Fractal(_seed, HashChannels.Temperature, def.Noise, fx, fz) - lapse;
 
         // Near the coast the noise and lapse terms are damped by CoastSoftening; the damping
         // fades out over CoastReach inland.
@@ -732,7 +732,7 @@ public sealed class WorldFields
         }
 
         // The final climb into this cell adds orographic rain.
-        double n = def.NoiseAmplitude * ValueNoise.Fractal(_seed, 2823, def.Noise, fx, fz);
+        double n = def.NoiseAmplitude * ValueNoise.Fractal(_seed, HashChannels.Moisture, def.Noise, fx, fz);
 
         // climb here is only the last step's rise into this cell, so only the final ascent adds
         // ClimbRain.

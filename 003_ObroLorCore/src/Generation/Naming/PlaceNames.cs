@@ -26,8 +26,8 @@ public sealed class PlaceNames
     /// Separate channels make the first and last picks independent, even though they share the seed
     /// and the position key.
     /// </summary>
-    private const ulong FirstChannel = 3841;
-    private const ulong LastChannel = 3842;
+    private const ulong FirstChannel = HashChannels.PlaceNameFirst;
+    private const ulong LastChannel = HashChannels.PlaceNameLast;
 
     /// <summary>
     /// Initializes a name pool.

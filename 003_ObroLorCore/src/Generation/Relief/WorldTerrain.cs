@@ -210,7 +210,7 @@ public sealed class WorldTerrain
         var scale = GenMath.Lerp(detail.CoastScale, 1.0, GenMath.SmoothStep(coarse.Height / detail.CoastRamp));
         // The roll is the home ground's noise at its amplitude plus the hill rise, read in local
         // coordinates.
-        var roll = ground.Amplitude * ValueNoise.Fractal(_seed, 257ul, ground.Noise, x, z) + hillRise;
+        var roll = ground.Amplitude * ValueNoise.Fractal(_seed, HashChannels.TerrainHeight, ground.Noise, x, z) + hillRise;
         var height = coarse.Height + scale * roll;
 
         // The ravine is cut before the terraces are read, so a terrace never pulls the cut back out.
@@ -233,7 +233,7 @@ public sealed class WorldTerrain
         {
             // Noise scales the stone around 1 by RockAmplitude, and the product is clamped to 0..1
             // below.
-            var variation = 1.0 + terraces.RockAmplitude * ValueNoise.Fractal(_seed, 3331ul, terraces.Rock, fx, fz);
+            var variation = 1.0 + terraces.RockAmplitude * ValueNoise.Fractal(_seed, HashChannels.Rock, terraces.Rock, fx, fz);
             // Where SaddleShare reaches PassClearance, open drops to 0.
             var open = 1.0 - GenMath.SmoothStep(_fields.SaddleShare(fx, fz) / terraces.PassClearance);
 
@@ -248,7 +248,7 @@ public sealed class WorldTerrain
             // start at a stone share of CliffFrom and are full by CliffFrom + 0.2.
             var face = GenMath.SmoothStep((Math.Max(Math.Max(mountain, coast), ravine.Wall) - terraces.CliffFrom) / CliffFade);
             // One offset serves both passes, so cliff and ledge risers are staggered alike.
-            var offset = 0.5 * (1.0 + ValueNoise.Fractal(_seed, 3330ul, terraces.Offset, fx, fz));
+            var offset = 0.5 * (1.0 + ValueNoise.Fractal(_seed, HashChannels.TerraceOffset, terraces.Offset, fx, fz));
             // Cliff and ledge steps get complementary shares of the rock, so together they never
             // exceed it.
             height = Terrace(height, terraces.CliffStep, offset, rock * face, terraces);
@@ -273,14 +273,14 @@ public sealed class WorldTerrain
             return (0.0, 0.0);
         }
 
-        var reach = GenMath.SmoothStep((ValueNoise.Fractal(_seed, 3333ul, ravines.Mask, fx, fz) - ravines.MaskThreshold) / ravines.MaskWidth) * gate;
+        var reach = GenMath.SmoothStep((ValueNoise.Fractal(_seed, HashChannels.RavineMask, ravines.Mask, fx, fz) - ravines.MaskThreshold) / ravines.MaskWidth) * gate;
         if (reach <= 0.0)
         {
             return (0.0, 0.0);
         }
 
         // Peaks at 1 where the noise crosses zero, tracing winding lines.
-        var crest = 1.0 - Math.Abs(ValueNoise.Fractal(_seed, 3332ul, ravines.Noise, fx, fz));
+        var crest = 1.0 - Math.Abs(ValueNoise.Fractal(_seed, HashChannels.Ravines, ravines.Noise, fx, fz));
         var cut = 1.0;
         // Raising the crest to the Sharpness power narrows the line: crest 0.9 with Sharpness 3
         // gives 0.729. A Sharpness of 0 leaves the cut at 1 everywhere.

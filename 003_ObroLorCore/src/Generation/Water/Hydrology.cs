@@ -95,10 +95,10 @@ public sealed class Hydrology
     /// Distinct salts keep the source draw, the two meander noises and the per-node draws from
     /// sharing a hash stream.
     /// </summary>
-    private const ulong SourceSalt = 3585UL;
-    private const ulong MeanderXSalt = 3586UL;
-    private const ulong MeanderZSalt = 3587UL;
-    private const ulong DrawSalt = 3588UL;
+    private const ulong SourceSalt = HashChannels.RiverSource;
+    private const ulong MeanderXSalt = HashChannels.RiverMeanderX;
+    private const ulong MeanderZSalt = HashChannels.RiverMeanderZ;
+    private const ulong DrawSalt = HashChannels.Fords;
 
     /// <summary>
     /// A diagonal step is √2 lattice spacings long, so ComputeDrainage divides its fall by this

@@ -158,12 +158,12 @@ public sealed partial class PoolField
 
         // Rescales the noise value n to 0.5 × (1 + n); for example, n = -0.2 gives 0.4, which is
         // mud for a share of 0.5 but not for 0.3.
-        return 0.5 * (1d + ValueNoise.Fractal(_seed, 3077UL, _rules.MudNoise, x, z)) < mudShare;
+        return 0.5 * (1d + ValueNoise.Fractal(_seed, HashChannels.MudPatches, _rules.MudNoise, x, z)) < mudShare;
     }
 
     /// <summary>One of a cell's draws, in [0, 1).</summary>
     private double Draw(long cellX, long cellZ, long draw) =>
-        SeededHash.ToUnitDouble(SeededHash.Hash(_seed, cellX, cellZ, draw, 3076UL));
+        SeededHash.ToUnitDouble(SeededHash.Hash(_seed, cellX, cellZ, draw, HashChannels.Pools));
 
     /// <summary>
     /// The square root of one half makes each diagonal rim direction unit length, the same as the
