@@ -82,9 +82,8 @@ public sealed class CoarseWalk
         int cells = (2 * half) + 1;
         int total = cells * cells;
 
-        var values = new double[total];
-        // blocked is true where a square may be entered, not where it is barred.
-        var blocked = new bool[total];
+        var heights = new double[total];
+        var open = new bool[total];
         // How many lattice nodes one walk step spans, rounded. A step of four lattice spacings
         // gives 4, and grid square i then samples node (centreI - half + i) * 4.
         long nodeStep = (long)Math.Floor((step / spacing) + 0.5);
@@ -95,13 +94,13 @@ public sealed class CoarseWalk
             {
                 long x = (centreI - half + i) * nodeStep;
                 long z = (centreJ - half + j) * nodeStep;
-                (_, double sea, _, double height) = fields.NodeFresh(x, z);
+                (_, double elevation, _, double height) = fields.NodeFresh(x, z);
 
-                values[(j * cells) + i] = height;
+                heights[(j * cells) + i] = height;
 
                 // Open where the ground is not below zero and either stays under the mountain margin or is a pass.
-                blocked[(j * cells) + i] = height >= 0.0
-                    && (sea < HighMountain + fields.Definition.Elevation.MountainFrom
+                open[(j * cells) + i] = height >= 0.0
+                    && (elevation < HighMountain + fields.Definition.Elevation.MountainFrom
                         || fields.SaddleShare(x * spacing, z * spacing) >= PassShare);
             }
         }
@@ -112,7 +111,7 @@ public sealed class CoarseWalk
 
         // The origin is seeded only when it is itself open; otherwise nothing is reached and
         // Reaches answers false everywhere.
-        if (blocked[origin])
+        if (open[origin])
         {
             reached[origin] = true;
             queue.Enqueue(origin);
@@ -124,24 +123,24 @@ public sealed class CoarseWalk
 
         while (queue.TryDequeue(out int cell))
         {
-            int x = cell % cells;
+            int i = cell % cells;
             int j = cell / cells;
 
             for (int dj = -1; dj <= 1; dj++)
             {
                 for (int di = -1; di <= 1; di++)
                 {
-                    int nx = x + di;
+                    int ni = i + di;
                     int nj = j + dj;
-                    if ((di == 0 && dj == 0) || nx < 0 || nj < 0 || nx >= cells || nj >= cells)
+                    if ((di == 0 && dj == 0) || ni < 0 || nj < 0 || ni >= cells || nj >= cells)
                     {
                         continue;
                     }
 
-                    int neighbour = (nj * cells) + nx;
+                    int neighbour = (nj * cells) + ni;
                     double gap = (di != 0 && dj != 0) ? diagonal : step;
 
-                    if (reached[neighbour] || !blocked[neighbour] || Math.Abs(values[neighbour] - values[cell]) > MaxSlope * gap)
+                    if (reached[neighbour] || !open[neighbour] || Math.Abs(heights[neighbour] - heights[cell]) > MaxSlope * gap)
                     {
                         continue;
                     }

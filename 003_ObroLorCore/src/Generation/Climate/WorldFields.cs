@@ -158,14 +158,14 @@ public sealed class WorldFields
                 // p[col], matching the node order in Weights.
                 var n = FullAt(i - 1 + col, j - 1 + row);
 
-                double bz = p[col] * r[row];
+                double weight = p[col] * r[row];
                 double duz = q[col] * r[row];
                 double dvz = p[col] * s[row];
 
-                c += bz * n.C;
-                e += bz * n.E;
-                t += bz * n.T;
-                m += bz * n.M;
+                c += weight * n.C;
+                e += weight * n.E;
+                t += weight * n.T;
+                m += weight * n.M;
 
                 uC += duz * n.C;
                 uE += duz * n.E;
@@ -215,9 +215,9 @@ public sealed class WorldFields
             for (int col = 0; col < 4; col++)
             {
                 var n = RawAt(i - 1 + col, j - 1 + row);
-                double lw = p[col] * r[row];
-                c += lw * n.C;
-                e += lw * n.E;
+                double weight = p[col] * r[row];
+                c += weight * n.C;
+                e += weight * n.E;
             }
         }
 
@@ -596,9 +596,9 @@ public sealed class WorldFields
         double cx = (cellX + 0.5 + def.Jitter * (2 * j1 - 1)) * def.CellSize;
         double cz = (cellZ + 0.5 + def.Jitter * (2 * j2 - 1)) * def.CellSize;
 
-        bool vein = u < def.ContinentChance;
+        bool isContinent = u < def.ContinentChance;
 
-        return new ContinentSite(cx, cz, vein);
+        return new ContinentSite(cx, cz, isContinent);
     }
 
     private static double Squared(double dx, double dz) => dx * dx + dz * dz;

@@ -25,12 +25,12 @@ public static class ValueNoise
         var gz = z / wavelength;
         // Floor, not truncation, keeps negative coordinates in the right cell: x -3 with
         // wavelength 10 gives gx -0.3, cell -1 and fraction 0.7.
-        var cell = Math.Floor(gx);
+        var cellX = Math.Floor(gx);
         var cellZ = Math.Floor(gz);
 
-        var ix = (long)cell;
+        var ix = (long)cellX;
         var iz = (long)cellZ;
-        var sx = GenMath.Quintic(gx - cell);
+        var sx = GenMath.Quintic(gx - cellX);
         var sz = GenMath.Quintic(gz - cellZ);
 
         var c00 = Lattice(seed, channel, octave, ix, iz);

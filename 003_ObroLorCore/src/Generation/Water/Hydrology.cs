@@ -140,9 +140,9 @@ public sealed class Hydrology
         if (_heights.Count >= MaxCachedHeights)
             _heights.Clear();
 
-        var elevation = _fields.NodeFresh(node.I, node.J).Item4;
-        _heights.TryAdd(node, elevation);
-        return elevation;
+        var height = _fields.NodeFresh(node.I, node.J).Item4;
+        _heights.TryAdd(node, height);
+        return height;
     }
 
     /// <summary>Sea level, which is where rivers reach and what lakes lie above.</summary>
