@@ -63,7 +63,7 @@ public sealed class GeneratedSlice
     public int SizeInRegions { get; }
 
     /// The slice's edge length in metres.
-    public double SizeInMetres => SizeInRegions * 64.0;
+    public double SizeInMetres => SizeInRegions * World.RegionCoord.SizeInMetres;
 
     /// <summary>
     /// Same row-major order as the constructor's input, which is also the order
@@ -76,7 +76,7 @@ public sealed class GeneratedSlice
 
     /// The shared height lattice: one more point than there are cells, so both
     /// neighbouring regions contain their common edge bit for bit.
-    public int SamplesPerEdge => SizeInRegions * 64 + 1;
+    public int SamplesPerEdge => SizeInRegions * World.WorldGrid.CellsPerRegion + 1;
 
     /// Forage pickups across every morsel.
     public int PickupCount
@@ -179,9 +179,9 @@ public sealed class GeneratedSlice
         // gives 11 and 10.4 gives 10, while -3 or anything past the far edge clamps to 0 or
         // SamplesPerEdge - 1.
         var edge = SamplesPerEdge - 1;
-        var sampleX = (int)GenMath.Clamp(Math.Floor(worldX / 1.0 + 0.5),
+        var sampleX = (int)GenMath.Clamp(Math.Floor(worldX / World.WorldGrid.CellSize + 0.5),
             0, edge);
-        var sampleZ = (int)GenMath.Clamp(Math.Floor(worldZ / 1.0 + 0.5),
+        var sampleZ = (int)GenMath.Clamp(Math.Floor(worldZ / World.WorldGrid.CellSize + 0.5),
             0, edge);
         return (sampleX, sampleZ);
     }
@@ -198,8 +198,8 @@ public sealed class GeneratedSlice
 
         // Clamping keeps a far-edge position inside the last region: with 4 regions per edge,
         // worldX 256 floors to 4 and clamps to region 3 instead of indexing past the slice.
-        var regionX = Math.Min((long)Math.Floor(worldX / 64.0), (long)(SizeInRegions - 1));
-        var regionZ = Math.Min((long)Math.Floor(worldZ / 64.0), (long)(SizeInRegions - 1));
+        var regionX = Math.Min((long)Math.Floor(worldX / World.RegionCoord.SizeInMetres), (long)(SizeInRegions - 1));
+        var regionZ = Math.Min((long)Math.Floor(worldZ / World.RegionCoord.SizeInMetres), (long)(SizeInRegions - 1));
         var coord = new World.RegionCoord(regionX, regionZ);
         return GetRegion(coord).SampleHeight(worldX - coord.MinWorldX, worldZ - coord.MinWorldZ);
     }
@@ -214,11 +214,11 @@ public sealed class GeneratedSlice
         }
 
         // On a shared edge the morsel that owns the larger index holds the sample.
-        var regionX = Math.Min(sampleX / 64, SizeInRegions - 1);
-        var regionZ = Math.Min(sampleZ / 64, SizeInRegions - 1);
+        var regionX = Math.Min(sampleX / World.WorldGrid.CellsPerRegion, SizeInRegions - 1);
+        var regionZ = Math.Min(sampleZ / World.WorldGrid.CellsPerRegion, SizeInRegions - 1);
         var data = _regionData[regionZ * SizeInRegions + regionX];
         // Local indices run from 0 to 64. With 4 regions per edge, sample 64 maps to region 1 at
         // local 0, and sample 256 maps to region 3 at local 64.
-        return (data, sampleX - regionX * 64, sampleZ - regionZ * 64);
+        return (data, sampleX - regionX * World.WorldGrid.CellsPerRegion, sampleZ - regionZ * World.WorldGrid.CellsPerRegion);
     }
 }

@@ -273,8 +273,8 @@ public sealed class BiomeMap
         {
             // Bit 0 of corner picks the far X edge and bit 1 picks the far Z edge, so corners 0 to
             // 3 are min/min, max X, max Z, and both. The 64 equals 8 grid steps of GridSpacing.
-            var cornerX = coord.MinWorldX + (corner & 1) * 64;
-            var cornerZ = coord.MinWorldZ + (corner >> 1) * 64;
+            var cornerX = coord.MinWorldX + (corner & 1) * RegionCoord.SizeInMetres;
+            var cornerZ = coord.MinWorldZ + (corner >> 1) * RegionCoord.SizeInMetres;
             var seaTemperature = SeaLevelTemperature(cornerX, cornerZ);
             treeLines[corner] = (float)_set.Table.Altitude.TreeLineAt(seaTemperature);
             snowLines[corner] = (float)_set.Table.Altitude.SnowLineAt(seaTemperature);

@@ -8,6 +8,7 @@
  */
 using ObroLor.Core.Data;
 using ObroLor.Core.Generation.Definitions;
+using ObroLor.Core.World;
 
 namespace ObroLor.Core.Generation.Biomes;
 
@@ -33,7 +34,7 @@ public sealed record BiomeTableDefinition(
     public const string FilePath = "world/biomes.json";
 
     /// <summary>How many low-plant slots fit across one edge of a 64 m region.</summary>
-    public int LowPlantSlotsPerRegionEdge => 64 / LowPlantSlotSize;
+    public int LowPlantSlotsPerRegionEdge => RegionCoord.SizeInMetres / LowPlantSlotSize;
 
     /// <summary>Reads a parsed <c>world/biomes.json</c>.<exception cref="DataLoadException">The shape, a number's goodness, or
     /// a name that resolves to no biome.</exception></summary>
@@ -45,7 +46,7 @@ public sealed record BiomeTableDefinition(
             BorderWobble: data.GetObject("border_wobble", NoiseDefinition.Read),
             BorderWobbleDistance: data.GetDouble("border_wobble_distance", 0.0, 10000.0),
             TreeSlots: data.GetObject("tree_slots", TreeSlotRules.Read),
-            LowPlantSlotSize: data.GetInt("low_plant_slot_size", 1, 64),
+            LowPlantSlotSize: data.GetInt("low_plant_slot_size", 1, RegionCoord.SizeInMetres),
             Biomes: data.GetObjectArray("biomes", BiomeEntry.Read, minCount: 1),
             Sea: data.GetObject("sea", SeaRule.Read),
             Rows: data.GetObjectArray("table", ClimateRow.Read, minCount: 1),
@@ -53,7 +54,7 @@ public sealed record BiomeTableDefinition(
             Altitude: data.GetObject("altitude", AltitudeRules.Read),
             Pools: data.GetObject("pools", PoolRules.Read));
         // A size of 24 fails here because 64 % 24 is 16; 1, 2, 4, 8, 16, 32 and 64 pass.
-        if (64 % table.LowPlantSlotSize != 0)
+        if (RegionCoord.SizeInMetres % table.LowPlantSlotSize != 0)
             throw data.Error("low_plant_slot_size", "must divide the region size (64 m) exactly");
 
         // The set is filled before any CheckNamed call, since every later reference is checked

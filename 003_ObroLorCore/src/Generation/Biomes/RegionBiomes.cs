@@ -5,6 +5,8 @@
  * four corner values blended across the same 64 metres. A single-biome region short-cuts both
  * reads.
  */
+using ObroLor.Core.World;
+
 namespace ObroLor.Core.Generation.Biomes;
 
 /// <summary>
@@ -118,8 +120,8 @@ public sealed class RegionBiomes
         }
 
         // Grid points lie 8 metres apart; positions outside 0 to 64 are held to the edge points.
-        var gx = GenMath.Clamp(localX / 8.0, 0, PointsPerEdge - 1);
-        var gz = GenMath.Clamp(localZ / 8.0, 0, PointsPerEdge - 1);
+        var gx = GenMath.Clamp(localX / BiomeMap.GridSpacing, 0, PointsPerEdge - 1);
+        var gz = GenMath.Clamp(localZ / BiomeMap.GridSpacing, 0, PointsPerEdge - 1);
         // Capped at 7 so the far corner stays on the grid: localX 64 gives gx 8, cell 7 and fx 1,
         // while localX 20 gives cell 2 and fx 0.5.
         var cellX = Math.Min((int)Math.Floor(gx), PointsPerEdge - 2);
@@ -181,8 +183,8 @@ public sealed class RegionBiomes
     {
         // Corners are ordered (0,0), (64,0), (0,64), (64,64): x blends 0 with 1 and 2 with 3, then
         // z blends the two results.
-        var fx = GenMath.Clamp01(localX / 64.0);
-        var fz = GenMath.Clamp01(localZ / 64.0);
+        var fx = GenMath.Clamp01(localX / RegionCoord.SizeInMetres);
+        var fz = GenMath.Clamp01(localZ / RegionCoord.SizeInMetres);
         return GenMath.Lerp(GenMath.Lerp(corners[0], corners[1], fx),
             GenMath.Lerp(corners[2], corners[3], fx), fz);
     }

@@ -4,6 +4,7 @@
  * checks the slot size and the margin together.
  */
 using ObroLor.Core.Data;
+using ObroLor.Core.World;
 
 namespace ObroLor.Core.Generation.Biomes;
 
@@ -42,12 +43,12 @@ public sealed record TreeSlotRules(
 	/// Integer division. A TreeSlotSize of 8 gives 8 slots per edge, so 64 slots per region. The
 	/// result is exact because Read rejects any size that does not divide 64.
 	/// </summary>
-	public int SlotsPerRegionEdge { get { return 64 / TreeSlotSize; } }
+	public int SlotsPerRegionEdge { get { return RegionCoord.SizeInMetres / TreeSlotSize; } }
 
 	public static TreeSlotRules Read(DataObject data)
 	{
 		var rules = new TreeSlotRules(
-			data.GetInt("tree_slot_size", 1, 64),
+			data.GetInt("tree_slot_size", 1, RegionCoord.SizeInMetres),
 			data.GetDouble("slot_margin", 0, 32),
 			data.GetDouble("road_clearance", 0, 50),
 			data.GetDouble("stream_clearance", 0, 50),
@@ -56,7 +57,7 @@ public sealed record TreeSlotRules(
 
 		// The range bound alone would admit a size such as 12, which leaves 64 % 12 = 4 metres
 		// over. Only 1, 2, 4, 8, 16, 32 and 64 pass this check.
-		if (64 % rules.TreeSlotSize != 0)
+		if (RegionCoord.SizeInMetres % rules.TreeSlotSize != 0)
 			throw data.Error("tree_slot_size", "must divide the region size (64 m) exactly");
 		// The margin sits on both sides of a slot, so twice the margin must stay below the size.
 		// With a size of 4, a margin of 1.5 leaves 1 metre of room, and a margin of 2 is rejected.

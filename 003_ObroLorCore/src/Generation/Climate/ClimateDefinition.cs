@@ -3,6 +3,7 @@
  * its own Read. It then checks that the spacings line up before returning the record.
  */
 using ObroLor.Core.Data;
+using ObroLor.Core.World;
 
 namespace ObroLor.Core.Generation.Climate;
 
@@ -26,7 +27,7 @@ public sealed record ClimateDefinition(int LatticeSpacing, ContinentalnessRules 
         // names the nested key by its dotted path.
         if (climate.Home.CandidateStep % climate.LatticeSpacing != 0) throw data.Error("home.candidate_step", $"must be a whole number of lattice cells ({climate.LatticeSpacing} m)");
         // A spacing of 32 is inside the range 16 to 4096 but fails here, while 192 passes.
-        if (climate.LatticeSpacing % 64 != 0) throw data.Error("lattice_spacing", "must be a whole number of regions (64 m)");
+        if (climate.LatticeSpacing % RegionCoord.SizeInMetres != 0) throw data.Error("lattice_spacing", "must be a whole number of regions (64 m)");
         return climate;
     }
 }

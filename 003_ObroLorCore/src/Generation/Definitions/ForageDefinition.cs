@@ -7,6 +7,7 @@
 using System;
 using ObroLor.Core.Data;
 using ObroLor.Core.Items;
+using ObroLor.Core.World;
 
 namespace ObroLor.Core.Generation.Definitions;
 
@@ -94,7 +95,7 @@ public sealed record FlintForageRules(
 	double BankMax)
 {
 	/// <summary>How many cells run along one edge of a region.</summary>
-	public int CellsPerRegionEdge => 64 / CellSize;
+	public int CellsPerRegionEdge => RegionCoord.SizeInMetres / CellSize;
 
 	/// <summary>
 	/// Reads the flint rules, refusing a cell size that does not divide the
@@ -106,17 +107,17 @@ public sealed record FlintForageRules(
 		// each other and against the region edge.
 		FlintForageRules rules = new(
 			new ItemDefinitionId(data.GetString("item")),
-			data.GetInt("cell_size", 1, 64),
+			data.GetInt("cell_size", 1, RegionCoord.SizeInMetres),
 			data.GetDouble("chance", 0, 1),
 			data.GetDouble("bank_min", 0, 50),
 			data.GetDouble("bank_max", 0, 50));
 
 		// The cell size is already held to 1..64, so this never divides by zero. A size of 8
 		// passes and gives 8 cells per edge, while 10 leaves 64 % 10 = 4 and is refused.
-		if (64 % rules.CellSize != 0)
+		if (RegionCoord.SizeInMetres % rules.CellSize != 0)
 		{
 			// The error is raised against the cell_size key.
-			throw data.Error("cell_size", $"must divide the region size ({64} m) exactly");
+			throw data.Error("cell_size", $"must divide the region size ({RegionCoord.SizeInMetres} m) exactly");
 		}
 
 		// Equal bounds are accepted and leave a single height at which flint may sit.

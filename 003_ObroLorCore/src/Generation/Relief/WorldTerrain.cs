@@ -132,7 +132,7 @@ public sealed class WorldTerrain
     public void FillRegion(RegionCoord coord, Span<double> heights, Span<double> rock, Span<double> coarse)
     {
         // 65 samples per side, stored row-major with z as the row: index = rs * 65 + cs.
-        const int side = 65;
+        const int side = WorldGrid.SamplesPerRegionEdge;
         if (heights.Length != side * side || rock.Length != side * side || coarse.Length != side * side)
         {
             throw new ArgumentException($"A region has {side * side} samples.");

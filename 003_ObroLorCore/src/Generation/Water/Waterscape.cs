@@ -85,7 +85,7 @@ public sealed class Waterscape
     {
         // A region spans 64 columns on each side; x1 and z1 are its far edges in the same local
         // coordinates.
-        double x0 = coord.MinWorldX, z0 = coord.MinWorldZ, x1 = x0 + 64, z1 = z0 + 64;
+        double x0 = coord.MinWorldX, z0 = coord.MinWorldZ, x1 = x0 + RegionCoord.SizeInMetres, z1 = z0 + RegionCoord.SizeInMetres;
         double ox = _fields.OriginX, oz = _fields.OriginZ;
         RiverTile tile = TileFor(coord);
 
@@ -149,7 +149,7 @@ public sealed class RegionWaterContext
     /// z.
     /// </summary>
     private const int BucketSize = 8;
-    private const int Buckets = 64 / BucketSize;
+    private const int Buckets = WorldGrid.CellsPerRegion / BucketSize;
     private static readonly NoiseDefinition ShoreNoise = new(110, 2, 0.5);
     private const double ShoreWobble = 0.18; // how much of a lake's width the shore's own line moves, either way
 
