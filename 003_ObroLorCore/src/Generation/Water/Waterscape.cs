@@ -252,7 +252,7 @@ public sealed class RegionWaterContext
 
         if (cover > 0 && cover < 1)
         {
-            double wobble = ShoreWobble * ValueNoise.Fractal(_scape.Seed, 0xE05, ShoreNoise, x + _scape.Fields.OriginX, z + _scape.Fields.OriginZ);
+            double wobble = ShoreWobble * ValueNoise.Fractal(_scape.Seed, HashChannels.LakeShore, ShoreNoise, x + _scape.Fields.OriginX, z + _scape.Fields.OriginZ);
             // The factor 4c(1-c) is 0 at full and at no cover, and 1 at half cover. The shore
             // therefore moves only where the cover is partial, and most at the halfway line. The
             // result is clamped back into 0..1.
