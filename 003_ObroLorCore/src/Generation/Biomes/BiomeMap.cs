@@ -287,7 +287,7 @@ public sealed class BiomeMap
     /// through; the ground slope becomes the wetness table's flatness.
     /// </summary>
     internal static GroundSample GroundAt(WorldFields fields, BiomeTableDefinition table, double lapsePerMetre,
-        double fieldX, double fieldZ, in ClimateSample sample, (double Dryness, double DrynessSlope) wetness,
+        double fieldX, double fieldZ, in ClimateSample sample, (double Wetness, double WetnessSlope) wetness,
         double groundSlope)
     {
         var cell = fields.CellAt(fieldX, fieldZ);
@@ -300,7 +300,7 @@ public sealed class BiomeMap
         // The coarse slope is floored at 1e-9 so the ground sample always gets a positive slope.
         return new GroundSample(coarse.Height, Math.Max(coarse.Slope, 1e-9),
             altitude.TreeLineAt(seaLevel), altitude.MetresPerDegree * temperatureSlope,
-            wetness.Dryness, wetness.DrynessSlope, table.Wetness.Flatness(groundSlope));
+            wetness.Wetness, wetness.WetnessSlope, table.Wetness.Flatness(groundSlope));
     }
 
     /// <summary>

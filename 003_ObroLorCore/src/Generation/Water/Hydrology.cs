@@ -927,8 +927,8 @@ public sealed class Hydrology
         // one diagonal step.
         var samples = rules.SamplesPerCell * (int)steps * (diagonal ? 3 : 2) / 2 + 1;
 
-        var points = new double[samples];
-        var heads = new double[samples];
+        var xs = new double[samples];
+        var zs = new double[samples];
 
         for (var i = 0; i < samples; i++)
         {
@@ -937,10 +937,10 @@ public sealed class Hydrology
             var (x, z) = CatmullRom((double)i / (samples - 1), x0, z0, x1, z1, x2, z2, x3, z3);
             var (dx, dz) = Meander(x, z);
 
-            // points holds the x coordinates and heads the z coordinates of the centre line after
+            // xs holds the x coordinates and zs the z coordinates of the centre line after
             // the meander offset.
-            points[i] = x + dx;
-            heads[i] = z + dz;
+            xs[i] = x + dx;
+            zs[i] = z + dz;
         }
 
         var incoming = new double[samples];
@@ -948,7 +948,7 @@ public sealed class Hydrology
         // incoming[i] is the distance along the polyline up to sample i, and total is the edge's
         // full length.
         for (var i = 1; i < samples; i++)
-            incoming[i] = incoming[i - 1] + GenMath.Length(points[i] - points[i - 1], heads[i] - heads[i - 1]);
+            incoming[i] = incoming[i - 1] + GenMath.Length(xs[i] - xs[i - 1], zs[i] - zs[i - 1]);
 
         var total = incoming[samples - 1];
         // Example: Depth 1, DepthPerSource 0.5 and 4 sources give 1 + 0.5 × 2 = 2, capped by
@@ -1044,7 +1044,7 @@ public sealed class Hydrology
         }
 
         // submerged marks a route edge through a lake that holds water.
-        return new RiverCourse(from, to, sources, velocity, points, heads, levels, depths, widths, fords, submerged);
+        return new RiverCourse(from, to, sources, velocity, xs, zs, levels, depths, widths, fords, submerged);
     }
 
     /// <summary>
