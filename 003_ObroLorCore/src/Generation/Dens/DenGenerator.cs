@@ -186,7 +186,7 @@ public static class DenGenerator
 	/// <summary>
 	/// Every den hash passes the same fixed salt to SeededHash.Hash.
 	/// </summary>
-	private static ulong Hash(ulong seed, long kind, long a = 0, long b = 0) => SeededHash.Hash(seed, kind, a, b, 2049UL);
+	private static ulong Hash(ulong seed, long kind, long a = 0, long b = 0) => SeededHash.Hash(seed, kind, a, b, HashChannels.DenLayout);
 
 	private static double Draw(ulong seed, int bone, long draw) => SeededHash.ToUnitDouble(Hash(seed, DrawBone, bone, draw));
 }

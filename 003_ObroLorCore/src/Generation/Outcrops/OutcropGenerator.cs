@@ -123,7 +123,7 @@ public static class OutcropGenerator
     private const long DrawsPerAttempt = 8;
 
     /// <summary>The hash channel every outcrop draw is taken on.</summary>
-    private const ulong Channel = 2305;
+    private const ulong Channel = HashChannels.Outcrops;
 
     /// <summary>How much seeded jitter is added to a candidate's score, enough only to break near ties.</summary>
     private const double JitterWeight = 0.05;

@@ -74,6 +74,6 @@ internal static class SiteSelector
     // Fixed jitter, keyed on world grid position, so it is the same whatever order the work ran in.
     public static double Jitter(ulong seed, CoarseGrid grid, int node, long feature)
     {
-        return SeededHash.ToUnitDouble(SeededHash.Hash(seed, grid.I(node), grid.J(node), feature, 1025ul));
+        return SeededHash.ToUnitDouble(SeededHash.Hash(seed, grid.I(node), grid.J(node), feature, HashChannels.SiteTieBreak));
     }
 }

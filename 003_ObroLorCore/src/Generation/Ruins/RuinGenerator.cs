@@ -213,7 +213,7 @@ public static class RuinGenerator
     // ---- Dice ------------------------------------------------------------------------------------------
     // Every ruin draw hashes with the same salt of its own.
     private static ulong Hash(ulong seed, long kind, long a, long b)
-        => SeededHash.Hash(seed, kind, a, b, 1793UL);
+        => SeededHash.Hash(seed, kind, a, b, HashChannels.RuinLayout);
 
     /// <summary>
     /// Draw turns the salted hash into a unit double, which the floor and wall code compares

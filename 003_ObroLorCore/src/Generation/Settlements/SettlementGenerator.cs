@@ -332,7 +332,7 @@ public static class SettlementGenerator
                 // The unit draw is turned into a signed factor, so each corner sits up to Wobble
                 // inside or outside the inset radius. With site radius 40, inset 4 and wobble 1,
                 // corners land between 35 and 37 from the centre.
-                double offset = inset + (fence.Wobble * ((2 * Draw(i, 0, 0, 0x502UL)) - 1));
+                double offset = inset + (fence.Wobble * ((2 * Draw(i, 0, 0, HashChannels.VillageFence)) - 1));
                 _ring[i] = new PlanPoint(_centre.X + (direction * offset), _centre.Z + (directionZ * offset));
             }
 
@@ -405,7 +405,7 @@ public static class SettlementGenerator
             double reach = footprint.Z + (footprint.Depth * 0.5);
             double toward = (footprint.Depth * 0.5) - footprint.Z;
             // A seeded coin picks which side of the road is tried first at every distance.
-            bool first = (SeededHash.Hash(_context.Seed, 0, 0, 0x503UL) & 1UL) == 0;
+            bool first = (SeededHash.Hash(_context.Seed, 0, 0, HashChannels.VillageStallSide) & 1UL) == 0;
             Stall? fallback = null;
 
             for (int step = 0; step <= StallRetries; step++)
@@ -622,7 +622,7 @@ public static class SettlementGenerator
                     double setback = reserve + _rules.Setback;
                     // The draw is floored after doubling, so a row starts 0 or 1.5 m further out,
                     // which staggers the rows.
-                    double raggedStart = Math.Floor(Draw(StartDraw, plot, 0, 0x501UL) * 2) * pitch;
+                    double raggedStart = Math.Floor(Draw(StartDraw, plot, 0, HashChannels.VillageHouses) * 2) * pitch;
                     // plot numbers the eight rows (four arms, two sides) and keys every draw made
                     // in a row.
                     double cursor = outwardCentre + (outward * (_rules.SquareRadius + gap + raggedStart));
@@ -634,7 +634,7 @@ public static class SettlementGenerator
                     {
                         // A row never skips its first slot. A skip jumps SkipCells cells without
                         // trying a house.
-                        if (index > 0 && Draw(SkipDraw, plot, index, 0x501UL) < variation.SkipShare)
+                        if (index > 0 && Draw(SkipDraw, plot, index, HashChannels.VillageHouses) < variation.SkipShare)
                         {
                             cursor += outward * variation.SkipCells * pitch;
                             index++;
@@ -643,7 +643,7 @@ public static class SettlementGenerator
 
                         var size = DrawSize(plot, index);
 
-                        if (size.Width != size.Depth && Draw(TurnDraw, plot, index, 0x501UL) < variation.TurnShare)
+                        if (size.Width != size.Depth && Draw(TurnDraw, plot, index, HashChannels.VillageHouses) < variation.TurnShare)
                         {
                             size = size with { Width = size.Depth, Depth = size.Width };
                         }
@@ -829,7 +829,7 @@ public static class SettlementGenerator
             // One roll picks the outbuilding. With ShedShare 0.3 and WoodpileShare 0.25, 0.2 wants
             // a shed, 0.4 a woodpile and 0.7 neither. A wanted shed that does not fit leaves no
             // woodpile either.
-            double roll = Draw(OutbuildingDraw, house.OriginX, house.OriginZ, 0x501UL);
+            double roll = Draw(OutbuildingDraw, house.OriginX, house.OriginZ, HashChannels.VillageHouses);
             var (backX, backZ) = BuildingLayout.Outward(Opposite(house.DoorSide));
             bool axisX = house.DoorSide is CellSide.MinZ or CellSide.MaxZ;
             int across = axisX ? house.CellsX : house.CellsZ;
@@ -913,7 +913,7 @@ public static class SettlementGenerator
             // Beds and side fences appear only when there is no shed. The back rail can appear
             // either way unless the unfenced draw wins.
             var beds = shed is null && area is not null ? Beds(house, backX, backZ, across * pitch, depth) : [];
-            var fence = area is not null && Draw(FenceDraw, house.OriginX, house.OriginZ, 0x501UL) >= _rules.Variation.UnfencedShare
+            var fence = area is not null && Draw(FenceDraw, house.OriginX, house.OriginZ, HashChannels.VillageHouses) >= _rules.Variation.UnfencedShare
                 ? CroftFence(house, backX, backZ, depth, shed is null)
                 : [];
 
@@ -929,7 +929,7 @@ public static class SettlementGenerator
             // Depth 6 and draw 0.37, that is 4.11, rounded down to 4.0.
             double full = wantsShed
                 ? croft.Depth
-                : croft.MinDepth + (Draw(CroftDepthDraw, house.OriginX, house.OriginZ, 0x501UL) * (croft.Depth - croft.MinDepth));
+                : croft.MinDepth + (Draw(CroftDepthDraw, house.OriginX, house.OriginZ, HashChannels.VillageHouses) * (croft.Depth - croft.MinDepth));
 
             full = Math.Max(croft.MinDepth, Math.Floor(full / CroftStep + 1e-9) * CroftStep);
 
@@ -1043,7 +1043,7 @@ public static class SettlementGenerator
                 int row = InfillRowBase + attempt;
                 var size = DrawSize(row, 0);
 
-                if (size.Width != size.Depth && Draw(TurnDraw, row, 0, 0x501UL) < _rules.Variation.TurnShare)
+                if (size.Width != size.Depth && Draw(TurnDraw, row, 0, HashChannels.VillageHouses) < _rules.Variation.TurnShare)
                 {
                     size = size with { Width = size.Depth, Depth = size.Width };
                 }
@@ -1208,7 +1208,7 @@ public static class SettlementGenerator
             // The side fences cover a drawn share of the croft depth at its far end. The share is
             // SideFenceShare scaled by 0.7 to 1.3 and capped at 1. With share 0.5, draw 0.5 and
             // depth 4, the sides start 2 m from the back wall.
-            double sideShare = Math.Min(1, croft.SideFenceShare * (0.7 + (0.6 * Draw(FenceDraw, house.OriginX, house.OriginZ, 1, 0x501UL))));
+            double sideShare = Math.Min(1, croft.SideFenceShare * (0.7 + (0.6 * Draw(FenceDraw, house.OriginX, house.OriginZ, 1, HashChannels.VillageHouses))));
 
             double innerBack = setback + (depth * (1 - sideShare));
             double outerBack = setback + depth;
@@ -1277,7 +1277,7 @@ public static class SettlementGenerator
 
             // A seeded starting quarter. The Math.Min guards against a draw landing on the top
             // end.
-            int firstQuarter = Math.Min((int)(Draw(YardDraw, 0, 0, 0x501UL) * quarters.Length), quarters.Length - 1);
+            int firstQuarter = Math.Min((int)(Draw(YardDraw, 0, 0, HashChannels.VillageHouses) * quarters.Length), quarters.Length - 1);
             var usedQuarter = new bool[quarters.Length];
 
             for (int index = 0; index < yards.Sets.Count && index < quarters.Length; index++)
@@ -1341,7 +1341,7 @@ public static class SettlementGenerator
 
                 // Every object after the first is preceded by a gap between 1 and 2 times the yard
                 // gap.
-                double gap = definitions.Count == 0 ? 0 : _rules.Yards.Gap * (1 + Draw(YardDraw, index, definitions.Count, 2, 0x501UL));
+                double gap = definitions.Count == 0 ? 0 : _rules.Yards.Gap * (1 + Draw(YardDraw, index, definitions.Count, 2, HashChannels.VillageHouses));
                 definitions.Add(definition);
                 widths.Add(width);
                 gaps.Add(gap);
@@ -1453,7 +1453,7 @@ public static class SettlementGenerator
                 total += size.Weight;
             }
 
-            double roll = Draw(SizeDraw, row, plot, 0x501UL) * total;
+            double roll = Draw(SizeDraw, row, plot, HashChannels.VillageHouses) * total;
             double cursor = 0;
 
             foreach (var size in _rules.HouseSizes)
@@ -1640,13 +1640,13 @@ public static class SettlementGenerator
             // The palette is picked from the house's grid origin, so it stays the same when other
             // houses are added or dropped.
             int palette = SeededHash.ToRange(
-                SeededHash.Hash(_context.Seed, house.OriginX, house.OriginZ, 0, 0x507UL),
+                SeededHash.Hash(_context.Seed, house.OriginX, house.OriginZ, 0, HashChannels.VillageStyle),
                 0, style.Palettes.Count);
 
             // Only non-shed buildings with at least TwoStoreyMinCells cells can take a second
             // storey, and then only when the draw is below TwoStoreyShare.
             int levels = house.Role != BuildingRole.Shed && (house.CellsX * house.CellsZ) >= style.TwoStoreyMinCells
-                && Draw(house.OriginX, house.OriginZ, 1, 0x507UL) < style.TwoStoreyShare ? 2 : 1;
+                && Draw(house.OriginX, house.OriginZ, 1, HashChannels.VillageStyle) < style.TwoStoreyShare ? 2 : 1;
 
             for (int z = 0; z < house.CellsZ; z++)
             {
@@ -1684,7 +1684,7 @@ public static class SettlementGenerator
                 }
             }
 
-            double tilt = Draw(house.OriginX, house.OriginZ, 0, 0x504UL);
+            double tilt = Draw(house.OriginX, house.OriginZ, 0, HashChannels.VillageVariation);
             return new BuildingLayout(id, house.Role, house.OriginX, house.OriginZ, house.CellsX, house.CellsZ,
                 house.DoorSide, house.DoorCell, _base, tilt, palette, levels, pieces);
         }
@@ -1698,7 +1698,7 @@ public static class SettlementGenerator
             if (level > 0)
             {
                 // Upper levels never get doors, and get windows only away from corners.
-                return ends && Draw(id.Index, x * 8 + (int)side, z, 1, 0x505UL) < _rules.Style.UpperWindowShare
+                return ends && Draw(id.Index, x * 8 + (int)side, z, 1, HashChannels.VillageWindows) < _rules.Style.UpperWindowShare
                     ? parts.Window : parts.Wall;
             }
 
@@ -1712,7 +1712,7 @@ public static class SettlementGenerator
 
             // The building index and the side are folded into the key, so two walls sharing a
             // corner cell draw apart.
-            return ends && !flanksDoor && Draw(id.Index, x * 8 + (int)side, z, 0x505UL) < _rules.WindowShare
+            return ends && !flanksDoor && Draw(id.Index, x * 8 + (int)side, z, HashChannels.VillageWindows) < _rules.WindowShare
                 ? parts.Window : parts.Wall;
         }
 
@@ -2318,7 +2318,7 @@ public static class SettlementGenerator
             };
         }
 
-        private double PropDraw(long slot, long a, long b) => Draw(slot, a, b, 0x508UL);
+        private double PropDraw(long slot, long a, long b) => Draw(slot, a, b, HashChannels.VillageProps);
 
         private List<StructureShape> Place(ObjectDefinition definition, PlanPoint position, double facingX, double facingZ, double length)
         {
@@ -2456,13 +2456,13 @@ public static class SettlementGenerator
         /// <summary>
         /// Doubles the draw and subtracts one, giving a signed factor around zero.
         /// </summary>
-        private double Signed(long slot, long a, long b, long c) => (2 * Draw(slot, a, b, c, 0x501UL)) - 1;
+        private double Signed(long slot, long a, long b, long c) => (2 * Draw(slot, a, b, c, HashChannels.VillageHouses)) - 1;
 
         /// <summary>
         /// Gives a whole count from 0 to most. With most 2 and draw 0.7, floor(2.1) is 2. The
         /// Math.Min guards the top end.
         /// </summary>
-        private int DrawCells(long slot, long a, long b, int most) => Math.Min(most, (int)Math.Floor(Draw(slot, a, b, 0x501UL) * (most + 1)));
+        private int DrawCells(long slot, long a, long b, int most) => Math.Min(most, (int)Math.Floor(Draw(slot, a, b, HashChannels.VillageHouses) * (most + 1)));
 
         private static (double X, double Z) Turn(double x, double z, double slope)
         {
