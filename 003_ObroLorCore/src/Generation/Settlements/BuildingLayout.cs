@@ -68,7 +68,7 @@ public sealed record BuildingLayout(
         {
             // The distance along the door's wall from its MinX or MinZ corner. DoorCell 0 gives
             // 0.75 and DoorCell 2 gives 3.75.
-            var along = (DoorCell + 0.5) * 1.5;
+            var along = (DoorCell + 0.5) * ConstructionGrid.CellSize;
             // Walls on the MinX and MaxX sides run along Z, so the offset is added to MinZ there;
             // the MinZ and MaxZ walls run along X. Any side not named falls to the MaxZ wall, as
             // it does in Outward.

@@ -598,7 +598,7 @@ public static class SettlementGenerator
 
         private List<HousePlan> Rows(SettlementRelaxationStep step)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
             // The alley gap is rounded up to whole 1.5 m cells, with at least one cell. With alley
             // 2 and scale 1, 2 / 1.5 rounds up to 2 cells, or 3 m. The 1e-9 keeps exact multiples
             // from rounding up, so alley 3 gives 2 cells, not 3.
@@ -679,7 +679,7 @@ public static class SettlementGenerator
 
         private HousePlan RowHouse(double cursor, double outward, double centreAcross, double side, double front, HouseSize size, bool axisIsX)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
             double spanOutward = size.Width * pitch;
             double spanAcross = size.Depth * pitch;
             // The house always extends away from the centre from the cursor. Outward, cursor 10.2
@@ -715,7 +715,7 @@ public static class SettlementGenerator
 
         private HousePlan Plan(BuildingRole role, long originX, long originZ, int cellsX, int cellsZ, CellSide door, int doorCell)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
             double minX = ConstructionGrid.MinOf(originX);
             double minZ = ConstructionGrid.MinOf(originZ);
             double maxX = ConstructionGrid.MinOf(originX + cellsX);
@@ -813,7 +813,7 @@ public static class SettlementGenerator
 
         private Croft CroftFor(int index, List<HousePlan> houses, List<Croft> crofts, List<HousePlan> placed)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
 
             var outbuildings = _rules.Outbuildings;
             var croft = _rules.Crofts;
@@ -1023,7 +1023,7 @@ public static class SettlementGenerator
                 }
             }
 
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
             // Uses the unscaled alley, rounded up to whole cells as in Rows.
             double gap = Math.Max(1, Math.Ceiling(_rules.Alley / pitch - 1e-9)) * pitch;
             double half = _ringInner;
@@ -1143,7 +1143,7 @@ public static class SettlementGenerator
 
         private List<(PlanPoint Position, double FacingX, double FacingZ)> Beds(HousePlan house, double backX, double backZ, double width, double depth)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
 
             var croft = _rules.Crofts;
             var bed = _parts.GetObject(_rules.Parts.GardenBed).Footprint[0];
@@ -1195,7 +1195,7 @@ public static class SettlementGenerator
 
         private List<PlanPoint> CroftFence(HousePlan house, double backX, double backZ, double depth, bool sides)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
 
             var croft = _rules.Crofts;
             bool axisX = house.DoorSide is CellSide.MinZ or CellSide.MaxZ;
@@ -1718,7 +1718,7 @@ public static class SettlementGenerator
 
         private void AddWallObstacles(BuildingLayout building, List<StructureObstacle> obstacles)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
 
             foreach (var piece in building.Pieces)
             {
@@ -2160,7 +2160,7 @@ public static class SettlementGenerator
 
         private void PlaceDoorSet(HousePlan house, PropSet set, double sign, Action<string, PlanPoint, double, double, bool> place)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
 
             var rules = _rules.Props;
             var (sideX, sideZ) = BuildingLayout.Outward(house.DoorSide);
@@ -2307,7 +2307,7 @@ public static class SettlementGenerator
         {
             var (minX, minZ, maxX, maxZ) = house.Outline.Bounds();
             // The middle of the door cell, on the wall line.
-            double along = (house.DoorCell + 0.5) * 1.5;
+            double along = (house.DoorCell + 0.5) * ConstructionGrid.CellSize;
 
             return house.DoorSide switch
             {
