@@ -36,7 +36,7 @@ internal static class EdgeFinder
     public static EdgeSegment[] Find(RegionCoord coord, float[] heights, float[] levels, EdgeRules rules, Func<double, double, double> heightAt)
     {
         // 65 sample nodes per side give 64×64 cells, so the loops stop at side − 1.
-        const int side = 65;
+        const int side = RegionGrid.SampleCount;
         var edges = new List<EdgeSegment>();
 
         // Keyed by region-local node, so each outside node calls heightAt at most once per Find.
