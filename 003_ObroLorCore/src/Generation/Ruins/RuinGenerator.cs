@@ -57,7 +57,7 @@ public static class RuinGenerator
         // A site without a pad height puts the ruin at height zero.
         double baseHeight = site.PadHeight ?? 0.0;
         double cell = ConstructionGrid.CellSize;
-        var id = new StructureId(SiteKind.Ruin, 0);
+        var id = new StructureId(SiteKind.Ruin, WallsIndex);
 
         // The grid cell of the ruin's low corner, with the footprint centred on the site.
         long originX = ConstructionGrid.CellOf(site.Centre.X - (rules.CellsX * cell * 0.5) + (cell * 0.5));
@@ -159,7 +159,7 @@ public static class RuinGenerator
         PlacedObject chest = PlaceChest(rules, parts, entrance, minX, minZ, maxX, maxZ, baseHeight);
         // This matches the id PlaceChest gives the chest itself, keeping the chest's obstacles
         // tied to it rather than to the walls.
-        var chestId = new StructureId(SiteKind.Ruin, 1);
+        var chestId = new StructureId(SiteKind.Ruin, ChestIndex);
         foreach (FootprintDefinition footprint in parts.GetObject(rules.Chest).Footprint)
         {
             obstacles.Add(new StructureObstacle(
@@ -206,7 +206,7 @@ public static class RuinGenerator
 
         // The facing is the outward direction of the entrance side, which points the chest across
         // the ruin toward the mouth.
-        return new PlacedObject(new StructureId(SiteKind.Ruin, 1), 0, rules.Chest, point,
+        return new PlacedObject(new StructureId(SiteKind.Ruin, ChestIndex), 0, rules.Chest, point,
             facingX, facingZ, 0, baseHeight);
     }
 
