@@ -91,21 +91,20 @@ public static class DenGenerator
 		bool relaxed = dry is null;
 		PlanPoint centre = dry ?? fallback ?? territory.Centre;
 		double r = rules.ClearingRadius;
-		// Central differences across the clearing: gradientZ holds the change along X and
-		// gradientX the change along Z, and DenLayout receives them in that crossed order, so its
-		// EntranceX is the negated X difference and points downhill.
-		double gradientZ = height(centre.X + r, centre.Z) - height(centre.X - r, centre.Z);
-		double gradientX = height(centre.X, centre.Z + r) - height(centre.X, centre.Z - r);
-		double length = GenMath.Length(gradientZ, gradientX);
-		double entranceZ, entranceX;
+		// Central differences across the clearing; the entrance is the negated gradient, so it
+		// points downhill.
+		double gradientX = height(centre.X + r, centre.Z) - height(centre.X - r, centre.Z);
+		double gradientZ = height(centre.X, centre.Z + r) - height(centre.X, centre.Z - r);
+		double length = GenMath.Length(gradientX, gradientZ);
+		double entranceX, entranceZ;
 		// Flat ground gives no direction, so the entrance defaults to facing +X.
-		if (length < MinimumDirection) (entranceZ, entranceX) = (1, 0);
-		else { entranceX = -gradientX / length; entranceZ = -gradientZ / length; }
+		if (length < MinimumDirection) (entranceX, entranceZ) = (1, 0);
+		else { entranceZ = -gradientZ / length; entranceX = -gradientX / length; }
 
 		var id = new StructureId(SiteKind.WolfTerritory, 0);
 		var obstacles = new List<StructureObstacle> { new(StructureShape.Circle(centre.X, centre.Z, rules.MoundRadius), id, null, MoundIndex) };
 
-		return new DenLayout(id, centre, height(centre.X, centre.Z), entranceZ, entranceX, rules.ClearingRadius, rules.ClearingRadius + rules.TreeClearance, rules.MoundRadius, rules.MoundHeight, Bones(context.Seed, rules, centre), obstacles, relaxed);
+		return new DenLayout(id, centre, height(centre.X, centre.Z), entranceX, entranceZ, rules.ClearingRadius, rules.ClearingRadius + rules.TreeClearance, rules.MoundRadius, rules.MoundHeight, Bones(context.Seed, rules, centre), obstacles, relaxed);
 	}
 
 	private static bool IsDry(WorldPlan plan, DenDefinition rules, PlanPoint point, Func<double, double, SurfaceType> surface, Func<double, double, double> stream, Func<double, double, double> road)
