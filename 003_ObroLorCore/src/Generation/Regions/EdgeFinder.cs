@@ -53,10 +53,10 @@ internal static class EdgeFinder
                     continue;
                 }
 
-                var downX = gradient.X / length;
-                var downZ = gradient.Z / length;
-                var above = (float)March(cellX + 0.5, cellZ + 0.5, downX, downZ);
-                var below = (float)March(cellX + 0.5, cellZ + 0.5, -downX, -downZ);
+                var uphillX = gradient.X / length;
+                var uphillZ = gradient.Z / length;
+                var above = (float)March(cellX + 0.5, cellZ + 0.5, uphillX, uphillZ);
+                var below = (float)March(cellX + 0.5, cellZ + 0.5, -uphillX, -uphillZ);
                 var rise = above - below;
                 if (rise <= rules.WalkableRise)
                 {
@@ -70,8 +70,8 @@ internal static class EdgeFinder
                 }
 
                 // Rotating the uphill direction a quarter turn lays the face along the contour.
-                var perpX = -downZ;
-                var perpZ = downX;
+                var perpX = -uphillZ;
+                var perpZ = uphillX;
                 // Stretches the segment until its larger component reaches the cell's edge.
                 // Direction (1, 0) gives 0.5; a diagonal gives about 0.707, ending at the corners.
                 var extend = 0.5 / Math.Max(Math.Abs(perpX), Math.Abs(perpZ));
@@ -82,8 +82,8 @@ internal static class EdgeFinder
                     (float)(centreZ - perpZ * extend),
                     (float)(centreX + perpX * extend),
                     (float)(centreZ + perpZ * extend),
-                    (float)downX,
-                    (float)downZ,
+                    (float)uphillX,
+                    (float)uphillZ,
                     above,
                     below,
                     rise <= rules.LedgeMax ? EdgeClass.Ledge : EdgeClass.Cliff));
@@ -144,12 +144,12 @@ internal static class EdgeFinder
             // last step is returned; with FollowCells at most 0, the start height is returned.
             for (var step = 0.0; step < rules.FollowCells; step += MarchStep)
             {
-                var longitude = x + dx * step;
-                var latitude = z + dz * step;
-                elevation = Elevation(longitude, latitude);
+                var atX = x + dx * step;
+                var atZ = z + dz * step;
+                elevation = Elevation(atX, atZ);
                 // The slope is measured half a cell ahead and the walk stops at the first point
                 // where it drops below SteepSlope.
-                if (Math.Abs(Elevation(longitude + dx * LookAhead, latitude + dz * LookAhead) - elevation) / LookAhead < rules.SteepSlope)
+                if (Math.Abs(Elevation(atX + dx * LookAhead, atZ + dz * LookAhead) - elevation) / LookAhead < rules.SteepSlope)
                 {
                     break;
                 }
