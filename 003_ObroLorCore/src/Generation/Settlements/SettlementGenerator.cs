@@ -328,12 +328,12 @@ public static class SettlementGenerator
 
             for (int i = 0; i < RingDirections.Length; i++)
             {
-                var (direction, directionZ) = Direction(i);
+                var (directionX, directionZ) = Direction(i);
                 // The unit draw is turned into a signed factor, so each corner sits up to Wobble
                 // inside or outside the inset radius. With site radius 40, inset 4 and wobble 1,
                 // corners land between 35 and 37 from the centre.
                 double offset = inset + (fence.Wobble * ((2 * Draw(i, 0, 0, HashChannels.VillageFence)) - 1));
-                _ring[i] = new PlanPoint(_centre.X + (direction * offset), _centre.Z + (directionZ * offset));
+                _ring[i] = new PlanPoint(_centre.X + (directionX * offset), _centre.Z + (directionZ * offset));
             }
 
             // Subtracting the full wobble first bounds the lowest corner radius before the share
@@ -367,9 +367,9 @@ public static class SettlementGenerator
             // length.
             double half = LaneLength() * 0.5;
 
-            foreach (var (x, z, arm) in Arms().Skip(1))
+            foreach (var (x, z, halfWidth) in Arms().Skip(1))
             {
-                _lanes.Add(StructureShape.Box(_centre.X + (x * half), _centre.Z + (z * half), x, z, half, arm));
+                _lanes.Add(StructureShape.Box(_centre.X + (x * half), _centre.Z + (z * half), x, z, half, halfWidth));
             }
         }
 
@@ -606,7 +606,7 @@ public static class SettlementGenerator
             var houses = new List<HousePlan>();
             int plot = 0;
 
-            foreach (var (forwardX, forwardZ, reserve) in Arms())
+            foreach (var (forwardX, forwardZ, halfWidth) in Arms())
             {
                 // Each arm is reduced to one world axis. outward is its component on that axis,
                 // and only that coordinate of the cursor advances.
@@ -619,7 +619,7 @@ public static class SettlementGenerator
                 {
                     var variation = _rules.Variation;
                     // Rows stand the arm's half-width plus Setback from its centreline.
-                    double setback = reserve + _rules.Setback;
+                    double setback = halfWidth + _rules.Setback;
                     // The draw is floored after doubling, so a row starts 0 or 1.5 m further out,
                     // which staggers the rows.
                     double raggedStart = Math.Floor(Draw(StartDraw, plot, 0, HashChannels.VillageHouses) * 2) * pitch;
@@ -818,7 +818,7 @@ public static class SettlementGenerator
             var outbuildings = _rules.Outbuildings;
             var croft = _rules.Crofts;
             var woodpile = _parts.GetObject(_rules.Parts.Woodpile);
-            var counter = woodpile.Footprint[0];
+            var footprint = woodpile.Footprint[0];
 
             // The shed stands this many whole cells behind the house. shedDistance is the croft
             // depth the shed needs before the croft gap is added.
@@ -886,11 +886,11 @@ public static class SettlementGenerator
                 var (fx, fz) = Turn(backX, backZ, slope);
                 // Slides the pile sideways by at most a quarter of the spare width behind the
                 // house.
-                double beside = Signed(ObjectDraw, house.OriginX, house.OriginZ, 1) * Math.Max(0, across * pitch - counter.Width) * 0.25;
+                double beside = Signed(ObjectDraw, house.OriginX, house.OriginZ, 1) * Math.Max(0, across * pitch - footprint.Width) * 0.25;
                 var middle = Middle(house);
                 // Half the house depth reaches the back wall. Then comes the woodpile gap, half
                 // the pile depth, and extra room so a yawed pile's corner does not touch the wall.
-                double along = (axisX ? house.CellsZ : house.CellsX) * pitch * 0.5 + WoodpileGap + counter.Depth * 0.5 + (Math.Abs(slope) * counter.Width * 0.5);
+                double along = (axisX ? house.CellsZ : house.CellsX) * pitch * 0.5 + WoodpileGap + footprint.Depth * 0.5 + (Math.Abs(slope) * footprint.Width * 0.5);
                 var position = new PlanPoint(middle.X + (backX * along) + (backZ * beside), middle.Z + (backZ * along) - (backX * beside));
 
                 bool fits = true;
@@ -1107,12 +1107,12 @@ public static class SettlementGenerator
         {
             // Doors face the centre along the dominant axis first. A point 10 east and 3 north
             // gives MinX, MinZ, MaxZ, then MaxX.
-            double towards = _centre.X - x;
+            double eastWest = _centre.X - x;
             double northSouth = _centre.Z - z;
-            var primary = towards > 0 ? CellSide.MaxX : CellSide.MinX;
+            var primary = eastWest > 0 ? CellSide.MaxX : CellSide.MinX;
             var secondary = northSouth > 0 ? CellSide.MaxZ : CellSide.MinZ;
 
-            return Math.Abs(towards) >= Math.Abs(northSouth)
+            return Math.Abs(eastWest) >= Math.Abs(northSouth)
                 ? [primary, secondary, Opposite(secondary), Opposite(primary)]
                 : [secondary, primary, Opposite(primary), Opposite(secondary)];
         }
@@ -1181,12 +1181,12 @@ public static class SettlementGenerator
                     // is at most a quarter bed gap sideways, 0.08 m along, and half the usual
                     // object yaw.
                     long key = (house.OriginX * 64L) + beds.Count;
-                    double across2 = -spanAcross * 0.5 + (bed.Width * 0.5) + column * (bed.Width + croft.BedGap)
+                    double offsetAcross = -spanAcross * 0.5 + (bed.Width * 0.5) + column * (bed.Width + croft.BedGap)
                         + (Signed(ObjectDraw, key, house.OriginZ, 2) * croft.BedGap * 0.25);
-                    double along2 = setback + from + (Signed(ObjectDraw, key, house.OriginZ, 3) * 0.08);
+                    double offsetAlong = setback + from + (Signed(ObjectDraw, key, house.OriginZ, 3) * 0.08);
                     var (x, z) = Turn(backX, backZ, Signed(ObjectDraw, key, house.OriginZ, 4) * _rules.Variation.ObjectYaw * 0.5);
-                    var middle2 = new PlanPoint(middle.X + (backX * along2) + (rightX * across2), middle.Z + (backZ * along2) + (rightZ * across2));
-                    beds.Add((middle2, x, z));
+                    var bedCentre = new PlanPoint(middle.X + (backX * offsetAlong) + (rightX * offsetAcross), middle.Z + (backZ * offsetAlong) + (rightZ * offsetAcross));
+                    beds.Add((bedCentre, x, z));
                 }
             }
 
@@ -1378,14 +1378,14 @@ public static class SettlementGenerator
             var laid = new List<YardObject>(definitions.Count);
             // Centres the row on the quarter line and shifts it by the slide. With widths 2 and 1,
             // gaps 0 and 1.5, and no slide, the objects sit at −1.25 and 1.75 along the tangent.
-            double all = -(total * 0.5) + slide;
+            double cursor = -(total * 0.5) + slide;
             bool clear = true;
 
             for (int i = 0; i < definitions.Count && clear; i++)
             {
-                all += gaps[i];
-                double across = all + (widths[i] * 0.5);
-                all += widths[i];
+                cursor += gaps[i];
+                double across = cursor + (widths[i] * 0.5);
+                cursor += widths[i];
 
                 var position = new PlanPoint(
                     _centre.X + (qx * radius) + (tx * across),
@@ -1669,8 +1669,8 @@ public static class SettlementGenerator
                     {
                         int x = xFace ? along : (side == CellSide.MinX ? 0 : house.CellsX - 1);
                         int z = xFace ? (side == CellSide.MinZ ? 0 : house.CellsZ - 1) : along;
-                        var id2 = new ComponentId(id, x, z, ComponentSlot.Wall, side, level);
-                        pieces.Add(new BuildingPiece(id2, WallComponent(id, house, side, along, length, x, z, level)));
+                        var wallId = new ComponentId(id, x, z, ComponentSlot.Wall, side, level);
+                        pieces.Add(new BuildingPiece(wallId, WallComponent(id, house, side, along, length, x, z, level)));
                     }
                 }
             }
@@ -1684,9 +1684,9 @@ public static class SettlementGenerator
                 }
             }
 
-            double tilt = Draw(house.OriginX, house.OriginZ, 0, HashChannels.VillageVariation);
+            double variation = Draw(house.OriginX, house.OriginZ, 0, HashChannels.VillageVariation);
             return new BuildingLayout(id, house.Role, house.OriginX, house.OriginZ, house.CellsX, house.CellsZ,
-                house.DoorSide, house.DoorCell, _base, tilt, palette, levels, pieces);
+                house.DoorSide, house.DoorCell, _base, variation, palette, levels, pieces);
         }
 
         private string WallComponent(StructureId id, HousePlan house, CellSide side, int along, int length, int x, int z, int level)
@@ -1733,16 +1733,16 @@ public static class SettlementGenerator
 
                 // Each wall box is half a cell long and set half its thickness inside the outline,
                 // so it stays within the building.
-                double thickness = definition.Thickness * 0.5;
+                double halfThickness = definition.Thickness * 0.5;
                 double minX = building.MinX + (piece.Id.CellX * pitch);
                 double minZ = building.MinZ + (piece.Id.CellZ * pitch);
 
                 var shape = piece.Id.Side switch
                 {
-                    CellSide.MinX => StructureShape.Box(building.MinX + thickness, minZ + pitch * 0.5, 0, 1, pitch * 0.5, thickness),
-                    CellSide.MaxX => StructureShape.Box(building.MaxX - thickness, minZ + pitch * 0.5, 0, 1, pitch * 0.5, thickness),
-                    CellSide.MinZ => StructureShape.Box(minX + pitch * 0.5, building.MinZ + thickness, 1, 0, pitch * 0.5, thickness),
-                    _ => StructureShape.Box(minX + pitch * 0.5, building.MaxZ - thickness, 1, 0, pitch * 0.5, thickness),
+                    CellSide.MinX => StructureShape.Box(building.MinX + halfThickness, minZ + pitch * 0.5, 0, 1, pitch * 0.5, halfThickness),
+                    CellSide.MaxX => StructureShape.Box(building.MaxX - halfThickness, minZ + pitch * 0.5, 0, 1, pitch * 0.5, halfThickness),
+                    CellSide.MinZ => StructureShape.Box(minX + pitch * 0.5, building.MinZ + halfThickness, 1, 0, pitch * 0.5, halfThickness),
+                    _ => StructureShape.Box(minX + pitch * 0.5, building.MaxZ - halfThickness, 1, 0, pitch * 0.5, halfThickness),
                 };
 
                 obstacles.Add(new StructureObstacle(shape, building.Id, piece.Id, 0));
@@ -2324,9 +2324,9 @@ public static class SettlementGenerator
         {
             var shapes = new List<StructureShape>(definition.Footprint.Count);
 
-            foreach (var formula in definition.Footprint)
+            foreach (var footprint in definition.Footprint)
             {
-                shapes.Add(formula.Place(position.X, position.Z, facingX, facingZ, length));
+                shapes.Add(footprint.Place(position.X, position.Z, facingX, facingZ, length));
             }
 
             return shapes;
@@ -2336,12 +2336,12 @@ public static class SettlementGenerator
         {
             double reach = 0;
 
-            foreach (var shape in definition.Footprint)
+            foreach (var footprint in definition.Footprint)
             {
-                var box = shape.Place(0, 0, 1, 0, 0);
+                var shape = footprint.Place(0, 0, 1, 0, 0);
                 // The furthest any part reaches from the object's origin: the part's offset plus
                 // its bounding radius.
-                reach = Math.Max(reach, GenMath.Length(box.X, box.Z) + box.BoundingRadius);
+                reach = Math.Max(reach, GenMath.Length(shape.X, shape.Z) + shape.BoundingRadius);
             }
 
             return reach;
@@ -2434,8 +2434,8 @@ public static class SettlementGenerator
             // of the last segment.
             var end = points[^1].Position;
             var before = points[^2].Position;
-            double fallback = Distance(before, end);
-            return (end, (end.X - before.X) / fallback, (end.Z - before.Z) / fallback);
+            double lastLength = Distance(before, end);
+            return (end, (end.X - before.X) / lastLength, (end.Z - before.Z) / lastLength);
         }
 
         private double Radial(PlanPoint point) => Distance(point, _centre);
