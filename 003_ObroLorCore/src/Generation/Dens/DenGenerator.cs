@@ -123,7 +123,7 @@ public static class DenGenerator
 
 		// Every sample, at half and full clearing radius, must be ground or ground transition.
 		foreach ((double dx, double dz, double weight) in SamplePattern)
-			if (surface(point.X + dx * clear * weight, point.Z + dz * clear * weight) is var sampled && sampled is not (SurfaceType.Ground or SurfaceType.GroundTransition))
+			if (surface(point.X + dx * clear * weight, point.Z + dz * clear * weight) is not (SurfaceType.Ground or SurfaceType.GroundTransition))
 				return false;
 		return true;
 	}
