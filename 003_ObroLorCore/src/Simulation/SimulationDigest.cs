@@ -194,7 +194,7 @@ internal static class SimulationDigest
             // Every overload ends here. The running Value goes back into SeededHash together with
             // the new value and fixed extra arguments, so each result depends on everything added
             // before it.
-            Value = SeededHash.Hash(Value, value, 0, 4098ul);
+            Value = SeededHash.Hash(Value, value, 0, SimulationHashChannels.StateDigest);
             return this;
         }
         

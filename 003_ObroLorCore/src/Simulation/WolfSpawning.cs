@@ -23,7 +23,7 @@ internal static class WolfSpawning
     private const int Attempts = 16;
 
     /// <summary>The hash stream the pack's rolls are drawn from.</summary>
-    private const ulong WolfStream = 4103;
+    private const ulong WolfStream = SimulationHashChannels.WolfPack;
 
     /// <summary>Creates one pack inside the generated world.</summary>
     public static void CreatePack(WorldState world)

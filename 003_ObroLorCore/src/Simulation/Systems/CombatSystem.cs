@@ -370,5 +370,5 @@ internal sealed class CombatSystem : ISimulationSystem
     }
 
     /// <summary>Salt selecting struck-in-the-body in the seeded roll.</summary>
-    private const ulong BlowSalt = 0x1006;
+    private const ulong BlowSalt = SimulationHashChannels.HitLocation;
 }
