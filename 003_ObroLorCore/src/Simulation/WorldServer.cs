@@ -1794,7 +1794,7 @@ public sealed class WorldServer
     int MessagesInPart => _systems.Length;
     int MessagesOutPart => _systems.Length + 1;
 
-    const int TicksPerSecond = 30;
+    const int TicksPerSecond = SimulationRate.TicksPerSecond;
     /// <summary>
     /// The tick interval is a double for the accumulator arithmetic. The same step is a float as
     /// DeltaTime for the systems and the save manifest.
@@ -1805,7 +1805,7 @@ public sealed class WorldServer
     /// The cap lets one Advance call simulate at most about 0.167 s. Anything owed beyond that is
     /// dropped and counted.
     /// </summary>
-    const int MaxTicksPerAdvance = 5;
+    const int MaxTicksPerAdvance = SimulationRate.MaxCatchUpTicks;
     /// <summary>
     /// The length of a timing window, in recorded ticks.
     /// </summary>

@@ -97,7 +97,7 @@ public sealed record TraversalMoveDefinition(
     /// </summary>
     public static TraversalMoveDefinition Read(DataObject data) =>
         new(
-            Ticks: Math.Max(1, (int) Math.Round(data.GetDouble("seconds", 0.05, 30) * 30)),
+            Ticks: Math.Max(1, (int) Math.Round(data.GetDouble("seconds", 0.05, 30) * SimulationRate.TicksPerSecond)),
             Stamina: data.GetDouble("stamina", 0, 10000),
             // Optional on its own: where absent there is no minimum to defend
             // and the cost is plain subtraction.
@@ -120,7 +120,7 @@ public sealed record TripDefinition(int Ticks, double LowStaminaShare, double No
     /// </summary>
     public static TripDefinition Read(DataObject data) =>
         new(
-            Ticks: Math.Max(1, (int) Math.Round(data.GetDouble("seconds", 0.05, 30) * 30)),
+            Ticks: Math.Max(1, (int) Math.Round(data.GetDouble("seconds", 0.05, 30) * SimulationRate.TicksPerSecond)),
             LowStaminaShare: data.GetDouble("low_stamina_share", 0, 1),
             NoiseRadius: data.GetDouble("noise_radius", 0, 200));
 }

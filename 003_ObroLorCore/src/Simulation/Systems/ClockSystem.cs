@@ -19,5 +19,5 @@ internal sealed class ClockSystem : ISimulationSystem
     /// </summary>
     public static WorldClock Advance(WorldClock clock, double timeScale) => new(
         clock.Tick + 1,
-        clock.InGameSeconds + timeScale / 30d);
+        clock.InGameSeconds + timeScale / SimulationRate.TicksPerSecond);
 }
