@@ -1055,8 +1055,8 @@ public sealed class WorldServer
         var centre = target.Region;
         // The target region and its eight neighbours are requested, the same 3×3 block that
         // GroundReady waits on.
-        for (long dz = -1; dz <= 1; dz++)
-        for (long dx = -1; dx <= 1; dx++)
+        for (long dz = -TeleportReadyRadius; dz <= TeleportReadyRadius; dz++)
+        for (long dx = -TeleportReadyRadius; dx <= TeleportReadyRadius; dx++)
             _world.Regions.Request(new RegionCoord(centre.X + dx, centre.Z + dz), 0);
 
         // A link has at most one pending teleport, so a new click replaces an earlier one that has
@@ -1077,8 +1077,8 @@ public sealed class WorldServer
         foreach (var (_, target) in _pendingTeleports)
         {
             var centre = target.Region;
-            for (long dz = -1; dz <= 1; dz++)
-            for (long dx = -1; dx <= 1; dx++)
+            for (long dz = -TeleportReadyRadius; dz <= TeleportReadyRadius; dz++)
+            for (long dx = -TeleportReadyRadius; dx <= TeleportReadyRadius; dx++)
                 pinned.Add(new RegionCoord(centre.X + dx, centre.Z + dz));
         }
     }
@@ -1145,8 +1145,8 @@ public sealed class WorldServer
         if (_world.Regions.WorkerCount == 0) return true;
         // Readiness means all nine regions of the 3×3 block around the target. One missing region
         // keeps the teleport waiting another tick.
-        for (long dz = -1; dz <= 1; dz++)
-        for (long dx = -1; dx <= 1; dx++)
+        for (long dz = -TeleportReadyRadius; dz <= TeleportReadyRadius; dz++)
+        for (long dx = -TeleportReadyRadius; dx <= TeleportReadyRadius; dx++)
             if (!_world.Regions.IsReady(new RegionCoord(centre.X + dx, centre.Z + dz)))
                 return false;
         return true;
