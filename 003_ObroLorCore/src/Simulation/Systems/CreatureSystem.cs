@@ -54,7 +54,7 @@ namespace ObroLor.Core.Simulation.Systems
                 /// The wolf's jaw still goes through the featureless primary action path. It has
                 /// no item and no hand choice, so the primary slot means tooth here.
                 if (decision.Bite)
-                    world.CreatureCommands.Add((wolf.Character, (ClientMessage)new PrimaryActionIntent()));
+                    world.CreatureCommands.Add((wolf.Character, new PrimaryActionIntent()));
 
                 /// Commit ownership changes only for wolves that actually made a decision.
                 if (wolf.Target is { } oldTarget &&

@@ -108,7 +108,7 @@ namespace ObroLor.Core.Simulation.Systems
                 });
                 world.TradeSessions.Remove(player.Id);
                 world.OpenContainers.Remove(player.Id);
-                world.Events.PlayerMessages.Add((player.Id, (ServerMessage)new SurvivorDied(record)));
+                world.Events.PlayerMessages.Add((player.Id, new SurvivorDied(record)));
             }
         }
         private readonly List<CharacterState> _dying = new();

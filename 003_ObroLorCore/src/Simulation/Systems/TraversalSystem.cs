@@ -184,7 +184,7 @@ internal sealed class TraversalSystem : ISimulationSystem
 
             // Regeneration waits at least the definition's delay; a longer wait already running is kept.
             RegenDelay = (float)System.Math.Max(
-                (double)character.RegenDelay,
+                character.RegenDelay,
                 definition.Stamina.RegenDelaySeconds),
 
             // A ledge cancels guard and charge both.
