@@ -1339,10 +1339,9 @@ public sealed class WorldServer
             if (!_world.Characters.TryGet(character, out var state) || state.Owner.IsNone ||
                 !_world.Inventories.TryGet(character, out var inventory)) continue;
 
-            var updated = new InventoryUpdated(
+            SendTo(state.Owner, new InventoryUpdated(
                 character, inventory.Slots, inventory.HotbarSlots, inventory.SelectedSlot,
-                inventory.Weight, carry.Threshold, carry.Limit, inventory.OffHandSlot);
-            SendTo(state.Owner, updated);
+                inventory.Weight, carry.Threshold, carry.Limit, inventory.OffHandSlot));
         }
 
         foreach (var character in events.KnowledgeChanged)

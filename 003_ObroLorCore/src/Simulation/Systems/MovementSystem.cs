@@ -225,7 +225,7 @@ internal sealed class MovementSystem : ISimulationSystem
 
         // A body afloat sits its float depth below the water level, never
         // below the ground. Walking on the bottom, the terrain is the answer.
-        var floating = character with
+        return character with
         {
             Position = WorldPosition.FromOffset(
                 terrain.Origin,
@@ -241,8 +241,6 @@ internal sealed class MovementSystem : ISimulationSystem
             Movement = movement,
             Aiming = control.Aim,
         };
-
-        return floating;
     }
 
     /// <summary>
