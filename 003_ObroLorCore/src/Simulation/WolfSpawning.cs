@@ -35,12 +35,11 @@ internal static class WolfSpawning
         // Counts the pack sizes from PackMin through PackMax inclusive, so PackMin 3 and PackMax 5
         // give a span of 3.
         int span = pack.PackMax - pack.PackMin + 1;
-        // The hash coordinates are fixed at 0, 0, so the size depends only on the seed. Despite
-        // its name, pups counts every wolf in the pack.
-        int pups = pack.PackMin + SeededHash.ToRange(SeededHash.Hash(
+        // The hash coordinates are fixed at 0, 0, so the size depends only on the seed.
+        int packSize = pack.PackMin + SeededHash.ToRange(SeededHash.Hash(
             world.Seed, 0, 0, WolfStream), 0, span);
 
-        for (int index = 0; index < pups; index++)
+        for (int index = 0; index < packSize; index++)
         {
             (double x, double z) = Place(world, den, pack, kind, index);
             CharacterId id = world.Characters.AllocateId();

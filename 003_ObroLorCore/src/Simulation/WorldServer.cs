@@ -199,18 +199,18 @@ public sealed class WorldServer
 
             // Each player's reading of this container, because what is visible
             // depends on who is reading it.
-            var perCharacter = ImmutableArray.CreateBuilder<(PlayerId Player,
+            var perPlayer = ImmutableArray.CreateBuilder<(PlayerId Player,
                 ImmutableArray<ItemStack> Contents)>();
             // Every joined player gets an entry for every nearby container, whatever that player's
             // own distance from it.
             foreach (var player in _world.Players.All)
-                perCharacter.Add((player.Id,
+                perPlayer.Add((player.Id,
                     ContainerSystem.ContentsFor(_world, source, player.Id)));
 
             // The flag passed is true when the resolved source carries no lootable record.
             result.Add(new LootDiagnostics(
                 reference, source.X, source.Z,
-                source.Lootable is null, perCharacter.ToImmutable()));
+                source.Lootable is null, perPlayer.ToImmutable()));
         }
         return result.ToImmutable();
     }
@@ -1532,7 +1532,7 @@ public sealed class WorldServer
             : ItemDefinitionId.None;
         // The main hand is empty while climbing; the off hand shows what it holds
         // either way.
-        var offHander = hasInventory
+        var offHand = hasInventory
             ? inventory.OffHand.Definition
             : ItemDefinitionId.None;
         bool bleeding = false;
@@ -1563,7 +1563,7 @@ public sealed class WorldServer
             character.Combat.IsStaggered,
             bleeding,
             condition,
-            offHander,
+            offHand,
             _world.Creatures.TryGet(character.Id, out var wolf) ? wolf.Phase : WolfPhase.None,
             character.Traversal.Kind,
             (float)character.Traversal.Progress,
@@ -1574,7 +1574,7 @@ public sealed class WorldServer
     {
         // The cache is keyed by character id and lasts for this call only, so each character's
         // snapshot is built once however many clients see it.
-        var shapes = new Dictionary<CharacterId, CharacterSnapshot>();
+        var snapshots = new Dictionary<CharacterId, CharacterSnapshot>();
         foreach (var link in _links)
         {
             // A link without a joined player record gets no snapshot.
@@ -1609,12 +1609,12 @@ public sealed class WorldServer
             var entries = ImmutableArray.CreateBuilder<CharacterSnapshot>(characters.Count);
             foreach (var character in characters)
             {
-                if (!shapes.TryGetValue(character.Id, out var shape))
+                if (!snapshots.TryGetValue(character.Id, out var snapshot))
                 {
-                    shape = SnapshotOf(character);
-                    shapes[character.Id] = shape;
+                    snapshot = SnapshotOf(character);
+                    snapshots[character.Id] = snapshot;
                 }
-                entries.Add(shape);
+                entries.Add(snapshot);
             }
 
             // Each player's last accepted intent sequence is sent back to that player in every

@@ -155,10 +155,10 @@ public static class EdgeQueries
 
             // The slope between this point and one a look-ahead further on; where it eases below
             // the steep limit, the face has ended and this height is its top.
-            var centreX = sampleX + towardX * TopLookAhead;
-            var centreZ = sampleZ + towardZ * TopLookAhead;
+            var aheadX = sampleX + towardX * TopLookAhead;
+            var aheadZ = sampleZ + towardZ * TopLookAhead;
 
-            var rise = terrain.HeightAt(centreX, centreZ) - height;
+            var rise = terrain.HeightAt(aheadX, aheadZ) - height;
 
             // With the default limit of 1.25 over the 0.5 m look-ahead, a change in height of less
             // than 0.625 m, up or down, ends the face.

@@ -275,15 +275,15 @@ public sealed class StreamedTerrain : IMovementTerrain
                 // The slot search reaches range plus the largest trunk radius in this region, so a
                 // trunk whose centre lies beyond range but whose side reaches into it is still
                 // listed.
-                var maxRadius = range + data.MaxTrunkRadius;
+                var slotReach = range + data.MaxTrunkRadius;
                 var slotMaxI = _slotsPerEdge - 1;
                 // Lower bounds clamp to 0 but upper bounds to -1, so a search square lying wholly
                 // before this region gives an upper bound of -1 and the loop runs zero times; with
-                // slot size 2, localX 10 and maxRadius 3, slots 3 to 6 are scanned.
-                var minSlotI = (int)Math.Clamp(Math.Floor((localX - maxRadius) / _slotSize), 0, slotMaxI);
-                var maxSlotI = (int)Math.Clamp(Math.Floor((localX + maxRadius) / _slotSize), -1, slotMaxI);
-                var minSlotJ = (int)Math.Clamp(Math.Floor((localZ - maxRadius) / _slotSize), 0, slotMaxI);
-                var maxSlotJ = (int)Math.Clamp(Math.Floor((localZ + maxRadius) / _slotSize), -1, slotMaxI);
+                // slot size 2, localX 10 and slotReach 3, slots 3 to 6 are scanned.
+                var minSlotI = (int)Math.Clamp(Math.Floor((localX - slotReach) / _slotSize), 0, slotMaxI);
+                var maxSlotI = (int)Math.Clamp(Math.Floor((localX + slotReach) / _slotSize), -1, slotMaxI);
+                var minSlotJ = (int)Math.Clamp(Math.Floor((localZ - slotReach) / _slotSize), 0, slotMaxI);
+                var maxSlotJ = (int)Math.Clamp(Math.Floor((localZ + slotReach) / _slotSize), -1, slotMaxI);
                 for (var slotJ = minSlotJ; slotJ <= maxSlotJ; slotJ++)
                 {
                     // No distance test is made here: every live tree in the slot rectangle is

@@ -137,7 +137,7 @@ public static class TraversalPlanner
         // A trunk is never an obstacle to climb; it only counts against a landing
         // (TouchingTrunk below).
 
-        double probeReach = FirstContact(obstacles, x, z, forwardX, forwardZ, probe, reach);
+        double contact = FirstContact(obstacles, x, z, forwardX, forwardZ, probe, reach);
 
         // The nearest edge a climb could meet, taken over an obstacle when it is at
         // least as near as the first obstacle contact.
@@ -153,7 +153,7 @@ public static class TraversalPlanner
                 1.25);
         // A tie goes to the edge, and an edge is used whenever no obstacle was contacted within
         // reach.
-        if (edge is { } found && (double.IsNaN(probeReach) || found.Distance <= probeReach))
+        if (edge is { } found && (double.IsNaN(contact) || found.Distance <= contact))
         {
             return PlanLedge(
                 terrain,
@@ -169,7 +169,7 @@ public static class TraversalPlanner
                 out plan);
         }
 
-        if (double.IsNaN(probeReach))
+        if (double.IsNaN(contact))
         {
             return TraversalRefusal.NothingInReach;
         }
@@ -185,7 +185,7 @@ public static class TraversalPlanner
             forwardX,
             forwardZ,
             radius,
-            probeReach,
+            contact,
             vaultOnly,
             out plan);
     }
@@ -419,8 +419,8 @@ public static class TraversalPlanner
         double limit       = rules.ClimbMaxHeight;
         // The target level is the top when climbing and the bottom when going down; with the
         // anchor at 2.0 and a bottom of 1.2, the gap is 0.8.
-        double rise        = edge.Climbing ? edge.Segment.Top : edge.Segment.Bottom;
-        double gap         = Math.Abs(rise - height);
+        double level       = edge.Climbing ? edge.Segment.Top : edge.Segment.Bottom;
+        double gap         = Math.Abs(level - height);
 
         // A cliff edge is refused whatever its gap.
         if (edge.Class == EdgeClass.Cliff || gap > limit + 1e-9)
@@ -452,7 +452,7 @@ public static class TraversalPlanner
 
             // The landing must be within 0.1 of the target level, and the ground 0.3 further on
             // must be within 0.24 of it; otherwise the next sample is tried.
-            if (Math.Abs(found - rise) > LedgeLandingTolerance || Math.Abs(ahead - found) > LandingSlope * LandingSlopeRun)
+            if (Math.Abs(found - level) > LedgeLandingTolerance || Math.Abs(ahead - found) > LandingSlope * LandingSlopeRun)
             {
                 continue;
             }

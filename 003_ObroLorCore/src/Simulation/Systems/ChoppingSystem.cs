@@ -59,7 +59,7 @@ internal sealed class ChoppingSystem : ISimulationSystem
     private static void Chop(WorldState world, ActionHit hit, IMovementTerrain frame,
         TrunkCircle trunk, Generation.Regions.TreeRecord tree, double power)
     {
-        var now = world.Definitions.Felling;
+        var felling = world.Definitions.Felling;
         var existing = world.TreeChanges.TryGet(tree.Id, out var stored);
         // The first blow on a tree starts from zero progress. For example, at power 3 against a
         // toughness of 10, the fourth blow fells it, since 12 ≥ 10.
@@ -69,13 +69,13 @@ internal sealed class ChoppingSystem : ISimulationSystem
             Hits = (existing ? stored.Hits : 0) + 1,
         };
 
-        if (change.Progress >= TreeFelling.Toughness(tree, now))
+        if (change.Progress >= TreeFelling.Toughness(tree, felling))
         {
             var direction = FallDirection(hit, trunk);
             change = change with { Felled = true, FallDirection = direction };
             world.TreeChanges.Set(change);
             // Drops are laid out from the trunk along the fall direction, using the world seed.
-            foreach (var (stack, x, z) in TreeFelling.Drops(tree, trunk.X, trunk.Z, direction, world.Seed, now))
+            foreach (var (stack, x, z) in TreeFelling.Drops(tree, trunk.X, trunk.Z, direction, world.Seed, felling))
             {
                 GroundItemSpawning.Spawn(world, stack, frame, x, z);
             }

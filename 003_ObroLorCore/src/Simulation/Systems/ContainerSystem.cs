@@ -174,9 +174,9 @@ internal sealed class ContainerSystem : ISimulationSystem
             return false;
         }
 
-        var pot = new LootableId(LootableKind.Corpse, container.Id);
-        source = new Source(corpse.Position, pot, corpse.Position.Region,
-            LootRules.Contents(world.Seed, pot, table), null);
+        var corpseLootable = new LootableId(LootableKind.Corpse, container.Id);
+        source = new Source(corpse.Position, corpseLootable, corpse.Position.Region,
+            LootRules.Contents(world.Seed, corpseLootable, table), null);
         return true;
     }
 
@@ -302,14 +302,14 @@ internal sealed class ContainerSystem : ISimulationSystem
         {
             var key = new LootKey(world.Seed, source.Region, lootable, player);
             var earlier = world.LootStates.TakenBy(key);
-            var taken64 = new int[taken.Length];
-            for (var index = 0; index < taken64.Length; index++)
+            var totals = new int[taken.Length];
+            for (var index = 0; index < totals.Length; index++)
             {
                 // Example: earlier [2, 0] and taken this time [1, 3, 0] give [3, 3, 0].
-                taken64[index] = (index < earlier.Length ? earlier[index] : 0) + taken[index];
+                totals[index] = (index < earlier.Length ? earlier[index] : 0) + taken[index];
             }
 
-            world.LootStates.Set(key, ImmutableCollectionsMarshal.AsImmutableArray(taken64.ToArray()));
+            world.LootStates.Set(key, ImmutableCollectionsMarshal.AsImmutableArray(totals.ToArray()));
         }
         else
         {

@@ -79,14 +79,14 @@ namespace ObroLor.Core.Simulation.Systems
             /// it becomes aware of the howler's target and looks where the howler was looking.
             foreach (var speaker in _howls)
             {
-                foreach (var moot in _wolves)
+                foreach (var listener in _wolves)
                 {
-                    if (moot.Character == speaker.Character) continue;
-                    if (!world.Creatures.TryGet(moot.Character, out var mootState)) continue;
-                    if (mootState.Mind is WolfMind.Attack or WolfMind.LoseTarget or WolfMind.Return
+                    if (listener.Character == speaker.Character) continue;
+                    if (!world.Creatures.TryGet(listener.Character, out var listenerState)) continue;
+                    if (listenerState.Mind is WolfMind.Attack or WolfMind.LoseTarget or WolfMind.Return
                         or WolfMind.Flee) continue;
 
-                    world.Creatures.Set(mootState with
+                    world.Creatures.Set(listenerState with
                     {
                         Mind = WolfMind.Aware,
                         StateTicks = 0,

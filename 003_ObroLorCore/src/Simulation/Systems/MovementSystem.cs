@@ -424,8 +424,8 @@ internal sealed class MovementSystem : ISimulationSystem
 
         // Only weight strictly above the threshold slows the body; at the threshold the factor
         // stays 1.
-        if (world.Inventories.TryGet(character.Id, out var carried)
-            && carried.Weight > definition.Carry.Threshold)
+        if (world.Inventories.TryGet(character.Id, out var inventory)
+            && inventory.Weight > definition.Carry.Threshold)
         {
             factor *= definition.Carry.OverweightSpeedFactor;
         }
