@@ -120,38 +120,38 @@ internal sealed class WorldSaveData
     public List<GeneratedPickupId> TakenPickups { get; } = [];
 
     /// <summary>
-    /// Serialised NPCs: wandering settlers now, pinned post holders later (§15; Pillar 12 for why
+    /// Serialised NPCs: wandering settlers now, pinned post holders later (Pillar 12 for why
     /// not spawns). The codec writes this as its own <c>"npcs"</c> record even while it's empty,
-    /// so a save always carries the key. A save <c>Write</c>n before §14b has no such record —
+    /// so a save always carries the key. A save <c>Write</c>n before NPCs were saved has no such record —
     /// the end-of-record invariant is gone deliberately (see <c>WorldSaveCodec.Read</c>), so such
     /// a save reads cleanly as a world with no NPCs and every settlement simply refills (NP-7).
     /// </summary>
     public List<NpcState> Npcs { get; } = [];
 
     /// <summary>
-    /// Serialised trader stocks (§16c), sorted by pin (<c>TraderTable.All</c> order) so the save
+    /// Serialised trader stocks, sorted by pin (<c>TraderTable.All</c> order) so the save
     /// bytes don't depend on the order tables are filled in. The codec writes this as its own
     /// <c>"traders"</c> record even while it's empty (same pattern as npcs/ownerships). A save
-    /// <c>Write</c>n before §16c has no such record — the end-of-record invariant is gone
+    /// <c>Write</c>n before trader stocks were saved has no such record — the end-of-record invariant is gone
     /// deliberately (see <c>WorldSaveCodec.Read</c>), so it reads cleanly as a world with no trader
     /// stocks and every trader simply mints fresh on its next visit.
     /// </summary>
     public List<TraderState> Traders { get; } = [];
 
     /// <summary>
-    /// Serialised wolves (Dart 70), sorted by character id the way <c>WolfTable.All</c> lists
+    /// Serialised wolves, sorted by character id the way <c>WolfTable.All</c> lists
     /// them, so the save bytes don't depend on spawn order. As with
     /// <see cref="Npcs"/>, the codec always writes a <c>"wolves"</c> record at least as long as
-    /// the value; a save written before Dart 70 has no such record and reads as no wolves — the
+    /// the value; a save written before wolves were saved has no such record and reads as no wolves — the
     /// per-point layers just respawn (N-7).
     /// </summary>
     public List<WolfState> Wolves { get; } = [];
 
     /// <summary>
-    /// Queued wolf bites (Dart 71), recipients only (the wolf half isn't restorable — see
+    /// Queued wolf bites, recipients only (the wolf half isn't restorable — see
     /// <c>WorldSaveCodec.Write</c>), in queue order. As with the other lists, the codec
     /// always writes a <c>"bites"</c> record at least as long as this, and a save written
-    /// before Dart 71 reads as none queued (the hit simply landed in no discarded frame).
+    /// before bites were saved reads as none queued (the hit simply landed in no discarded frame).
     /// </summary>
     public List<CharacterId> PendingBites { get; } = [];
 
@@ -163,7 +163,7 @@ internal sealed class WorldSaveData
     public List<DeathRecord> DeathRecords { get; } = [];
 
     /// <summary>
-    /// The open fixed stores now (Dart 47): a container with nothing taken out has NO row — the
+    /// The open fixed stores now: a container with nothing taken out has NO row — the
     /// item universe is fully derivable (<c>ContainerContents.At</c>) — so only taken positions
     /// serialise. Each entry is (store key, removed indices ascending), sorted by key so the
     /// bytes don't depend on visit order. An empty list (or a save without the record, like any
@@ -173,7 +173,7 @@ internal sealed class WorldSaveData
     public List<(LootKey Key, ImmutableArray<int> Removed)> LootStates { get; } = [];
 
     /// <summary>
-    /// Explored map cells per character (Dart 68), sorted by character id the way
+    /// Explored map cells per character, sorted by character id the way
     /// <c>ExploredMapTable.All</c> yields them, so the save bytes don't depend on who looked
     /// first. Only NON-EMPTY cell sets serialise: an absent row is "nothing known yet", so a
     /// save simply has no entry for a character who never opened a map. New kind only (N-2):
