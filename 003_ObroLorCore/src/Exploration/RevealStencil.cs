@@ -33,7 +33,7 @@ public sealed class RevealStencil
         RadiusMetres = radiusMetres;
         // Metres to cells: 20 m gives 2.5 cells and Reach 2, with half-widths 1, 2, 2, 2, 1 for
         // rows dz -2 to 2, so CellCount is 3 + 5 + 5 + 5 + 3 = 21.
-        double radius = radiusMetres / 8.0;
+        double radius = radiusMetres / ExploredMap.CellSize;
         Reach = (int)Math.Floor(radius);
 
         var halfWidths = new int[(2 * Reach) + 1];
@@ -103,8 +103,8 @@ public sealed class RevealStencil
                 // The code takes bit % 8 as the cell's column in its region's eight-cell row, so a
                 // run may take at most 8 - column cells before the next region starts; column 5
                 // with 10 cells left gives width 3.
-                int column = bit % 8;
-                int width = (int)Math.Min(8 - column, xEnd - x + 1);
+                int column = bit % ExploredMap.CellsPerRegionSide;
+                int width = (int)Math.Min(ExploredMap.CellsPerRegionSide - column, xEnd - x + 1);
                 // Width ones shifted up to the bit of the run's first cell: width 3 at bit 21 sets
                 // bits 21 to 23.
                 ulong segment = ((1UL << width) - 1UL) << bit;

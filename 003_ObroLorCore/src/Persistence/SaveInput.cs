@@ -117,7 +117,7 @@ internal sealed class SaveInput
 
         // Steps over the id and length and leaves the trailing CRC, the last four bytes of the
         // overhead, for EndSection.
-        _position += SaveFormat.SectionFrameOverhead - 4;
+        _position += SaveFormat.SectionFrameOverhead - SaveFormat.SectionCrcLength;
         _sectionStart = _position;
         _sectionEnd = _position + length;
         _sectionsLeft--;
@@ -364,7 +364,7 @@ internal sealed class SaveInput
             _trace?.WriteNull(name);
             return null;
         }
-        if (length < 0 || length > 65536)
+        if (length < 0 || length > SaveFormat.MaxStringBytes)
         {
             throw new SaveLoadException(LoadRefusal.Corrupt, $"{name} claims a string of {length} bytes.");
         }

@@ -40,7 +40,7 @@ internal sealed class SaveOutput : IDisposable
         {
             header.Write(SaveFormat.Magic);
             // The schema version in the header is always 1.
-            header.Write(1);
+            header.Write(SaveFormat.SchemaVersion);
             header.Write(generationVersion);
             header.Write(seed);
             // The checked cast means more than 65535 sections throws OverflowException instead of

@@ -314,10 +314,10 @@ internal static class WorldSaveCodec
         var input = SaveInput.Open(data, trace);
         // A schema above 1 is reported as NewerSchema. Any other value but 1, such as 0, is
         // reported as OlderSchema, so callers can tell the two refusals apart.
-        if (input.SchemaVersion > 1)
+        if (input.SchemaVersion > SaveFormat.SchemaVersion)
             throw new SaveLoadException(LoadRefusal.NewerSchema,
                 $"The save was written by a newer build (save schema {input.SchemaVersion}; this build reads 1).");
-        if (input.SchemaVersion != 1)
+        if (input.SchemaVersion != SaveFormat.SchemaVersion)
             throw new SaveLoadException(LoadRefusal.OlderSchema,
                 $"The save uses save schema {input.SchemaVersion}, which this build cannot read (it reads 1).");
 
@@ -799,7 +799,7 @@ internal static class WorldSaveCodec
         // Local x and z must be finite and lie in [0, 64). For example, 63.5 passes, while 64, a
         // negative value or NaN throws Corrupt. The y value is not checked here.
         if (!float.IsFinite(localX) || !float.IsFinite(localZ) || localX < 0f || localZ < 0f
-            || localX >= 64f || localZ >= 64f)
+            || localX >= RegionCoord.SizeInMetres || localZ >= RegionCoord.SizeInMetres)
             throw new SaveLoadException(LoadRefusal.Corrupt, $"{name} is not a position inside its region.");
 
         return WorldPosition.Create(region, localX, y, localZ);

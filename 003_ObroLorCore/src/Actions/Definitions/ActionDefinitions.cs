@@ -156,13 +156,13 @@ public sealed record DashDefinition(
     public static DashDefinition Read(DataObject data)
     {
         var distance = data.GetDouble("distance", 0, 20);
-        var seconds = data.GetDouble("duration_seconds", 1d / 30, 10);
+        var seconds = data.GetDouble("duration_seconds", 1d / SimulationRate.TicksPerSecond, 10);
         // A missing hit_on_contact reads as false.
         var hit = data.Has("hit_on_contact") && data.GetBool("hit_on_contact");
 
         // Seconds become ticks at 30 a second, with at least one tick: 0.2 s is 6 ticks, and Speed
         // for a 3 m dash is then 3 / (6 × 1/30), about 15 m/s.
-        return new DashDefinition(distance, Math.Max(1, (int)Math.Round(seconds * 30)), hit);
+        return new DashDefinition(distance, Math.Max(1, (int)Math.Round(seconds * SimulationRate.TicksPerSecond)), hit);
     }
 
     /// <summary>How many metres the body covers in one second while it does.</summary>
