@@ -71,17 +71,17 @@ public static class FolderMove
             return Array.Empty<string>();
         }
 
-        var set = Path.Combine(folder, SetAsideFolder);
-        Directory.CreateDirectory(set);
+        var aside = Path.Combine(folder, SetAsideFolder);
+        Directory.CreateDirectory(aside);
 
-        var located = new List<string>();
+        var setAside = new List<string>();
         // The note is appended last, so it moves after the entries it describes. The clash check
         // runs per entry, so entries moved before a clash stay set aside when the exception is
         // thrown.
         foreach (var entry in entries.Append(note))
         {
             var from = Path.Combine(folder, entry);
-            var beside = Path.Combine(set, entry);
+            var beside = Path.Combine(aside, entry);
             if ((File.Exists(from) || Directory.Exists(from)) &&
                 (File.Exists(beside) || Directory.Exists(beside)))
             {
@@ -92,15 +92,15 @@ public static class FolderMove
             if (File.Exists(from))
             {
                 File.Move(from, beside);
-                located.Add(entry);
+                setAside.Add(entry);
             }
             else if (Directory.Exists(from))
             {
                 Directory.Move(from, beside);
-                located.Add(entry);
+                setAside.Add(entry);
             }
         }
-        return located;
+        return setAside;
     }
 
     /// <summary>

@@ -1115,8 +1115,8 @@ internal static class WorldSaveCodec
                 : 0;
             // A partly seen row whose byte is 0x00 or 0xFF would have been encoded as no bit or as
             // a full bit, so such a byte is refused as Corrupt.
-            bool still = (partialRows & (1 << row)) != 0;
-            if (still && rowBits is 0x00 or 0xFF)
+            bool partlySeen = (partialRows & (1 << row)) != 0;
+            if (partlySeen && rowBits is 0x00 or 0xFF)
                 throw new SaveLoadException(LoadRefusal.Corrupt, "An explored region's partly seen row is empty or full.");
 
             // Because rowBits is a ulong, a shift of up to 56 keeps all eight bits of the top row.

@@ -30,7 +30,7 @@ public sealed class RegionStore
     /// Ordered by priority, then by insertion counter, so equal priorities run first-in first-out;
     /// superseded items stay queued and are skipped when dequeued.
     /// </summary>
-    readonly PriorityQueue<RegionCoord, (int P, long N)> _queue = new();
+    readonly PriorityQueue<RegionCoord, (int Priority, long Order)> _queue = new();
     readonly WaitCallback _work;
     long _order;
     int _running;
@@ -235,7 +235,7 @@ public sealed class RegionStore
             // For example, a region requested at priority 5 and then 2 has two queue items. The
             // priority-2 item starts the job, and the priority-5 item is skipped because the state
             // is no longer Queued.
-            if (!_entries.TryGetValue(coord, out var entry) || entry.State != EntryState.Queued || entry.Priority != key.P)
+            if (!_entries.TryGetValue(coord, out var entry) || entry.State != EntryState.Queued || entry.Priority != key.Priority)
                 continue;
             entry.State = EntryState.Running;
             _running++;
