@@ -47,7 +47,7 @@ public readonly record struct ContainerRef(ContainerKind Kind, ulong Id) : Syste
     /// spills into the other's half; Site 3 with Index 7 gives 12884901895.
     /// </summary>
     public static ulong Pack(StructureId id)
-        => ((ulong)(uint)(int)id.Site << 32) | ((uint)id.Index);
+        => ((ulong)(uint)id.Site << 32) | ((uint)id.Index);
 
     public override string ToString() => $"{Kind} {Id}";
 }
