@@ -153,8 +153,7 @@ public sealed class StructuredLogger
 
         // The entry records the level that was passed in, and the category, which was fixed when
         // this logger was constructed.
-        var entry = new LogEntry(_timeProvider.GetUtcNow(), level, Category, message, fields);
-        _sink.Write(entry);
+        _sink.Write(new LogEntry(_timeProvider.GetUtcNow(), level, Category, message, fields));
     }
 
     /// <summary>Records a message at <see cref="LogLevel.Trace"/>.</summary>
