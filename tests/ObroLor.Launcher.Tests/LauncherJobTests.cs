@@ -1,5 +1,5 @@
 /*
- * The launcher's local jobs (issue 13) through LauncherMain itself, run by the host's own main loop
+ * The launcher's local jobs through LauncherMain itself, run by the host's own main loop
  * (stubs/GodotHost) on a thread of its own: start, check and install from a local source staged
  * here with BuildStager, play, verify and open the game folder, settings and patch notes, and the
  * re-checks. Buttons are pressed the way the --auto-press aid presses them (LauncherWindow.Press on
