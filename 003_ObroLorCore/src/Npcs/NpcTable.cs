@@ -13,8 +13,8 @@ using ObroLor.Core.Simulation;
 namespace ObroLor.Core.Npcs;
 
 /// <summary>
-/// What one npc's think step decided (§15 NP-5), handed to a schedule executor: a shared mover to
-/// apply, or a relocation for someone OUTSIDE any simulation window (the executor's step 2). Values
+/// What one npc's think step decided, handed to a schedule executor: a shared mover to
+/// apply, or a relocation for someone OUTSIDE any simulation window. Values
 /// only, like <c>CombatStep</c> — the executor does the mutation.
 /// </summary>
 internal readonly record struct NpcDecision(
