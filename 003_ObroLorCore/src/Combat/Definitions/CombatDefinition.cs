@@ -4,6 +4,7 @@
  */
 using System;
 using ObroLor.Core.Data;
+using ObroLor.Core.Simulation;
 
 namespace ObroLor.Core.Combat.Definitions;
 
@@ -40,5 +41,5 @@ public sealed record CombatDefinition(
     /// Multiplies by 30 and rounds to nearest with ties to even: 0.5 s gives 15 ticks, and 0.05 s
     /// gives 1.5, which rounds to 2.
     /// </summary>
-    private static int Ticks(double seconds) => (int)Math.Round(seconds * 30);
+    private static int Ticks(double seconds) => (int)Math.Round(seconds * SimulationRate.TicksPerSecond);
 }

@@ -1,5 +1,6 @@
 using System;
 using ObroLor.Core.Data;
+using ObroLor.Core.Simulation;
 
 namespace ObroLor.Core.Combat.Definitions;
 
@@ -27,5 +28,5 @@ public sealed record GuardDefinition(
         Math.Cos(data.GetDouble("cone_degrees", 1, 360) * 0.5 * Math.PI / 180),
         data.GetDouble("block", 0, 1),
         data.GetDouble("stamina_per_force", 0, 1000),
-        (int)Math.Round(data.GetDouble("parry_seconds", 0, 2) * 30));
+        (int)Math.Round(data.GetDouble("parry_seconds", 0, 2) * SimulationRate.TicksPerSecond));
 }

@@ -7,6 +7,7 @@
  */
 using ObroLor.Core.Characters;
 using ObroLor.Core.Data;
+using ObroLor.Core.Simulation;
 
 namespace ObroLor.Core.Creatures.Definitions;
 
@@ -102,6 +103,6 @@ public sealed record WolfPackDefinition(
     {
         // Math.Round defaults to rounding midpoints to even, so an exact 2.5 ticks becomes 2, not
         // 3.
-        return (int)Math.Round(seconds * 30.0);
+        return (int)Math.Round(seconds * SimulationRate.TicksPerSecond);
     }
 }
