@@ -29,19 +29,19 @@ var server = WorldServer.Start(seed, generation, simulation, log, allowDebugComm
 var link = InProcessConnection.Create();
 server.Accept(link.Server, host: true);
 link.Client.Send(new JoinRequest("Example", new ProfileId(1, 1)));
-server.Advance(1d / 30);
+server.Advance(1d / SimulationRate.TicksPerSecond);
 Print(link.Client);
 
 // A few intents: run east, sprint north, stop; then ask for the wolves to be reset.
 var east = new PlanarVector(1f, 0f);
 var north = new PlanarVector(0f, 1f);
 link.Client.Send(new MoveIntent(1, east, Gait.Run, false, east));
-for (int i = 0; i < 30; i++) server.Advance(1d / 30);
+for (int i = 0; i < SimulationRate.TicksPerSecond; i++) server.Advance(1d / SimulationRate.TicksPerSecond);
 link.Client.Send(new MoveIntent(2, north, Gait.Sprint, false, north));
-for (int i = 0; i < 30; i++) server.Advance(1d / 30);
+for (int i = 0; i < SimulationRate.TicksPerSecond; i++) server.Advance(1d / SimulationRate.TicksPerSecond);
 link.Client.Send(new MoveIntent(3, PlanarVector.Zero, Gait.Walk, false, north));
 link.Client.Send(new DebugCommandRequest(DebugCommand.ResetPack));
-server.Advance(1d / 30);
+server.Advance(1d / SimulationRate.TicksPerSecond);
 Print(link.Client);
 Console.WriteLine($"diagnostics {server.Diagnostics}");
 foreach (var part in server.DescribeTickParts())
@@ -51,7 +51,7 @@ Console.WriteLine($"streaming {server.DescribeStreaming()}");
 // The player leaves (a profiled survivor waits for its return), then the world is saved to a slot,
 // read back and loaded.
 link.Client.Send(new LeaveRequest());
-server.Advance(1d / 30);
+server.Advance(1d / SimulationRate.TicksPerSecond);
 var slot = new SaveSlot(saveFolder);
 var written = slot.Write(server.CaptureSave(new SaveStamp("example", source.Digest, DateTimeOffset.UtcNow)));
 Console.WriteLine($"saved {written.Succeeded} {written.Bytes} bytes to {slot.Directory}: {written.Message}");
@@ -75,7 +75,7 @@ Console.WriteLine($"  loaded tables {again.DescribeSaveTables()}");
 var second = InProcessConnection.Create();
 again.Accept(second.Server, host: true);
 second.Client.Send(new JoinRequest("Example", new ProfileId(1, 1)));
-again.Advance(1d / 30);
+again.Advance(1d / SimulationRate.TicksPerSecond);
 Print(second.Client);
 Console.WriteLine($"diagnostics {again.Diagnostics}");
 server.Shutdown();

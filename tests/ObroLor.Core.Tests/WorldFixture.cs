@@ -60,7 +60,7 @@ public class WorldFixture
     /// </summary>
     public List<ServerMessage> Tick(Client client, int ticks = 1)
     {
-        for (int i = 0; i < ticks; i++) Server.Advance(1d / 30);
+        for (int i = 0; i < ticks; i++) Server.Advance(1d / SimulationRate.TicksPerSecond);
         return client.Drain();
     }
 

@@ -218,7 +218,7 @@ public sealed class WorldJobTests(GeneratedWorld world) : IClassFixture<Generate
         var loaded = WorldServer.Load(save, world.Generation, world.Simulation, world.Digest,
             new StructuredLogger(lines, "test")).Server!;
         Assert.Contains(lines.Entries, e => e.Message == "World loaded");
-        loaded.Advance(1d / 30);
+        loaded.Advance(1d / SimulationRate.TicksPerSecond);
         Assert.Equal(loaded.Diagnostics.LastTickMilliseconds, loaded.Diagnostics.AverageTickMilliseconds);
         watched.Send(new LeaveRequest());
         world.Tick(watched);
@@ -304,7 +304,7 @@ public sealed class WorldJobPauseTests(NoDebugWorld world) : IClassFixture<NoDeb
         Assert.Contains(new PauseChanged(false, PauseRefusal.NotHost), world.Tick(guest));
         host.Send(new PauseRequest(true));
         Assert.Contains(new PauseChanged(false, PauseRefusal.OtherPlayers), world.Tick(host));
-        Assert.True(world.Server.Advance(1d / 30) == 1);
+        Assert.True(world.Server.Advance(1d / SimulationRate.TicksPerSecond) == 1);
         host.Send(new LeaveRequest());
         guest.Send(new LeaveRequest());
         world.Tick(guest);
