@@ -235,7 +235,7 @@ public static class CraftingRules
 
         // For example, base 9 + average 1 + variation 2 = 12 is clamped to 10, so the result stays
         // within 1 to 10 half-stars.
-        return ItemQuality.FromHalfStars(Math.Clamp(mastery.BaseFor(knowledge.State) + average + variation, 1, 10));
+        return ItemQuality.FromHalfStars(Math.Clamp(mastery.BaseFor(knowledge.State) + average + variation, 1, ItemQuality.MaxHalfStars));
     }
 
     /// <summary>

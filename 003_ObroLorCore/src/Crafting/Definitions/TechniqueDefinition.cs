@@ -88,11 +88,11 @@ public sealed record TechniqueQuality(
         // Learned, practiced, mastered and neutral input each start at one half-star, and only the
         // variation may be 0.
         return new TechniqueQuality(
-            data.GetInt("learned_half_stars", 1, 10),
-            data.GetInt("practiced_half_stars", 1, 10),
-            data.GetInt("mastered_half_stars", 1, 10),
+            data.GetInt("learned_half_stars", 1, ItemQuality.MaxHalfStars),
+            data.GetInt("practiced_half_stars", 1, ItemQuality.MaxHalfStars),
+            data.GetInt("mastered_half_stars", 1, ItemQuality.MaxHalfStars),
             data.GetInt("variation_half_stars", 0, 10),
-            data.GetInt("neutral_input_half_stars", 1, 10));
+            data.GetInt("neutral_input_half_stars", 1, ItemQuality.MaxHalfStars));
     }
 
     /// <summary>What the technique is worth at the crafter's knowledge state. Any state other than Practiced or Mastered

@@ -65,7 +65,7 @@ public sealed record TraderDefinition(
             data.GetInt("coin_target", 0, 10000000),
             data.GetDouble("coin_drift", 0.0, 1.0),
             data.GetDouble("restock_hour", 0.0, 23.999),
-            data.GetInt("sold_quality_half_stars", 1, 10),
+            data.GetInt("sold_quality_half_stars", 1, ItemQuality.MaxHalfStars),
             data.GetObjectArray("goods", TradeGoodDefinition.Read, 1));
 
         HashSet<ItemDefinitionId> seen = new();
