@@ -541,9 +541,9 @@ internal static class WolfController
         // Vector from the wolf to its flank point; its length decides holding and gait.
         double pointX = pathX - body.Position.WorldX;
         double pointZ = pathZ - body.Position.WorldZ;
-        double toward = Math.Sqrt((pointX * pointX) + (pointZ * pointZ));
+        double flankDistance = Math.Sqrt((pointX * pointX) + (pointZ * pointZ));
         // Close enough to the flank: stand and keep facing the prey.
-        if (toward <= PlaceTolerance)
+        if (flankDistance <= PlaceTolerance)
         {
             return new WolfDecision(next,
                 new MoveIntent(0, PlanarVector.Zero, Gait.Walk, true, lookDirection),
@@ -578,7 +578,7 @@ internal static class WolfController
             new MoveIntent(
                 0,
                 place,
-                toward > PlaceRunDistance ? Gait.Run : Gait.Walk,
+                flankDistance > PlaceRunDistance ? Gait.Run : Gait.Walk,
                 true,
                 lookDirection),
             false,
