@@ -9,7 +9,6 @@
  * the world seed, the wolf id and the tick or walk count, so the same state always gives the same
  * decision.
  */
-using ObroLor.Core.Actions;
 using ObroLor.Core.Characters;
 using ObroLor.Core.Characters.Definitions;
 using ObroLor.Core.Combat;
@@ -398,9 +397,8 @@ internal static class WolfController
                 return strike;
 
             case WolfPhase.Lunge:
-                ActionState action = body.Action;
                 // The wolf holds still while its body's action is active, then recovers.
-                return action.IsActive ? Stand(next) : Stand(Phase(next, WolfPhase.Recover));
+                return body.Action.IsActive ? Stand(next) : Stand(Phase(next, WolfPhase.Recover));
 
             case WolfPhase.Recover:
                 if (next.PhaseTicks >= bite.RecoverTicks)
@@ -737,8 +735,7 @@ internal static class WolfController
         // Settled on a rest spot: lie down, facing the way the den entrance faces.
         if (rest && !walking)
         {
-            WolfState resting = Phase(next, WolfPhase.Rest);
-            return Face(resting, body, body.Position.WorldX + den.EntranceX, body.Position.WorldZ + den.EntranceZ);
+            return Face(Phase(next, WolfPhase.Rest), body, body.Position.WorldX + den.EntranceX, body.Position.WorldZ + den.EntranceZ);
         }
 
         // StateTicks counts from the start of the walk, so the pause is only what is left of
