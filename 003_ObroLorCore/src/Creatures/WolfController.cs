@@ -98,7 +98,7 @@ internal static class WolfController
         DenLayout den = world.Generated.Den;
         // Per-second rates in the pack definition are turned into per-tick amounts with this fixed
         // step.
-        float tick = 1f / 30f;
+        float tick = SimulationRate.TickSeconds;
         WolfState next = wolf;
         // Both counters advance before any transition. Enter and Phase then set them to zero, so
         // the tick on which a mind or phase is entered counts as 0.
