@@ -289,7 +289,7 @@ public sealed record AudioCueDefinition(
         // TreeHit's scan.
         var (chop, tools, creak, fall) = data.GetObject("trees", static trees => (
             Chop: trees.GetString("chop"),
-            Tools: (ItemDefinitionId[])trees.GetStringArray("chop_tools", 1).Select(static id => new ItemDefinitionId(id)).ToArray(),
+            Tools: trees.GetStringArray("chop_tools", 1).Select(static id => new ItemDefinitionId(id)).ToArray(),
             Creak: trees.GetString("creak"),
             Fall: trees.GetString("fall")));
 
