@@ -8,6 +8,7 @@
 using System;
 using ObroLor.Core.Characters.Definitions;
 using ObroLor.Core.Determinism;
+using ObroLor.Core.Simulation;
 
 namespace ObroLor.Core.Characters;
 
@@ -76,7 +77,7 @@ public static class AppearanceGenerator
     private static ulong Draw(ulong worldSeed, CharacterId id, long slot)
     {
         // Keeps these draws apart from other consumers of the same world seed.
-        const ulong Namespace = 0x1001;
+        const ulong Namespace = SimulationHashChannels.CharacterAppearance;
         return SeededHash.Hash(worldSeed, (long)id.Value, slot, Namespace);
     }
 

@@ -12,6 +12,7 @@ using ObroLor.Core.Determinism;
 using ObroLor.Core.Items;
 using ObroLor.Core.Items.Definitions;
 using ObroLor.Core.Knowledge;
+using ObroLor.Core.Simulation;
 
 namespace ObroLor.Core.Crafting;
 
@@ -229,7 +230,7 @@ public static class CraftingRules
         var variation = mastery.VariationHalfStars == 0
             ? 0
             : SeededHash.ToRange(
-                SeededHash.Hash(worldSeed, (long)maker.Value, knowledge.Practice, TextKey(technique.Id.Value), 4100UL),
+                SeededHash.Hash(worldSeed, (long)maker.Value, knowledge.Practice, TextKey(technique.Id.Value), SimulationHashChannels.CraftQuality),
                 -mastery.VariationHalfStars,
                 mastery.VariationHalfStars + 1);
 
@@ -275,7 +276,7 @@ public static class CraftingRules
         ulong key = 0;
         foreach (var character in text ?? string.Empty)
         {
-            key = SeededHash.Hash(key, character, 0L, 4100UL);
+            key = SeededHash.Hash(key, character, 0L, SimulationHashChannels.CraftQuality);
         }
 
         return (long)key;

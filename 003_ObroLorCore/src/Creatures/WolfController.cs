@@ -508,7 +508,7 @@ internal static class WolfController
                     world.Seed,
                     (long)body.Id.Value,
                     world.Clock.Tick,
-                    4105UL);
+                    SimulationHashChannels.WolfFeint);
                 if (SeededHash.ToUnitDouble(key) < pack.Feint.Chance)
                 {
                     return new WolfDecision(
@@ -702,7 +702,7 @@ internal static class WolfController
         // The rest roll is hashed on the walk count, so it stays the same for a whole walk and
         // changes only when Walks advances.
         bool rest = !keepFocus
-            && SeededHash.ToUnitDouble(SeededHash.Hash(world.Seed, (long)body.Id.Value, next.Walks, 4106UL)) < pack.Rest.Chance;
+            && SeededHash.ToUnitDouble(SeededHash.Hash(world.Seed, (long)body.Id.Value, next.Walks, SimulationHashChannels.WolfRest)) < pack.Rest.Chance;
 
         // While resting the wolf lies still for Rest.Ticks, then counts that walk as done and
         // restarts its timer.
@@ -794,12 +794,12 @@ internal static class WolfController
     {
         // Uniform angle around the centre, taken from the first of two hashes per walk.
         double angle = SeededHash.ToUnitDouble(
-            SeededHash.Hash(seed, (long)wolf.Value, walk, 0, 4104UL)) * Math.PI * 2;
+            SeededHash.Hash(seed, (long)wolf.Value, walk, 0, SimulationHashChannels.WolfWander)) * Math.PI * 2;
         // The square root spreads points evenly by area. A draw of 0.25 places the goal at half
         // the radius.
         double distance = radius * Math.Sqrt(
             SeededHash.ToUnitDouble(
-                SeededHash.Hash(seed, (long)wolf.Value, walk, 1, 4104UL)));
+                SeededHash.Hash(seed, (long)wolf.Value, walk, 1, SimulationHashChannels.WolfWander)));
         return (centre.X + (Math.Cos(angle) * distance), centre.Z + (Math.Sin(angle) * distance));
     }
 

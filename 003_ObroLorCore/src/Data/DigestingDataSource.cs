@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Text;
 
 using ObroLor.Core.Determinism;
+using ObroLor.Core.Simulation;
 
 namespace ObroLor.Core.Data;
 
@@ -22,7 +23,7 @@ namespace ObroLor.Core.Data;
 /// </summary>
 public sealed class DigestingDataSource : IDataSource
 {
-    private const ulong Namespace = 4107;
+    private const ulong Namespace = SimulationHashChannels.DataDigest;
 
     private readonly IDataSource _inner;
     /// <summary>

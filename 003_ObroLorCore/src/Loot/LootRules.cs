@@ -9,6 +9,7 @@ using System.Collections.Immutable;
 using ObroLor.Core.Determinism;
 using ObroLor.Core.Items;
 using ObroLor.Core.Loot.Definitions;
+using ObroLor.Core.Simulation;
 using ObroLor.Core.World;
 
 namespace ObroLor.Core.Loot;
@@ -27,7 +28,7 @@ public static class LootRules
     /// Passed as the last argument of every hash in Hash below, and the same for all lines and
     /// draws.
     /// </summary>
-    private const ulong Purpose = 4101;
+    private const ulong Purpose = SimulationHashChannels.LootRoll;
 
     /// <summary>The contents of a container before anyone has taken anything from it.</summary>
     public static ImmutableArray<ItemStack> Contents(
