@@ -124,7 +124,7 @@ internal sealed class WorldSaveData
     /// not spawns). The codec writes this as its own <c>"npcs"</c> record even while it's empty,
     /// so a save always carries the key. A save <c>Write</c>n before NPCs were saved has no such record —
     /// the end-of-record invariant is gone deliberately (see <c>WorldSaveCodec.Read</c>), so such
-    /// a save reads cleanly as a world with no NPCs and every settlement simply refills (NP-7).
+    /// a save reads cleanly as a world with no NPCs and every settlement simply refills.
     /// </summary>
     public List<NpcState> Npcs { get; } = [];
 
@@ -143,7 +143,7 @@ internal sealed class WorldSaveData
     /// them, so the save bytes don't depend on spawn order. As with
     /// <see cref="Npcs"/>, the codec always writes a <c>"wolves"</c> record at least as long as
     /// the value; a save written before wolves were saved has no such record and reads as no wolves — the
-    /// per-point layers just respawn (N-7).
+    /// per-point layers just respawn.
     /// </summary>
     public List<WolfState> Wolves { get; } = [];
 
@@ -176,7 +176,7 @@ internal sealed class WorldSaveData
     /// Explored map cells per character, sorted by character id the way
     /// <c>ExploredMapTable.All</c> yields them, so the save bytes don't depend on who looked
     /// first. Only NON-EMPTY cell sets serialise: an absent row is "nothing known yet", so a
-    /// save simply has no entry for a character who never opened a map. New kind only (N-2):
+    /// save simply has no entry for a character who never opened a map. New kind only:
     /// the codec writes a <c>"maps"</c> record whenever this is non-empty and a save without
     /// one reads as no explored maps — nobody had looked.
     /// </summary>
