@@ -403,9 +403,9 @@ public partial class LauncherWindow : CanvasLayer
     /// </summary>
     public void SetProgress(string what, long done, long total)
     {
-        // Only a Home panel that built a bar and still names one of the three progress screens
-        // takes updates; with any other Screen value the call returns.
-        if (_bar is null || _progressNote is null || Screen is not ("update" or "verify" or "moving"))
+        // Only a Home panel that built a bar for one of the three progress screens takes updates;
+        // with any other built panel the call returns.
+        if (_bar is null || _progressNote is null || _builtScreen is not (LauncherScreen.Updating or LauncherScreen.Verifying or LauncherScreen.Moving))
             return;
 
         // A total of zero or less fills the bar and shows only the description; otherwise the
@@ -466,7 +466,7 @@ public partial class LauncherWindow : CanvasLayer
     {
         // Saves the announced screen; replaying Present and ShowSection overwrites Screen, and it
         // is put back at the end.
-        var section = Screen;
+        var screen = Screen;
         // Removing the old root before freeing it keeps the old and the new trees from sharing the
         // layer until the end of the frame.
         RemoveChild(_root);
@@ -494,7 +494,7 @@ public partial class LauncherWindow : CanvasLayer
         ShowSection(_section, announce: false);
         // Because Screen is restored after Present re-announced the panel, that announcement's
         // timer only raises ScreenShown if the saved name equals it.
-        Screen = section;
+        Screen = screen;
     }
 
     // --- construction -------------------------------------------------
@@ -539,7 +539,7 @@ public partial class LauncherWindow : CanvasLayer
         frame.AddChild(body);
 
         var columns = new HBoxContainer { Name = "Columns" };
-        columns.AddThemeConstantOverride("separation", (int)UiTheme.Grid(8));
+        columns.AddThemeConstantOverride("separation", (int)UiTheme.Grid(Gap));
         body.AddChild(columns);
 
         // The column and the main area sit side by side; the status bar goes into the frame below
@@ -556,7 +556,7 @@ public partial class LauncherWindow : CanvasLayer
         var column = new VBoxContainer
         {
             Name = "Column",
-            CustomMinimumSize = new Vector2(UiTheme.Grid(128), 0),
+            CustomMinimumSize = new Vector2(UiTheme.Grid(ColumnWidth), 0),
         };
         column.AddThemeConstantOverride("separation", (int)UiTheme.Grid(4));
         parent.AddChild(column);
@@ -587,9 +587,8 @@ public partial class LauncherWindow : CanvasLayer
             var nav = ColumnButton(column, section, text, palette);
             nav.ToggleMode = true;
             nav.ButtonGroup = group;
-            var name = section;
             // Each button captures its own section key and shows that section, announcing it.
-            nav.Pressed += () => ShowSection(name, announce: true);
+            nav.Pressed += () => ShowSection(section, announce: true);
             _nav[section] = nav;
         }
 
@@ -654,7 +653,7 @@ public partial class LauncherWindow : CanvasLayer
         _tabs = new HBoxContainer { Name = "Tabs", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         _tabs.AddThemeConstantOverride("separation", (int)UiTheme.Grid(2));
         top.AddChild(_tabs);
-        var options = new Button { Name = "Options", Text = "Options", Icon = PixelIcon(Gear, palette.Swatch("ui_text")), Flat = true, CustomMinimumSize = new Vector2(0, UiTheme.Grid(18)) };
+        var options = new Button { Name = "Options", Text = "Options", Icon = PixelIcon(Gear, palette.Swatch("ui_text")), Flat = true, CustomMinimumSize = new Vector2(0, UiTheme.Grid(RowHeight)) };
         options.AddThemeConstantOverride("h_separation", (int)UiTheme.Grid(3));
         // The Options menu is filled each time it opens, so its full-screen tick and scale steps
         // match the window at that moment.
@@ -818,7 +817,7 @@ public partial class LauncherWindow : CanvasLayer
         frame.AddChild(bar);
 
         var row = new HBoxContainer();
-        row.AddThemeConstantOverride("separation", (int)UiTheme.Grid(8));
+        row.AddThemeConstantOverride("separation", (int)UiTheme.Grid(Gap));
         bar.AddChild(row);
         _statusText = new Label { Name = "Status", ClipText = true, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         _statusText.GuiInput += input =>
@@ -1327,7 +1326,7 @@ public partial class LauncherWindow : CanvasLayer
 
     private static Label Muted(string name, string text)
     {
-        var label = new Label
+        return new Label
         {
             Name = name,
             Text = text,
@@ -1335,7 +1334,6 @@ public partial class LauncherWindow : CanvasLayer
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
-        return label;
     }
 
     private static Label Wrapped(string text) => new()
@@ -1362,7 +1360,7 @@ public partial class LauncherWindow : CanvasLayer
             Name = name,
             Text = text,
             SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin,
-            CustomMinimumSize = new Vector2(UiTheme.Grid(150), UiTheme.Grid(18)),
+            CustomMinimumSize = new Vector2(UiTheme.Grid(150), UiTheme.Grid(RowHeight)),
         };
         button.Pressed += pressed;
         column.AddChild(button);
@@ -1377,7 +1375,7 @@ public partial class LauncherWindow : CanvasLayer
             Text = text,
             Alignment = HorizontalAlignment.Left,
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
-            CustomMinimumSize = new Vector2(0, UiTheme.Grid(18)),
+            CustomMinimumSize = new Vector2(0, UiTheme.Grid(RowHeight)),
         };
         StyleSelectable(button, palette, 6);
         column.AddChild(button);
@@ -1391,7 +1389,7 @@ public partial class LauncherWindow : CanvasLayer
             Name = name,
             Text = text,
             ToggleMode = true,
-            CustomMinimumSize = new Vector2(0, UiTheme.Grid(18)),
+            CustomMinimumSize = new Vector2(0, UiTheme.Grid(RowHeight)),
         };
         StyleSelectable(button, palette, 8);
         row.AddChild(button);

@@ -12,6 +12,7 @@ using ObroLor.Core.Determinism;
 using ObroLor.Core.Items;
 using ObroLor.Core.Items.Definitions;
 using ObroLor.Core.Knowledge;
+using ObroLor.Core.Simulation;
 
 namespace ObroLor.Core.Crafting;
 
@@ -229,13 +230,13 @@ public static class CraftingRules
         var variation = mastery.VariationHalfStars == 0
             ? 0
             : SeededHash.ToRange(
-                SeededHash.Hash(worldSeed, (long)maker.Value, knowledge.Practice, TextKey(technique.Id.Value), 4100UL),
+                SeededHash.Hash(worldSeed, (long)maker.Value, knowledge.Practice, TextKey(technique.Id.Value), SimulationHashChannels.CraftQuality),
                 -mastery.VariationHalfStars,
                 mastery.VariationHalfStars + 1);
 
         // For example, base 9 + average 1 + variation 2 = 12 is clamped to 10, so the result stays
         // within 1 to 10 half-stars.
-        return ItemQuality.FromHalfStars(Math.Clamp(mastery.BaseFor(knowledge.State) + average + variation, 1, 10));
+        return ItemQuality.FromHalfStars(Math.Clamp(mastery.BaseFor(knowledge.State) + average + variation, 1, ItemQuality.MaxHalfStars));
     }
 
     /// <summary>
@@ -275,7 +276,7 @@ public static class CraftingRules
         ulong key = 0;
         foreach (var character in text ?? string.Empty)
         {
-            key = SeededHash.Hash(key, character, 0L, 4100UL);
+            key = SeededHash.Hash(key, character, 0L, SimulationHashChannels.CraftQuality);
         }
 
         return (long)key;

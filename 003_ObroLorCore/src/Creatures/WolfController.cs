@@ -9,7 +9,6 @@
  * the world seed, the wolf id and the tick or walk count, so the same state always gives the same
  * decision.
  */
-using ObroLor.Core.Actions;
 using ObroLor.Core.Characters;
 using ObroLor.Core.Characters.Definitions;
 using ObroLor.Core.Combat;
@@ -99,7 +98,7 @@ internal static class WolfController
         DenLayout den = world.Generated.Den;
         // Per-second rates in the pack definition are turned into per-tick amounts with this fixed
         // step.
-        float tick = 1f / 30f;
+        float tick = SimulationRate.TickSeconds;
         WolfState next = wolf;
         // Both counters advance before any transition. Enter and Phase then set them to zero, so
         // the tick on which a mind or phase is entered counts as 0.
@@ -398,9 +397,8 @@ internal static class WolfController
                 return strike;
 
             case WolfPhase.Lunge:
-                ActionState action = body.Action;
                 // The wolf holds still while its body's action is active, then recovers.
-                return action.IsActive ? Stand(next) : Stand(Phase(next, WolfPhase.Recover));
+                return body.Action.IsActive ? Stand(next) : Stand(Phase(next, WolfPhase.Recover));
 
             case WolfPhase.Recover:
                 if (next.PhaseTicks >= bite.RecoverTicks)
@@ -510,7 +508,7 @@ internal static class WolfController
                     world.Seed,
                     (long)body.Id.Value,
                     world.Clock.Tick,
-                    4105UL);
+                    SimulationHashChannels.WolfFeint);
                 if (SeededHash.ToUnitDouble(key) < pack.Feint.Chance)
                 {
                     return new WolfDecision(
@@ -541,9 +539,9 @@ internal static class WolfController
         // Vector from the wolf to its flank point; its length decides holding and gait.
         double pointX = pathX - body.Position.WorldX;
         double pointZ = pathZ - body.Position.WorldZ;
-        double toward = Math.Sqrt((pointX * pointX) + (pointZ * pointZ));
+        double flankDistance = Math.Sqrt((pointX * pointX) + (pointZ * pointZ));
         // Close enough to the flank: stand and keep facing the prey.
-        if (toward <= PlaceTolerance)
+        if (flankDistance <= PlaceTolerance)
         {
             return new WolfDecision(next,
                 new MoveIntent(0, PlanarVector.Zero, Gait.Walk, true, lookDirection),
@@ -578,7 +576,7 @@ internal static class WolfController
             new MoveIntent(
                 0,
                 place,
-                toward > PlaceRunDistance ? Gait.Run : Gait.Walk,
+                flankDistance > PlaceRunDistance ? Gait.Run : Gait.Walk,
                 true,
                 lookDirection),
             false,
@@ -704,7 +702,7 @@ internal static class WolfController
         // The rest roll is hashed on the walk count, so it stays the same for a whole walk and
         // changes only when Walks advances.
         bool rest = !keepFocus
-            && SeededHash.ToUnitDouble(SeededHash.Hash(world.Seed, (long)body.Id.Value, next.Walks, 4106UL)) < pack.Rest.Chance;
+            && SeededHash.ToUnitDouble(SeededHash.Hash(world.Seed, (long)body.Id.Value, next.Walks, SimulationHashChannels.WolfRest)) < pack.Rest.Chance;
 
         // While resting the wolf lies still for Rest.Ticks, then counts that walk as done and
         // restarts its timer.
@@ -737,8 +735,7 @@ internal static class WolfController
         // Settled on a rest spot: lie down, facing the way the den entrance faces.
         if (rest && !walking)
         {
-            WolfState resting = Phase(next, WolfPhase.Rest);
-            return Face(resting, body, body.Position.WorldX + den.EntranceX, body.Position.WorldZ + den.EntranceZ);
+            return Face(Phase(next, WolfPhase.Rest), body, body.Position.WorldX + den.EntranceX, body.Position.WorldZ + den.EntranceZ);
         }
 
         // StateTicks counts from the start of the walk, so the pause is only what is left of
@@ -797,12 +794,12 @@ internal static class WolfController
     {
         // Uniform angle around the centre, taken from the first of two hashes per walk.
         double angle = SeededHash.ToUnitDouble(
-            SeededHash.Hash(seed, (long)wolf.Value, walk, 0, 4104UL)) * Math.PI * 2;
+            SeededHash.Hash(seed, (long)wolf.Value, walk, 0, SimulationHashChannels.WolfWander)) * Math.PI * 2;
         // The square root spreads points evenly by area. A draw of 0.25 places the goal at half
         // the radius.
         double distance = radius * Math.Sqrt(
             SeededHash.ToUnitDouble(
-                SeededHash.Hash(seed, (long)wolf.Value, walk, 1, 4104UL)));
+                SeededHash.Hash(seed, (long)wolf.Value, walk, 1, SimulationHashChannels.WolfWander)));
         return (centre.X + (Math.Cos(angle) * distance), centre.Z + (Math.Sin(angle) * distance));
     }
 

@@ -199,18 +199,18 @@ public sealed class WorldServer
 
             // Each player's reading of this container, because what is visible
             // depends on who is reading it.
-            var perCharacter = ImmutableArray.CreateBuilder<(PlayerId Player,
+            var perPlayer = ImmutableArray.CreateBuilder<(PlayerId Player,
                 ImmutableArray<ItemStack> Contents)>();
             // Every joined player gets an entry for every nearby container, whatever that player's
             // own distance from it.
             foreach (var player in _world.Players.All)
-                perCharacter.Add((player.Id,
+                perPlayer.Add((player.Id,
                     ContainerSystem.ContentsFor(_world, source, player.Id)));
 
             // The flag passed is true when the resolved source carries no lootable record.
             result.Add(new LootDiagnostics(
                 reference, source.X, source.Z,
-                source.Lootable is null, perCharacter.ToImmutable()));
+                source.Lootable is null, perPlayer.ToImmutable()));
         }
         return result.ToImmutable();
     }
@@ -1055,8 +1055,8 @@ public sealed class WorldServer
         var centre = target.Region;
         // The target region and its eight neighbours are requested, the same 3×3 block that
         // GroundReady waits on.
-        for (long dz = -1; dz <= 1; dz++)
-        for (long dx = -1; dx <= 1; dx++)
+        for (long dz = -TeleportReadyRadius; dz <= TeleportReadyRadius; dz++)
+        for (long dx = -TeleportReadyRadius; dx <= TeleportReadyRadius; dx++)
             _world.Regions.Request(new RegionCoord(centre.X + dx, centre.Z + dz), 0);
 
         // A link has at most one pending teleport, so a new click replaces an earlier one that has
@@ -1077,8 +1077,8 @@ public sealed class WorldServer
         foreach (var (_, target) in _pendingTeleports)
         {
             var centre = target.Region;
-            for (long dz = -1; dz <= 1; dz++)
-            for (long dx = -1; dx <= 1; dx++)
+            for (long dz = -TeleportReadyRadius; dz <= TeleportReadyRadius; dz++)
+            for (long dx = -TeleportReadyRadius; dx <= TeleportReadyRadius; dx++)
                 pinned.Add(new RegionCoord(centre.X + dx, centre.Z + dz));
         }
     }
@@ -1145,8 +1145,8 @@ public sealed class WorldServer
         if (_world.Regions.WorkerCount == 0) return true;
         // Readiness means all nine regions of the 3×3 block around the target. One missing region
         // keeps the teleport waiting another tick.
-        for (long dz = -1; dz <= 1; dz++)
-        for (long dx = -1; dx <= 1; dx++)
+        for (long dz = -TeleportReadyRadius; dz <= TeleportReadyRadius; dz++)
+        for (long dx = -TeleportReadyRadius; dx <= TeleportReadyRadius; dx++)
             if (!_world.Regions.IsReady(new RegionCoord(centre.X + dx, centre.Z + dz)))
                 return false;
         return true;
@@ -1339,10 +1339,9 @@ public sealed class WorldServer
             if (!_world.Characters.TryGet(character, out var state) || state.Owner.IsNone ||
                 !_world.Inventories.TryGet(character, out var inventory)) continue;
 
-            var updated = new InventoryUpdated(
+            SendTo(state.Owner, new InventoryUpdated(
                 character, inventory.Slots, inventory.HotbarSlots, inventory.SelectedSlot,
-                inventory.Weight, carry.Threshold, carry.Limit, inventory.OffHandSlot);
-            SendTo(state.Owner, updated);
+                inventory.Weight, carry.Threshold, carry.Limit, inventory.OffHandSlot));
         }
 
         foreach (var character in events.KnowledgeChanged)
@@ -1533,7 +1532,7 @@ public sealed class WorldServer
             : ItemDefinitionId.None;
         // The main hand is empty while climbing; the off hand shows what it holds
         // either way.
-        var offHander = hasInventory
+        var offHand = hasInventory
             ? inventory.OffHand.Definition
             : ItemDefinitionId.None;
         bool bleeding = false;
@@ -1564,7 +1563,7 @@ public sealed class WorldServer
             character.Combat.IsStaggered,
             bleeding,
             condition,
-            offHander,
+            offHand,
             _world.Creatures.TryGet(character.Id, out var wolf) ? wolf.Phase : WolfPhase.None,
             character.Traversal.Kind,
             (float)character.Traversal.Progress,
@@ -1575,7 +1574,7 @@ public sealed class WorldServer
     {
         // The cache is keyed by character id and lasts for this call only, so each character's
         // snapshot is built once however many clients see it.
-        var shapes = new Dictionary<CharacterId, CharacterSnapshot>();
+        var snapshots = new Dictionary<CharacterId, CharacterSnapshot>();
         foreach (var link in _links)
         {
             // A link without a joined player record gets no snapshot.
@@ -1610,12 +1609,12 @@ public sealed class WorldServer
             var entries = ImmutableArray.CreateBuilder<CharacterSnapshot>(characters.Count);
             foreach (var character in characters)
             {
-                if (!shapes.TryGetValue(character.Id, out var shape))
+                if (!snapshots.TryGetValue(character.Id, out var snapshot))
                 {
-                    shape = SnapshotOf(character);
-                    shapes[character.Id] = shape;
+                    snapshot = SnapshotOf(character);
+                    snapshots[character.Id] = snapshot;
                 }
-                entries.Add(shape);
+                entries.Add(snapshot);
             }
 
             // Each player's last accepted intent sequence is sent back to that player in every
@@ -1794,7 +1793,7 @@ public sealed class WorldServer
     int MessagesInPart => _systems.Length;
     int MessagesOutPart => _systems.Length + 1;
 
-    const int TicksPerSecond = 30;
+    const int TicksPerSecond = SimulationRate.TicksPerSecond;
     /// <summary>
     /// The tick interval is a double for the accumulator arithmetic. The same step is a float as
     /// DeltaTime for the systems and the save manifest.
@@ -1805,7 +1804,7 @@ public sealed class WorldServer
     /// The cap lets one Advance call simulate at most about 0.167 s. Anything owed beyond that is
     /// dropped and counted.
     /// </summary>
-    const int MaxTicksPerAdvance = 5;
+    const int MaxTicksPerAdvance = SimulationRate.MaxCatchUpTicks;
     /// <summary>
     /// The length of a timing window, in recorded ticks.
     /// </summary>

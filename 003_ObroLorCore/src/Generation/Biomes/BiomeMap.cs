@@ -273,8 +273,8 @@ public sealed class BiomeMap
         {
             // Bit 0 of corner picks the far X edge and bit 1 picks the far Z edge, so corners 0 to
             // 3 are min/min, max X, max Z, and both. The 64 equals 8 grid steps of GridSpacing.
-            var cornerX = coord.MinWorldX + (corner & 1) * 64;
-            var cornerZ = coord.MinWorldZ + (corner >> 1) * 64;
+            var cornerX = coord.MinWorldX + (corner & 1) * RegionCoord.SizeInMetres;
+            var cornerZ = coord.MinWorldZ + (corner >> 1) * RegionCoord.SizeInMetres;
             var seaTemperature = SeaLevelTemperature(cornerX, cornerZ);
             treeLines[corner] = (float)_set.Table.Altitude.TreeLineAt(seaTemperature);
             snowLines[corner] = (float)_set.Table.Altitude.SnowLineAt(seaTemperature);
@@ -287,7 +287,7 @@ public sealed class BiomeMap
     /// through; the ground slope becomes the wetness table's flatness.
     /// </summary>
     internal static GroundSample GroundAt(WorldFields fields, BiomeTableDefinition table, double lapsePerMetre,
-        double fieldX, double fieldZ, in ClimateSample sample, (double Dryness, double DrynessSlope) wetness,
+        double fieldX, double fieldZ, in ClimateSample sample, (double Wetness, double WetnessSlope) wetness,
         double groundSlope)
     {
         var cell = fields.CellAt(fieldX, fieldZ);
@@ -300,7 +300,7 @@ public sealed class BiomeMap
         // The coarse slope is floored at 1e-9 so the ground sample always gets a positive slope.
         return new GroundSample(coarse.Height, Math.Max(coarse.Slope, 1e-9),
             altitude.TreeLineAt(seaLevel), altitude.MetresPerDegree * temperatureSlope,
-            wetness.Dryness, wetness.DrynessSlope, table.Wetness.Flatness(groundSlope));
+            wetness.Wetness, wetness.WetnessSlope, table.Wetness.Flatness(groundSlope));
     }
 
     /// <summary>
@@ -330,5 +330,5 @@ public sealed class BiomeMap
     /// distance.</summary>
     internal static double WobbleAt(ulong seed, BiomeTableDefinition table, double worldX, double worldZ)
         => table.BorderWobbleDistance
-            * ValueNoise.Fractal(seed, 3073UL, table.BorderWobble, worldX, worldZ);
+            * ValueNoise.Fractal(seed, HashChannels.BiomeEdge, table.BorderWobble, worldX, worldZ);
 }

@@ -328,12 +328,12 @@ public static class SettlementGenerator
 
             for (int i = 0; i < RingDirections.Length; i++)
             {
-                var (direction, directionZ) = Direction(i);
+                var (directionX, directionZ) = Direction(i);
                 // The unit draw is turned into a signed factor, so each corner sits up to Wobble
                 // inside or outside the inset radius. With site radius 40, inset 4 and wobble 1,
                 // corners land between 35 and 37 from the centre.
-                double offset = inset + (fence.Wobble * ((2 * Draw(i, 0, 0, 0x502UL)) - 1));
-                _ring[i] = new PlanPoint(_centre.X + (direction * offset), _centre.Z + (directionZ * offset));
+                double offset = inset + (fence.Wobble * ((2 * Draw(i, 0, 0, HashChannels.VillageFence)) - 1));
+                _ring[i] = new PlanPoint(_centre.X + (directionX * offset), _centre.Z + (directionZ * offset));
             }
 
             // Subtracting the full wobble first bounds the lowest corner radius before the share
@@ -367,9 +367,9 @@ public static class SettlementGenerator
             // length.
             double half = LaneLength() * 0.5;
 
-            foreach (var (x, z, arm) in Arms().Skip(1))
+            foreach (var (x, z, halfWidth) in Arms().Skip(1))
             {
-                _lanes.Add(StructureShape.Box(_centre.X + (x * half), _centre.Z + (z * half), x, z, half, arm));
+                _lanes.Add(StructureShape.Box(_centre.X + (x * half), _centre.Z + (z * half), x, z, half, halfWidth));
             }
         }
 
@@ -405,7 +405,7 @@ public static class SettlementGenerator
             double reach = footprint.Z + (footprint.Depth * 0.5);
             double toward = (footprint.Depth * 0.5) - footprint.Z;
             // A seeded coin picks which side of the road is tried first at every distance.
-            bool first = (SeededHash.Hash(_context.Seed, 0, 0, 0x503UL) & 1UL) == 0;
+            bool first = (SeededHash.Hash(_context.Seed, 0, 0, HashChannels.VillageStallSide) & 1UL) == 0;
             Stall? fallback = null;
 
             for (int step = 0; step <= StallRetries; step++)
@@ -598,7 +598,7 @@ public static class SettlementGenerator
 
         private List<HousePlan> Rows(SettlementRelaxationStep step)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
             // The alley gap is rounded up to whole 1.5 m cells, with at least one cell. With alley
             // 2 and scale 1, 2 / 1.5 rounds up to 2 cells, or 3 m. The 1e-9 keeps exact multiples
             // from rounding up, so alley 3 gives 2 cells, not 3.
@@ -606,7 +606,7 @@ public static class SettlementGenerator
             var houses = new List<HousePlan>();
             int plot = 0;
 
-            foreach (var (forwardX, forwardZ, reserve) in Arms())
+            foreach (var (forwardX, forwardZ, halfWidth) in Arms())
             {
                 // Each arm is reduced to one world axis. outward is its component on that axis,
                 // and only that coordinate of the cursor advances.
@@ -619,10 +619,10 @@ public static class SettlementGenerator
                 {
                     var variation = _rules.Variation;
                     // Rows stand the arm's half-width plus Setback from its centreline.
-                    double setback = reserve + _rules.Setback;
+                    double setback = halfWidth + _rules.Setback;
                     // The draw is floored after doubling, so a row starts 0 or 1.5 m further out,
                     // which staggers the rows.
-                    double raggedStart = Math.Floor(Draw(StartDraw, plot, 0, 0x501UL) * 2) * pitch;
+                    double raggedStart = Math.Floor(Draw(StartDraw, plot, 0, HashChannels.VillageHouses) * 2) * pitch;
                     // plot numbers the eight rows (four arms, two sides) and keys every draw made
                     // in a row.
                     double cursor = outwardCentre + (outward * (_rules.SquareRadius + gap + raggedStart));
@@ -634,7 +634,7 @@ public static class SettlementGenerator
                     {
                         // A row never skips its first slot. A skip jumps SkipCells cells without
                         // trying a house.
-                        if (index > 0 && Draw(SkipDraw, plot, index, 0x501UL) < variation.SkipShare)
+                        if (index > 0 && Draw(SkipDraw, plot, index, HashChannels.VillageHouses) < variation.SkipShare)
                         {
                             cursor += outward * variation.SkipCells * pitch;
                             index++;
@@ -643,7 +643,7 @@ public static class SettlementGenerator
 
                         var size = DrawSize(plot, index);
 
-                        if (size.Width != size.Depth && Draw(TurnDraw, plot, index, 0x501UL) < variation.TurnShare)
+                        if (size.Width != size.Depth && Draw(TurnDraw, plot, index, HashChannels.VillageHouses) < variation.TurnShare)
                         {
                             size = size with { Width = size.Depth, Depth = size.Width };
                         }
@@ -679,7 +679,7 @@ public static class SettlementGenerator
 
         private HousePlan RowHouse(double cursor, double outward, double centreAcross, double side, double front, HouseSize size, bool axisIsX)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
             double spanOutward = size.Width * pitch;
             double spanAcross = size.Depth * pitch;
             // The house always extends away from the centre from the cursor. Outward, cursor 10.2
@@ -715,7 +715,7 @@ public static class SettlementGenerator
 
         private HousePlan Plan(BuildingRole role, long originX, long originZ, int cellsX, int cellsZ, CellSide door, int doorCell)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
             double minX = ConstructionGrid.MinOf(originX);
             double minZ = ConstructionGrid.MinOf(originZ);
             double maxX = ConstructionGrid.MinOf(originX + cellsX);
@@ -813,12 +813,12 @@ public static class SettlementGenerator
 
         private Croft CroftFor(int index, List<HousePlan> houses, List<Croft> crofts, List<HousePlan> placed)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
 
             var outbuildings = _rules.Outbuildings;
             var croft = _rules.Crofts;
             var woodpile = _parts.GetObject(_rules.Parts.Woodpile);
-            var counter = woodpile.Footprint[0];
+            var footprint = woodpile.Footprint[0];
 
             // The shed stands this many whole cells behind the house. shedDistance is the croft
             // depth the shed needs before the croft gap is added.
@@ -829,7 +829,7 @@ public static class SettlementGenerator
             // One roll picks the outbuilding. With ShedShare 0.3 and WoodpileShare 0.25, 0.2 wants
             // a shed, 0.4 a woodpile and 0.7 neither. A wanted shed that does not fit leaves no
             // woodpile either.
-            double roll = Draw(OutbuildingDraw, house.OriginX, house.OriginZ, 0x501UL);
+            double roll = Draw(OutbuildingDraw, house.OriginX, house.OriginZ, HashChannels.VillageHouses);
             var (backX, backZ) = BuildingLayout.Outward(Opposite(house.DoorSide));
             bool axisX = house.DoorSide is CellSide.MinZ or CellSide.MaxZ;
             int across = axisX ? house.CellsX : house.CellsZ;
@@ -886,11 +886,11 @@ public static class SettlementGenerator
                 var (fx, fz) = Turn(backX, backZ, slope);
                 // Slides the pile sideways by at most a quarter of the spare width behind the
                 // house.
-                double beside = Signed(ObjectDraw, house.OriginX, house.OriginZ, 1) * Math.Max(0, across * pitch - counter.Width) * 0.25;
+                double beside = Signed(ObjectDraw, house.OriginX, house.OriginZ, 1) * Math.Max(0, across * pitch - footprint.Width) * 0.25;
                 var middle = Middle(house);
                 // Half the house depth reaches the back wall. Then comes the woodpile gap, half
                 // the pile depth, and extra room so a yawed pile's corner does not touch the wall.
-                double along = (axisX ? house.CellsZ : house.CellsX) * pitch * 0.5 + WoodpileGap + counter.Depth * 0.5 + (Math.Abs(slope) * counter.Width * 0.5);
+                double along = (axisX ? house.CellsZ : house.CellsX) * pitch * 0.5 + WoodpileGap + footprint.Depth * 0.5 + (Math.Abs(slope) * footprint.Width * 0.5);
                 var position = new PlanPoint(middle.X + (backX * along) + (backZ * beside), middle.Z + (backZ * along) - (backX * beside));
 
                 bool fits = true;
@@ -913,7 +913,7 @@ public static class SettlementGenerator
             // Beds and side fences appear only when there is no shed. The back rail can appear
             // either way unless the unfenced draw wins.
             var beds = shed is null && area is not null ? Beds(house, backX, backZ, across * pitch, depth) : [];
-            var fence = area is not null && Draw(FenceDraw, house.OriginX, house.OriginZ, 0x501UL) >= _rules.Variation.UnfencedShare
+            var fence = area is not null && Draw(FenceDraw, house.OriginX, house.OriginZ, HashChannels.VillageHouses) >= _rules.Variation.UnfencedShare
                 ? CroftFence(house, backX, backZ, depth, shed is null)
                 : [];
 
@@ -929,7 +929,7 @@ public static class SettlementGenerator
             // Depth 6 and draw 0.37, that is 4.11, rounded down to 4.0.
             double full = wantsShed
                 ? croft.Depth
-                : croft.MinDepth + (Draw(CroftDepthDraw, house.OriginX, house.OriginZ, 0x501UL) * (croft.Depth - croft.MinDepth));
+                : croft.MinDepth + (Draw(CroftDepthDraw, house.OriginX, house.OriginZ, HashChannels.VillageHouses) * (croft.Depth - croft.MinDepth));
 
             full = Math.Max(croft.MinDepth, Math.Floor(full / CroftStep + 1e-9) * CroftStep);
 
@@ -1023,7 +1023,7 @@ public static class SettlementGenerator
                 }
             }
 
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
             // Uses the unscaled alley, rounded up to whole cells as in Rows.
             double gap = Math.Max(1, Math.Ceiling(_rules.Alley / pitch - 1e-9)) * pitch;
             double half = _ringInner;
@@ -1043,7 +1043,7 @@ public static class SettlementGenerator
                 int row = InfillRowBase + attempt;
                 var size = DrawSize(row, 0);
 
-                if (size.Width != size.Depth && Draw(TurnDraw, row, 0, 0x501UL) < _rules.Variation.TurnShare)
+                if (size.Width != size.Depth && Draw(TurnDraw, row, 0, HashChannels.VillageHouses) < _rules.Variation.TurnShare)
                 {
                     size = size with { Width = size.Depth, Depth = size.Width };
                 }
@@ -1107,12 +1107,12 @@ public static class SettlementGenerator
         {
             // Doors face the centre along the dominant axis first. A point 10 east and 3 north
             // gives MinX, MinZ, MaxZ, then MaxX.
-            double towards = _centre.X - x;
+            double eastWest = _centre.X - x;
             double northSouth = _centre.Z - z;
-            var primary = towards > 0 ? CellSide.MaxX : CellSide.MinX;
+            var primary = eastWest > 0 ? CellSide.MaxX : CellSide.MinX;
             var secondary = northSouth > 0 ? CellSide.MaxZ : CellSide.MinZ;
 
-            return Math.Abs(towards) >= Math.Abs(northSouth)
+            return Math.Abs(eastWest) >= Math.Abs(northSouth)
                 ? [primary, secondary, Opposite(secondary), Opposite(primary)]
                 : [secondary, primary, Opposite(primary), Opposite(secondary)];
         }
@@ -1143,7 +1143,7 @@ public static class SettlementGenerator
 
         private List<(PlanPoint Position, double FacingX, double FacingZ)> Beds(HousePlan house, double backX, double backZ, double width, double depth)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
 
             var croft = _rules.Crofts;
             var bed = _parts.GetObject(_rules.Parts.GardenBed).Footprint[0];
@@ -1181,12 +1181,12 @@ public static class SettlementGenerator
                     // is at most a quarter bed gap sideways, 0.08 m along, and half the usual
                     // object yaw.
                     long key = (house.OriginX * 64L) + beds.Count;
-                    double across2 = -spanAcross * 0.5 + (bed.Width * 0.5) + column * (bed.Width + croft.BedGap)
+                    double offsetAcross = -spanAcross * 0.5 + (bed.Width * 0.5) + column * (bed.Width + croft.BedGap)
                         + (Signed(ObjectDraw, key, house.OriginZ, 2) * croft.BedGap * 0.25);
-                    double along2 = setback + from + (Signed(ObjectDraw, key, house.OriginZ, 3) * 0.08);
+                    double offsetAlong = setback + from + (Signed(ObjectDraw, key, house.OriginZ, 3) * 0.08);
                     var (x, z) = Turn(backX, backZ, Signed(ObjectDraw, key, house.OriginZ, 4) * _rules.Variation.ObjectYaw * 0.5);
-                    var middle2 = new PlanPoint(middle.X + (backX * along2) + (rightX * across2), middle.Z + (backZ * along2) + (rightZ * across2));
-                    beds.Add((middle2, x, z));
+                    var bedCentre = new PlanPoint(middle.X + (backX * offsetAlong) + (rightX * offsetAcross), middle.Z + (backZ * offsetAlong) + (rightZ * offsetAcross));
+                    beds.Add((bedCentre, x, z));
                 }
             }
 
@@ -1195,7 +1195,7 @@ public static class SettlementGenerator
 
         private List<PlanPoint> CroftFence(HousePlan house, double backX, double backZ, double depth, bool sides)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
 
             var croft = _rules.Crofts;
             bool axisX = house.DoorSide is CellSide.MinZ or CellSide.MaxZ;
@@ -1208,7 +1208,7 @@ public static class SettlementGenerator
             // The side fences cover a drawn share of the croft depth at its far end. The share is
             // SideFenceShare scaled by 0.7 to 1.3 and capped at 1. With share 0.5, draw 0.5 and
             // depth 4, the sides start 2 m from the back wall.
-            double sideShare = Math.Min(1, croft.SideFenceShare * (0.7 + (0.6 * Draw(FenceDraw, house.OriginX, house.OriginZ, 1, 0x501UL))));
+            double sideShare = Math.Min(1, croft.SideFenceShare * (0.7 + (0.6 * Draw(FenceDraw, house.OriginX, house.OriginZ, 1, HashChannels.VillageHouses))));
 
             double innerBack = setback + (depth * (1 - sideShare));
             double outerBack = setback + depth;
@@ -1277,7 +1277,7 @@ public static class SettlementGenerator
 
             // A seeded starting quarter. The Math.Min guards against a draw landing on the top
             // end.
-            int firstQuarter = Math.Min((int)(Draw(YardDraw, 0, 0, 0x501UL) * quarters.Length), quarters.Length - 1);
+            int firstQuarter = Math.Min((int)(Draw(YardDraw, 0, 0, HashChannels.VillageHouses) * quarters.Length), quarters.Length - 1);
             var usedQuarter = new bool[quarters.Length];
 
             for (int index = 0; index < yards.Sets.Count && index < quarters.Length; index++)
@@ -1341,7 +1341,7 @@ public static class SettlementGenerator
 
                 // Every object after the first is preceded by a gap between 1 and 2 times the yard
                 // gap.
-                double gap = definitions.Count == 0 ? 0 : _rules.Yards.Gap * (1 + Draw(YardDraw, index, definitions.Count, 2, 0x501UL));
+                double gap = definitions.Count == 0 ? 0 : _rules.Yards.Gap * (1 + Draw(YardDraw, index, definitions.Count, 2, HashChannels.VillageHouses));
                 definitions.Add(definition);
                 widths.Add(width);
                 gaps.Add(gap);
@@ -1378,14 +1378,14 @@ public static class SettlementGenerator
             var laid = new List<YardObject>(definitions.Count);
             // Centres the row on the quarter line and shifts it by the slide. With widths 2 and 1,
             // gaps 0 and 1.5, and no slide, the objects sit at −1.25 and 1.75 along the tangent.
-            double all = -(total * 0.5) + slide;
+            double cursor = -(total * 0.5) + slide;
             bool clear = true;
 
             for (int i = 0; i < definitions.Count && clear; i++)
             {
-                all += gaps[i];
-                double across = all + (widths[i] * 0.5);
-                all += widths[i];
+                cursor += gaps[i];
+                double across = cursor + (widths[i] * 0.5);
+                cursor += widths[i];
 
                 var position = new PlanPoint(
                     _centre.X + (qx * radius) + (tx * across),
@@ -1453,7 +1453,7 @@ public static class SettlementGenerator
                 total += size.Weight;
             }
 
-            double roll = Draw(SizeDraw, row, plot, 0x501UL) * total;
+            double roll = Draw(SizeDraw, row, plot, HashChannels.VillageHouses) * total;
             double cursor = 0;
 
             foreach (var size in _rules.HouseSizes)
@@ -1640,13 +1640,13 @@ public static class SettlementGenerator
             // The palette is picked from the house's grid origin, so it stays the same when other
             // houses are added or dropped.
             int palette = SeededHash.ToRange(
-                SeededHash.Hash(_context.Seed, house.OriginX, house.OriginZ, 0, 0x507UL),
+                SeededHash.Hash(_context.Seed, house.OriginX, house.OriginZ, 0, HashChannels.VillageStyle),
                 0, style.Palettes.Count);
 
             // Only non-shed buildings with at least TwoStoreyMinCells cells can take a second
             // storey, and then only when the draw is below TwoStoreyShare.
             int levels = house.Role != BuildingRole.Shed && (house.CellsX * house.CellsZ) >= style.TwoStoreyMinCells
-                && Draw(house.OriginX, house.OriginZ, 1, 0x507UL) < style.TwoStoreyShare ? 2 : 1;
+                && Draw(house.OriginX, house.OriginZ, 1, HashChannels.VillageStyle) < style.TwoStoreyShare ? 2 : 1;
 
             for (int z = 0; z < house.CellsZ; z++)
             {
@@ -1669,8 +1669,8 @@ public static class SettlementGenerator
                     {
                         int x = xFace ? along : (side == CellSide.MinX ? 0 : house.CellsX - 1);
                         int z = xFace ? (side == CellSide.MinZ ? 0 : house.CellsZ - 1) : along;
-                        var id2 = new ComponentId(id, x, z, ComponentSlot.Wall, side, level);
-                        pieces.Add(new BuildingPiece(id2, WallComponent(id, house, side, along, length, x, z, level)));
+                        var wallId = new ComponentId(id, x, z, ComponentSlot.Wall, side, level);
+                        pieces.Add(new BuildingPiece(wallId, WallComponent(id, house, side, along, length, x, z, level)));
                     }
                 }
             }
@@ -1684,9 +1684,9 @@ public static class SettlementGenerator
                 }
             }
 
-            double tilt = Draw(house.OriginX, house.OriginZ, 0, 0x504UL);
+            double variation = Draw(house.OriginX, house.OriginZ, 0, HashChannels.VillageVariation);
             return new BuildingLayout(id, house.Role, house.OriginX, house.OriginZ, house.CellsX, house.CellsZ,
-                house.DoorSide, house.DoorCell, _base, tilt, palette, levels, pieces);
+                house.DoorSide, house.DoorCell, _base, variation, palette, levels, pieces);
         }
 
         private string WallComponent(StructureId id, HousePlan house, CellSide side, int along, int length, int x, int z, int level)
@@ -1698,7 +1698,7 @@ public static class SettlementGenerator
             if (level > 0)
             {
                 // Upper levels never get doors, and get windows only away from corners.
-                return ends && Draw(id.Index, x * 8 + (int)side, z, 1, 0x505UL) < _rules.Style.UpperWindowShare
+                return ends && Draw(id.Index, x * 8 + (int)side, z, 1, HashChannels.VillageWindows) < _rules.Style.UpperWindowShare
                     ? parts.Window : parts.Wall;
             }
 
@@ -1712,13 +1712,13 @@ public static class SettlementGenerator
 
             // The building index and the side are folded into the key, so two walls sharing a
             // corner cell draw apart.
-            return ends && !flanksDoor && Draw(id.Index, x * 8 + (int)side, z, 0x505UL) < _rules.WindowShare
+            return ends && !flanksDoor && Draw(id.Index, x * 8 + (int)side, z, HashChannels.VillageWindows) < _rules.WindowShare
                 ? parts.Window : parts.Wall;
         }
 
         private void AddWallObstacles(BuildingLayout building, List<StructureObstacle> obstacles)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
 
             foreach (var piece in building.Pieces)
             {
@@ -1733,16 +1733,16 @@ public static class SettlementGenerator
 
                 // Each wall box is half a cell long and set half its thickness inside the outline,
                 // so it stays within the building.
-                double thickness = definition.Thickness * 0.5;
+                double halfThickness = definition.Thickness * 0.5;
                 double minX = building.MinX + (piece.Id.CellX * pitch);
                 double minZ = building.MinZ + (piece.Id.CellZ * pitch);
 
                 var shape = piece.Id.Side switch
                 {
-                    CellSide.MinX => StructureShape.Box(building.MinX + thickness, minZ + pitch * 0.5, 0, 1, pitch * 0.5, thickness),
-                    CellSide.MaxX => StructureShape.Box(building.MaxX - thickness, minZ + pitch * 0.5, 0, 1, pitch * 0.5, thickness),
-                    CellSide.MinZ => StructureShape.Box(minX + pitch * 0.5, building.MinZ + thickness, 1, 0, pitch * 0.5, thickness),
-                    _ => StructureShape.Box(minX + pitch * 0.5, building.MaxZ - thickness, 1, 0, pitch * 0.5, thickness),
+                    CellSide.MinX => StructureShape.Box(building.MinX + halfThickness, minZ + pitch * 0.5, 0, 1, pitch * 0.5, halfThickness),
+                    CellSide.MaxX => StructureShape.Box(building.MaxX - halfThickness, minZ + pitch * 0.5, 0, 1, pitch * 0.5, halfThickness),
+                    CellSide.MinZ => StructureShape.Box(minX + pitch * 0.5, building.MinZ + halfThickness, 1, 0, pitch * 0.5, halfThickness),
+                    _ => StructureShape.Box(minX + pitch * 0.5, building.MaxZ - halfThickness, 1, 0, pitch * 0.5, halfThickness),
                 };
 
                 obstacles.Add(new StructureObstacle(shape, building.Id, piece.Id, 0));
@@ -2144,9 +2144,9 @@ public static class SettlementGenerator
                     return candidate;
                 }
 
-                // Removes the most recently placed blocking prop first, then rebuilds the grid and
-                // tests again.
-                int last = placed.FindLastIndex(prop => _parts.GetObject(prop.Object).BlocksMovement);
+                // Removes the most recently placed prop first, since the grid counts every prop's
+                // shapes, then rebuilds the grid and tests again.
+                int last = placed.Count - 1;
 
                 if (last < 0)
                 {
@@ -2160,7 +2160,7 @@ public static class SettlementGenerator
 
         private void PlaceDoorSet(HousePlan house, PropSet set, double sign, Action<string, PlanPoint, double, double, bool> place)
         {
-            const double pitch = 1.5;
+            const double pitch = ConstructionGrid.CellSize;
 
             var rules = _rules.Props;
             var (sideX, sideZ) = BuildingLayout.Outward(house.DoorSide);
@@ -2307,7 +2307,7 @@ public static class SettlementGenerator
         {
             var (minX, minZ, maxX, maxZ) = house.Outline.Bounds();
             // The middle of the door cell, on the wall line.
-            double along = (house.DoorCell + 0.5) * 1.5;
+            double along = (house.DoorCell + 0.5) * ConstructionGrid.CellSize;
 
             return house.DoorSide switch
             {
@@ -2318,15 +2318,15 @@ public static class SettlementGenerator
             };
         }
 
-        private double PropDraw(long slot, long a, long b) => Draw(slot, a, b, 0x508UL);
+        private double PropDraw(long slot, long a, long b) => Draw(slot, a, b, HashChannels.VillageProps);
 
         private List<StructureShape> Place(ObjectDefinition definition, PlanPoint position, double facingX, double facingZ, double length)
         {
             var shapes = new List<StructureShape>(definition.Footprint.Count);
 
-            foreach (var formula in definition.Footprint)
+            foreach (var footprint in definition.Footprint)
             {
-                shapes.Add(formula.Place(position.X, position.Z, facingX, facingZ, length));
+                shapes.Add(footprint.Place(position.X, position.Z, facingX, facingZ, length));
             }
 
             return shapes;
@@ -2336,12 +2336,12 @@ public static class SettlementGenerator
         {
             double reach = 0;
 
-            foreach (var shape in definition.Footprint)
+            foreach (var footprint in definition.Footprint)
             {
-                var box = shape.Place(0, 0, 1, 0, 0);
+                var shape = footprint.Place(0, 0, 1, 0, 0);
                 // The furthest any part reaches from the object's origin: the part's offset plus
                 // its bounding radius.
-                reach = Math.Max(reach, GenMath.Length(box.X, box.Z) + box.BoundingRadius);
+                reach = Math.Max(reach, GenMath.Length(shape.X, shape.Z) + shape.BoundingRadius);
             }
 
             return reach;
@@ -2434,8 +2434,8 @@ public static class SettlementGenerator
             // of the last segment.
             var end = points[^1].Position;
             var before = points[^2].Position;
-            double fallback = Distance(before, end);
-            return (end, (end.X - before.X) / fallback, (end.Z - before.Z) / fallback);
+            double lastLength = Distance(before, end);
+            return (end, (end.X - before.X) / lastLength, (end.Z - before.Z) / lastLength);
         }
 
         private double Radial(PlanPoint point) => Distance(point, _centre);
@@ -2456,13 +2456,13 @@ public static class SettlementGenerator
         /// <summary>
         /// Doubles the draw and subtracts one, giving a signed factor around zero.
         /// </summary>
-        private double Signed(long slot, long a, long b, long c) => (2 * Draw(slot, a, b, c, 0x501UL)) - 1;
+        private double Signed(long slot, long a, long b, long c) => (2 * Draw(slot, a, b, c, HashChannels.VillageHouses)) - 1;
 
         /// <summary>
         /// Gives a whole count from 0 to most. With most 2 and draw 0.7, floor(2.1) is 2. The
         /// Math.Min guards the top end.
         /// </summary>
-        private int DrawCells(long slot, long a, long b, int most) => Math.Min(most, (int)Math.Floor(Draw(slot, a, b, 0x501UL) * (most + 1)));
+        private int DrawCells(long slot, long a, long b, int most) => Math.Min(most, (int)Math.Floor(Draw(slot, a, b, HashChannels.VillageHouses) * (most + 1)));
 
         private static (double X, double Z) Turn(double x, double z, double slope)
         {

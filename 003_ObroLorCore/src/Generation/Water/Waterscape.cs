@@ -85,7 +85,7 @@ public sealed class Waterscape
     {
         // A region spans 64 columns on each side; x1 and z1 are its far edges in the same local
         // coordinates.
-        double x0 = coord.MinWorldX, z0 = coord.MinWorldZ, x1 = x0 + 64, z1 = z0 + 64;
+        double x0 = coord.MinWorldX, z0 = coord.MinWorldZ, x1 = x0 + RegionCoord.SizeInMetres, z1 = z0 + RegionCoord.SizeInMetres;
         double ox = _fields.OriginX, oz = _fields.OriginZ;
         RiverTile tile = TileFor(coord);
 
@@ -149,7 +149,7 @@ public sealed class RegionWaterContext
     /// z.
     /// </summary>
     private const int BucketSize = 8;
-    private const int Buckets = 64 / BucketSize;
+    private const int Buckets = WorldGrid.CellsPerRegion / BucketSize;
     private static readonly NoiseDefinition ShoreNoise = new(110, 2, 0.5);
     private const double ShoreWobble = 0.18; // how much of a lake's width the shore's own line moves, either way
 
@@ -252,7 +252,7 @@ public sealed class RegionWaterContext
 
         if (cover > 0 && cover < 1)
         {
-            double wobble = ShoreWobble * ValueNoise.Fractal(_scape.Seed, 0xE05, ShoreNoise, x + _scape.Fields.OriginX, z + _scape.Fields.OriginZ);
+            double wobble = ShoreWobble * ValueNoise.Fractal(_scape.Seed, HashChannels.LakeShore, ShoreNoise, x + _scape.Fields.OriginX, z + _scape.Fields.OriginZ);
             // The factor 4c(1-c) is 0 at full and at no cover, and 1 at half cover. The shore
             // therefore moves only where the cover is partial, and most at the halfway line. The
             // result is clamped back into 0..1.

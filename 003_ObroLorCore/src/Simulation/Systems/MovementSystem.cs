@@ -225,7 +225,7 @@ internal sealed class MovementSystem : ISimulationSystem
 
         // A body afloat sits its float depth below the water level, never
         // below the ground. Walking on the bottom, the terrain is the answer.
-        var floating = character with
+        return character with
         {
             Position = WorldPosition.FromOffset(
                 terrain.Origin,
@@ -241,8 +241,6 @@ internal sealed class MovementSystem : ISimulationSystem
             Movement = movement,
             Aiming = control.Aim,
         };
-
-        return floating;
     }
 
     /// <summary>
@@ -426,8 +424,8 @@ internal sealed class MovementSystem : ISimulationSystem
 
         // Only weight strictly above the threshold slows the body; at the threshold the factor
         // stays 1.
-        if (world.Inventories.TryGet(character.Id, out var carried)
-            && carried.Weight > definition.Carry.Threshold)
+        if (world.Inventories.TryGet(character.Id, out var inventory)
+            && inventory.Weight > definition.Carry.Threshold)
         {
             factor *= definition.Carry.OverweightSpeedFactor;
         }
