@@ -22,6 +22,7 @@ public sealed class PresentationTests
     private static readonly IDataSource Source = new DirectoryDataSource(DataRoot);
     private static SimulationDefinitions Simulation => WorldFixture.Data.Value.Simulation;
     private static readonly Lazy<WorldGenerator> World = WorldFixture.Seed7;
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<RegionCoord, RegionData> Regions = new();
 
     [Fact]
     public void AudioCuesNameBankSoundsForEveryUse()
@@ -105,10 +106,7 @@ public sealed class PresentationTests
     {
         WorldGenerator world = World.Value;
         AmbienceDefinition ambience = AudioDefinitions.Load(Source).Ambience;
-        var regions = new Dictionary<RegionCoord, RegionData>();
-        RegionData At(RegionCoord coord) => regions.TryGetValue(coord, out var data) ? data : regions[coord] = world.Generate(coord).Data;
-        AmbiencePlace Judge(double x, double z, double forest = 0, double village = 0) =>
-            AmbienceListener.Judge(world.Biomes, At, ambience.Features, x, z, forest, village);
+        AmbiencePlace Judge(double x, double z, double forest = 0, double village = 0) => JudgeOnSeed7(ambience, x, z, forest, village);
 
         var creek = world.Plan.Stream.Points[world.Plan.Stream.Points.Count / 2];
         AmbiencePlace byCreek = Judge(creek.X, creek.Z);
@@ -142,16 +140,17 @@ public sealed class PresentationTests
     {
         // The shipped world has inland seas; for seed 7 the walk meets one 8 km by 8 km off the origin.
         WorldGenerator world = World.Value;
-        AmbienceDefinition ambience = AudioDefinitions.Load(Source).Ambience;
-        var regions = new Dictionary<RegionCoord, RegionData>();
-        RegionData At(RegionCoord coord) => regions.TryGetValue(coord, out var data) ? data : regions[coord] = world.Generate(coord).Data;
 
         // Sea-level water over the first sea bed on a coarse walk out from the origin is heard as sea, not as lake or river.
         (double X, double Z) sea = (from x in Enumerable.Range(0, 9) from z in Enumerable.Range(0, 9)
             select (X: x * 1000.0, Z: z * 1000.0)).First(p => world.SurfaceAt(p.X, p.Z) == SurfaceType.SeaBed);
-        AmbiencePlace bySea = AmbienceListener.Judge(world.Biomes, At, ambience.Features, sea.X, sea.Z, 0, 0);
+        AmbiencePlace bySea = JudgeOnSeed7(AudioDefinitions.Load(Source).Ambience, sea.X, sea.Z, 0, 0);
         Assert.True(bySea.Sea > 0.5 && bySea.Lake == 0 && bySea.River == 0, $"{bySea}");
     }
+
+    /// <summary>The ambience listener's judgement at a point of the seed-7 world, its regions generated once for both ambience tests.</summary>
+    private static AmbiencePlace JudgeOnSeed7(AmbienceDefinition ambience, double x, double z, double forest, double village) =>
+        AmbienceListener.Judge(World.Value.Biomes, coord => Regions.GetOrAdd(coord, at => World.Value.Generate(at).Data), ambience.Features, x, z, forest, village);
 
     [Fact]
     public void PlacesOfAGeneratedWorldKeepTheirNames()
